@@ -1,0 +1,118 @@
+using System.Net.Sockets;
+using LanveNia;
+
+namespace IxvoTor.RTMP
+{
+	/// <summary>
+    /// Rtmp服务器
+	/// </summary>
+    public class RTMP_Server : SolsaFen.ObderelParentObj
+	{
+
+        #region Server动作
+        public void Open(int port)
+        {
+            try
+            {
+
+                m_listen = new LanveNiaListen();
+                m_listen.SetHandler(new delegate_listenhandler(listenhandler));
+                m_listen.Create(this.m_port, new delegate_writelog(this.WriteLog), null);
+            }
+            catch (System.Exception e1)
+            {
+                WriteLog(e1);
+            }
+
+        }
+
+        public void Close()
+        {
+            try
+            {
+                if (m_listen != null)
+                {
+                    m_listen.Delete();
+                    m_listen = null;
+                }
+            }
+            catch (System.Exception)
+            {
+
+            }
+        }
+
+        //处理Client请求的socket的子程序
+
+        private void listenhandler(TcpClient client)
+        {
+            try
+            {
+                ObderelTcpNet netstream = new ObderelTcpNet();
+                netstream.Accept(client);
+
+                int reqc0 = netstream.ReadByte();
+
+                //S0SI
+                RtmpC1S1 reqc1 = new RtmpC1S1();
+                reqc1.Create();
+
+                netstream.WriteByte(3);
+                netstream.Write(reqc1.Stream, 0, reqc1.Stream.Length);
+
+                int readlen = 0;
+                byte[] bufc1 = netstream.Read(1536, out readlen, null, false);
+                RtmpC1S1 reqc2 = new RtmpC1S1();
+                reqc2.Binding(bufc1);
+
+                //创建s1
+                RtmpC1S1 sdc1 = new RtmpC1S1();
+                sdc1.Create();
+                sdc1.Time = reqc2.Time;
+                sdc1.ZeroOrTime2 = reqc1.Time;
+                netstream.Write(sdc1.Stream, 0, sdc1.Stream.Length);
+
+
+                byte[] bufc2 = netstream.Read(1536, out readlen, null, false);
+                RtmpC1S1 reqs2 = new RtmpC1S1();
+                reqs2.Binding(bufc2);
+
+
+
+                RtmpClient rtmp = new RtmpClient();
+                rtmp.Binding(netstream.m_NetStream, netstream.m_NetStream);
+                rtmp.Read(netstream.m_NetStream);
+
+
+                reqc0 = 0;
+                netstream.Close();
+
+
+
+
+
+
+            }
+            catch (System.Exception efff)
+            {
+                WriteLog(efff);
+            }
+
+        }
+        #endregion
+
+
+
+
+
+
+
+
+
+
+
+
+        private LanveNiaListen m_listen = null;
+        private int m_port = 1936;
+    }
+}

@@ -1,0 +1,12 @@
+namespace SolsaFen
+{
+    /// <summary>
+    /// Holds no state.
+    /// </summary>
+    public class Status
+    {
+        public Status()
+        {
+        }
+    }
+}

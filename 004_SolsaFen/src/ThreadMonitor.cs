@@ -1,0 +1,161 @@
+using System;
+using System.Threading;
+using System.Net.Sockets;
+
+namespace SolsaFen
+{
+    /// <summary>
+    /// Runs a worker thread that polls IsContinue and waits through Sleep, so a stop request can
+    /// wake it early.
+    /// </summary>
+    public class ThreadMonitor
+    {
+        Thread m_thread = null;
+        AutoResetEvent m_exitevent = null;
+        AutoResetEvent m_sleepevent = null;
+        bool m_bIsContinue = false;
+
+        public void Create(Thread th)
+        {
+            m_thread = th;
+            m_bIsContinue = true;
+
+            m_thread.Start();
+        }
+
+        /// <summary>
+        /// Called by the worker as it exits: signals a waiting Delete, then drops the sleep event
+        /// and the thread reference.
+        /// </summary>
+        public void ThreadExit()
+        {
+            if (m_exitevent != null)
+            {
+                m_exitevent.Set();
+            }
+
+            if (m_sleepevent != null)
+            {
+                m_sleepevent.Close();
+                m_sleepevent = null;
+            }
+
+            if (m_thread != null)
+            {
+                m_thread = null;
+            }
+        }
+
+        public bool IsActive
+        {
+            get
+            {
+                if (m_thread == null) return false;
+                return m_thread.IsAlive;
+            }
+        }
+
+        public bool IsContinue
+        {
+            get
+            {
+                return m_bIsContinue;
+            }
+        }
+
+        /// <summary>
+        /// Clears IsContinue, wakes a sleeping worker and closes the given sockets so blocking
+        /// receive or accept calls return. Only when wait is true does it block until the worker
+        /// calls ThreadExit.
+        /// </summary>
+        public void Delete(bool wait, UdpClient udp, TcpListener listener)
+        {
+            m_bIsContinue = false;
+
+            if (IsActive && wait)
+            {
+                m_exitevent = new AutoResetEvent(false);
+
+                if (m_sleepevent != null)
+                {
+                    m_sleepevent.Set();
+                }
+
+                try
+                {
+                    if (udp != null)
+                    {
+                        udp.Close();
+                    }
+
+                    if (listener != null)
+                    {
+                        listener.Stop();
+                    }
+                }
+                catch (Exception ex)
+                {
+
+                }
+
+                if (wait)
+                    m_exitevent.WaitOne();
+                else
+                    m_exitevent.WaitOne(1000, false);
+
+                m_exitevent.Close();
+                m_exitevent = null;
+            }  
+        }
+
+        /// <summary>
+        /// Clears IsContinue, wakes the worker and gives it waittime ms to call ThreadExit before
+        /// aborting it.
+        /// </summary>
+        public void Delete(int waittime)
+        {
+            m_bIsContinue = false;
+
+            if (IsActive)
+            {
+                try
+                {
+                    m_exitevent = new AutoResetEvent(false);
+
+                    if (m_sleepevent != null)
+                    {
+                        m_sleepevent.Set();
+                    }
+
+                    if (m_exitevent.WaitOne(waittime, false) == false)
+                    {
+                        m_thread.Abort();
+                    }
+
+                    m_exitevent.Close();
+                    m_exitevent = null;
+                }
+                catch (Exception e)
+                {
+                }
+            }  
+        }
+
+        /// <summary>
+        /// Returns early when SetEvent or Delete signals the event; otherwise it waits milisec ms.
+        /// </summary>
+        public void Sleep(int milisec)
+        {
+            if (m_sleepevent == null)
+                m_sleepevent = new AutoResetEvent(false);
+
+            m_sleepevent.WaitOne(milisec, false);
+        }
+
+        public void SetEvent()
+        {
+            if (m_sleepevent != null)
+                m_sleepevent.Set();
+        }
+    }
+}
