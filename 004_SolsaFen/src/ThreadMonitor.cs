@@ -108,6 +108,11 @@ namespace SolsaFen
             }  
         }
 
+        public void Delete()
+        {
+            Delete(true, null, null);
+        }
+
         /// <summary>
         /// Clears IsContinue, wakes the worker and gives it waittime ms to call ThreadExit before
         /// aborting it.
