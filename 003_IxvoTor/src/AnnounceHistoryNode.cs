@@ -1,5 +1,4 @@
 using System;
-using Rtsp.DigestAuthentication;
 
 namespace IxvoTor
 {
@@ -12,7 +11,7 @@ namespace IxvoTor
         #region Attributes
 
         public String m_AnnounceSession = "";
-        public Rtsp.RtspRequestUri m_AnnounceUri = null;
+        public RtspRequestUri m_AnnounceUri = null;
         public Digest_Access_Authentication m_digest = null;
         SolsaFen.LogMsg m_log = null;
 

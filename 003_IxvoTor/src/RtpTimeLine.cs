@@ -307,9 +307,9 @@ namespace IxvoTor
 
                             // SEI and parameter sets are dropped here. When an MP4 is written, SPS
                             // and PPS come from the SDP instead.
-                            if (nalUnitType_ff != (Byte)NalUnitType.SEI
-                                && nalUnitType_ff != (Byte)NalUnitType.SEQUENCE_PARAMETER_SET
-                                && nalUnitType_ff != (Byte)NalUnitType.PICTURE_PARAMETER_SET)
+                            if (nalUnitType_ff != (Byte)H264NalType.H264_NAL_TYPE_SEI
+                                && nalUnitType_ff != (Byte)H264NalType.H264_NAL_TYPE_SEQ_PARAM
+                                && nalUnitType_ff != (Byte)H264NalType.H264_NAL_TYPE_PIC_PARAM)
                             {
                                 nu.AddData(spliterdata, 0, spliterdata.Length, seqidx++);
                                 nu.AddData(data, stappos + 2, nalUnitSize, seqidx++);

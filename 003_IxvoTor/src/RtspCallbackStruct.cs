@@ -40,6 +40,7 @@ namespace IxvoTor
     public enum RTSP_Callback_Status
     {
         recv_RTP = 0,
+        recv_RTSP_OPTIONS = 4,
         recv_RTCP = 1,
         send_RTP = 3,
         RTSP_DESCRIPTION = 5, End = 2, session_recv_RTCP = 10, relay_RTP = 11, relay_RTCP = 12,
@@ -117,6 +118,7 @@ namespace IxvoTor
     /// </summary>
     public enum RtcpPacketKind
     {
+        Non = 0,
         SR = 200,
         RR = 201,
         SDES = 202,
@@ -129,6 +131,7 @@ namespace IxvoTor
     /// </summary>
     public enum RtcpSDESItemKind
     {
+        END = 0,
         CNAME = 1,
         NAME = 2,
         EMAIL = 3,

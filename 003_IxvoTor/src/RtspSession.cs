@@ -446,10 +446,10 @@ namespace IxvoTor
             pair.RTCP_Port = stc_RTP_Current_Port + 1;
 
             rtpsocket = new UDP();
-            rtpsocket.Open(m_ClientIP, clientport, localip, pair.RTP_Port);//rtp port
+            rtpsocket.Open(m_ClientIP, clientport, localip, pair.RTP_Port, null);//rtp port
 
             rtcpsocket = new UDP();
-            rtcpsocket.Open(m_ClientIP, clientrtcpport, localip, pair.RTCP_Port);
+            rtcpsocket.Open(m_ClientIP, clientrtcpport, localip, pair.RTCP_Port, null);
             if (bVideo)
             {
                 m_RTPVSocket = rtpsocket;

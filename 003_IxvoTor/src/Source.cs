@@ -5,7 +5,6 @@ using System.IO;
 
 namespace IxvoTor
 {
-    using MPEG2TS = Mpeg2TransportStream;
 
     /// <summary>
     /// Common base for all media sources. Derived classes fill the video and audio tracks, and the

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 namespace IxvoTor
 {
-    using MPEG2TS = Mpeg2TransportStream;
 
     /// <summary>
     /// Receives an MPEG-2 transport stream over a socket and splits it into 188-byte packets.

@@ -1,4 +1,5 @@
 using System;
+using SolsaFen;
 using System.Collections.Generic;
 
 using System.Collections;
@@ -8,7 +9,6 @@ using System.Threading;
 
 namespace IxvoTor
 {
-    using MPEG2TS = Mpeg2TransportStream;
 
     /// <summary>
     /// Shares a single static WebCam across all instances. m_UseCount decides when the camera is

@@ -315,7 +315,7 @@ namespace IxvoTor
                     nextunit = (StreamMediaUnit)m_listMediaUnit.GetByIndex(0);
                 }
             }
-            return playunit != null ? RtspTrackPlayStatus.valid : RtspTrackPlayStatus.invalid;
+            return playunit != null ? RtspTrackPlayStatus.success : RtspTrackPlayStatus.notpacket;
         }
         public void Close()
         {
