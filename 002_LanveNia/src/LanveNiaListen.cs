@@ -14,7 +14,8 @@ namespace LanveNia
         private int m_port = 8010;
         public enum LanveNiaListenStatus
         {
-            Stop, Init, Listen, Error
+            Stop, Init, Listen, Error,
+            STOP = Stop, Ready = Init, Runing = Listen, PortError = Error
         };
         
         private LanveNiaListenStatus m_status = LanveNiaListenStatus.Init;

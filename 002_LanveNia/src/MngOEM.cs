@@ -72,7 +72,7 @@ namespace LanveNia
             {
                 InitVariable();
                 Process p = Process.GetCurrentProcess();
-                string path = Path.GetDirectoryName(p.MainModule.FileName);
+                string path = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 string OemPath = path + "\\OEM";
                 if (Directory.Exists(OemPath))
                 {

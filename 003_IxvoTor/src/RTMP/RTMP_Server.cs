@@ -61,7 +61,7 @@ namespace IxvoTor.RTMP
                 netstream.Write(reqc1.Stream, 0, reqc1.Stream.Length);
 
                 int readlen = 0;
-                byte[] bufc1 = netstream.Read(1536, out readlen, null, false);
+                byte[] bufc1 = netstream.Read(1536, ref readlen, null, false);
                 RtmpC1S1 reqc2 = new RtmpC1S1();
                 reqc2.Binding(bufc1);
 
@@ -73,7 +73,7 @@ namespace IxvoTor.RTMP
                 netstream.Write(sdc1.Stream, 0, sdc1.Stream.Length);
 
 
-                byte[] bufc2 = netstream.Read(1536, out readlen, null, false);
+                byte[] bufc2 = netstream.Read(1536, ref readlen, null, false);
                 RtmpC1S1 reqs2 = new RtmpC1S1();
                 reqs2.Binding(bufc2);
 
