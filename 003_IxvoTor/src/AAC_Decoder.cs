@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using WaveLib;
 
 namespace IxvoTor
 {
@@ -86,7 +87,7 @@ namespace IxvoTor
 
         void WaveOutProc(IntPtr hdrvr, int uMsg, int dwUser, ref WaveNative.WaveHdr wavhdr, int dwParam2)
         {
-            if (uMsg == settings.WOM_DONE)
+            if (uMsg == WaveNative.WOM_DONE)
             {
                 try
                 {

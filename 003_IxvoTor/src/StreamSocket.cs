@@ -1,4 +1,5 @@
 using System;
+using SolsaFen;
 using System.Collections.Generic;
 
 using System.IO;
