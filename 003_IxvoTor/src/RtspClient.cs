@@ -39,6 +39,7 @@ namespace IxvoTor
         UDP m_RTCPVSocket = null;
         UDP m_RTPASocket = null;
         UDP m_RTCPASocket = null;
+        List<UDP> m_RelaySockets = new List<UDP>();
 
         RtpTimeLine m_VideoTimeLine = null;
         RtpTimeLine m_AudioTimeLine = null;
@@ -301,6 +302,22 @@ namespace IxvoTor
             return false;
         }
 
+        /// <summary>
+        /// Sends what arrives on one track's RTP port on to ip:port as well (a player of an
+        /// announced stream).
+        /// </summary>
+        public void AddRelay(RtspTrackKind kind, string ip, int port)
+        {
+            UDP rtp = kind == RtspTrackKind.video ? m_RTPVSocket : m_RTPASocket;
+            if (rtp == null)
+                return;
+            UDP relay = new UDP();
+            relay.BindingLog(m_log);
+            relay.Open(ip, port, null, 0, null);
+            rtp.SetRelay(relay);
+            m_RelaySockets.Add(relay);
+        }
+
         void InitTimeLines(bool bPacketSaveMultiFile)
         {
             if (m_sdp.m_video != null)
@@ -362,6 +379,9 @@ namespace IxvoTor
                 CloseSocket(ref m_RTCPVSocket);
                 CloseSocket(ref m_RTPASocket);
                 CloseSocket(ref m_RTCPASocket);
+                foreach (UDP relay in m_RelaySockets)
+                    relay.Close();
+                m_RelaySockets.Clear();
 
                 if (m_decoder != null)
                 {

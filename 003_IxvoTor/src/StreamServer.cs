@@ -108,6 +108,7 @@ namespace IxvoTor
             public String m_session = "";
             public SDP m_sdp = null;
             public RtspClient m_AnnounceClient = null;
+            public String m_AnnouncePath = "";
         }
 
         class RelayInfo
@@ -243,6 +244,8 @@ namespace IxvoTor
                 {
                     m_ClientTable.Remove(client.m_keyid);
                 }
+                if (client.m_AnnounceClient != null)
+                    client.m_AnnounceClient.EndPlayer(false);
             }
 
             WriteLog("End RTSP Session");
@@ -269,6 +272,11 @@ namespace IxvoTor
                 UDP udpListen_ServerToRelay = new UDP();
                 UDP udpListen_ServerToRelayRTCP = new UDP();
                 UDP udpForward_RelayToClientRTCP = new UDP();
+                // The real server's RTP goes on to the client's RTP port; RTCP is read on both sides.
+                udpListen_ServerToRelay.SetRelay(m_relay.m_ClientIP, m_relay.m_ClientPort.RTP_Port);
+                udpListen_ServerToRelay.Open(null, 0, null, m_relay.m_RelayPortForServer.RTP_Port, null);
+                udpListen_ServerToRelayRTCP.Open(m_relay.RealServerIP, m_relay.m_ServerPort.RTCP_Port, null, m_relay.m_RelayPortForServer.RTCP_Port, null);
+                udpForward_RelayToClientRTCP.Open(m_relay.m_ClientIP, m_relay.m_ClientPort.RTCP_Port, null, m_relay.m_RelayPortForClient.RTCP_Port, null);
 
                 bool bdata;
                 while (true)
@@ -558,6 +566,10 @@ namespace IxvoTor
                         sdp = ses.m_source.SDP_string;
                     }
                 }
+                else if (FindAnnounce(requestParser) != null)
+                {
+                    sdp = FindAnnounce(requestParser).m_sdp.ToString();
+                }
                 else
                 {
 
@@ -644,6 +656,28 @@ namespace IxvoTor
                 string strCSeq = requestParser.GetHeadProperty(RtspHeaderProperty.CSeq);
                 responseParser.SetHeadProperty(RtspHeaderProperty.CSeq, strCSeq);
 
+                // A track of an announced stream: the publisher sends its RTP to the announce
+                // ports (video, then audio), and a player gets it relayed from there.
+                RtspAcceptClient publisher = client.m_AnnounceClient != null ? client : FindAnnounce(requestParser);
+                if (publisher != null)
+                {
+                    bool bAudio = publisher.m_sdp.m_audio != null && requestParser.RequestUri.m_ContentSubUrl.EndsWith("/" + publisher.m_sdp.m_audio.m_control.fullurl);
+                    int port = m_AnnounceStartUDPPort + (bAudio ? 2 : 0);
+                    if (publisher == client)
+                    {
+                        if (client.m_session == "") client.m_session = (client.m_keyid.GetHashCode() & 0x7fffffff).ToString();
+                        client.m_AnnounceClient.StartAnnounceRecv(m_AnnounceStartUDPPort, client.m_session);
+                    }
+                    else
+                    {
+                        client.m_session = publisher.m_session;
+                        publisher.m_AnnounceClient.AddRelay(bAudio ? RtspTrackKind.audio : RtspTrackKind.video, client.m_net.GetClientIP(), requestParser.Transport.portpair_client.RTP_Port);
+                    }
+                    responseParser.SetHeadProperty(RtspHeaderProperty.Transport, String.Format("RTP/AVP;unicast;client_port={0};server_port={1}-{2}", requestParser.Transport.client_port, port, port + 1));
+                    responseParser.SetHeadProperty(RtspHeaderProperty.Session, client.m_session);
+                    client.m_net.Write(responseParser.ToString());
+                    return;
+                }
 
                 int idx = 0;
 
@@ -798,6 +832,15 @@ namespace IxvoTor
                 WriteLog(strResponse);
 
                 RtspParser responseParser = RtspParser.Parser(strResponse);
+                client.m_net.Write(strResponse);
+            }
+            else if (FindAnnounce(requestParser) != null)
+            {
+                RtspParser responseParser = new RtspParser();
+                responseParser.SetFirstLine("RTSP/1.0", "200 OK");
+                responseParser.SetHeadProperty(RtspHeaderProperty.CSeq, requestParser.GetHeadProperty(RtspHeaderProperty.CSeq));
+                responseParser.SetHeadProperty(RtspHeaderProperty.Session, client.m_session);
+                client.m_net.Write(responseParser.ToString());
             }
             else
             {
@@ -892,7 +935,30 @@ namespace IxvoTor
             client.m_net.Write(strMessage);
             WriteLog(strMessage);
 
+            client.m_sdp = new SDP();
+            client.m_sdp.Parse(SDPBody);
+            client.m_AnnouncePath = requestParser.RequestUri.m_ContentSubUrl;
             client.m_AnnounceClient = new RtspClient();
+            client.m_AnnounceClient.BindingLog(m_log);
+            client.m_AnnounceClient.m_sdp = client.m_sdp;
+        }
+
+        /// <summary>
+        /// The publisher whose announced stream the request names (the path, or a track under it).
+        /// </summary>
+        RtspAcceptClient FindAnnounce(RtspParser requestParser)
+        {
+            string path = requestParser.RequestUri.m_ContentSubUrl.TrimEnd('/');
+            lock (m_ClientTable.SyncRoot)
+            {
+                foreach (RtspAcceptClient c in m_ClientTable.Values)
+                {
+                    if (c.m_AnnounceClient != null && c.m_AnnouncePath.Length > 0
+                        && (path == c.m_AnnouncePath || path.StartsWith(c.m_AnnouncePath + "/")))
+                        return c;
+                }
+            }
+            return null;
         }
 
         void Response_RECORD(RtspAcceptClient client, RtspParser requestParser)
