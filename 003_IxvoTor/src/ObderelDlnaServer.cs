@@ -296,6 +296,11 @@ namespace IxvoTor
        private string m_UseIP="";
        private bool m_bUPDSocketForUpnpComplete = false;
        private string m_Manufacturer = "VelmeRel";
+       /// <summary>
+       /// The local address whose interface carries the SSDP multicast; Any leaves the choice to
+       /// the system.
+       /// </summary>
+       public static IPAddress SsdpInterface = IPAddress.Any;
 
        public string Manufacturer
        {
@@ -426,7 +431,7 @@ namespace IxvoTor
                             // multicast replies.
                             m_UPDSocketForUpnp.Client.ReceiveBufferSize = 10485760;
                             m_UPDSocketForUpnp.Client.Bind(localEp);
-                            m_UPDSocketForUpnp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"));
+                            m_UPDSocketForUpnp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"), SsdpInterface);
 
                             // Four searches, each followed by a 500 ms pause, guard against lost
                             // UDP datagrams, since SSDP has no retransmission.
@@ -532,6 +537,7 @@ namespace IxvoTor
             try
             {
                 UdpClient socket = new UdpClient();
+                socket.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, SsdpInterface.GetAddressBytes());
 
                 StringBuilder response = new StringBuilder();
                 response.AppendFormat("M-SEARCH * HTTP/1.1\r\n");
@@ -570,6 +576,7 @@ namespace IxvoTor
             try
             {
                 UdpClient socket = new UdpClient();
+                socket.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, SsdpInterface.GetAddressBytes());
                 IPEndPoint multicast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
 
                 IPAddress[] LocalIPs = Dns.GetHostAddresses(Dns.GetHostName());

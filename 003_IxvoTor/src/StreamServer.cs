@@ -69,8 +69,7 @@ namespace IxvoTor
 
 
                 System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
-                int nidx = process.MainModule.FileName.LastIndexOf('\\');
-                StreamServer.ProgramPath = process.MainModule.FileName.Substring(0, nidx);
+                StreamServer.ProgramPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
                 if (bLogAutoCreate == true)
                 {
