@@ -590,7 +590,7 @@ namespace IxvoTor
                 if (m_imgkind == RTSP_Callback_ImageDataKind.NO)
                     continue;
                 if (unit.m_codec == CodecKind.H264)
-                    DecodeVideo(timeline, unit);
+                    DecodeVideo(unit);
                 else if (unit.m_codec == CodecKind.AAC)
                     DecodeAudio(unit);
             }
@@ -619,13 +619,22 @@ namespace IxvoTor
         #endregion
 
         #region decode
-        void DecodeVideo(RtpTimeLine timeline, MediaUnit unit)
+        void DecodeVideo(MediaUnit unit)
         {
             if (m_decoder == null)
             {
-                // The decoder learns the stream from a small movie file holding SPS and PPS.
+                // The decoder learns the stream from a small movie file holding SPS, PPS and the
+                // first unit.
                 string temp = Path.GetTempFileName();
-                timeline.SaveFile(temp, m_sdp);
+                SDP.PartMedia video = m_sdp.m_video;
+                File_MP4 mp4 = new File_MP4();
+                mp4.Create(temp, (uint)video.m_framesize.width, (uint)video.m_framesize.height, 0, (uint)video.m_rtpmatp.clockrate, 0, 0, 0);
+                if (video.m_fmtp.SPS != null)
+                    mp4.WriteVideoSample(video.m_fmtp.SPS, 0, video.m_fmtp.SPS.Length, false, -1, CodecKind.H264);
+                if (video.m_fmtp.PPS != null)
+                    mp4.WriteVideoSample(video.m_fmtp.PPS, 0, video.m_fmtp.PPS.Length, false, -1, CodecKind.H264);
+                mp4.WriteVideoSample(unit.m_data, 0, unit.m_data.Length, false, -1, CodecKind.H264);
+                mp4.Close(true);
                 Decoder_H264 decoder = new Decoder_H264();
                 bool bopen = decoder.Open(temp, m_imgkind == RTSP_Callback_ImageDataKind.BMP);
                 try { File.Delete(temp); } catch (Exception) { }
