@@ -297,8 +297,8 @@ namespace IxvoTor
        private bool m_bUPDSocketForUpnpComplete = false;
        private string m_Manufacturer = "VelmeRel";
        /// <summary>
-       /// The local address whose interface carries the SSDP multicast; Any leaves the choice to
-       /// the system.
+       /// The local address whose interface carries the SSDP multicast and that the NOTIFY
+       /// messages name; Any leaves the interface to the system and names every host address.
        /// </summary>
        public static IPAddress SsdpInterface = IPAddress.Any;
 
@@ -579,7 +579,7 @@ namespace IxvoTor
                 socket.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, SsdpInterface.GetAddressBytes());
                 IPEndPoint multicast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
 
-                IPAddress[] LocalIPs = Dns.GetHostAddresses(Dns.GetHostName());
+                IPAddress[] LocalIPs = SsdpInterface.Equals(IPAddress.Any) ? Dns.GetHostAddresses(Dns.GetHostName()) : new IPAddress[] { SsdpInterface };
 
                 for (int i = 0; i < LocalIPs.Length; i++)
                 {

@@ -69,7 +69,7 @@ namespace IxvoTor
 
 
                 System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
-                StreamServer.ProgramPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+                StreamServer.ProgramPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
                 if (bLogAutoCreate == true)
                 {

@@ -12,6 +12,7 @@ namespace IxvoTor.RTMP
         #region Server动作
         public void Open(int port)
         {
+            m_port = port;
             try
             {
 

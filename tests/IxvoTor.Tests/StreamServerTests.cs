@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using IxvoTor;
+using Xunit;
+
+public class StreamServerTests : IDisposable
+{
+    readonly string m_movies = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    readonly StreamServer m_server = new StreamServer();
+    readonly int m_port = Loopback.FreePort();
+
+    public StreamServerTests()
+    {
+        Directory.CreateDirectory(m_movies);
+        Assert.True(m_server.Start(m_movies, "127.0.0.1", m_port, null, false));
+    }
+
+    public void Dispose()
+    {
+        m_server.Close();
+        Directory.Delete(m_movies, true);
+    }
+
+    // Sends one request and answers the response head and its body (by Content-Length).
+    static string Request(NetworkStream s, string request)
+    {
+        byte[] b = Encoding.ASCII.GetBytes(request);
+        s.Write(b, 0, b.Length);
+        string head = Loopback.ReadHead(s);
+        foreach (string line in head.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (line.StartsWith("Content-Length:"))
+                head += Encoding.UTF8.GetString(Loopback.ReadExactly(s, int.Parse(line.Substring(15).Trim())));
+        }
+        return head;
+    }
+
+    static string Header(string response, string name)
+    {
+        foreach (string line in response.Split(new string[] { "\r\n" }, StringSplitOptions.None))
+        {
+            if (line.StartsWith(name + ":"))
+                return line.Substring(name.Length + 1).Trim();
+        }
+        return null;
+    }
+
+    [Fact]
+    public void AnswersOptionsDescribeAndEndsASessionOnTeardown()
+    {
+        using (TcpClient c = Loopback.Connect(m_port))
+        {
+            NetworkStream s = c.GetStream();
+            string url = "rtsp://127.0.0.1:" + m_port;
+
+            string options = Request(s, "OPTIONS " + url + "/ RTSP/1.0\r\nCSeq: 1\r\n\r\n");
+            Assert.StartsWith("RTSP/1.0 200 OK", options);
+            Assert.Equal("1", Header(options, "CSeq"));
+            Assert.Equal("DESCRIBE, SETUP, TEARDOWN, OPTIONS, PLAY, PAUSE, ANNOUNCE, RECORD", Header(options, "Public"));
+
+            // A file that is not there gives an empty description.
+            string describe = Request(s, "DESCRIBE " + url + "/none.mp4 RTSP/1.0\r\nCSeq: 2\r\nAccept: application/sdp\r\n\r\n");
+            Assert.StartsWith("RTSP/1.0 200 OK", describe);
+            Assert.Equal("application/sdp", Header(describe, "Content-Type"));
+            Assert.Equal("0", Header(describe, "Content-Length"));
+
+            int clientport = Loopback.FreePort();
+            string setup = Request(s, "SETUP " + url + "/none.mp4/trackid=1 RTSP/1.0\r\nCSeq: 3\r\nTransport: RTP/AVP;unicast;client_port=" +
+                clientport + "-" + (clientport + 1) + "\r\n\r\n");
+            string session = Header(setup, "Session");
+            Assert.NotNull(RtspSession.GetSession(Convert.ToInt64(session)));
+
+            string teardown = Request(s, "TEARDOWN " + url + "/none.mp4 RTSP/1.0\r\nCSeq: 4\r\nSession: " + session + "\r\n\r\n");
+            Assert.StartsWith("RTSP/1.0 200 OK", teardown);
+            Assert.Equal("4", Header(teardown, "CSeq"));
+            Assert.Null(RtspSession.GetSession(Convert.ToInt64(session)));
+        }
+    }
+}
