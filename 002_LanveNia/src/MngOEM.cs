@@ -247,7 +247,7 @@ namespace LanveNia
                             }
 
                         }
-                        if (trycount == 1) continue;
+                        if (trycount++ == 1) continue;
                         break;
 
                     }

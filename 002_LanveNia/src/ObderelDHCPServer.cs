@@ -295,6 +295,8 @@ namespace LanveNia
         DhcpClient[] m_ClientMacAddress = new DhcpClient[256];
         TimeSpan m_leaseTime = new TimeSpan(24, 0, 0);
         bool m_bNeedNack = false;
+        // Address the replies are broadcast to, since the clients have no address yet.
+        public string ReplyIP = "255.255.255.255";
 
         ////////////////////////////////////////////
 
@@ -1449,7 +1451,7 @@ namespace LanveNia
                                 Byte[] btmp = sendpacket.GetBytes();
                                 // The reply is broadcast to the client's source port, because the
                                 // client has no usable address yet.
-                                m_udp.Send(btmp, btmp.Length, "255.255.255.255", RemoteIpEndPoint.Port);
+                                m_udp.Send(btmp, btmp.Length, ReplyIP, RemoteIpEndPoint.Port);
                                 btmp = null;
                             }
 
@@ -1518,7 +1520,7 @@ namespace LanveNia
 
                 Byte[] btmp = sendpacket.GetBytes();
 
-                m_udp.Send(btmp, btmp.Length, "255.255.255.255", RemoteIpEndPoint.Port);
+                m_udp.Send(btmp, btmp.Length, ReplyIP, RemoteIpEndPoint.Port);
                 btmp = null;
             }
             catch (Exception e)

@@ -28,10 +28,10 @@ namespace LanveNia
                 data.RA = (packet[3] & 0x80) == 0 ? false : true;
                 data.Z = (byte)((packet[3] >> 4) & 0x0f);
                 data.Rcode = (byte)(packet[3] & 0x0f);
-                data.QueryCount = BitConverter.ToUInt16(packet, 4);
-                data.AnswerCount = BitConverter.ToUInt16(packet, 6);
-                data.AuthCount = BitConverter.ToUInt16(packet, 8);
-                data.AdditionalCount = BitConverter.ToUInt16(packet, 10);
+                data.QueryCount = (ushort)(packet[4] << 8 | packet[5]);
+                data.AnswerCount = (ushort)(packet[6] << 8 | packet[7]);
+                data.AuthCount = (ushort)(packet[8] << 8 | packet[9]);
+                data.AdditionalCount = (ushort)(packet[10] << 8 | packet[11]);
 
                 int offset = 12;
                 
