@@ -112,14 +112,16 @@ namespace IxvoTor
                 if (res == null || res.GetResponseStatus() != RtspResponseStatus.OK)
                     return false;
 
-                string sdpstr = m_net.Read(Convert.ToInt32(res.GetHeadProperty(RtspHeaderProperty.Content_Length)));
+                int sdplen = Convert.ToInt32(res.GetHeadProperty(RtspHeaderProperty.Content_Length));
+                string sdpstr = sdplen > 0 ? m_net.Read(sdplen) : "";
                 WriteLog(sdpstr);
                 m_ContentBase = res.GetHeadProperty(RtspHeaderProperty.Content_Base);
                 if (m_ContentBase.Length == 0)
                     m_ContentBase = RequestUrl;
 
                 m_sdp = new SDP();
-                if (!m_sdp.Parse(sdpstr))
+                // A description without media (no such file) cannot be played.
+                if (!m_sdp.Parse(sdpstr) || (m_sdp.m_video == null && m_sdp.m_audio == null))
                     return false;
 
                 Callback(RTSP_Callback_Status.RTSP_DESCRIPTION, sdpstr, null);

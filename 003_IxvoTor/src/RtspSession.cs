@@ -350,11 +350,11 @@ namespace IxvoTor
                                 {
                                     RtpPacket.SetHead_Marker(ref buffer.buffer, true);
                                 }
-                                if (packetkind == RtspTrackKind.video)
+                                if (packetkind == RtspTrackKind.video && m_RTPVSocket != null)
                                 {
                                     m_RTPVSocket.Append_SendPacket(buffer);
                                 }
-                                else if (packetkind == RtspTrackKind.audio)
+                                else if (packetkind == RtspTrackKind.audio && m_RTPASocket != null)
                                 {
                                     m_RTPASocket.Append_SendPacket(buffer);
                                 }

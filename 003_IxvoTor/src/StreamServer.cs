@@ -936,7 +936,8 @@ namespace IxvoTor
 
             client.m_sdp = new SDP();
             client.m_sdp.Parse(SDPBody);
-            client.m_AnnouncePath = requestParser.RequestUri.m_ContentSubUrl;
+            // StreamAnnounce names the stream by its path alone, other publishers by the whole URL.
+            client.m_AnnouncePath = requestParser.RequestUri.m_ContentSubUrl.Length > 0 ? requestParser.RequestUri.m_ContentSubUrl : requestParser.MethodMid;
             client.m_AnnounceClient = new RtspClient();
             client.m_AnnounceClient.BindingLog(m_log);
             client.m_AnnounceClient.m_sdp = client.m_sdp;
