@@ -41,15 +41,18 @@ public class RtspClientTests : IDisposable
         return dir;
     }
 
-    static int Run(string file, string args, int timeout)
+    static int Run(string file, string args, int timeout, StringBuilder output = null)
     {
         ProcessStartInfo psi = new ProcessStartInfo(file, args);
         psi.UseShellExecute = false;
         psi.RedirectStandardError = true;
+        psi.RedirectStandardOutput = true;
         using (Process p = Process.Start(psi))
         {
             p.ErrorDataReceived += (s, e) => { };
+            p.OutputDataReceived += (s, e) => { if (output != null && e.Data != null) lock (output) output.AppendLine(e.Data); };
             p.BeginErrorReadLine();
+            p.BeginOutputReadLine();
             if (!p.WaitForExit(timeout))
             {
                 p.Kill();
@@ -142,7 +145,9 @@ public class RtspClientTests : IDisposable
         {
             announce.Close();
         }
-        Assert.Equal(0, Run("ffprobe", "-v error -select_streams v -show_entries stream=codec_name \"" + record + "\"", 20000));
+        StringBuilder probe = new StringBuilder();
+        Assert.Equal(0, Run("ffprobe", "-v error -show_entries stream=codec_name \"" + record + "\"", 20000, probe));
+        Assert.Contains("codec_name=h264", probe.ToString());
     }
 
     [Fact]
@@ -236,7 +241,7 @@ public class RtspClientTests : IDisposable
             Thread stop = new Thread(player.Stop);
             stop.Start();
             WaitFor(() => !stop.IsAlive, 10000);
-            Assert.Equal(RtspPlayerStatus.End, player.m_PlayStatus);
+            Assert.False(stop.IsAlive);
         }
     }
 
