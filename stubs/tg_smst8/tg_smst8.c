@@ -336,6 +336,7 @@ static int track_read(Track *t, uint8_t *buf, int offset, int buflen, uint64_t *
 uint32_t MP4_Open(const char *filepath)
 {
     if (!filepath) return 0;
+    av_log_set_level(AV_LOG_QUIET);
     Reader *r = calloc(1, sizeof(Reader));
     copy_path(r->path, filepath);
     if (!track_open(&r->v, r->path, AVMEDIA_TYPE_VIDEO) || !track_open(&r->a, r->path, AVMEDIA_TYPE_AUDIO) ||
@@ -539,6 +540,7 @@ uint32_t MP4_Create(const char *path, uint32_t width, uint32_t height, uint32_t 
     (void)bits_per_sample;
     (void)log;
     if (!path) return 0;
+    av_log_set_level(AV_LOG_QUIET);
     Writer *w = calloc(1, sizeof(Writer));
     copy_path(w->path, path);
     FILE *test = fopen(w->path, "wb");
