@@ -432,7 +432,7 @@ namespace ObnoTro
                                     else
                                     {    //서버가 이미 국은경우.. 다시 등록해줌..
                                          //서버설정은 다시 다하여도 서버가 재시작이 되지 않지 않기 때문에 IP 만 등록함..
-                                        Program.m_webserver.SetWifianAdapterIP(Properties.Settings.Default.IP);
+                                        Program.m_webserver.SetRenraroAdapterIP(Properties.Settings.Default.IP);
                                     }
                                 }
 
