@@ -15,7 +15,7 @@ namespace LanveNia
         public enum LanveNiaListenStatus
         {
             Stop, Init, Listen, Error,
-            STOP = Stop, Ready = Init, Runing = Listen, PortError = Error
+            STOP = Stop, Ready = Stop, Runing = Listen, PortError = Error
         };
         
         private LanveNiaListenStatus m_status = LanveNiaListenStatus.Init;

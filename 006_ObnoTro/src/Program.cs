@@ -98,7 +98,12 @@ namespace ObnoTro
             {
                 int pid = int.Parse(File.ReadAllText(RunFilePath));
                 File.Delete(RunFilePath);
-                Process.GetProcessById(pid).WaitForExit(25000);
+                // Waits up to 25 s for that WIFIAN to end: GetProcessById throws once it has.
+                for (int i = 0; i < 250; i++)
+                {
+                    Process.GetProcessById(pid).Dispose();
+                    System.Threading.Thread.Sleep(100);
+                }
             }
             catch (Exception)
             {
