@@ -156,7 +156,7 @@ namespace ObnoTro
 		private static bool IsInsideFolder(string path, string folder)
 		{
 			string fullPath = System.IO.Path.GetFullPath(path);
-			string fullFolder = System.IO.Path.GetFullPath(folder).TrimEnd('\\', '/') + "\\";
+			string fullFolder = System.IO.Path.GetFullPath(folder).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
 			return fullPath.StartsWith(fullFolder, StringComparison.OrdinalIgnoreCase);
 		}
 
