@@ -16,7 +16,8 @@ namespace LanveNia
     // WMI Win32_NetworkAdapter.ConfigManagerErrorCode; 0 is a working device.
     public enum DeviceStatus
     {
-        working = 0
+        working = 0,
+        need_restart = 14
     }
 
     public enum HttpResponseStatus

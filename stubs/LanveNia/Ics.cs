@@ -5,7 +5,7 @@ namespace LanveNia
     {
         public enum ProfileAuthentication
         {
-            none
+            none, WEP, WPAPSK, WPA2PSK
         }
     }
 }
