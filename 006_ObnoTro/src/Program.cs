@@ -241,6 +241,8 @@ namespace ObnoTro
             m_webserver.SetDomain(set.DnsRenraroDomain);
             m_webserver.SetRenraroAdapterIP(set.IP);
             m_webserver.DisplayLanguage(set.Language);
+            ObderelMiniWebServer.SetActiveAdvertisement(set.IntroUse, set.IntroContent);
+            m_webserver.m_IntroBGFileName = m_cooperation.IntroBGImgPath;
 
             if (!bStart)
             {
