@@ -71,8 +71,7 @@ namespace ObnoTro
 
             try
             {
-                m_wifi = new ObnoTroan();
-                m_wifi.SetWorkMode((ObnoTroan.WorkMode)Enum.Parse(typeof(ObnoTroan.WorkMode), Properties.Settings.Default.WorkMode), false);
+                m_wifi = new ObnoTroan(Properties.Settings.Default, m_log);
             }
             catch (Exception ex)
             {
@@ -84,10 +83,6 @@ namespace ObnoTro
 
             ApplayStreamServerProperty(false);
             m_webserver.Close();
-            if (m_wifi != null && CheckAutoUninstall())
-            {
-                Process.Start(m_wifi.m_oem.m_ExitRunProgramPath);
-            }
             File.Delete(RunFilePath);
             m_log.Close();
         }
@@ -312,7 +307,7 @@ namespace ObnoTro
 
         /// <summary>
         /// With the OEM's auto-uninstall and its exit program (EXITRUN), WIFIAN ends once its device
-        /// is gone and runs that program on the way out.
+        /// is gone; the WiFi manager runs that program as it closes.
         /// </summary>
         public static bool CheckAutoUninstall()
         {
