@@ -24,7 +24,7 @@ namespace Update
             	string updateinfopath = cmds[cmds.Length-1];
             	string updatepath = apppath + @"\Update";
             	
-			    Process p = Process.Start(apppath + @"\WIFIAN.exe", "/kill");
+			    Process p = Process.Start(Path.Combine(apppath, "WIFIAN.exe"), "/kill");
 			    p.WaitForExit(30000);
 			    Process[] a = Process.GetProcessesByName("WIFIAN");
 			    foreach (Process p2 in a){
@@ -64,11 +64,11 @@ namespace Update
 			    }
 			    File.Copy(updateinfopath, apppath + @"\UpdateInfo.txt", true);
 			
-			    Process.Start(apppath + @"\WIFIAN.exe", "/updatesuccess");
+			    Process.Start(Path.Combine(apppath, "WIFIAN.exe"), "/updatesuccess");
             }catch(Exception err){
 	            // Runs even when the arguments could not be read, with the installation folder
 	            // still empty.
-	            Process.Start(apppath + @"\WIFIAN.exe", "/updatefail");
+	            Process.Start(Path.Combine(apppath, "WIFIAN.exe"), "/updatefail");
             }
         }
         

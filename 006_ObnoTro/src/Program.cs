@@ -187,7 +187,7 @@ namespace ObnoTro
                 {
                     string info = Application.StartupPath + "\\Update\\UpdateInfo.txt";
                     File.Copy(m_updateinfopath, info, true);
-                    Process.Start(Application.StartupPath + "\\Update.exe",
+                    Process.Start(Path.Combine(Application.StartupPath, "Update.exe"),
                         "\"" + Application.StartupPath + "\" \"" + info + "\"");
                 }
                 form.Dispose();
