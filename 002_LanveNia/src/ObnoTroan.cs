@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
@@ -645,6 +646,11 @@ namespace LanveNia
             m_dhcp.Dns0 = dns0.Length > 0 ? dns0 : ip;
             m_dhcp.Dns1 = dns1.Length > 0 ? dns1 : m_dhcp.Dns0;
             m_dhcp.SetAccessCtrl(GetSettingInt("AccessCtrlMethod"), GetSetting("AccessCtrlList"));
+            // replies go to the broadcast address of the access point's network
+            byte[] bcast = IPAddress.Parse(ip).GetAddressBytes();
+            byte[] bmask = IPAddress.Parse(mask).GetAddressBytes();
+            for (int i = 0; i < 4; i++) bcast[i] |= (byte)~bmask[i];
+            m_dhcp.ReplyIP = new IPAddress(bcast).ToString();
             m_dhcp.Open(true);
 
             List<string> domains = new List<string>();
