@@ -164,17 +164,18 @@ namespace ObnoTro
             textBoxPwd.Text = set.ProfilePwd;
             comboBoxAuthKind.SelectedIndex = set.ProfileAuthKind >= 0 && set.ProfileAuthKind < comboBoxAuthKind.Items.Count ? set.ProfileAuthKind : 0;
 
-            // The first item stands for "choose the connected adapter by itself" and saves "".
+            // The first item stands for "choose the connected adapter by itself" and saves ""; the
+            // others are the connections the WiFi manager reports, by name.
             comboBoxShareDevice.Items.Clear();
             comboBoxShareDevice.Items.Add(Program.m_lang.GetString(10));
             comboBoxShareDevice.SelectedIndex = 0;
             if (Program.m_wifi != null)
             {
-                foreach (NetAdapterInfo info in Program.m_wifi.GetNetAdapterList())
+                foreach (NetAdapterInfo info in Program.m_wifi.GetAdapterList())
                 {
                     if (info.ObderelDevKind != LanveNiaAdapterKind.NoObderelDev) continue;
-                    int n = comboBoxShareDevice.Items.Add(info.DeviceName);
-                    if (info.DeviceName == set.ShareDevice) comboBoxShareDevice.SelectedIndex = n;
+                    int n = comboBoxShareDevice.Items.Add(info.ConnectionName);
+                    if (info.ConnectionName == set.ShareDevice) comboBoxShareDevice.SelectedIndex = n;
                 }
             }
             if (set.ShareDevice.Length > 0 && comboBoxShareDevice.SelectedIndex == 0)
@@ -359,7 +360,10 @@ namespace ObnoTro
 
             if (Program.m_wifi != null)
             {
-                if (bWifiChanged && Program.m_wifi.CurWorkMode == ObnoTroan.WorkMode.AP)
+                // A manager waiting in WorkModeConnected is started by the mode switch that
+                // opened this dialog.
+                if (bWifiChanged && Program.m_wifi.CurWorkMode == ObnoTroan.WorkMode.AP
+                    && Program.m_wifi.ProcessStatus != ObnoTroan.WifianProcessStatus.WorkModeConnected)
                 {
                     Program.m_wifi.SetWorkMode(ObnoTroan.WorkMode.AP, false);
                 }
