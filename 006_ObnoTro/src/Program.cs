@@ -71,8 +71,7 @@ namespace ObnoTro
 
             try
             {
-                m_wifi = new ObnoTroan();
-                m_wifi.SetWorkMode((ObnoTroan.WorkMode)Enum.Parse(typeof(ObnoTroan.WorkMode), Properties.Settings.Default.WorkMode), false);
+                m_wifi = new ObnoTroan(Properties.Settings.Default, m_log);
             }
             catch (Exception ex)
             {
@@ -84,10 +83,6 @@ namespace ObnoTro
 
             ApplayStreamServerProperty(false);
             m_webserver.Close();
-            if (m_wifi != null && CheckAutoUninstall())
-            {
-                Process.Start(m_wifi.m_oem.m_ExitRunProgramPath);
-            }
             File.Delete(RunFilePath);
             m_log.Close();
         }
@@ -98,7 +93,12 @@ namespace ObnoTro
             {
                 int pid = int.Parse(File.ReadAllText(RunFilePath));
                 File.Delete(RunFilePath);
-                Process.GetProcessById(pid).WaitForExit(25000);
+                // Waits up to 25 s for that WIFIAN to end: GetProcessById throws once it has.
+                for (int i = 0; i < 250; i++)
+                {
+                    Process.GetProcessById(pid).Dispose();
+                    System.Threading.Thread.Sleep(100);
+                }
             }
             catch (Exception)
             {
@@ -307,7 +307,7 @@ namespace ObnoTro
 
         /// <summary>
         /// With the OEM's auto-uninstall and its exit program (EXITRUN), WIFIAN ends once its device
-        /// is gone and runs that program on the way out.
+        /// is gone; the WiFi manager runs that program as it closes.
         /// </summary>
         public static bool CheckAutoUninstall()
         {
