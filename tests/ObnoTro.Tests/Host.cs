@@ -16,21 +16,16 @@ public static class Host
     {
         try
         {
-            Program.m_log.AddLogFile(Guid.Empty, Application.StartupPath + "\\log.txt");
-            Program.m_log.Open();
             string[] name = args[0].Split('.');
             Type.GetType(name[0]).GetMethod(name[1]).Invoke(null, null);
-            return 0;
+            Environment.Exit(0);
         }
         catch (TargetInvocationException e)
         {
             Console.Error.WriteLine(e.InnerException);
-            return 1;
         }
-        finally
-        {
-            Program.m_log.Close();
-        }
+        Environment.Exit(1);
+        return 1;
     }
 
     public static void Run(string job)
@@ -46,5 +41,12 @@ public static class Host
             if (!ended) p.Kill();
             Assert.True(ended && p.ExitCode == 0, job + " failed:\n" + err.Result);
         }
+    }
+
+    // The log Program.Main opens, for jobs that use Program's members without it.
+    public static void OpenLog()
+    {
+        Program.m_log.AddLogFile(Guid.Empty, Application.StartupPath + "\\log.txt");
+        Program.m_log.Open();
     }
 }
