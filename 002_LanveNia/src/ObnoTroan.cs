@@ -256,9 +256,12 @@ namespace LanveNia
         /// </summary>
         public void CloseOnNewThread()
         {
-            Thread th = new Thread(new ThreadStart(ThreadForClose));
-            th.Start();
+            // The window asks again on every tick until UpdateAccepted; the close runs once.
+            if (m_CloseThread != null) return;
+            m_CloseThread = new Thread(new ThreadStart(ThreadForClose));
+            m_CloseThread.Start();
         }
+        Thread m_CloseThread = null;
 
         void ThreadForClose()
         {
