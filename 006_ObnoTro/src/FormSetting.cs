@@ -85,7 +85,8 @@ namespace ObnoTro
             labelAccessCtrl.Text = Program.m_lang.GetString(23);
             labelAccessList.Text = Program.m_lang.GetString(27);
 
-            labelProgram.Text = Application.ProductName + "  " + Program.m_lang.GetString(28) + " " + Application.ProductVersion;
+            System.Reflection.AssemblyName name = typeof(FormSetting).Assembly.GetName();
+            labelProgram.Text = name.Name + "  " + Program.m_lang.GetString(28) + " " + name.Version;
             labelCopyright.Text = Program.m_lang.GetString(29);
 
             checkBoxWebServerAutoStart.Text = Program.m_lang.GetString(30);

@@ -11,6 +11,7 @@ using LanveNia;
 using SolsaFen;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ObnoTro.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Setting.Tests")]
 
 namespace ObnoTro
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -30,8 +29,12 @@ public class FormSettingTests
     [Fact]
     public void OkOnTheMediaServerPageSavesThePortsAndRestartsTheWebServerOnThem()
     {
-        ApplicationSettingsBase set = (ApplicationSettingsBase)typeof(FormSetting).Assembly.GetType("ObnoTro.Properties.Settings").GetProperty("Default").GetValue(null);
-        Type program = typeof(FormSetting).Assembly.GetType("ObnoTro.Program");
+        Host.Run("FormSettingTests.MediaServerPage");
+    }
+
+    public static void MediaServerPage()
+    {
+        ObnoTro.Properties.Settings set = ObnoTro.Properties.Settings.Default;
         int webPort = FreePort(), streamPort = FreePort();
 
         FormSetting form = new FormSetting();
@@ -47,12 +50,12 @@ public class FormSettingTests
             Assert.Equal(DialogResult.OK, form.DialogResult);
 
             set.Reload();
-            Assert.Equal(webPort, set["WebSvrPort"]);
-            Assert.Equal(streamPort, set["StreamSvrPort"]);
+            Assert.Equal(webPort, set.WebSvrPort);
+            Assert.Equal(streamPort, set.StreamSvrPort);
             // A value the dialog left alone keeps its value through the save.
-            Assert.Equal("AP", set["WorkMode"]);
+            Assert.Equal("AP", set.WorkMode);
 
-            // The web server now answers on the new port (a file outside its folders: 401).
+            // The web server now answers on the new port (a path out of its folder: 401).
             string reply = "";
             for (int i = 0; i < 50 && reply.Length == 0; i++)
             {
@@ -60,7 +63,7 @@ public class FormSettingTests
                 {
                     using (TcpClient c = new TcpClient("127.0.0.1", webPort))
                     {
-                        byte[] req = Encoding.ASCII.GetBytes("GET /filepath/c/x HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                        byte[] req = Encoding.ASCII.GetBytes("GET /../x HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
                         c.GetStream().Write(req, 0, req.Length);
                         c.ReceiveTimeout = 5000;
                         byte[] buf = new byte[64];
@@ -69,13 +72,13 @@ public class FormSettingTests
                 }
                 catch (SocketException) { System.Threading.Thread.Sleep(100); }
             }
-            Assert.StartsWith("HTTP/1.", reply);
+            Assert.StartsWith("HTTP/1.1 401", reply);
         }
         finally
         {
             form.Close();
-            program.GetMethod("ApplayWebServerProperty").Invoke(null, new object[] { false });
-            program.GetMethod("ApplayStreamServerProperty").Invoke(null, new object[] { false });
+            Program.ApplayWebServerProperty(false);
+            Program.ApplayStreamServerProperty(false);
             set.Reset();
         }
     }
