@@ -16,6 +16,8 @@ public static class Host
     {
         try
         {
+            // A job that runs WIFIAN's Main leaves the log to it.
+            if (args.Length == 1) OpenLog();
             string[] name = args[0].Split('.');
             Type.GetType(name[0]).GetMethod(name[1]).Invoke(null, null);
             Environment.Exit(0);
@@ -28,9 +30,9 @@ public static class Host
         return 1;
     }
 
-    public static void Run(string job)
+    public static void Run(string job, bool runsMain = false)
     {
-        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + typeof(Host).Assembly.Location + "\" " + job);
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + typeof(Host).Assembly.Location + "\" " + job + (runsMain ? " main" : ""));
         psi.UseShellExecute = false;
         psi.RedirectStandardError = true;
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -44,7 +46,7 @@ public static class Host
     }
 
     // The log Program.Main opens, for jobs that use Program's members without it.
-    public static void OpenLog()
+    static void OpenLog()
     {
         Program.m_log.AddLogFile(Guid.Empty, Application.StartupPath + "\\log.txt");
         Program.m_log.Open();

@@ -85,7 +85,6 @@ public class UpdateTests
 
     public static void CheckJob()
     {
-        Host.OpenLog();
         File.WriteAllText(Application.StartupPath + "/UpdateInfo.txt",
             "[Info]\r\nupdatefilever=1\r\n[RenraroFiles]\r\na.dat=2020.0101.0000.0000\r\nb.dat=2020.0101.0000.0000\r\nc.dat=2021.0101.0000.0000\r\n");
         using (UpdateSite site = new UpdateSite())
@@ -126,7 +125,6 @@ public class UpdateTests
 
     public static void DownloadJob()
     {
-        Host.OpenLog();
         string update = Application.StartupPath + "/Update";
         using (UpdateSite site = new UpdateSite())
         {

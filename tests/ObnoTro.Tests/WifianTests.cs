@@ -20,25 +20,25 @@ public class WifianTests
     [Fact]
     public void StartShowsTheProcessAndServesTheMediaThenKillRestoresTheNetwork()
     {
-        Host.Run("WifianTests.StartJob");
+        Host.Run("WifianTests.StartJob", true);
     }
 
     [Fact]
     public void LanguageMenuRelabelsTheWindowAndExitClosesIt()
     {
-        Host.Run("WifianTests.LanguageJob");
+        Host.Run("WifianTests.LanguageJob", true);
     }
 
     [Fact]
     public void StationModeMenuRestartsTheManagerAndOpensTheNetworkPage()
     {
-        Host.Run("WifianTests.ModeJob");
+        Host.Run("WifianTests.ModeJob", true);
     }
 
     [Fact]
     public void TakenWebServerPortShowsMessage110()
     {
-        Host.Run("WifianTests.PortTakenJob");
+        Host.Run("WifianTests.PortTakenJob", true);
     }
 
     static int s_webport;
