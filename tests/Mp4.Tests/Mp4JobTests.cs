@@ -100,11 +100,12 @@ public class Mp4JobTests : IDisposable
         }
     }
 
-    StreamServer StartServer(out int port)
+    // As WIFIAN starts it: no movie folder, so a request names the file's full path.
+    static StreamServer StartServer(out int port)
     {
         port = FreePort();
         StreamServer server = new StreamServer();
-        Assert.True(server.Start(m_dir, "127.0.0.1", port, null, false));
+        Assert.True(server.Start("", "127.0.0.1", port, null, false));
         return server;
     }
 
@@ -116,13 +117,13 @@ public class Mp4JobTests : IDisposable
         StreamServer server = StartServer(out port);
         try
         {
-            string reply = Describe(port, "clip.mp4");
+            string reply = Describe(port, movie.Substring(1));
             Assert.Contains("a=framesize:96 320-240", reply);
             Assert.Contains("a=rtpmap:96 H264/", reply);
             Assert.Contains("a=rtpmap:97 mpeg4-generic/44100/2", reply);
 
             string got = Path.Combine(m_dir, "got.mkv");
-            Run("ffmpeg", "-v error -rtsp_transport udp -timeout 3000000 -i rtsp://127.0.0.1:" + port + "/clip.mp4 -c copy -f matroska \"" + got + "\"", 60000);
+            Run("ffmpeg", "-v error -rtsp_transport udp -timeout 3000000 -i rtsp://127.0.0.1:" + port + movie + " -c copy -f matroska \"" + got + "\"", 60000);
             Assert.Equal(Streams(movie), Streams(got));
         }
         finally
@@ -184,7 +185,7 @@ public class Mp4JobTests : IDisposable
         StreamServer server = StartServer(out port);
         try
         {
-            Assert.Contains("Content-Length: 0\r\n", Describe(port, "notes.mp4"));
+            Assert.Contains("Content-Length: 0\r\n", Describe(port, Path.Combine(m_dir, "notes.mp4").Substring(1)));
         }
         finally
         {
