@@ -72,7 +72,7 @@ namespace LanveNia
             {
                 InitVariable();
                 Process p = Process.GetCurrentProcess();
-                string path = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+                string path = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
                 string OemPath = path + "\\OEM";
                 if (Directory.Exists(OemPath))
                 {
