@@ -297,13 +297,13 @@ namespace ObnoTro
         }
 
         /// <summary>
-        /// 0: the device's SD card is fine, 1 and 2 the two card notices. Nothing in the program
-        /// reads a card from the device, so it is always taken as fine.
+        /// 0: the device's SD card is fine, 1 and 2 the two card notices, which m_bCheckMCSD keeps
+        /// on the window. The device's card can't be read on this machine: the check answers 2.
         /// </summary>
         public static int CheckMCSD()
         {
-            m_bCheckMCSD = false;
-            return 0;
+            m_bCheckMCSD = true;
+            return 2;
         }
 
         /// <summary>

@@ -121,7 +121,8 @@ public class WifianTests
         RunWifian(form =>
         {
             WaitFor(() => Program.m_wifi.ProcessStatus == Status.WifianCompleted);
-            WaitFor(() => Text(form, "labelMsg") == Program.m_lang.GetString(56));
+            // The device's SD card can't be checked here: its notice takes the message.
+            WaitFor(() => Text(form, "labelMsg") == "\r\n\r\n" + Program.m_lang.GetString(99));
             Assert.Equal(100, (int)form.Invoke(new Func<int>(() => Field<ObnoTro.ProgressBar>(form, "progressBar2").Value)));
             Assert.NotNull(Field<NotifyIcon>(form, "m_TrayIcon"));
 
