@@ -50,8 +50,7 @@ namespace SolsaFen
         }
 
         /// <summary>
-        /// Sets the key in the section, adding either where missing; a null value removes the key
-        /// and a null key the whole section.
+        /// Sets the key in the section, adding either where missing.
         /// </summary>
         public static bool WritePrivateProfileString(string section, string key, string val, string filePath)
         {
@@ -66,32 +65,23 @@ namespace SolsaFen
                     if (start >= 0) { end = i; break; }
                     if (string.Equals(name, section, StringComparison.OrdinalIgnoreCase)) start = i;
                 }
-                if (key == null)
+                if (start < 0)
                 {
-                    if (start >= 0) lines.RemoveRange(start, end - start);
+                    lines.Add("[" + section + "]");
+                    start = lines.Count - 1;
+                    end = lines.Count;
                 }
+                int found = -1;
+                for (int i = start + 1; i < end; i++)
+                {
+                    int pos = lines[i].IndexOf('=');
+                    if (pos > 0 && string.Equals(lines[i].Substring(0, pos).Trim(), key, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
+                }
+                if (found >= 0) lines[found] = key + "=" + val;
                 else
                 {
-                    if (start < 0)
-                    {
-                        if (val == null) return true;
-                        lines.Add("[" + section + "]");
-                        start = lines.Count - 1;
-                        end = lines.Count;
-                    }
-                    int found = -1;
-                    for (int i = start + 1; i < end; i++)
-                    {
-                        int pos = lines[i].IndexOf('=');
-                        if (pos > 0 && string.Equals(lines[i].Substring(0, pos).Trim(), key, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
-                    }
-                    if (val == null) { if (found >= 0) lines.RemoveAt(found); }
-                    else if (found >= 0) lines[found] = key + "=" + val;
-                    else
-                    {
-                        while (end > start + 1 && lines[end - 1].Trim().Length == 0) end--;
-                        lines.Insert(end, key + "=" + val);
-                    }
+                    while (end > start + 1 && lines[end - 1].Trim().Length == 0) end--;
+                    lines.Insert(end, key + "=" + val);
                 }
                 File.WriteAllLines(filePath, lines.ToArray(), Encoding.Default);
                 return true;
