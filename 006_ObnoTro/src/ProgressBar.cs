@@ -96,8 +96,6 @@ namespace ObnoTro
 
             if (m_border == BorderStyle.FixedSingle)
                 ControlPaint.DrawBorder(e.Graphics, rc, Color.Black, ButtonBorderStyle.Solid);
-            else if (m_border == BorderStyle.Fixed3D)
-                ControlPaint.DrawBorder3D(e.Graphics, rc, Border3DStyle.Sunken);
         }
 
         private static void DrawPicture(Graphics g, Image img, Rectangle rc, DrawMethod method, int leading, int trailing)
