@@ -29,10 +29,11 @@ public class DlnaServerTests
             {
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 string msg = Encoding.ASCII.GetString(listener.Receive(ref from));
-                if (msg.StartsWith("NOTIFY * HTTP/1.1") && msg.Contains("NT: upnp:rootdevice\r\n"))
+                // Another server on this machine may announce on the same group: this one's only.
+                if (msg.StartsWith("NOTIFY * HTTP/1.1") && msg.Contains("NT: upnp:rootdevice\r\n")
+                    && msg.Contains("USN: uuid:" + server.UUID + "::upnp:rootdevice\r\n"))
                     notify = msg;
             }
-            Assert.Contains("USN: uuid:" + server.UUID + "::upnp:rootdevice\r\n", notify);
             Assert.Contains("NTS: ssdp:alive\r\n", notify);
             string location = Regex.Match(notify, "LOCATION: (\\S+)\r\n").Groups[1].Value;
             Assert.StartsWith("http://127.0.0.1:", location);
