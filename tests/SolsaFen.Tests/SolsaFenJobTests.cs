@@ -32,6 +32,27 @@ public class SolsaFenJobTests
     }
 
     [Fact]
+    public void UpdateInfoSurvivesSaveAndLoad()
+    {
+        string path = Path.Combine(TempDir(), "UpdateInfo.txt");
+        ObderelUpdate info = new ObderelUpdate();
+        info.Load(path);
+        info.VER = "2026.1214.1200.0000";
+        info.SetDownurl("default", "http://127.0.0.1:1/");
+        info.SetFile("WIFIAN.exe", "2026.1214.1200.0001");
+        info.SetFile("lib\\a.dll", "2026.1214.1200.0002");
+        info.Save();
+
+        ObderelUpdate read = new ObderelUpdate();
+        read.Load(path);
+        Assert.Equal("2026.1214.1200.0000", read.VER);
+        Assert.Equal("http://127.0.0.1:1/", read.GetDownloadUrl("default"));
+        Assert.Equal("", read.GetDownloadUrl("Korea"));
+        Assert.Equal(2, read.FileListTable.Count);
+        Assert.Equal("2026.1214.1200.0002", read.FileListTable["lib\\a.dll"]);
+    }
+
+    [Fact]
     public void LogMsgWritesTheLineToItsFile()
     {
         string path = Path.Combine(TempDir(), "log", "wifian.log");
@@ -43,5 +64,20 @@ public class SolsaFenJobTests
             Thread.Sleep(50);
         log.Close();
         Assert.Contains("first line", File.ReadAllText(path, Encoding.Unicode));
+    }
+
+    [Fact]
+    public void OptionKeepsAValueAcrossTwoOpens()
+    {
+        string name = "test" + Guid.NewGuid().ToString("N");
+        ObderelOption first = new ObderelOption();
+        Assert.True(first.Open(name));
+        first.SetKey("Port", "8080");
+
+        ObderelOption second = new ObderelOption();
+        second.Open(name);
+        second.SetDefaultValue("Missing", "dflt");
+        Assert.Equal("8080", second.GetKey("Port"));
+        Assert.Equal("dflt", second.GetKey("Missing"));
     }
 }
