@@ -100,7 +100,7 @@ public class Mp4JobTests : IDisposable
         }
     }
 
-    // As WIFIAN starts it: no movie folder, so a request names the file's full path.
+    // As WIFIAN starts it: no movie folder; the web pages link a movie as rtsp.html?path=.
     static StreamServer StartServer(out int port)
     {
         port = FreePort();
@@ -117,13 +117,13 @@ public class Mp4JobTests : IDisposable
         StreamServer server = StartServer(out port);
         try
         {
-            string reply = Describe(port, movie.Substring(1));
+            string reply = Describe(port, "rtsp.html?path=" + movie);
             Assert.Contains("a=framesize:96 320-240", reply);
             Assert.Contains("a=rtpmap:96 H264/", reply);
             Assert.Contains("a=rtpmap:97 mpeg4-generic/44100/2", reply);
 
             string got = Path.Combine(m_dir, "got.mkv");
-            Run("ffmpeg", "-v error -rtsp_transport udp -timeout 3000000 -i rtsp://127.0.0.1:" + port + movie + " -c copy -f matroska \"" + got + "\"", 60000);
+            Run("ffmpeg", "-v error -rtsp_transport udp -timeout 3000000 -i \"rtsp://127.0.0.1:" + port + "/rtsp.html?path=" + movie + "\" -c copy -f matroska \"" + got + "\"", 60000);
             Assert.Equal(Streams(movie), Streams(got));
         }
         finally
@@ -185,7 +185,7 @@ public class Mp4JobTests : IDisposable
         StreamServer server = StartServer(out port);
         try
         {
-            Assert.Contains("Content-Length: 0\r\n", Describe(port, Path.Combine(m_dir, "notes.mp4").Substring(1)));
+            Assert.Contains("Content-Length: 0\r\n", Describe(port, "rtsp.html?path=" + Path.Combine(m_dir, "notes.mp4")));
         }
         finally
         {
