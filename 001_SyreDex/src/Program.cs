@@ -241,10 +241,10 @@ namespace SyreDex
         {
             File_MP4 mp4 = null;
             int nextAllTime = 0;
-            int allTime = 0;
+            int allTime = m_decodeOffsetTime;
             int tm2 = m_decodeOffsetTime;
             int nextFrameMediaCnt = (int)((m_decodeOffsetTime * m_fps) / 1000.0);
-            int cnt = 0;
+            int cnt = nextFrameMediaCnt;
             long nextAudioTime = m_decodeOffsetTime;
 
             Encoder_AAC aac = new Encoder_AAC();

@@ -184,7 +184,7 @@ namespace IxvoTor
                 WriteLog("[streamconvert] open " + param);
 
                 Process proc = Process.GetCurrentProcess();
-                string bitdir = System.IO.Path.GetDirectoryName(proc.MainModule.FileName);
+                string bitdir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 proc.Close();
                 proc.Dispose();
 

@@ -4,6 +4,7 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include "../handles.h"
 
 #define KEY_COLOR 0xFFFF00FFu   /* opaque magenta, BGRA bytes FF 00 FF FF */
@@ -12,7 +13,10 @@ typedef struct { int64_t length; } Smi;
 
 unsigned SMIMG_LoadFile(const char *pFileName, float fFrameRate, unsigned ulMovieLength)
 {
-    FILE *f = fopen(pFileName, "rb");
+    char *path = strdup(pFileName);     /* a Windows path: read it with slashes */
+    for (char *c = path; *c; c++) if (*c == '\\') *c = '/';
+    FILE *f = fopen(path, "rb");
+    free(path);
     if (!f) return 0;
     fclose(f);
     Smi *s = malloc(sizeof(Smi));
