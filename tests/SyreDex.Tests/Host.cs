@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+// Runs one job of a test class in a child process of this assembly, so that the program folder
+// (the entry assembly's folder and Application.StartupPath) is this output folder.
+public static class Host
+{
+    public static string Folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+
+    [STAThread]
+    static int Main(string[] args)
+    {
+        try
+        {
+            string[] name = args[0].Split('.');
+            Type.GetType(name[0]).GetMethod(name[1]).Invoke(null, null);
+            return 0;
+        }
+        catch (TargetInvocationException e)
+        {
+            Console.Error.WriteLine(e.InnerException);
+            return 1;
+        }
+    }
+
+    public static void Run(string job)
+    {
+        Process p = Start("mono", "\"" + typeof(Host).Assembly.Location + "\" " + job);
+        var err = p.StandardError.ReadToEndAsync();
+        bool ended = p.WaitForExit(20000);
+        if (!ended) p.Kill();
+        Assert.True(ended && p.ExitCode == 0, job + " failed:\n" + err.Result);
+    }
+
+    /// <summary>Starts a program with stdout and stderr redirected, as the jobs' tools are run.</summary>
+    public static Process Start(string file, string args)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo(file, args);
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = true;
+        psi.RedirectStandardError = true;
+        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        return Process.Start(psi);
+    }
+
+    /// <summary>Runs a tool to its end and gives its standard output.</summary>
+    public static string Output(string file, string args)
+    {
+        using (Process p = Start(file, args))
+        {
+            var err = p.StandardError.ReadToEndAsync();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, file + " " + args + " failed:\n" + err.Result);
+            return output;
+        }
+    }
+
+    public static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>A 5 s AVI (MPEG-4 video, MP3 stereo sound): a video that is not phone-ready.</summary>
+    public static string MakeVideo()
+    {
+        string path = Path.Combine(TempDir(), "clip.avi");
+        Output("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=15 -f lavfi -i sine=frequency=440:sample_rate=44100 "
+            + "-t 5 -c:v mpeg4 -c:a mp3 -ac 2 \"" + path + "\"");
+        return path;
+    }
+}
