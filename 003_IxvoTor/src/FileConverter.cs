@@ -189,7 +189,7 @@ namespace IxvoTor
                 proc.Dispose();
 
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = bitdir + "\\syredex.exe";
+                psi.FileName = System.IO.Path.Combine(bitdir, "syredex.exe");
                 psi.Arguments = param;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
 

@@ -66,12 +66,12 @@ public static class Host
         return dir;
     }
 
-    /// <summary>A 5 s AVI (MPEG-4 video, MP3 stereo sound): a video that is not phone-ready.</summary>
-    public static string MakeVideo()
+    /// <summary>An AVI (MPEG-4 video, MP3 stereo sound) of the given length: a video that is not phone-ready.</summary>
+    public static string MakeVideo(int seconds)
     {
         string path = Path.Combine(TempDir(), "clip.avi");
         Output("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=15 -f lavfi -i sine=frequency=440:sample_rate=44100 "
-            + "-t 5 -c:v mpeg4 -c:a mp3 -ac 2 \"" + path + "\"");
+            + "-t " + seconds + " -c:v mpeg4 -c:a mp3 -ac 2 \"" + path + "\"");
         return path;
     }
 }

@@ -7,7 +7,7 @@ using Xunit;
 
 public class SyreDexJobTests
 {
-    static string m_video = Host.MakeVideo();
+    static string m_video = Host.MakeVideo(5);
 
     class Record { public int Type; public long Time; public byte[] Data; }
 

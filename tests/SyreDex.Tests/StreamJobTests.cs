@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using IxvoTor;
+using Xunit;
+
+// The streaming jobs run in a child process (Host): StreamServer and FileConverter find
+// syredex.exe and lib\ beside the entry assembly.
+public class StreamJobTests
+{
+    static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static StreamServer StartServer(string movieRoot, out int port)
+    {
+        port = FreePort();
+        StreamServer server = new StreamServer();
+        Assert.True(server.Start(movieRoot, "127.0.0.1", port, null, false));
+        return server;
+    }
+
+    /// <summary>An HTTP GET on the stream server's port, as a phone's player sends it.</summary>
+    static byte[] Get(int port, string url, string session)
+    {
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + url);
+        req.UserAgent = "AppleCoreMedia/1.0.0";
+        req.Headers.Add("X-Playback-Session-Id", session);
+        req.Timeout = 15000;
+        using (WebResponse resp = req.GetResponse())
+        using (MemoryStream ms = new MemoryStream())
+        {
+            resp.GetResponseStream().CopyTo(ms);
+            return ms.ToArray();
+        }
+    }
+
+    static string ProbeStreams(string path)
+    {
+        string[] codecs = Host.Output("ffprobe", "-v error -show_entries stream=codec_name -of csv=p=0 \"" + path + "\"").Split('\n');
+        return String.Join(" ", codecs.Where(c => c.Trim().Length > 0).Distinct());
+    }
+
+    [Fact]
+    public void HlsOfAnAviListsSegmentsCutByTheConverter() { Host.Run("StreamJobTests.HlsJob"); }
+
+    public static void HlsJob()
+    {
+        string video = Host.MakeVideo(7);
+        int port;
+        StreamServer server = StartServer(Path.GetDirectoryName(video), out port);
+        try
+        {
+            string session = Guid.NewGuid().ToString().ToUpper();
+            string m3u8 = Encoding.UTF8.GetString(Get(port, "/m3u8.slist?path=" + video, session)).TrimStart('\uFEFF');
+            string[] segments = m3u8.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("/file.ts")).ToArray();
+            Assert.Equal(3, segments.Length);
+            string dir = Host.TempDir();
+            for (int i = 0; i < 2; i++)
+            {
+                string ts = Path.Combine(dir, i + ".ts");
+                File.WriteAllBytes(ts, Get(port, segments[i], session));
+                Assert.Equal("h264 aac", ProbeStreams(ts));
+            }
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+
+    [Fact]
+    public void RtspOfAnAviSendsVideoAndAudio() { Host.Run("StreamJobTests.RtspJob"); }
+
+    public static void RtspJob()
+    {
+        string video = Host.MakeVideo(7);
+        int port;
+        StreamServer server = StartServer(Path.GetDirectoryName(video), out port);
+        try
+        {
+            string saved = Path.Combine(Host.TempDir(), "saved.mkv");
+            Host.Output("ffmpeg", "-v error -rtsp_transport udp -i rtsp://127.0.0.1:" + port + "/" + Path.GetFileName(video) + " -t 3 -map 0 -c copy \"" + saved + "\"");
+            string[] streams = Host.Output("ffprobe", "-v error -count_packets -show_entries stream=codec_name,width,height,sample_rate,nb_read_packets -of compact \"" + saved + "\"").Trim().Split('\n');
+            Assert.Equal(2, streams.Length);
+            Assert.Matches(@"^stream\|codec_name=h264\|width=400\|height=240\|nb_read_packets=[1-9][0-9]+$", streams[0]);
+            Assert.Matches(@"^stream\|codec_name=aac\|sample_rate=22050\|nb_read_packets=[1-9][0-9]+$", streams[1]);
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+}
