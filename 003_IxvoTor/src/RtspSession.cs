@@ -62,7 +62,7 @@ namespace IxvoTor
             {
                 if (m_source == null)
                     return false;
-                else if (m_source.GetType() == typeof(Source_WebCam))
+                else if (m_source.StreamKind == StreamKind.WEBCAMERA)
                 {
                     return true;
                 }

@@ -833,7 +833,7 @@ namespace IxvoTor
                         source.BindingLog(m_log);
 
                         bool bsmartphonePlay = File_MP4.PossibelPlayOnSmartPhone(session.SourceFilePath, UseSMI);
-                        source.Open(session.SourceFilePath, bsmartphonePlay ? StreamKind.MP4FILE : StreamKind.VIDEOFILE, false, (int)requestSeek, null, false, true);
+                        source.Open(session.SourceFilePath, session.IsWebCamSession ? StreamKind.WEBCAMERA : bsmartphonePlay ? StreamKind.MP4FILE : StreamKind.VIDEOFILE, false, (int)requestSeek, null, false, true);
 
                         responseParser.SetHeadProperty(RtspHeaderProperty.Range, String.Format("npt={0}-{1}", requestSeek / 1000.0, session.Duration == 0 ? "" : session.Duration.ToString()));
                         String RTP_Info = "";

@@ -253,6 +253,7 @@ unsigned Open_H264_Encoder(int width, int height, int fps, int bitrate, int keyf
     p.i_fps_num = fps > 0 ? fps : 30;
     p.i_fps_den = 1;
     p.i_keyint_max = keyframecycle > 0 ? keyframecycle : p.i_fps_num * 2;
+    p.i_threads = 1;            /* one slice a frame: a frame is one sample in the MP4 and TS pieces */
     p.rc.i_rc_method = X264_RC_ABR;
     p.rc.i_bitrate = bitrate > 1000 ? bitrate / 1000 : 300;
     p.b_repeat_headers = 1;

@@ -34,6 +34,7 @@ int main(int argc, char **argv)
     p.i_fps_num = fps;
     p.i_fps_den = 1;
     p.i_keyint_max = fps;
+    p.i_threads = 1;            /* one slice a frame: a frame is one sample in the MP4 and TS pieces */
     p.rc.i_rc_method = X264_RC_ABR;
     p.rc.i_bitrate = bitrate / 1000 > 0 ? bitrate / 1000 : 100;
     p.b_repeat_headers = 1;

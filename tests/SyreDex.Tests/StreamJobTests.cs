@@ -20,7 +20,7 @@ public class StreamJobTests
         return port;
     }
 
-    static StreamServer StartServer(string movieRoot, out int port)
+    public static StreamServer StartServer(string movieRoot, out int port)
     {
         port = FreePort();
         StreamServer server = new StreamServer();
@@ -29,7 +29,7 @@ public class StreamJobTests
     }
 
     /// <summary>An HTTP GET on the stream server's port, as a phone's player sends it.</summary>
-    static byte[] Get(int port, string url, string session)
+    public static byte[] Get(int port, string url, string session)
     {
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + url);
         req.UserAgent = "AppleCoreMedia/1.0.0";

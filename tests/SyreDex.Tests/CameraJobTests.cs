@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using IxvoTor;
+using Xunit;
+
+// The camera jobs run in a child process (Host): WebCam starts lib\TgCap.exe, the capture program
+// (a stand-in), from Application.StartupPath, this output folder.
+public class CameraJobTests
+{
+    /// <summary>The capture programs started from this output folder.</summary>
+    static int[] CapturePrograms()
+    {
+        return Process.GetProcessesByName("TgCap").Select(p => p.Id)
+            .Where(id => { try { return File.ReadAllText("/proc/" + id + "/cmdline").Contains(Host.Folder); } catch (IOException) { return false; } })
+            .ToArray();
+    }
+
+    [Fact]
+    public void HlsOfTheCameraGivesTsPiecesWhileItRuns() { Host.Run("CameraJobTests.HlsJob"); }
+
+    public static void HlsJob()
+    {
+        int port;
+        StreamServer server = StreamJobTests.StartServer(Host.TempDir(), out port);
+        try
+        {
+            string session = Guid.NewGuid().ToString().ToUpper();
+            string m3u8 = Encoding.UTF8.GetString(StreamJobTests.Get(port, "/m3u8.slist?path=camera.mp4", session));
+            string piece = m3u8.Split('\n').Select(l => l.Trim()).First(l => l.StartsWith("/camera.ts?camid="));
+            Assert.Single(CapturePrograms());
+
+            string dir = Host.TempDir();
+            byte[] first = StreamJobTests.Get(port, piece, session);
+            byte[] second = StreamJobTests.Get(port, piece, session);
+            Assert.NotEqual(first, second);
+            foreach (byte[] ts in new[] { first, second })
+            {
+                string path = Path.Combine(dir, Path.GetRandomFileName() + ".ts");
+                File.WriteAllBytes(path, ts);
+                string probe = Host.Output("ffprobe", "-v error -count_frames -show_entries stream=codec_name,width,height,nb_read_frames -of compact \"" + path + "\"");
+                Assert.Matches(@"stream\|codec_name=h264\|width=320\|height=240\|nb_read_frames=[1-9][0-9]+", probe);
+            }
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+
+    [Fact]
+    public void RtspOfTheCameraSendsH264UntilTheClientLeaves() { Host.Run("CameraJobTests.RtspJob"); }
+
+    public static void RtspJob()
+    {
+        int port;
+        StreamServer server = StreamJobTests.StartServer(Host.TempDir(), out port);
+        try
+        {
+            string saved = Path.Combine(Host.TempDir(), "camera.mkv");
+            Host.Output("ffmpeg", "-v error -rtsp_transport udp -i rtsp://127.0.0.1:" + port + "/camera -t 3 -map 0 -c copy \"" + saved + "\"");
+            string probe = Host.Output("ffprobe", "-v error -count_packets -show_entries stream=codec_name,width,height,nb_read_packets -of compact \"" + saved + "\"");
+            Assert.Matches(@"^stream\|codec_name=h264\|width=320\|height=240\|nb_read_packets=[1-9][0-9]+$", probe.Trim());
+
+            // The client has sent TEARDOWN: WebCam closes the capture program.
+            Stopwatch sw = Stopwatch.StartNew();
+            while (CapturePrograms().Length > 0 && sw.ElapsedMilliseconds < 5000)
+                Thread.Sleep(100);
+            Assert.Empty(CapturePrograms());
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+}
