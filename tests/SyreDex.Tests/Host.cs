@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Xunit;
 
 // Runs one job of a test class in a child process of this assembly, so that the program folder
@@ -10,19 +11,23 @@ public static class Host
 {
     public static string Folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
 
+    [DllImport("libc")]
+    static extern void _exit(int status);
+
+    /// <summary>Ends when the job ends, whatever threads and finalizers the job's sources still have.</summary>
     [STAThread]
-    static int Main(string[] args)
+    static void Main(string[] args)
     {
         try
         {
             string[] name = args[0].Split('.');
             Type.GetType(name[0]).GetMethod(name[1]).Invoke(null, null);
-            return 0;
+            _exit(0);
         }
         catch (TargetInvocationException e)
         {
             Console.Error.WriteLine(e.InnerException);
-            return 1;
+            _exit(1);
         }
     }
 
@@ -46,16 +51,17 @@ public static class Host
         return Process.Start(psi);
     }
 
-    /// <summary>Runs a tool to its end and gives its standard output.</summary>
+    /// <summary>Runs a tool to its end (15 s at most) and gives its standard output.</summary>
     public static string Output(string file, string args)
     {
         using (Process p = Start(file, args))
         {
             var err = p.StandardError.ReadToEndAsync();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            Assert.True(p.ExitCode == 0, file + " " + args + " failed:\n" + err.Result);
-            return output;
+            var output = p.StandardOutput.ReadToEndAsync();
+            bool ended = p.WaitForExit(15000);
+            if (!ended) p.Kill();
+            Assert.True(ended && p.ExitCode == 0, file + " " + args + (ended ? " failed:\n" : " did not end:\n") + err.Result);
+            return output.Result;
         }
     }
 
