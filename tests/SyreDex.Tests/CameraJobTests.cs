@@ -19,11 +19,23 @@ public class CameraJobTests
             .ToArray();
     }
 
+    /// <summary>
+    /// WebCam.Open fails while an earlier capture program lingers (one a finished job left to
+    /// end, not yet reaped): a camera job starts once none is left.
+    /// </summary>
+    static void WaitForNoCaptureProgram()
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        while (Process.GetProcessesByName("TgCap").Length > 0 && sw.ElapsedMilliseconds < 8000)
+            Thread.Sleep(100);
+    }
+
     [Fact]
     public void HlsOfTheCameraGivesTsPiecesWhileItRuns() { Host.Run("CameraJobTests.HlsJob"); }
 
     public static void HlsJob()
     {
+        WaitForNoCaptureProgram();
         int port;
         StreamServer server = StreamJobTests.StartServer(Host.TempDir(), out port);
         try
@@ -56,6 +68,7 @@ public class CameraJobTests
 
     public static void RtspJob()
     {
+        WaitForNoCaptureProgram();
         int port;
         StreamServer server = StreamJobTests.StartServer(Host.TempDir(), out port);
         try
