@@ -135,7 +135,7 @@ namespace SyreDex
                     if (m_startpos > 0)
                     {
                         // The seek returns the position actually reached. That position becomes
-                        // the starting point for the audio byte count and audio timestamps.
+                        // the starting point for the audio byte count and both streams' timestamps.
                         m_decodeOffsetTime = Movie_Seek(m_HandleForDecoder, m_startpos);
                     }
                     if (m_usesmi)

@@ -51,14 +51,14 @@ public static class Host
         return Process.Start(psi);
     }
 
-    /// <summary>Runs a tool to its end (15 s at most) and gives its standard output.</summary>
+    /// <summary>Runs a tool to its end (10 s at most) and gives its standard output.</summary>
     public static string Output(string file, string args)
     {
         using (Process p = Start(file, args))
         {
             var err = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEndAsync();
-            bool ended = p.WaitForExit(15000);
+            bool ended = p.WaitForExit(10000);
             if (!ended) p.Kill();
             Assert.True(ended && p.ExitCode == 0, file + " " + args + (ended ? " failed:\n" : " did not end:\n") + err.Result);
             return output.Result;
