@@ -21,6 +21,9 @@ typedef struct {
     AVFifo *queue[2];           /* packets read for the other stream */
     int eof[2];
     AVFrame *frame;
+    AVFrame *held, *ahead;      /* the frame handed out last and the one decoded after it */
+    int video_end, audio_end;
+    int64_t pcm_bytes;          /* audio bytes handed out since the open or the seek */
     struct SwsContext *sws;
     SwrContext *swr;
     AVFifo *pcm;                /* converted audio bytes not yet handed out */
@@ -96,6 +99,10 @@ static void drop_queues(Movie *m)
         m->eof[k] = 0;
     }
     if (m->pcm) av_fifo_reset2(m->pcm);
+    av_frame_free(&m->held);
+    av_frame_free(&m->ahead);
+    m->video_end = m->audio_end = 0;
+    m->pcm_bytes = 0;
 }
 
 static void movie_free(Movie *m)
@@ -183,23 +190,49 @@ int Movie_Seek(unsigned h, int start_pos)
     return start_pos;
 }
 
-/* Decodes the next video frame into pbuffV as I420 (luma rows padded to 4 bytes, chroma planes
-   half that width by half the height rounded up): returns its size, or -1 at the end. */
+/* The frame after the one handed out last, decoded ahead: NULL at the end. */
+static AVFrame *peek(Movie *m)
+{
+    if (!m->ahead && !m->video_end) {
+        if (next_frame(m, 0) < 0) m->video_end = 1;
+        else { m->ahead = av_frame_clone(m->frame); av_frame_unref(m->frame); }
+    }
+    return m->ahead;
+}
+
+static int advance(Movie *m)
+{
+    if (!peek(m)) return 0;
+    av_frame_free(&m->held);
+    m->held = m->ahead;
+    m->ahead = NULL;
+    return 1;
+}
+
+/* Decodes into pbuffV as I420 (luma rows padded to 4 bytes, chroma planes half that width by half
+   the height rounded up) the frame shown at m_time ms, or with -1 the frame due at the position the
+   audio has been read to (the next frame once there is no more audio), so that frames are dropped
+   or repeated to follow the caller's frame rate: returns its size, or -1 at the end. */
 int Movie_GetVideoData(unsigned h, uint8_t *pbuffV, int m_time, uint8_t *pStopOn, int max_delay_time)
 {
     Movie *m = handle_get(h);
-    if (!m || !m->dec[0] || next_frame(m, 0) < 0) {
+    int64_t t = m_time;
+    if (m && t < 0 && m->swr && !m->audio_end)
+        t = m->skip_ms + m->pcm_bytes * 1000 / (m->rate * m->channels * (m->bits == 8 ? 1 : 2));
+    int ok = m && m->dec[0];
+    if (ok && (t < 0 || !m->held)) ok = advance(m);
+    while (ok && t >= 0 && peek(m) && frame_ms(m, 0, m->ahead) <= t) advance(m);
+    if (!ok) {
         if (pStopOn) *pStopOn = 1;
         return -1;
     }
     int w = m->width, hh = m->height, ys = (w + 3) & ~3, cs = ys / 2, ch = (hh + 1) / 2;
-    AVFrame *f = m->frame;
+    AVFrame *f = m->held;
     m->sws = sws_getCachedContext(m->sws, f->width, f->height, f->format, w, hh, AV_PIX_FMT_YUV420P,
                                   SWS_BILINEAR, NULL, NULL, NULL);
     uint8_t *dst[3] = { pbuffV, pbuffV + ys * hh, pbuffV + ys * hh + cs * ch };
     int stride[3] = { ys, cs, cs };
     sws_scale(m->sws, (const uint8_t * const *)f->data, f->linesize, 0, f->height, dst, stride);
-    av_frame_unref(f);
     return ys * hh + 2 * cs * ch;
 }
 
@@ -232,7 +265,9 @@ int Movie_GetAudioData(unsigned h, uint8_t *pbuffA, int audio_need_asize, uint8_
     int n = av_fifo_can_read(m->pcm);
     if (n > audio_need_asize) n = audio_need_asize;
     if (n > 0) av_fifo_read(m->pcm, pbuffA, n);
-    else if (pStopOn) *pStopOn = 1;
+    else m->audio_end = 1;
+    if (n <= 0 && pStopOn) *pStopOn = 1;
+    m->pcm_bytes += n;
     if (p_loaded_time) *p_loaded_time = m->loaded_ms;
     return n;
 }

@@ -76,7 +76,7 @@ public static class Host
     public static string MakeVideo(int seconds)
     {
         string path = Path.Combine(TempDir(), "clip.avi");
-        Output("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=15 -f lavfi -i sine=frequency=440:sample_rate=44100 "
+        Output("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440:sample_rate=44100 "
             + "-t " + seconds + " -c:v mpeg4 -c:a mp3 -ac 2 \"" + path + "\"");
         return path;
     }
