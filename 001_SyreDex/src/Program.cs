@@ -135,7 +135,7 @@ namespace SyreDex
                     if (m_startpos > 0)
                     {
                         // The seek returns the position actually reached. That position becomes
-                        // the starting point for the audio byte count and audio timestamps.
+                        // the starting point for the audio byte count and both streams' timestamps.
                         m_decodeOffsetTime = Movie_Seek(m_HandleForDecoder, m_startpos);
                     }
                     if (m_usesmi)
@@ -241,10 +241,10 @@ namespace SyreDex
         {
             File_MP4 mp4 = null;
             int nextAllTime = 0;
-            int allTime = 0;
+            int allTime = m_decodeOffsetTime;
             int tm2 = m_decodeOffsetTime;
             int nextFrameMediaCnt = (int)((m_decodeOffsetTime * m_fps) / 1000.0);
-            int cnt = 0;
+            int cnt = nextFrameMediaCnt;
             long nextAudioTime = m_decodeOffsetTime;
 
             Encoder_AAC aac = new Encoder_AAC();
