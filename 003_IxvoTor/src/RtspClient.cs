@@ -124,7 +124,6 @@ namespace IxvoTor
                 if (!m_sdp.Parse(sdpstr) || (m_sdp.m_video == null && m_sdp.m_audio == null))
                     return false;
 
-                Callback(RTSP_Callback_Status.RTSP_DESCRIPTION, sdpstr, null);
                 return true;
             }
             catch (Exception e)
@@ -227,6 +226,9 @@ namespace IxvoTor
                 m_bPlayByTime = bPlayByTime;
                 m_ShareMemName = sharememname == null ? "" : sharememname;
 
+                // The owner gets the description before the tracks are set up (StreamAnnounce
+                // announces it onward first).
+                Callback(RTSP_Callback_Status.RTSP_DESCRIPTION, m_sdp.m_sdpSourceFromServer, null);
                 InitTimeLines(bPacketSaveMultiFile);
 
                 if (m_sdp.m_video != null)

@@ -1204,7 +1204,7 @@ namespace IxvoTor
                                 // announce 소켓으로 전송한다.
                                 Type t = param1.GetType();
 
-                                if (t == typeof(RtpPacket))
+                                if (param1 is RtpPacket)
                                 {
                                     RtpPacket rtpPacket = (RtpPacket)param1;
 
@@ -1248,7 +1248,7 @@ namespace IxvoTor
                                             m_record.Start(m_sdpOfSource);
                                         }
 
-                                        if (t == typeof(RtpPacket))
+                                        if (param1 is RtpPacket)
                                         {
                                             RtpPacket rtpPacket = (RtpPacket)param1;
                                             m_record.AppendRtpPacket(rtpPacket);

@@ -109,15 +109,15 @@ namespace IxvoTor
 
                         type = dataObj.GetType();
                         RtpPacket packet = null;
-                        // Exact type comparison is used, so a subclass of DataBuffer or RtpPacket
-                        // is skipped and dropped.
+                        // A DataBuffer is parsed here; an RtpPacket comes parsed (as its codec's
+                        // subclass).
                         if (typeof(DataBuffer) == type)
                         {
                             DataBuffer data = (DataBuffer)dataObj;
                             packet = RtpPacket.Create(data.buffer, data.Valid_Length, m_sdp);
                             data = null;
                         }
-                        else if (typeof(RtpPacket) == type)
+                        else if (dataObj is RtpPacket)
                         {
                             packet = (RtpPacket)dataObj;
                         }

@@ -127,6 +127,25 @@ public class RtspClientTests : IDisposable
     }
 
     [Fact]
+    public void PassesTheRtpOfAnRtspSourceStraightToAnAnnounce()
+    {
+        int second = FreePort();
+        m_second = new StreamServer();
+        Assert.True(m_second.Start(m_temp, "127.0.0.1", second, null, false));
+
+        StreamAnnounce announce = new StreamAnnounce();
+        Assert.True(announce.OpenInRTSP(Url(m_port, "clip.mp4"), FreePort(), Url(second, "direct.sdp"), FreePort()));
+        try
+        {
+            Assert.True(FfmpegPlays(Url(second, "direct.sdp")));
+        }
+        finally
+        {
+            announce.Close();
+        }
+    }
+
+    [Fact]
     public void AnnouncesAFileThatIsRecordedAndThatFfmpegPlaysFromTheServer()
     {
         int second = FreePort();
