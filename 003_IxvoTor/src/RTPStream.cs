@@ -317,12 +317,14 @@ namespace IxvoTor
             if (IsActive && wait)
             {
                 // wait thread exit
-                m_exitevent = new AutoResetEvent(false);
+                AutoResetEvent exitevent = new AutoResetEvent(false);
+                m_exitevent = exitevent;
 
-                // The wait has no timeout, so a worker that never calls ThreadExit blocks Delete
-                // forever.
-                if (wait) m_exitevent.WaitOne();
-                else m_exitevent.WaitOne(1000, false);
+                // The wait also ends when the worker has ended: one that called ThreadExit just
+                // before the event was made has nobody left to set it. The event is held here, as
+                // ThreadExit clears the field.
+                if (wait) while (!exitevent.WaitOne(100, false) && m_thread.IsAlive) ;
+                else exitevent.WaitOne(1000, false);
 
                 m_thread = null;
             }
