@@ -68,7 +68,7 @@ namespace IxvoTor
         /// <summary>
         /// Milliseconds to wait for a response, and for packets once playing, before giving up.
         /// </summary>
-        public static int TimeOut = 5000;
+        const int TimeOut = 5000;
 
         public string RtspSession
         {
