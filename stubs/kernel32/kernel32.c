@@ -2,7 +2,8 @@
  * Stand-in for the Windows host's kernel32 file mapping (see README, "Stand-ins"): the functions
  * ShareMemory.cs calls. A named mapping backed by the paging file becomes a POSIX shared memory
  * object of the same name, so another process that opens the name sees the same bytes.
- * Handles are the descriptor plus one, as 0 means failure to the callers.
+ * Handles are the descriptor plus one, as 0 means failure to the callers. The name is removed
+ * when the handle that created it is closed.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -15,6 +16,7 @@
 #define MAX_VIEWS 64
 
 static struct { void *addr; size_t size; } g_views[MAX_VIEWS];
+static struct { int fd; char name[256]; } g_created[MAX_VIEWS];
 
 static void shm_name(const char *name, char *out, size_t n)
 {
@@ -34,9 +36,15 @@ static intptr_t open_mapping(const char *name, int create, size_t size)
     if (fd < 0) return 0;
     if (create) {
         struct stat st;
+        int i;
         if (fstat(fd, &st) == 0 && (size_t)st.st_size < size && ftruncate(fd, (off_t)size) != 0) {
             close(fd);
             return 0;
+        }
+        for (i = 0; i < MAX_VIEWS && g_created[i].name[0]; i++) ;
+        if (i < MAX_VIEWS) {
+            g_created[i].fd = fd;
+            snprintf(g_created[i].name, sizeof(g_created[i].name), "%s", path);
         }
     }
     return (intptr_t)fd + 1;
@@ -91,6 +99,12 @@ int UnmapViewOfFile(void *addr)
 
 int CloseHandle(intptr_t h)
 {
+    int i;
     if (h <= 0) return 0;
+    for (i = 0; i < MAX_VIEWS; i++)
+        if (g_created[i].name[0] && g_created[i].fd == (int)h - 1) {
+            shm_unlink(g_created[i].name);
+            g_created[i].name[0] = 0;
+        }
     return close((int)h - 1) == 0;
 }

@@ -36,6 +36,7 @@ public class RtspClientTests : IDisposable
     {
         string dir = Path.Combine(Path.GetTempPath(), "rtspclient-tests-" + Process.GetCurrentProcess().Id);
         Directory.CreateDirectory(dir);
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
         Assert.Equal(0, Run("ffmpeg", "-v error -y -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=frequency=440:sample_rate=44100 -t 8 " +
             "-c:v libx264 -profile:v baseline -pix_fmt yuv420p -g 25 -c:a aac -ac 2 \"" + Path.Combine(dir, "clip.mp4") + "\"", 60000));
         return dir;
