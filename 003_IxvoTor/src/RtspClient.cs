@@ -50,7 +50,6 @@ namespace IxvoTor
         uint m_VideoSSRC = 0;
         uint m_AudioSSRC = 0;
         uint m_MySSRC = (uint)new Random().Next();
-        public PlayInfo m_PlayInfo = new PlayInfo();
 
         RtspThreadMonitor m_ThreadMonitor = null;
         Thread m_thread = null;
@@ -245,10 +244,6 @@ namespace IxvoTor
                 RtspParser res = Request("PLAY", m_ContentBase, RtspHeaderProperty.Range, string.Format("npt={0:0.000}-", starttime));
                 if (res == null || res.GetResponseStatus() != RtspResponseStatus.OK)
                     return false;
-                string rtpinfo = res.GetHeadProperty(RtspHeaderProperty.RTP_Info);
-                if (rtpinfo.Length > 0)
-                    m_PlayInfo.SetFromRTPInfoString(rtpinfo);
-                m_PlayInfo.timerange = new NptTimeRange(res.GetHeadProperty(RtspHeaderProperty.Range));
 
                 if (bcreatemoviefile)
                     BeginSaveFile(Path.Combine(Environment.CurrentDirectory, ObjectID.ToString() + ".mp4"));
