@@ -4,8 +4,8 @@
  * movie file, LibAVCodec_GetVideoDataEx decodes one NAL unit (with start code) and writes the
  * picture into the caller's buffer as 24-bit BGR rows (vFormat 0, rows padded to 4 bytes) or as
  * I420 (vFormat 0xC000000, luma rows of the width rounded up to 4). The work is done by
- * libavformat, libavcodec and libswscale. Handles are small numbers, as the callers keep them
- * in a 32-bit value.
+ * libavformat, libavcodec and libswscale. Handles are slots of handles.h, as the callers keep
+ * them in a 32-bit value.
  */
 #include <stdint.h>
 #include <string.h>
@@ -13,8 +13,8 @@
 #include <libavcodec/avcodec.h>
 #include <libswscale/swscale.h>
 #include <libavutil/imgutils.h>
+#include "../handles.h"
 
-#define MAX_DECODERS 64
 #define FORMAT_I420 0xC000000
 
 typedef struct {
@@ -25,12 +25,14 @@ typedef struct {
     int width, height, vformat;
 } Decoder;
 
-static Decoder *g_decoders[MAX_DECODERS];
-
-static Decoder *get(uint32_t h)
+static void decoder_free(Decoder *d)
 {
-    if (h == 0 || h > MAX_DECODERS) return NULL;
-    return g_decoders[h - 1];
+    if (d == NULL) return;
+    sws_freeContext(d->sws);
+    av_packet_free(&d->pkt);
+    av_frame_free(&d->frame);
+    avcodec_free_context(&d->ctx);
+    free(d);
 }
 
 uint32_t LibAVCodec_Open(const char *file, int aFormat, int vFormat)
@@ -38,14 +40,12 @@ uint32_t LibAVCodec_Open(const char *file, int aFormat, int vFormat)
     AVFormatContext *fmt = NULL;
     Decoder *d = NULL;
     uint32_t h = 0;
-    int i, s;
+    int s;
     (void)aFormat;
     if (file == NULL || avformat_open_input(&fmt, file, NULL, NULL) < 0) return 0;
     if (avformat_find_stream_info(fmt, NULL) < 0) goto done;
     s = av_find_best_stream(fmt, AVMEDIA_TYPE_VIDEO, -1, -1, NULL, 0);
     if (s < 0) goto done;
-    for (i = 0; i < MAX_DECODERS && g_decoders[i] != NULL; i++) ;
-    if (i == MAX_DECODERS) goto done;
     const AVCodec *codec = avcodec_find_decoder(fmt->streams[s]->codecpar->codec_id);
     if (codec == NULL) goto done;
     d = calloc(1, sizeof(Decoder));
@@ -62,8 +62,8 @@ uint32_t LibAVCodec_Open(const char *file, int aFormat, int vFormat)
     d->width = fmt->streams[s]->codecpar->width;
     d->height = fmt->streams[s]->codecpar->height;
     d->vformat = vFormat;
-    g_decoders[i] = d;
-    h = (uint32_t)i + 1;
+    h = handle_new(d);
+    if (h == 0) decoder_free(d);
 done:
     avformat_close_input(&fmt);
     return h;
@@ -71,20 +71,13 @@ done:
 
 void LibAVCodec_Close(uint32_t h)
 {
-    Decoder *d = get(h);
-    if (d == NULL) return;
-    g_decoders[h - 1] = NULL;
-    sws_freeContext(d->sws);
-    av_packet_free(&d->pkt);
-    av_frame_free(&d->frame);
-    avcodec_free_context(&d->ctx);
-    free(d);
+    decoder_free(handle_free(h));
 }
 
 /* Width in the low 12 bits, height in the next 12. */
 int LibAVCodec_GetVideoFormat(uint32_t h)
 {
-    Decoder *d = get(h);
+    Decoder *d = handle_get(h);
     if (d == NULL) return 0;
     return ((d->height & 0xFFF) << 12) | (d->width & 0xFFF);
 }
@@ -120,7 +113,7 @@ static int put_picture(Decoder *d, AVFrame *f, uint8_t *out, int outsize)
 int LibAVCodec_GetVideoDataEx(uint32_t h, uint8_t *vbuff, int *vbuffsize, int msec,
                               const uint8_t *buff, int *buffsize)
 {
-    Decoder *d = get(h);
+    Decoder *d = handle_get(h);
     int ret = 1;
     (void)msec;
     if (d == NULL || buff == NULL || buffsize == NULL || *buffsize <= 0) return 0;
