@@ -193,14 +193,21 @@ namespace IxvoTor
 
             if (!m_bTCP)
             {
-                rtp = new UDP();
-                rtp.BindingLog(m_log);
-                rtp.Open(null, 0, null, port, null);
-                rtcp = new UDP();
-                rtcp.BindingLog(m_log);
-                rtcp.Open(m_uri.m_ServerIP_Domain, res.Transport.portpair_server.RTCP_Port, null, port + 1, null);
+                rtp = OpenUdp(null, 0, port);
+                rtcp = OpenUdp(m_uri.m_ServerIP_Domain, res.Transport.portpair_server.RTCP_Port, port + 1);
             }
             return true;
+        }
+
+        /// <summary>
+        /// A UDP socket on localport (0: any) that sends to ip:port.
+        /// </summary>
+        UDP OpenUdp(string ip, int port, int localport)
+        {
+            UDP udp = new UDP();
+            udp.BindingLog(m_log);
+            udp.Open(ip, port, null, localport, null);
+            return udp;
         }
 
         /// <summary>
@@ -274,21 +281,13 @@ namespace IxvoTor
                 InitTimeLines(false);
                 if (m_sdp.m_video != null)
                 {
-                    m_RTPVSocket = new UDP();
-                    m_RTPVSocket.BindingLog(m_log);
-                    m_RTPVSocket.Open(null, 0, null, udpBase, null);
-                    m_RTCPVSocket = new UDP();
-                    m_RTCPVSocket.BindingLog(m_log);
-                    m_RTCPVSocket.Open(null, 0, null, udpBase + 1, null);
+                    m_RTPVSocket = OpenUdp(null, 0, udpBase);
+                    m_RTCPVSocket = OpenUdp(null, 0, udpBase + 1);
                 }
                 if (m_sdp.m_audio != null && m_bReceiveAudio)
                 {
-                    m_RTPASocket = new UDP();
-                    m_RTPASocket.BindingLog(m_log);
-                    m_RTPASocket.Open(null, 0, null, udpBase + 2, null);
-                    m_RTCPASocket = new UDP();
-                    m_RTCPASocket.BindingLog(m_log);
-                    m_RTCPASocket.Open(null, 0, null, udpBase + 3, null);
+                    m_RTPASocket = OpenUdp(null, 0, udpBase + 2);
+                    m_RTCPASocket = OpenUdp(null, 0, udpBase + 3);
                 }
                 StartReceive();
                 return true;
@@ -309,9 +308,7 @@ namespace IxvoTor
             UDP rtp = kind == RtspTrackKind.video ? m_RTPVSocket : m_RTPASocket;
             if (rtp == null)
                 return;
-            UDP relay = new UDP();
-            relay.BindingLog(m_log);
-            relay.Open(ip, port, null, 0, null);
+            UDP relay = OpenUdp(ip, port, 0);
             rtp.SetRelay(relay);
             m_RelaySockets.Add(relay);
         }
