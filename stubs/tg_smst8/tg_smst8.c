@@ -3,7 +3,7 @@
  * be had. Only the functions that File_MP4.cs calls on the streaming, HLS and recording paths are
  * here. The container work is handed on to libavformat: a file is read through the MP4 demuxer
  * (one demuxer per track, so video and audio are read at their own pace) and written through the
- * MP4 muxer. Handles are indices into a small table, plus one, so that 0 means failure.
+ * MP4 muxer. Handles are slots of handles.h, so that 0 means failure.
  *
  * Reading gives each sample as stored in the file (H.264 with 4-byte NAL lengths, raw AAC) with
  * its decode time, duration and composition offset in the track's timescale.
@@ -16,11 +16,10 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <pthread.h>
 #include <libavformat/avformat.h>
 #include <libavutil/channel_layout.h>
+#include "../handles.h"
 
-#define MAX_HANDLES 256
 #define CODEC_MP4V 1000
 
 typedef struct {
@@ -55,29 +54,14 @@ typedef struct {
     Writer *w;
 } Handle;
 
-static Handle g_handles[MAX_HANDLES];
-static pthread_mutex_t g_lock = PTHREAD_MUTEX_INITIALIZER;
-
 static uint32_t handle_add(int type, void *p)
 {
-    uint32_t h = 0;
-    pthread_mutex_lock(&g_lock);
-    for (int i = 0; i < MAX_HANDLES; i++) {
-        if (g_handles[i].type == 0) {
-            g_handles[i].type = type;
-            if (type == 1) g_handles[i].r = p; else g_handles[i].w = p;
-            h = (uint32_t)i + 1;
-            break;
-        }
-    }
-    pthread_mutex_unlock(&g_lock);
+    Handle *hd = calloc(1, sizeof(Handle));
+    hd->type = type;
+    if (type == 1) hd->r = p; else hd->w = p;
+    uint32_t h = handle_new(hd);
+    if (!h) free(hd);
     return h;
-}
-
-static Handle *handle_get(uint32_t h)
-{
-    if (h == 0 || h > MAX_HANDLES || g_handles[h - 1].type == 0) return NULL;
-    return &g_handles[h - 1];
 }
 
 /* The callers build paths with backslashes. */
@@ -745,7 +729,7 @@ static int writer_finish(Writer *w)
 int MP4_Close(uint32_t h, const char *p)
 {
     (void)p;
-    Handle *hd = handle_get(h);
+    Handle *hd = handle_free(h);
     if (!hd) return 0;
     int ok = 1;
     if (hd->type == 1) {
@@ -757,8 +741,6 @@ int MP4_Close(uint32_t h, const char *p)
         fclose(hd->w->spool);
         free(hd->w);
     }
-    pthread_mutex_lock(&g_lock);
-    memset(hd, 0, sizeof(*hd));
-    pthread_mutex_unlock(&g_lock);
+    free(hd);
     return ok;
 }
