@@ -648,7 +648,6 @@ namespace IxvoTor
                 m_ShareMemory.Write(img, m_decoder.ImgBufferLength, 0);
             }
             m_bImgUpdate = true;
-            Callback(m_imgkind == RTSP_Callback_ImageDataKind.BMP ? RTSP_Callback_Status.DecodedBmpImg : RTSP_Callback_Status.Decoded, img, m_decoder.ImgBufferLength);
 
             if (m_ImgUpdateEventName.Length > 0)
             {
