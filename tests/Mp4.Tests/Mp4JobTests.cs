@@ -169,10 +169,14 @@ public class Mp4JobTests : IDisposable
     {
         string movie = MakeMovie("clip.mp4", 2);
         string record = Path.Combine(m_dir, "rec", "out.mp4");
+        // The source plays in real time; it is closed once it has handed on every sample.
+        int samples = Streams(movie).Split('\n').Sum(l => int.Parse(l.Split(',').Last())), units = 0;
         StreamSource source = new StreamSource();
         source.SetRecordPath(record);
+        source.SetCallback((status, p1, p2) => { if (status == RTSP_Callback_Status.MediaUnit) Interlocked.Increment(ref units); });
         Assert.True(source.Open(movie, StreamKind.MP4FILE, false, 0, null, true, true));
-        Thread.Sleep(5000);
+        Stopwatch w = Stopwatch.StartNew();
+        while (units < samples && w.ElapsedMilliseconds < 15000) Thread.Sleep(50);
         source.Close();
         Assert.Equal(Streams(movie), Streams(record));
     }
