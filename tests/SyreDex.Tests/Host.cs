@@ -11,6 +11,19 @@ public static class Host
 {
     public static string Folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
 
+    /// <summary>This process's temporary folders, removed when it ends.</summary>
+    static readonly string Temp = Path.Combine(Path.GetTempPath(), "syredex-tests-" + Process.GetCurrentProcess().Id);
+
+    static Host()
+    {
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => RemoveTemp();
+    }
+
+    static void RemoveTemp()
+    {
+        try { Directory.Delete(Temp, true); } catch (IOException) { }
+    }
+
     [DllImport("libc")]
     static extern void _exit(int status);
 
@@ -22,11 +35,13 @@ public static class Host
         {
             string[] name = args[0].Split('.');
             Type.GetType(name[0]).GetMethod(name[1]).Invoke(null, null);
+            RemoveTemp();
             _exit(0);
         }
         catch (TargetInvocationException e)
         {
             Console.Error.WriteLine(e.InnerException);
+            RemoveTemp();
             _exit(1);
         }
     }
@@ -67,7 +82,7 @@ public static class Host
 
     public static string TempDir()
     {
-        string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        string dir = Path.Combine(Temp, Path.GetRandomFileName());
         Directory.CreateDirectory(dir);
         return dir;
     }
