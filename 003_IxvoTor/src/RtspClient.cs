@@ -57,6 +57,7 @@ namespace IxvoTor
         RTSP_EXIT_CODE m_exitcode = RTSP_EXIT_CODE.UNKNOWN;
 
         Decoder_H264 m_decoder = null;
+        Decoder_AAC m_AacDecoder = null;
         bool m_bImgUpdate = false;
         string m_ImgUpdateEventName = "";
         string m_ShareMemName = "";
@@ -383,6 +384,11 @@ namespace IxvoTor
                     m_decoder.Close();
                     m_decoder = null;
                 }
+                if (m_AacDecoder != null)
+                {
+                    m_AacDecoder.Close();
+                    m_AacDecoder = null;
+                }
                 if (m_ShareMemory != null)
                 {
                     m_ShareMemory.Close();
@@ -581,6 +587,8 @@ namespace IxvoTor
                     continue;
                 if (unit.m_codec == CodecKind.H264)
                     DecodeVideo(unit);
+                else if (unit.m_codec == CodecKind.AAC)
+                    DecodeAudio(unit);
             }
         }
 
@@ -658,6 +666,18 @@ namespace IxvoTor
                     ev.Close();
                 }
             }
+        }
+
+        void DecodeAudio(MediaUnit unit)
+        {
+            if (m_AacDecoder == null)
+            {
+                m_AacDecoder = new Decoder_AAC();
+                m_AacDecoder.Open();
+            }
+            WaveData wave = m_AacDecoder.Decode(unit.m_data, unit.m_data.Length);
+            if (wave != null)
+                Callback(RTSP_Callback_Status.Decoded, wave, RtspTrackKind.audio);
         }
 
         public IntPtr DecodedImgData(ref int datalen)
