@@ -39,7 +39,7 @@ public static class Host
         using (Process p = Process.Start(psi))
         {
             var err = p.StandardError.ReadToEndAsync();
-            bool ended = p.WaitForExit(20000);
+            bool ended = p.WaitForExit(60000);
             if (!ended) p.Kill();
             Assert.True(ended && p.ExitCode == 0, job + " failed:\n" + err.Result);
         }

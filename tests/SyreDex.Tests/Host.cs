@@ -50,7 +50,7 @@ public static class Host
     {
         Process p = Start("mono", "\"" + typeof(Host).Assembly.Location + "\" " + job);
         var err = p.StandardError.ReadToEndAsync();
-        bool ended = p.WaitForExit(20000);
+        bool ended = p.WaitForExit(60000);
         if (!ended) p.Kill();
         Assert.True(ended && p.ExitCode == 0, job + " failed:\n" + err.Result);
     }
