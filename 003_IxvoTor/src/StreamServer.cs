@@ -1594,6 +1594,7 @@ namespace IxvoTor
                         {
                             WriteLog(ex);
                             m_listen = null;
+                            m_monitor_listen.Sleep(2000);
                         }
                     }
                     if (m_listen != null)
