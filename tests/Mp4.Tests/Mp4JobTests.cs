@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -106,6 +107,9 @@ public class Mp4JobTests : IDisposable
         port = FreePort();
         StreamServer server = new StreamServer();
         Assert.True(server.Start("", "127.0.0.1", port, null, false));
+        // The server binds its port on its own thread: wait until it listens.
+        int bound = port;
+        for (int i = 0; i < 500 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == bound); i++) System.Threading.Thread.Sleep(20);
         return server;
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -22,7 +24,14 @@ public class RtspClientTests : IDisposable
     public RtspClientTests()
     {
         Directory.CreateDirectory(m_temp);
-        Assert.True(m_server.Start(Movies, "127.0.0.1", m_port, null, false));
+        Start(m_server, Movies, m_port);
+    }
+
+    // The server binds its port on its own thread: wait until it listens, as a phone would find it.
+    static void Start(StreamServer server, string root, int port)
+    {
+        Assert.True(server.Start(root, "127.0.0.1", port, null, false));
+        WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port), 10000);
     }
 
     public void Dispose()
@@ -113,7 +122,7 @@ public class RtspClientTests : IDisposable
     {
         int second = FreePort();
         m_second = new StreamServer();
-        Assert.True(m_second.Start(m_temp, "127.0.0.1", second, null, false));
+        Start(m_second, m_temp, second);
 
         StreamAnnounce announce = new StreamAnnounce();
         Assert.True(announce.StartAnnounceFromRTSP(Url(m_port, "clip.mp4"), FreePort(), false, Url(second, "relay.sdp"), FreePort()));
@@ -132,7 +141,7 @@ public class RtspClientTests : IDisposable
     {
         int second = FreePort();
         m_second = new StreamServer();
-        Assert.True(m_second.Start(m_temp, "127.0.0.1", second, null, false));
+        Start(m_second, m_temp, second);
 
         StreamAnnounce announce = new StreamAnnounce();
         Assert.True(announce.OpenInRTSP(Url(m_port, "clip.mp4"), FreePort(), Url(second, "direct.sdp"), FreePort()));
@@ -151,7 +160,7 @@ public class RtspClientTests : IDisposable
     {
         int second = FreePort();
         m_second = new StreamServer();
-        Assert.True(m_second.Start(m_temp, "127.0.0.1", second, null, false));
+        Start(m_second, m_temp, second);
         string record = Path.Combine(m_temp, "record.mp4");
 
         StreamAnnounce announce = new StreamAnnounce();
@@ -304,7 +313,7 @@ public class RtspClientTests : IDisposable
         int relayport = FreePort();
         m_second = new StreamServer();
         m_second.SetRelay(true, "127.0.0.1", m_port, FreePort());
-        Assert.True(m_second.Start(m_temp, "127.0.0.1", relayport, null, false));
+        Start(m_second, m_temp, relayport);
 
         int packets = 0;
         RtspClient client = new RtspClient();
