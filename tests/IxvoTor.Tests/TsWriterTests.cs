@@ -21,13 +21,7 @@ public class TsWriterTests
         byte[] packet = new byte[188];
         int addr = 4;
         pat.WriteStream(packet, ref addr);
-        for (int i = addr; i < packet.Length; i++) packet[i] = 0xff;
-        TsPacket.Set_SyncByte(ref packet);
-        TsPacket.Set_PayloadStartIndicator(ref packet, true);
-        TsPacket.Set_PID(ref packet, 0);
-        TsPacket.Set_AdaptationField(ref packet, false, true);
-        TsPacket.Set_ContinuityCounter(ref packet, 0);
-        return packet;
+        return TableHeader(packet, addr, 0);
     }
 
     static byte[] Pmt()
@@ -51,10 +45,16 @@ public class TsWriterTests
         byte[] packet = new byte[188];
         int addr = 4;
         pmt.WriteToStream(packet, ref addr);
+        return TableHeader(packet, addr, 0x42);
+    }
+
+    // The TS header of a table packet, its rest stuffed with 0xff.
+    static byte[] TableHeader(byte[] packet, int addr, int pid)
+    {
         for (int i = addr; i < packet.Length; i++) packet[i] = 0xff;
         TsPacket.Set_SyncByte(ref packet);
         TsPacket.Set_PayloadStartIndicator(ref packet, true);
-        TsPacket.Set_PID(ref packet, 0x42);
+        TsPacket.Set_PID(ref packet, pid);
         TsPacket.Set_AdaptationField(ref packet, false, true);
         TsPacket.Set_ContinuityCounter(ref packet, 0);
         return packet;
