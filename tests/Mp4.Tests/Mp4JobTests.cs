@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -65,15 +64,6 @@ public class Mp4JobTests : IDisposable
         return string.Join("\n", output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Distinct());
     }
 
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static string Describe(int port, string name)
     {
         using (TcpClient c = new TcpClient("127.0.0.1", port))
@@ -104,12 +94,10 @@ public class Mp4JobTests : IDisposable
     // As WIFIAN starts it: no movie folder; the web pages link a movie as rtsp.html?path=.
     static StreamServer StartServer(out int port)
     {
-        port = FreePort();
+        port = Loopback.FreePort();
         StreamServer server = new StreamServer();
         Assert.True(server.Start("", "127.0.0.1", port, null, false));
-        // The server binds its port on its own thread: wait until it listens.
-        int bound = port;
-        for (int i = 0; i < 500 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == bound); i++) System.Threading.Thread.Sleep(20);
+        Loopback.WaitListening(port);
         return server;
     }
 

@@ -18,20 +18,11 @@ class UpdateSite : IDisposable
     public UpdateSite()
     {
         Directory.CreateDirectory(Path.Combine(Root, "WifianFiles"));
-        int port = FreePort();
+        int port = Loopback.FreePort();
         Url = "http://127.0.0.1:" + port + "/";
         m_listener.Prefixes.Add(Url);
         m_listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
-    }
-
-    public static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     public void Publish(string name, string text)

@@ -44,15 +44,6 @@ public class WifianTests
     static int s_webport;
     static int s_rtspport;
 
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static void SetUp()
     {
         Random r = new Random();
@@ -71,8 +62,8 @@ public class WifianTests
         set.WebServerAutoStart = true;
         set.WebServerUseRootPath = true;
         set.WebServerRootPath = Path.GetTempPath();
-        set.WebSvrPort = s_webport = FreePort();
-        set.StreamSvrPort = s_rtspport = FreePort();
+        set.WebSvrPort = s_webport = Loopback.FreePort();
+        set.StreamSvrPort = s_rtspport = Loopback.FreePort();
     }
 
     // Runs WIFIAN's Main on this thread and check on another; check then asks WIFIAN to exit as

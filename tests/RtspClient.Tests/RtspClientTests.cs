@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -27,11 +25,10 @@ public class RtspClientTests : IDisposable
         Start(m_server, Movies, m_port);
     }
 
-    // The server binds its port on its own thread: wait until it listens, as a phone would find it.
     static void Start(StreamServer server, string root, int port)
     {
         Assert.True(server.Start(root, "127.0.0.1", port, null, false));
-        WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port), 10000);
+        Loopback.WaitListening(port);
     }
 
     public void Dispose()

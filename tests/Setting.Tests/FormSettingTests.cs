@@ -9,15 +9,6 @@ using Xunit;
 
 public class FormSettingTests
 {
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // A left click on one of the form's iButtons, as the mouse gives it.
     static void Click(Form form, string name)
     {
@@ -35,7 +26,7 @@ public class FormSettingTests
     public static void MediaServerPage()
     {
         ObnoTro.Properties.Settings set = ObnoTro.Properties.Settings.Default;
-        int webPort = FreePort(), streamPort = FreePort();
+        int webPort = Loopback.FreePort(), streamPort = Loopback.FreePort();
 
         FormSetting form = new FormSetting();
         form.m_StartTab = DisplayTab.WebServer;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using IxvoTor;
@@ -12,23 +11,12 @@ using Xunit;
 // syredex.exe and lib\ beside the entry assembly.
 public class StreamJobTests
 {
-    static int FreePort()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     public static StreamServer StartServer(string movieRoot, out int port)
     {
-        port = FreePort();
+        port = Loopback.FreePort();
         StreamServer server = new StreamServer();
         Assert.True(server.Start(movieRoot, "127.0.0.1", port, null, false));
-        // The server binds its port on its own thread: wait until it listens.
-        int bound = port;
-        for (int i = 0; i < 500 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == bound); i++) System.Threading.Thread.Sleep(20);
+        Loopback.WaitListening(port);
         return server;
     }
 

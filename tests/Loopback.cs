@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 
-// Loopback helpers shared by the server tests.
+// Loopback helpers shared by the server tests of every test project.
 static class Loopback
 {
     // The build's program folder (wwwroot and lib beside the libraries).
@@ -18,6 +20,13 @@ static class Loopback
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
+    }
+
+    // The stream server binds its port on its own thread: wait until it listens.
+    public static void WaitListening(int port)
+    {
+        for (int i = 0; i < 500 && !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port); i++)
+            System.Threading.Thread.Sleep(20);
     }
 
     public static TcpClient Connect(int port)
