@@ -71,7 +71,6 @@ namespace LanveNia
             try
             {
                 InitVariable();
-                Process p = Process.GetCurrentProcess();
                 string path = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
                 string OemPath = path + "\\OEM";
                 if (Directory.Exists(OemPath))

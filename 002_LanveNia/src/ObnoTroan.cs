@@ -210,7 +210,7 @@ namespace LanveNia
         {
             if (m_monitor != null)
             {
-                m_monitor.Delete(true, null, null);
+                m_monitor.Delete();
                 m_monitor = null;
             }
             RestoreNetwork();
@@ -329,7 +329,7 @@ namespace LanveNia
         public List<NetAdapterInfo> GetAdapterList()
         {
             List<NetAdapterInfo> list = new List<NetAdapterInfo>();
-            NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] nics = NetHost.Interfaces();
             foreach (INetConnection con in m_ics.EnumEveryConnection)
             {
                 INetConnectionProps props = m_ics.get_NetConnectionProps(con);
@@ -339,12 +339,12 @@ namespace LanveNia
                 info.ConnectionName = props.Name;
                 info.DeviceName = props.DeviceName;
                 info.ConnectStatus = props.Status;
-                info.Connected = props.Status == tagNETCON_STATUS.NCS_CONNECTED;
-                info.SetPnpInstanceID(NetHost.PnpInstanceID(info.ID));
+                info.Connected = info.ConnectStatus == tagNETCON_STATUS.NCS_CONNECTED;
 
                 foreach (NetworkInterface nic in nics)
                 {
                     if (nic.Name != info.ConnectionName) continue;
+                    info.SetPnpInstanceID(NetHost.PnpInstanceID(nic));
                     string[] addr = NetHost.GetAddress(nic);
                     info.IP = addr[0];
                     info.SubNet = addr[1];

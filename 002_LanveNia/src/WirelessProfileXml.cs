@@ -11,7 +11,7 @@ namespace LanveNia
             connectionType = getvalue("connectionType", xml);
         }
 
-        string getvalue(string fieldname, string xml)
+        internal static string getvalue(string fieldname, string xml)
         {
             int a = xml.IndexOf(string.Format("<{0}>", fieldname));
             if (a < 0) return "";

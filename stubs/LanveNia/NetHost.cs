@@ -44,18 +44,9 @@ namespace NETCONLib
                 return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(name)));
         }
 
-        public static NetworkInterface Find(Guid id)
-        {
-            foreach (NetworkInterface nic in Interfaces())
-                if (GuidOf(nic.Name) == id) return nic;
-            return null;
-        }
-
         // registry: SYSTEM\CurrentControlSet\Control\Network\{4D36E972-E325-11CE-BFC1-08002BE10318}\{guid}\Connection, PnpInstanceID
-        public static string PnpInstanceID(Guid id)
+        public static string PnpInstanceID(NetworkInterface nic)
         {
-            NetworkInterface nic = Find(id);
-            if (nic == null) return null;
             if (nic.Name == DeviceInterface) return Value("device", "pnp");
             if (Directory.Exists("/sys/class/net/" + nic.Name + "/bridge")) return "ROOT\\MS_BRIDGEMP\\0000";
             return "ROOT\\NET\\" + nic.Name.ToUpper();

@@ -55,10 +55,8 @@ namespace LanveNia
             public Wlan.WlanAvailableNetwork[] GetAvailableNetworkList()
             {
                 List<Wlan.WlanAvailableNetwork> list = new List<Wlan.WlanAvailableNetwork>();
-                for (int i = 1; ; i++)
+                foreach (string[] v in Scan())
                 {
-                    string[] v = NetHost.Value("scan", i.ToString()).Split(',');
-                    if (v.Length < 3) break;
                     Wlan.WlanAvailableNetwork net = new Wlan.WlanAvailableNetwork();
                     net.SSID = v[0];
                     net.SignalQuality = uint.Parse(v[1]);
@@ -71,7 +69,7 @@ namespace LanveNia
 
             public void SetProfile(string profileXml)
             {
-                lock (m_profiles) m_profiles[m_name][Tag(profileXml, "name")] = profileXml;
+                lock (m_profiles) m_profiles[m_name][WirelessProfileXml.getvalue("name", profileXml)] = profileXml;
             }
 
             public string[] GetProfiles()
@@ -88,17 +86,16 @@ namespace LanveNia
             public bool Connect(string profileName)
             {
                 string xml = GetProfileXml(profileName);
-                string ssid = Tag(xml.Substring(xml.IndexOf("<SSID>")), "name");
-                for (int i = 1; ; i++)
+                string ssid = WirelessProfileXml.getvalue("name", xml.Substring(xml.IndexOf("<SSID>")));
+                foreach (string[] v in Scan())
                 {
-                    string[] v = NetHost.Value("scan", i.ToString()).Split(',');
-                    if (v.Length < 3) return false;
                     if (v[0] != ssid) continue;
-                    if (v[2] != "none" && (v.Length < 4 || Tag(xml, "keyMaterial") != v[3])) return false;
+                    if (v[2] != "none" && (v.Length < 4 || WirelessProfileXml.getvalue("keyMaterial", xml) != v[3])) return false;
                     lock (m_state) m_state[m_name] = profileName;
                     NetHost.SetUp(m_name, true);
                     return true;
                 }
+                return false;
             }
 
             public void Disconnect()
@@ -133,12 +130,16 @@ namespace LanveNia
                 Disconnect();
             }
 
-            static string Tag(string xml, string name)
+            // the networks a scan finds: "ssid,signal,auth[,key]" a line in the host file
+            static List<string[]> Scan()
             {
-                int a = xml.IndexOf("<" + name + ">");
-                if (a < 0) return "";
-                a += name.Length + 2;
-                return xml.Substring(a, xml.IndexOf("</" + name + ">", a) - a);
+                List<string[]> list = new List<string[]>();
+                for (int i = 1; ; i++)
+                {
+                    string[] v = NetHost.Value("scan", i.ToString()).Split(',');
+                    if (v.Length < 3) return list;
+                    list.Add(v);
+                }
             }
         }
     }
