@@ -3,13 +3,12 @@
  * Only the functions AAC_Decoder.cs calls: RunAacDecoder takes ADTS frames and writes the
  * decoded samples as interleaved signed 16-bit PCM; GetAacFormat gives the channel count in
  * bits 24 and up and the sample rate in the low 16 bits. The work is done by libavcodec.
- * Handles are small numbers, as the callers keep them in a 32-bit value.
+ * Handles are slots of handles.h, as the callers keep them in a 32-bit value.
  */
 #include <stdint.h>
 #include <string.h>
 #include <libavcodec/avcodec.h>
-
-#define MAX_DECODERS 64
+#include "../handles.h"
 
 typedef struct {
     AVCodecContext *ctx;
@@ -19,47 +18,40 @@ typedef struct {
     int out_max;
 } AacDecoder;
 
-static AacDecoder *g_decoders[MAX_DECODERS];
-
-static AacDecoder *get(uint32_t h)
+static void decoder_free(AacDecoder *d)
 {
-    if (h == 0 || h > MAX_DECODERS) return NULL;
-    return g_decoders[h - 1];
+    if (d == NULL) return;
+    av_parser_close(d->parser);
+    av_packet_free(&d->pkt);
+    av_frame_free(&d->frame);
+    avcodec_free_context(&d->ctx);
+    free(d);
 }
 
 uint32_t OpenAacDecoder(const char *fname, int out_buffer_max)
 {
-    int i;
+    uint32_t h;
     (void)fname;
     const AVCodec *codec = avcodec_find_decoder(AV_CODEC_ID_AAC);
     if (codec == NULL) return 0;
-    for (i = 0; i < MAX_DECODERS && g_decoders[i] != NULL; i++) ;
-    if (i == MAX_DECODERS) return 0;
     AacDecoder *d = calloc(1, sizeof(AacDecoder));
     d->ctx = avcodec_alloc_context3(codec);
     if (avcodec_open2(d->ctx, codec, NULL) < 0) {
-        avcodec_free_context(&d->ctx);
-        free(d);
+        decoder_free(d);
         return 0;
     }
     d->parser = av_parser_init(AV_CODEC_ID_AAC);
     d->frame = av_frame_alloc();
     d->pkt = av_packet_alloc();
     d->out_max = out_buffer_max;
-    g_decoders[i] = d;
-    return (uint32_t)i + 1;
+    h = handle_new(d);
+    if (h == 0) decoder_free(d);
+    return h;
 }
 
 void CloseAacDecoder(uint32_t h)
 {
-    AacDecoder *d = get(h);
-    if (d == NULL) return;
-    g_decoders[h - 1] = NULL;
-    av_parser_close(d->parser);
-    av_packet_free(&d->pkt);
-    av_frame_free(&d->frame);
-    avcodec_free_context(&d->ctx);
-    free(d);
+    decoder_free(handle_free(h));
 }
 
 static int16_t to_s16(float v)
@@ -89,7 +81,7 @@ static int put_samples(AVFrame *f, uint8_t *out, int room)
 
 int RunAacDecoder(uint32_t h, const uint8_t *inbuffer, int in_size, uint8_t *out_buffer, int out_size)
 {
-    AacDecoder *d = get(h);
+    AacDecoder *d = handle_get(h);
     int written = 0;
     if (d == NULL || inbuffer == NULL || out_buffer == NULL) return 0;
     while (in_size > 0) {
@@ -119,7 +111,7 @@ int RunAacDecoder(uint32_t h, const uint8_t *inbuffer, int in_size, uint8_t *out
 
 int GetAacFormat(uint32_t h)
 {
-    AacDecoder *d = get(h);
+    AacDecoder *d = handle_get(h);
     if (d == NULL) return 0;
     return (d->ctx->ch_layout.nb_channels << 24) | (d->ctx->sample_rate & 0xffff);
 }
