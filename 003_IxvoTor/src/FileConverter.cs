@@ -183,10 +183,7 @@ namespace IxvoTor
                     );
                 WriteLog("[streamconvert] open " + param);
 
-                Process proc = Process.GetCurrentProcess();
                 string bitdir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-                proc.Close();
-                proc.Dispose();
 
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = System.IO.Path.Combine(bitdir, "syredex.exe");

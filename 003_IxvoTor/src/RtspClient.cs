@@ -317,23 +317,20 @@ namespace IxvoTor
         void InitTimeLines(bool bPacketSaveMultiFile)
         {
             if (m_sdp.m_video != null)
-            {
-                m_VideoTimeLine = new RtpTimeLine();
-                m_VideoTimeLine.BindingLog(m_log);
-                m_VideoTimeLine.InitTimeLine(m_sdp, ObjectID, bPacketSaveMultiFile, m_sdp.m_video.m_rtpmatp.codec);
-                m_VideoTimeLine.SetCheckPacketMarker(m_bCheckPacketMarker);
-                if (m_bCheckPacketMarker)
-                    m_VideoTimeLine.SetCompleteWhenMarkerPacket();
-            }
+                m_VideoTimeLine = NewTimeLine(m_sdp.m_video.m_rtpmatp.codec, bPacketSaveMultiFile);
             if (m_sdp.m_audio != null && m_bReceiveAudio)
-            {
-                m_AudioTimeLine = new RtpTimeLine();
-                m_AudioTimeLine.BindingLog(m_log);
-                m_AudioTimeLine.InitTimeLine(m_sdp, ObjectID, bPacketSaveMultiFile, m_sdp.m_audio.m_rtpmatp.codec);
-                m_AudioTimeLine.SetCheckPacketMarker(m_bCheckPacketMarker);
-                if (m_bCheckPacketMarker)
-                    m_AudioTimeLine.SetCompleteWhenMarkerPacket();
-            }
+                m_AudioTimeLine = NewTimeLine(m_sdp.m_audio.m_rtpmatp.codec, bPacketSaveMultiFile);
+        }
+
+        RtpTimeLine NewTimeLine(CodecKind codec, bool bPacketSaveMultiFile)
+        {
+            RtpTimeLine timeline = new RtpTimeLine();
+            timeline.BindingLog(m_log);
+            timeline.InitTimeLine(m_sdp, ObjectID, bPacketSaveMultiFile, codec);
+            timeline.SetCheckPacketMarker(m_bCheckPacketMarker);
+            if (m_bCheckPacketMarker)
+                timeline.SetCompleteWhenMarkerPacket();
+            return timeline;
         }
 
         void StartReceive()

@@ -68,7 +68,6 @@ namespace IxvoTor
                 m_rtp_callback = callback;
 
 
-                System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
                 StreamServer.ProgramPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
                 if (bLogAutoCreate == true)
@@ -565,9 +564,9 @@ namespace IxvoTor
                         sdp = ses.m_source.SDP_string;
                     }
                 }
-                else if (FindAnnounce(requestParser) != null)
+                else if (FindAnnounce(requestParser) is RtspAcceptClient announced)
                 {
-                    sdp = FindAnnounce(requestParser).m_sdp.ToString();
+                    sdp = announced.m_sdp.ToString();
                 }
                 else
                 {
@@ -771,11 +770,6 @@ namespace IxvoTor
                 client.m_session = session.SessionID.ToString();
                 responseParser.SetHeadProperty(RtspHeaderProperty.Session, client.m_session);
 
-
-                if (client.m_AnnounceClient != null)
-                {
-                    client.m_AnnounceClient.StartAnnounceRecv(m_AnnounceStartUDPPort, client.m_session);
-                }
                 String strMessage = responseParser.ToString();
                 client.m_net.Write(strMessage);
                 WriteLog(strMessage);
