@@ -125,17 +125,22 @@ namespace ObnoTro
             retCode = File.Exists(RunFilePath) ? 0 : 1;
         }
 
+        static ObderelUpdate LoadLocalUpdateInfo()
+        {
+            ObderelUpdate local = new ObderelUpdate();
+            local.Load(Application.StartupPath + "\\UpdateInfo.txt");
+            return local;
+        }
+
         /// <summary>
         /// The update site: the OEM's version-check URL, else the local UpdateInfo.txt's download
         /// URL for this country or its "default" one. It holds WifianFiles/ with UpdateInfo.txt.
         /// </summary>
-        static string GetUpdateUrl()
+        static string GetUpdateUrl(ObderelUpdate local)
         {
             string url = Properties.Settings.Default.OemVerCheckUrl;
             if (url.Length == 0)
             {
-                ObderelUpdate local = new ObderelUpdate();
-                local.Load(Application.StartupPath + "\\UpdateInfo.txt");
                 url = local.GetDownloadUrl(System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName);
                 if (url.Length == 0) url = local.GetDownloadUrl("default");
             }
@@ -155,7 +160,8 @@ namespace ObnoTro
             {
                 if (!bInstall)
                 {
-                    string url = GetUpdateUrl();
+                    ObderelUpdate local = LoadLocalUpdateInfo();
+                    string url = GetUpdateUrl(local);
                     if (url.Length == 0) return;
 
                     string infopath = Path.GetTempFileName();
@@ -165,8 +171,6 @@ namespace ObnoTro
 
                     ObderelUpdate remote = new ObderelUpdate();
                     remote.Load(infopath);
-                    ObderelUpdate local = new ObderelUpdate();
-                    local.Load(Application.StartupPath + "\\UpdateInfo.txt");
 
                     List<string> list = new List<string>();
                     foreach (string file in remote.FileListTable.Keys)
@@ -319,7 +323,7 @@ namespace ObnoTro
         {
             try
             {
-                string url = GetUpdateUrl();
+                string url = GetUpdateUrl(LoadLocalUpdateInfo());
                 if (url.Length > 0) Process.Start(url);
             }
             catch (Exception ex)
