@@ -13,10 +13,7 @@ public class MngOEMTests
     [Fact]
     public void FileUpdateCheckFetchesNewerFilesAndGivesUpOnMissingOnes()
     {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = Loopback.FreePort();
 
         // The OEM's download server: a.txt changed today, b.txt long ago, tool.exe/.ex_ absent.
         Dictionary<string, DateTime> served = new Dictionary<string, DateTime>

@@ -22,10 +22,7 @@ public class PacketListenTests
     [Fact]
     public void PacketReachesTheHandlerTypeAndItsResponseComesBack()
     {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = Loopback.FreePort();
 
         LanveNiaListen listen = new LanveNiaListen();
         listen.Create(port, null, typeof(AnnounceHandler));

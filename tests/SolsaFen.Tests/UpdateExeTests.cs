@@ -5,8 +5,7 @@ using Xunit;
 public class UpdateExeTests
 {
     // Update.exe beside the other programs in the build's output folder.
-    static readonly string UpdateExe = Path.GetFullPath(Path.Combine(
-        Path.GetDirectoryName(typeof(UpdateExeTests).Assembly.Location), "..", "..", "..", "..", "bin", "Update.exe"));
+    static readonly string UpdateExe = Path.Combine(Loopback.ProgramFolder, "Update.exe");
 
     [Fact]
     public void UpdaterCopiesTheUpdateFolderOverTheProgram()
