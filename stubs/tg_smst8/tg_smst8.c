@@ -32,7 +32,6 @@ typedef struct {
 } Track;
 
 typedef struct {
-    char path[4096];
     Track v, a;
 } Reader;
 
@@ -317,21 +316,27 @@ static int track_read(Track *t, uint8_t *buf, int offset, int buflen, uint64_t *
     return size;
 }
 
+static void reader_free(Reader *r)
+{
+    track_close(&r->v);
+    track_close(&r->a);
+    free(r);
+}
+
 uint32_t MP4_Open(const char *filepath)
 {
+    char path[4096];
     if (!filepath) return 0;
     av_log_set_level(AV_LOG_QUIET);
     Reader *r = calloc(1, sizeof(Reader));
-    copy_path(r->path, filepath);
-    if (!track_open(&r->v, r->path, AVMEDIA_TYPE_VIDEO) || !track_open(&r->a, r->path, AVMEDIA_TYPE_AUDIO) ||
+    copy_path(path, filepath);
+    if (!track_open(&r->v, path, AVMEDIA_TYPE_VIDEO) || !track_open(&r->a, path, AVMEDIA_TYPE_AUDIO) ||
         (r->v.idx < 0 && r->a.idx < 0)) {
-        track_close(&r->v);
-        track_close(&r->a);
-        free(r);
+        reader_free(r);
         return 0;
     }
     uint32_t h = handle_add(1, r);
-    if (!h) { track_close(&r->v); track_close(&r->a); free(r); }
+    if (!h) reader_free(r);
     return h;
 }
 
@@ -518,6 +523,12 @@ int MP4_GetSampleInfo(uint32_t h, int bvideo, int index, uint64_t *ts, uint64_t 
 
 typedef struct { int32_t video, key, dur, size; int64_t dts; } SpoolRecord;
 
+static void writer_free(Writer *w)
+{
+    fclose(w->spool);
+    free(w);
+}
+
 uint32_t MP4_Create(const char *path, uint32_t width, uint32_t height, uint32_t timescale, double fps,
                     uint32_t bits_per_sample, uint32_t sample_rate, uint32_t channels, const char *log)
 {
@@ -543,7 +554,7 @@ uint32_t MP4_Create(const char *path, uint32_t width, uint32_t height, uint32_t 
     w->audio_rate = sample_rate;
     w->audio_channels = channels;
     uint32_t h = handle_add(2, w);
-    if (!h) { fclose(w->spool); free(w); }
+    if (!h) writer_free(w);
     return h;
 }
 
@@ -733,13 +744,10 @@ int MP4_Close(uint32_t h, const char *p)
     if (!hd) return 0;
     int ok = 1;
     if (hd->type == 1) {
-        track_close(&hd->r->v);
-        track_close(&hd->r->a);
-        free(hd->r);
+        reader_free(hd->r);
     } else {
         ok = writer_finish(hd->w);
-        fclose(hd->w->spool);
-        free(hd->w);
+        writer_free(hd->w);
     }
     free(hd);
     return ok;
