@@ -70,6 +70,10 @@ namespace ObnoTro
             m_webserver.BindingLog(m_log);
             m_webserver.DisplayLanguage(Properties.Settings.Default.Language);
 
+            // A new install has no SSID yet: the access point takes the default name, as the
+            // settings page shows it.
+            if (Properties.Settings.Default.ProfileName.Length == 0)
+                Properties.Settings.Default.ProfileName = m_cooperation.SSIDHead;
             try
             {
                 m_wifi = new ObnoTroan(Properties.Settings.Default, m_log);
@@ -301,13 +305,21 @@ namespace ObnoTro
         }
 
         /// <summary>
-        /// 0: the device's SD card is fine, 1 and 2 the two card notices, which m_bCheckMCSD keeps
-        /// on the window. The device's card can't be read on this machine: the check answers 2.
+        /// 0: the device's SD card is there and can be read, 1: the device has none, 2: it can't be
+        /// read. m_bCheckMCSD keeps the notice of 1 or 2 on the window.
         /// </summary>
         public static int CheckMCSD()
         {
-            m_bCheckMCSD = true;
-            return 2;
+            string card = NETCONLib.NetHost.DeviceCard;
+            int ret = 0;
+            if (card.Length == 0 || !Directory.Exists(card)) ret = 1;
+            else
+            {
+                try { Directory.GetFileSystemEntries(card); }
+                catch (Exception) { ret = 2; }
+            }
+            m_bCheckMCSD = ret != 0;
+            return ret;
         }
 
         /// <summary>

@@ -2,8 +2,8 @@
 // the connections are this machine's interfaces (System.Net.NetworkInformation); what Windows keeps
 // in the registry about each connection (Control\Network\...\Connection\PnpInstanceID) and what
 // `netsh interface ip set address` sets are answered here. wlanhost.ini beside LanveNia.dll (or the
-// file HostFile names) says which interface plays the USB WiFi device, with its PnP id, and which
-// networks a scan finds.
+// file HostFile names) says which interface plays the USB WiFi device, with its PnP id and the
+// folder where its SD card is mounted, and which networks a scan finds.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +32,9 @@ namespace NETCONLib
         }
 
         public static string DeviceInterface { get { return Value("device", "interface"); } }
+
+        // the folder where the device's SD card is mounted; empty when the device has none
+        public static string DeviceCard { get { return Value("device", "card"); } }
 
         public static NetworkInterface[] Interfaces()
         {

@@ -109,11 +109,16 @@ public class WifianTests
     public static void StartJob()
     {
         SetUp();
+        // A new install has no SSID: the access point takes the default name.
+        ObnoTro.Properties.Settings.Default.ProfileName = "";
         RunWifian(form =>
         {
             WaitFor(() => Program.m_wifi.ProcessStatus == Status.WifianCompleted);
-            // The device's SD card can't be checked here: its notice takes the message.
-            WaitFor(() => Text(form, "labelMsg") == "\r\n\r\n" + Program.m_lang.GetString(99));
+            Assert.Equal("WIFIAN_", ObnoTro.Properties.Settings.Default.ProfileName);
+            // The device's SD card (the stand-in's folder) can be read: the window shows that
+            // sharing is ready, then hides.
+            WaitFor(() => Text(form, "labelMsg") == Program.m_lang.GetString(56));
+            WaitFor(() => !(bool)form.Invoke(new Func<bool>(() => form.Visible)));
             Assert.Equal(100, (int)form.Invoke(new Func<int>(() => Field<ObnoTro.ProgressBar>(form, "progressBar2").Value)));
             Assert.NotNull(Field<NotifyIcon>(form, "m_TrayIcon"));
 
