@@ -473,39 +473,7 @@ namespace IxvoTor
                     // piece.
                     if (m_mp4ForTS != null && mediaunit.IsKeyFrame && playtime >= m_mpeg2ts_packet_interval)
                     {
-                        m_mp4ForTS.Close(true);
-                        ConvertToTS convToTs = new ConvertToTS();
-                        convToTs.SaveTsFile(System.IO.Path.GetTempFileName());
-                        if (convToTs.Open(m_mp4ForTS.m_filepath, 0, -1, true))
-                        {
-                            FileStream fsTS = new FileStream(convToTs.TSFilePath, FileMode.Open, FileAccess.Read);
-                            TSPiece piece = new TSPiece();
-                            piece.m_index = m_iTSSampleCount;
-                            piece.m_starttime = m_mpeg2ts_save_begin_time;
-                            piece.m_duration = curttime - m_mpeg2ts_save_begin_time;
-                            piece.m_tsstream = new byte[fsTS.Length];
-                            fsTS.Read(piece.m_tsstream, 0, (int)fsTS.Length);
-                            fsTS.Close();
-                            lock (m_mpeg2ts_piecebuffer)
-                            {
-                                m_mpeg2ts_piecebuffer.Add(piece);
-                            }
-                            WriteLog("[FileConverter] Enque : " + piece.m_starttime.ToString());
-                        }
-                        convToTs.Close();
-
-                        m_iTSSampleCount++;
-                        // The next piece starts where this one ended, which keeps piece start
-                        // times contiguous.
-                        m_mpeg2ts_save_begin_time = curttime;
-
-                        try
-                        {
-                            System.IO.File.Delete(m_mp4ForTS.m_filepath);
-                            System.IO.File.Delete(convToTs.TSFilePath);
-                        }
-                        catch (Exception ex) { base.WriteLog(ex); }
-                        m_mp4ForTS = null;
+                        CutTSPiece(curttime);
                     }
                     if (m_mp4ForTS == null)
                     {
@@ -528,6 +496,64 @@ namespace IxvoTor
                 base.WriteLog(ex);
             }
         }
+        /// <summary>
+        /// Converts the open MP4 to TS and queues it as one piece ending at curttime (ms).
+        /// </summary>
+        void CutTSPiece(long curttime)
+        {
+            m_mp4ForTS.Close(true);
+            ConvertToTS convToTs = new ConvertToTS();
+            convToTs.SaveTsFile(System.IO.Path.GetTempFileName());
+            if (convToTs.Open(m_mp4ForTS.m_filepath, 0, -1, true))
+            {
+                FileStream fsTS = new FileStream(convToTs.TSFilePath, FileMode.Open, FileAccess.Read);
+                TSPiece piece = new TSPiece();
+                piece.m_index = m_iTSSampleCount;
+                piece.m_starttime = m_mpeg2ts_save_begin_time;
+                piece.m_duration = curttime - m_mpeg2ts_save_begin_time;
+                piece.m_tsstream = new byte[fsTS.Length];
+                fsTS.Read(piece.m_tsstream, 0, (int)fsTS.Length);
+                fsTS.Close();
+                lock (m_mpeg2ts_piecebuffer)
+                {
+                    m_mpeg2ts_piecebuffer.Add(piece);
+                }
+                WriteLog("[FileConverter] Enque : " + piece.m_starttime.ToString());
+            }
+            convToTs.Close();
+
+            m_iTSSampleCount++;
+            // The next piece starts where this one ended, which keeps piece start
+            // times contiguous.
+            m_mpeg2ts_save_begin_time = curttime;
+
+            try
+            {
+                System.IO.File.Delete(m_mp4ForTS.m_filepath);
+                System.IO.File.Delete(convToTs.TSFilePath);
+            }
+            catch (Exception ex) { base.WriteLog(ex); }
+            m_mp4ForTS = null;
+        }
+
+        /// <summary>
+        /// A sample whose duration is known goes into the TS pieces, or else into the queue the
+        /// RTSP session reads.
+        /// </summary>
+        void HandOnSample(bool bvideodata, StreamMediaUnit unit)
+        {
+            if (m_mpeg2ts_packet_interval > 0)
+            {
+                ProcForMPEG2TS(bvideodata, unit);
+                return;
+            }
+            Queue queue = bvideodata ? m_VideoQueue : m_AudioQueue;
+            lock (queue.SyncRoot)
+            {
+                queue.Enqueue(unit);
+            }
+        }
+
         public enum FileConvertMsg { cannotread = -1, success, videodata, audiodata, seek, fail }
         /// <summary>
         /// The converter's output file begins with an 8-byte total play time, followed by records:
@@ -584,6 +610,12 @@ namespace IxvoTor
                         }
                         else if (curstate == FileConvertMsg.success)
                         {
+                            // The held last samples are handed on, each lasting as the one before
+                            // it, and the open TS piece is cut where the video ends.
+                            if (vlaststreammedia != null) HandOnSample(true, vlaststreammedia);
+                            if (alaststreammedia != null) HandOnSample(false, alaststreammedia);
+                            if (m_mp4ForTS != null && vlaststreammedia != null)
+                                CutTSPiece((long)((vlaststreammedia.RenderTime + (ulong)vlaststreammedia.Duration) * 1000d / m_videoinfo.VideoTimescale));
                             break;
                         }
                         else if (curstate == FileConvertMsg.videodata || curstate == FileConvertMsg.audiodata)
@@ -625,24 +657,14 @@ namespace IxvoTor
                                 videounit.RenderTime = videounit.DecodeTime;
 
                                 // Each sample is held back until the next one arrives, because its
-                                // duration is the difference between the two render times. The
-                                // last sample of the stream is never emitted.
+                                // duration is the difference between the two render times.
                                 if (vlaststreammedia != null)
                                 {
                                     // Example: with render times 3000 and 4001 the held sample
                                     // gets a duration of 1001.
                                     vlaststreammedia.Duration = (long)(videounit.RenderTime - vlaststreammedia.RenderTime);
-                                    if (m_mpeg2ts_packet_interval > 0)
-                                    {
-                                        ProcForMPEG2TS(true, vlaststreammedia);
-                                    }
-                                    else
-                                    {
-                                        lock (m_VideoQueue.SyncRoot)
-                                        {
-                                            m_VideoQueue.Enqueue(vlaststreammedia);
-                                        }
-                                    }
+                                    videounit.Duration = vlaststreammedia.Duration;
+                                    HandOnSample(true, vlaststreammedia);
                                 }
                                 vlaststreammedia = videounit;
                             }
@@ -666,17 +688,8 @@ namespace IxvoTor
                                 if (alaststreammedia != null)
                                 {
                                     alaststreammedia.Duration = (long)(audiounit.RenderTime - alaststreammedia.RenderTime);
-                                    if (m_mpeg2ts_packet_interval > 0)
-                                    {
-                                        ProcForMPEG2TS(false, alaststreammedia);
-                                    }
-                                    else
-                                    {
-                                        lock (m_AudioQueue.SyncRoot)
-                                        {
-                                            m_AudioQueue.Enqueue(alaststreammedia);
-                                        }
-                                    }
+                                    audiounit.Duration = alaststreammedia.Duration;
+                                    HandOnSample(false, alaststreammedia);
                                 }
                                 alaststreammedia = audiounit;
                             }

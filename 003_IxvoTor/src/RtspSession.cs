@@ -220,7 +220,8 @@ namespace IxvoTor
 
         /// <summary>
         /// The callback is set and the send thread started before the source begins reading, so no
-        /// media unit arrives with no consumer.
+        /// media unit arrives with no consumer. A shared (camera) session whose send thread runs
+        /// starts no second one: that thread serves the client SetNetInfo handed over.
         /// </summary>
         public void Play()
         {
@@ -228,9 +229,12 @@ namespace IxvoTor
 
             m_source.SetCallback(new deletage_Stream_Callback(Callback_RTP));
 
-            System.Threading.Thread threadForSendClient = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadForSendToClient));
-            m_sendthreadmonitor = new ThreadMonitor();
-            m_sendthreadmonitor.Create(threadForSendClient);
+            if (m_sendthreadmonitor == null || !m_sendthreadmonitor.IsActive)
+            {
+                System.Threading.Thread threadForSendClient = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadForSendToClient));
+                m_sendthreadmonitor = new ThreadMonitor();
+                m_sendthreadmonitor.Create(threadForSendClient);
+            }
 
             m_source.StartReceive();
         }
@@ -450,14 +454,18 @@ namespace IxvoTor
 
             rtcpsocket = new UDP();
             rtcpsocket.Open(m_ClientIP, clientrtcpport, localip, pair.RTCP_Port, null);
+            // A shared (camera) session hands over to its newest client: the sockets to the
+            // client before it are closed, so their threads end.
             if (bVideo)
             {
+                if (m_RTPVSocket != null) { m_RTPVSocket.Close(); m_RTCPVSocket.Close(); }
                 m_RTPVSocket = rtpsocket;
                 m_RTCPVSocket = rtcpsocket;
                 m_PortForVideo = pair;
             }
             else
             {
+                if (m_RTPASocket != null) { m_RTPASocket.Close(); m_RTCPASocket.Close(); }
                 m_RTPASocket = rtpsocket;
                 m_RTCPASocket = rtcpsocket;
                 m_PortForAudio = pair;

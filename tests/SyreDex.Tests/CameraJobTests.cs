@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using IxvoTor;
@@ -73,16 +74,28 @@ public class CameraJobTests
         StreamServer server = StreamJobTests.StartServer(Host.TempDir(), out port);
         try
         {
-            string saved = Path.Combine(Host.TempDir(), "camera.mkv");
-            Host.Output("ffmpeg", "-v error -rtsp_transport udp -i rtsp://127.0.0.1:" + port + "/camera -t 3 -map 0 -c copy \"" + saved + "\"");
+            string dir = Host.TempDir();
+            string saved = Path.Combine(dir, "camera.mkv");
+            Func<string, string> view = file => "-v error -rtsp_transport udp -i rtsp://127.0.0.1:" + port + "/camera -t 3 -map 0 -c copy \"" + file + "\"";
+            // A second viewer joins while the first plays: the camera's session is shared, and its
+            // packets go to the newest viewer. Once the second has left, the first leaves too.
+            using (Process first = Host.Start("ffmpeg", view(Path.Combine(dir, "first.mkv"))))
+            {
+                Thread.Sleep(1500);
+                Host.Output("ffmpeg", view(saved));
+                first.Kill();
+            }
             string probe = Host.Output("ffprobe", "-v error -count_packets -show_entries stream=codec_name,width,height,nb_read_packets -of compact \"" + saved + "\"");
             Assert.Matches(@"^stream\|codec_name=h264\|width=320\|height=240\|nb_read_packets=[1-9][0-9]+$", probe.Trim());
 
-            // The client has sent TEARDOWN: WebCam closes the capture program.
+            // The client has sent TEARDOWN: WebCam closes the capture program, and the session
+            // the RTP and RTCP sockets of both viewers (ports 7000-8001).
+            Func<bool> sockets = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port >= 7000 && e.Port <= 8001);
             Stopwatch sw = Stopwatch.StartNew();
-            while (CapturePrograms().Length > 0 && sw.ElapsedMilliseconds < 5000)
+            while ((CapturePrograms().Length > 0 || sockets()) && sw.ElapsedMilliseconds < 5000)
                 Thread.Sleep(100);
             Assert.Empty(CapturePrograms());
+            Assert.False(sockets());
         }
         finally
         {

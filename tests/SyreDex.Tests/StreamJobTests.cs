@@ -56,12 +56,18 @@ public class StreamJobTests
             string[] segments = m3u8.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("/file.ts")).ToArray();
             Assert.Equal(3, segments.Length);
             string dir = Host.TempDir();
-            for (int i = 0; i < 2; i++)
+            int frames = 0;
+            for (int i = 0; i < segments.Length; i++)
             {
                 string ts = Path.Combine(dir, i + ".ts");
                 File.WriteAllBytes(ts, Get(port, segments[i], session));
                 Assert.Equal("h264 aac", ProbeStreams(ts));
+                frames += int.Parse(Host.Output("ffprobe", "-v error -select_streams v -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + ts + "\"").Split('\n')[0]);
             }
+            // The pieces hold every frame the converter makes of the clip, the last one too.
+            long length;
+            int status;
+            Assert.Equal(SyreDexJobTests.Convert(video, 0, out length, out status).Count(r => r.Type == 1), frames);
         }
         finally
         {

@@ -9,10 +9,10 @@ public class SyreDexJobTests
 {
     static string m_video = Host.MakeVideo(5);
 
-    class Record { public int Type; public long Time; public byte[] Data; }
+    internal class Record { public int Type; public long Time; public byte[] Data; }
 
     /// <summary>Runs syredex.exe with FileConverter's arguments; gives the play length, the records and the status byte.</summary>
-    static List<Record> Convert(string src, int startpos, out long length, out int status)
+    internal static List<Record> Convert(string src, int startpos, out long length, out int status)
     {
         string output = Path.Combine(Host.TempDir(), "out.tmp");
         Host.Output(Path.Combine(Host.Folder, "syredex.exe"), String.Format(
