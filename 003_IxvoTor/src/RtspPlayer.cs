@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 
 namespace IxvoTor
 {
@@ -139,8 +140,8 @@ namespace IxvoTor
                     m_imgupdateevent = null;
                 }
 
-                // The bitmap was built over memory returned by DecodedImgData, so it is released
-                // together with the session. Refresh then repaints over the last drawn frame.
+                // The player's copy of the frames is released together with the session. Refresh
+                // then repaints over the last drawn frame.
                 if (DecodedBitmap != null)
                 {
                     DecodedBitmap.Dispose();
@@ -170,33 +171,30 @@ namespace IxvoTor
                     // frames arrive.
                     if (m_imgupdateevent.WaitOne(1000, false))
                     {
-                        // The Bitmap is built once over the pointer from the first DecodedImgData
-                        // call. Later calls drop the returned pointer, so drawing assumes the
-                        // client keeps decoding into that same buffer.
-                        if (DecodedBitmap == null)
-                        {
-                            IntPtr bitmapdata = IntPtr.Zero;
-                            int stride = 0;
-                            int width = 0;
-                            int height = 0; ;
+                        // Each decoded frame is copied into the player's own Bitmap of the frame
+                        // size, built on the first frame: a Bitmap over the client's buffer draws
+                        // nothing under Mono.
+                        IntPtr bitmapdata = IntPtr.Zero;
+                        int stride = 0;
+                        int width = 0;
+                        int height = 0; ;
 
-                            if (m_client != null)
-                            {
-                                bitmapdata = m_client.DecodedImgData(ref imgflag);
-                                stride = Decoder_H264.GetBMPStride(m_client.m_sdp.m_video.m_framesize.width, 24);
-                                width = m_client.m_sdp.m_video.m_framesize.width;
-                                height = m_client.m_sdp.m_video.m_framesize.height;
-                            }
-                            // If the SDP gives no frame size yet, no bitmap is built and the next
-                            // signal tries again.
-                            if (stride != 0 && width != 0 && height != 0)
-                            {
-                                DecodedBitmap = new Bitmap(width, height, stride, PixelFormat.Format24bppRgb, bitmapdata);
-                            }
-                        }
-                        else
+                        if (m_client != null)
                         {
-                            m_client.DecodedImgData(ref imgflag);
+                            bitmapdata = m_client.DecodedImgData(ref imgflag);
+                            stride = Decoder_H264.GetBMPStride(m_client.m_sdp.m_video.m_framesize.width, 24);
+                            width = m_client.m_sdp.m_video.m_framesize.width;
+                            height = m_client.m_sdp.m_video.m_framesize.height;
+                        }
+                        // If the SDP gives no frame size yet, no bitmap is built and the next
+                        // signal tries again.
+                        if (DecodedBitmap == null && stride != 0 && width != 0 && height != 0)
+                        {
+                            DecodedBitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+                        }
+                        if (DecodedBitmap != null && bitmapdata != IntPtr.Zero)
+                        {
+                            CopyFrame(bitmapdata, stride);
                         }
                         // Invoke runs the drawing on the UI thread and blocks this thread until it
                         // finishes.
@@ -220,6 +218,21 @@ namespace IxvoTor
             // Reached after a normal loop exit and after an exception alike.
             m_ThreadMonitor.ThreadExit();
         }
+        /// <summary>
+        /// Copies the client's decoded frame, its rows stride bytes apart, into DecodedBitmap.
+        /// </summary>
+        void CopyFrame(IntPtr bitmapdata, int stride)
+        {
+            BitmapData data = DecodedBitmap.LockBits(new Rectangle(0, 0, DecodedBitmap.Width, DecodedBitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+            byte[] row = new byte[DecodedBitmap.Width * 3];
+            for (int y = 0; y < DecodedBitmap.Height; y++)
+            {
+                Marshal.Copy(bitmapdata + y * stride, row, 0, row.Length);
+                Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
+            }
+            DecodedBitmap.UnlockBits(data);
+        }
+
         void UpdateImage()
         {
             try
