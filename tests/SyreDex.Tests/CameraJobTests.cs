@@ -89,7 +89,7 @@ public class CameraJobTests
             Assert.Matches(@"^stream\|codec_name=h264\|width=320\|height=240\|nb_read_packets=[1-9][0-9]+$", probe.Trim());
 
             // The client has sent TEARDOWN: WebCam closes the capture program, and the session
-            // the RTP and RTCP sockets of both viewers (ports 7000-8001).
+            // closes both viewers' RTP and RTCP sockets (ports 7000-8001).
             Func<bool> sockets = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port >= 7000 && e.Port <= 8001);
             Stopwatch sw = Stopwatch.StartNew();
             while ((CapturePrograms().Length > 0 || sockets()) && sw.ElapsedMilliseconds < 5000)
