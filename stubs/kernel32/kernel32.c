@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows host's kernel32 file mapping (see README, "Stand-ins"): the functions
- * ShareMemory.cs calls. A named mapping backed by the paging file becomes a POSIX shared memory
+ * ShareMemory.cs calls, and the console calls of SolsaFen's ObderelService. A named mapping backed by the paging file becomes a POSIX shared memory
  * object of the same name, so another process that opens the name sees the same bytes.
  * Handles are the descriptor plus one, as 0 means failure to the callers. The name is removed
  * when the handle that created it is closed.
@@ -107,4 +107,17 @@ int CloseHandle(intptr_t h)
             g_created[i].name[0] = 0;
         }
     return close((int)h - 1) == 0;
+}
+
+/* A process here already writes to the console of the program that started it, so attaching to it
+ * and letting it go succeed with nothing to do. */
+int AttachConsole(int pid)
+{
+    (void)pid;
+    return 1;
+}
+
+int FreeConsole(void)
+{
+    return 1;
 }

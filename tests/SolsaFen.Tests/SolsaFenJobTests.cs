@@ -80,4 +80,22 @@ public class SolsaFenJobTests
         Assert.Equal("8080", second.GetKey("Port"));
         Assert.Equal("dflt", second.GetKey("Missing"));
     }
+
+    [Fact]
+    public void ServiceRegistrationWritesTheInstallUtilPathAndReturns()
+    {
+        TextWriter console = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            ObderelService.SelfRegisterOnService(false, "WifianTest");
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        string first = output.ToString().Split('\n')[0].TrimEnd('\r');
+        Assert.Equal(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "installutil.exe", first);
+    }
 }
