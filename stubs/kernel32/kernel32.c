@@ -1,7 +1,8 @@
 /*
- * Stand-in for the Windows host's kernel32 file mapping (see README, "Stand-ins"): the functions
- * ShareMemory.cs calls, and the console calls of SolsaFen's ObderelService. A named mapping backed by the paging file becomes a POSIX shared memory
- * object of the same name, so another process that opens the name sees the same bytes.
+ * Stand-in for the Windows host's kernel32 file mapping and console (see README, "Stand-ins"): the
+ * functions ShareMemory.cs and SolsaFen's ObderelService call. A named mapping backed by the paging
+ * file becomes a POSIX shared memory object of the same name, so another process that opens the
+ * name sees the same bytes.
  * Handles are the descriptor plus one, as 0 means failure to the callers. The name is removed
  * when the handle that created it is closed.
  */

@@ -95,7 +95,7 @@ public class SolsaFenJobTests
         {
             Console.SetOut(console);
         }
-        string first = output.ToString().Split('\n')[0].TrimEnd('\r');
-        Assert.Equal(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "installutil.exe", first);
+        Assert.Equal(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory() + "installutil.exe",
+                     new StringReader(output.ToString()).ReadLine());
     }
 }
