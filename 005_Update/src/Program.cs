@@ -60,6 +60,7 @@ namespace Update
 			    		}
 			    		File.Delete(u_file);
 			    	}
+			    	Directory.CreateDirectory(Path.GetDirectoryName(u_file));
 			    	File.Copy(f, u_file, true);
 			    }
 			    File.Copy(updateinfopath, apppath + @"\UpdateInfo.txt", true);

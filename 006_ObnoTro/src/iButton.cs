@@ -251,7 +251,7 @@ namespace ObnoTro
 
 		private void pictureBox1_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
-			if ( e.Button == MouseButtons.Left )
+			if ( e.Button == MouseButtons.Left && m_bEnableControl )
 			{
 				pictureBox1.Image = imgDown;
 				this.Refresh();
@@ -275,7 +275,7 @@ namespace ObnoTro
 
 		private void pictureBox1_MouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
-			if ( e.Button == MouseButtons.Left )
+			if ( e.Button == MouseButtons.Left && m_bEnableControl )
 			{
 				pictureBox1.Image = imgOver;
 				this.Refresh();

@@ -41,6 +41,21 @@ public class WifianTests
         Host.Run("WifianTests.PortTakenJob", true);
     }
 
+    [Fact]
+    public void DisabledButtonIgnoresTheLeftClick()
+    {
+        iButton b = new iButton();
+        bool down = false;
+        b.OnMouseDown += delegate { down = true; };
+        b.EnableControl = false;
+        MethodInfo click = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+        click.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+        Assert.False(down);
+        b.EnableControl = true;
+        click.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+        Assert.True(down);
+    }
+
     static int s_webport;
     static int s_rtspport;
 
