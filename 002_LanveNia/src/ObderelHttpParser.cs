@@ -88,10 +88,10 @@ namespace LanveNia {
             try {
                 ObderelHttpParser parser = new ObderelHttpParser();
                 parser.Original = msg;
-                // Empty entries are dropped, so the blank line that ends the header block is
-                // skipped and a trailing CRLF does not give an empty key. Any body after the
-                // headers is split the same way and read as header lines.
-                string[] lines = msg.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);//切片Http请求头
+                // Only the header block, up to the blank line, is read; a body after it is left
+                // in Original. Empty entries are dropped, so a trailing CRLF does not give an
+                // empty key.
+                string[] lines = msg.Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None)[0].Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);//切片Http请求头
                 for (int i = 0; i < lines.Length; i++) {
                     string onelline = lines[i];
                     int index = 0;
@@ -113,15 +113,14 @@ namespace LanveNia {
                                 parser.MethodMid = System.Web.HttpUtility.UrlDecode(tstr[1]);
 
                                 //get属性转为hash
-                                int i_href = parser.MethodMid.IndexOf('?');
+                                int i_href = tstr[1].IndexOf('?');
                                 if (i_href > 0) {
-                                    // The path is decoded before this split, so an encoded '&' or
-                                    // '=' inside a value is split as a separator. For
-                                    // "/a?x=1&y=2", MethodMid becomes "/a" and the table gets
-                                    // x="1", y="2".
-                                    string[] st = parser.MethodMid.Split(new char[2] { '?', '&' });
+                                    // The query is split before it is decoded, so an encoded '&'
+                                    // or '=' stays inside its value. For "/a?x=1&y=2", MethodMid
+                                    // becomes "/a" and the table gets x="1", y="2".
+                                    string[] st = tstr[1].Split(new char[2] { '?', '&' });
                                     for (int j = 0; j < st.Length; j++) {
-                                        if (j == 0) parser.MethodMid = st[j];
+                                        if (j == 0) parser.MethodMid = System.Web.HttpUtility.UrlDecode(st[j]);
                                         else {
                                             string[] kv = st[j].Split(new char[1] { '=' });
                                             //强制做转义字符解析
@@ -129,7 +128,7 @@ namespace LanveNia {
                                             // Hashtable.Add throws on a repeated parameter name,
                                             // so "?x=1&x=2" keeps only x="1" and ends the query
                                             // loop.
-                                            parser.m_HttpQueryString.Add(kv[0], kv[1]);
+                                            parser.m_HttpQueryString.Add(System.Web.HttpUtility.UrlDecode(kv[0]), kv[1]);
                                         }
                                     }
                                 }
@@ -160,9 +159,9 @@ namespace LanveNia {
                             else
                                 break;
                         }
-                        // A repeated header name throws on Add and the parse returns null;
-                        // SetHeadProperty replaces the value instead.
-                        parser.m_PropertyTable.Add(key, value);
+                        // A repeated header name, such as a second challenge, keeps the first value.
+                        if (!parser.m_PropertyTable.Contains(key))
+                            parser.m_PropertyTable.Add(key, value);
                     }
                 }
 
@@ -213,6 +212,7 @@ namespace LanveNia {
                 string name = "";
                 string Value = "";
                 bool isint = true;
+                bool quoted = false;
                 for (int i = 0; i < value.Length; i++) {
                     if (isint) {
                         if (value[i] == '=') {
@@ -225,9 +225,10 @@ namespace LanveNia {
                         }
                     }
                     else {
-                        // Splitting on every ',' breaks a quoted value that contains a comma into
-                        // two parameters.
-                        if (value[i] == ',') {
+                        // A ',' inside a quoted value, such as qop="auth,auth-int", does not end it.
+                        if (value[i] == '\x22')
+                            quoted = !quoted;
+                        if (value[i] == ',' && !quoted) {
                             isint = true;
                             AddValue(name, Value);
                             name = "";

@@ -44,4 +44,39 @@ public class HttpParserTests
             listener.Stop();
         }
     }
+
+    [Fact]
+    public void EncodedSeparatorsStayInsideTheQueryValueAndAreDecodedOnce()
+    {
+        ObderelHttpParser parser = ObderelHttpParser.Parser(
+            "GET /my%20list.html?q=tom%26jerry%3Dcat&sum=1%2B1%2525 HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+        Assert.Equal("/my list.html", parser.MethodMid);
+        Assert.Equal("tom&jerry=cat", parser.m_HttpQueryString["q"]);
+        Assert.Equal("1+1%25", parser.m_HttpQueryString["sum"]);
+        Assert.Equal(2, parser.m_HttpQueryString.Count);
+    }
+
+    [Fact]
+    public void ResponseWithRepeatedChallengesAndABodyParsesItsHeaders()
+    {
+        ObderelHttpParser parser = ObderelHttpParser.Parser(
+            "RTSP/1.0 401 Unauthorized\r\nCSeq: 2\r\n" +
+            "WWW-Authenticate: Digest realm=\"cam\", nonce=\"abc\"\r\nWWW-Authenticate: Basic realm=\"cam\"\r\n" +
+            "Content-Type: application/sdp\r\nContent-Length: 20\r\n\r\nv=0\r\ns=clip\r\nt=0 0\r\n");
+        Assert.NotNull(parser);
+        Assert.Equal(HttpResponseStatus.unauthorized, parser.GetResponseStatus());
+        Assert.Equal("2", parser.GetHeadProperty(HttpHeaderProperty.CSeq));
+        Assert.Equal("Digest realm=\"cam\", nonce=\"abc\"", parser.GetHeadProperty("WWW-Authenticate"));
+        Assert.Equal("", parser.GetHeadProperty("v=0"));
+    }
+
+    [Fact]
+    public void DigestChallengeKeepsACommaInsideAQuotedValue()
+    {
+        ObderelHttpParser.HEAD_WWW_Authenticate auth = new ObderelHttpParser.HEAD_WWW_Authenticate();
+        auth.Set("Digest realm=\"cam\", qop=\"auth,auth-int\", nonce=\"abc\"");
+        Assert.Equal("Digest", auth.Title);
+        Assert.Equal("cam", auth.realm);
+        Assert.Equal("abc", auth.nonce);
+    }
 }
