@@ -419,7 +419,6 @@ namespace LanveNia
                                         m_udp_ClientSide = null;
                                     }
 					            }
-                                ip = null;
                                 strips = null;
                             }
                         }

@@ -103,4 +103,36 @@ public class DnsServerTests
             }
         }
     }
+
+    [Fact]
+    public void RequestsFromOutsideTheServersNetworkGetNoAnswer()
+    {
+        Random rand = new Random();
+        int b = rand.Next(1, 254), c = rand.Next(1, 255);
+        string net = string.Format("127.{0}.{1}.", b, c);
+        using (UdpClient inside = new UdpClient(new IPEndPoint(IPAddress.Parse(net + "2"), 0)))
+        using (UdpClient outside = new UdpClient(new IPEndPoint(IPAddress.Parse(string.Format("127.{0}.{1}.2", b + 1, c)), 0)))
+        {
+            ObderelDNS dns = new ObderelDNS();
+            dns.WifianIP = net + "1";
+            dns.SetDomainList(new List<string> { "wifian.local" });
+            dns.Open();
+            try
+            {
+                inside.Client.ReceiveTimeout = 500;
+                outside.Client.ReceiveTimeout = 1500;
+                IPEndPoint server = new IPEndPoint(IPAddress.Parse(net + "1"), 53);
+                Assert.NotNull(Ask(inside, server, Query(0x1234, "wifian.local")));
+
+                byte[] query = Query(0x4321, "wifian.local");
+                outside.Send(query, query.Length, server);
+                IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.Throws<SocketException>(() => outside.Receive(ref from));
+            }
+            finally
+            {
+                dns.Close();
+            }
+        }
+    }
 }
