@@ -344,7 +344,13 @@ namespace LanveNia
                     setIp(value, ref m_ServerIP);
                     if (m_monitorDhcp != null)
                     {
-                        this.Open(true);
+                        // The running threads and the socket on the old address stop first, and
+                        // the clients' table is saved for Open to read back.
+                        m_monitorMngClient.Delete(true, null, null);
+                        m_monitorDhcp.Delete(true, m_udp, null);
+                        m_udp = null;
+                        SaveTable();
+                        this.Open(false);
                     }
                 }
             }

@@ -140,4 +140,39 @@ public class DhcpServerTests
             dhcp.Close();
         }
     }
+
+    [Fact]
+    public void NewServerAddressWhileRunningMovesTheServerAndKeepsTheClients()
+    {
+        string oldIP = RandomServerIP(), newIP = RandomServerIP();
+        string table = System.IO.Path.GetTempFileName();
+        byte[] mac = { 0x02, 0x1a, 0x2b, 0x3c, 0x4d, 0x60 };
+        ObderelDHCPServer dhcp = OpenServer(oldIP);
+        dhcp.SetTableFilePath(table);
+        try
+        {
+            using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                client.Client.ReceiveTimeout = 3000;
+                Assert.NotNull(Exchange(client, oldIP, ClientPacket(1, 1, new byte[] { 0x02, 0, 0, 0, 0, 1 }, new byte[0])));
+                byte[] first = Exchange(client, oldIP, ClientPacket(1, 2, mac, new byte[0]));
+                Assert.NotNull(first);
+
+                dhcp.ServerIP = newIP;
+                for (int i = 0; i < 100 && dhcp.Status != ObderelDHCPServer.DhcpServerStatus.Work; i++)
+                    Thread.Sleep(50);
+                byte[] offer = Exchange(client, newIP, ClientPacket(1, 3, mac, new byte[0]));
+                Assert.NotNull(offer);
+                Assert.Equal(IPAddress.Parse(newIP).GetAddressBytes(), Options(offer)[54]);
+                Assert.Equal(first[19], offer[19]);
+                // The old address is free again.
+                new UdpClient(new IPEndPoint(IPAddress.Parse(oldIP), 67)).Close();
+            }
+        }
+        finally
+        {
+            dhcp.Close();
+            System.IO.File.Delete(table);
+        }
+    }
 }
