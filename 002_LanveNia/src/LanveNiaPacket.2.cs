@@ -311,17 +311,18 @@ namespace LanveNia
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
                     ioffset += temparraybytes.Length;
                 }
-                else if (t.IsSubclassOf(typeof(System.Data.DataRow)))
+                else if (t.IsSubclassOf(typeof(System.Data.DataRow)) || t == typeof(System.Data.DataRow))
                 {
                     System.Data.DataRow row = (System.Data.DataRow)va;
                     System.Type rt = row.Table.GetType();
                     byte[] rowtypebytes = System.Text.Encoding.UTF8.GetBytes(rt.FullName);
-                    System.Data.DataTable dt = (System.Data.DataTable)rt.InvokeMember("", BindingFlags.CreateInstance, null, null, null);
+                    System.Data.DataTable dt = row.Table.Clone();
                     System.Data.DataRow drow = dt.NewRow();
                     drow.ItemArray = row.ItemArray;
                     dt.Rows.Add(drow);
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                    dt.WriteXml(ms);
+                    // A plain DataTable has no schema of its own on the reading side, so it travels with the data.
+                    dt.WriteXml(ms, rt == typeof(System.Data.DataTable) ? XmlWriteMode.WriteSchema : XmlWriteMode.IgnoreSchema);
 					ms.Flush();
                     byte[] rbuffer = ms.ToArray();
                     ms.Close();
@@ -407,6 +408,12 @@ namespace LanveNia
                             {
                                 return null;
                             }
+                        }
+                        else if (value == null && typeof(DataRow).IsAssignableFrom(vt))
+                        {
+                            // No row: an empty type name and empty data, which CreateFromBytes leaves as null.
+                            ReSizeEnough(ref allbufferarray, offset, 8);
+                            for (int z = 0; z < 8; z++) allbufferarray[offset++] = 0;
                         }
                         else
                         {

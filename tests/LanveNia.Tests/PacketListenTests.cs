@@ -1,3 +1,4 @@
+using System.Data;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -46,5 +47,32 @@ public class PacketListenTests
         {
             listen.Delete();
         }
+    }
+
+    [Fact]
+    public void PlainDataRowAndNullRowFieldsRoundTripWithTheFieldsAfterThem()
+    {
+        LanveNiaPacket.packet_parent.RegNewType(typeof(DataTable));
+        DataTable table = new DataTable("announce");
+        table.Columns.Add("id", typeof(long));
+        table.Columns.Add("text", typeof(string));
+        LanveNiaPacket.request_modify_announce modify = new LanveNiaPacket.request_modify_announce();
+        modify.m_row = table.Rows.Add(7L, "hello");
+        modify.m_need_response = false;
+        modify.m_debugmsg = "after";
+        LanveNiaPacket.request_modify_announce read = (LanveNiaPacket.request_modify_announce)
+            LanveNiaPacket.packet_parent.CreateFromBytes(modify.GetBytesForNetstream());
+        Assert.NotNull(read);
+        Assert.Equal(new object[] { 7L, "hello" }, read.m_row.ItemArray);
+        Assert.False(read.m_need_response);
+        Assert.Equal("after", read.m_debugmsg);
+
+        LanveNiaPacket.response_add_announce added = new LanveNiaPacket.response_add_announce();
+        added.response = "none";
+        LanveNiaPacket.response_add_announce back = (LanveNiaPacket.response_add_announce)
+            LanveNiaPacket.packet_parent.CreateFromBytes(added.GetBytesForNetstream());
+        Assert.NotNull(back);
+        Assert.Null(back.m_add_row);
+        Assert.Equal("none", back.response);
     }
 }
