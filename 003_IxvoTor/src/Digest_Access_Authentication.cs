@@ -35,15 +35,22 @@ namespace IxvoTor
         public string GetHTTPAuthorizationHeader(string method)
         {
             Digest(method);
-            return string.Format("Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", response=\"{4}\"",
+            string header = string.Format("Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", response=\"{4}\"",
                         m_username,
                         m_realm,
                         m_nonce,
                         m_url,
                         m_Response);
+            // The server checks the response against the qop, nc and cnonce it was made with.
+            if (m_qop == "auth" || m_qop == "auth-int")
+                header += string.Format(", qop={0}, nc={1}, cnonce=\"{2}\"", m_qop, m_i_nonce.ToString("x8"), m_cnonce);
+            if (m_opaque != null)
+                header += string.Format(", opaque=\"{0}\"", m_opaque);
+            return header;
         }
         private void Digest(string method)
         {
+            m_i_nonce++;
             StringBuilder HA1 = new StringBuilder();
             HA1.Append(m_username);
             HA1.Append(":");
@@ -53,8 +60,7 @@ namespace IxvoTor
             string HA1h = ToHash(HA1);
 
 
-            // MD5-sess rehashes HA1 with nonce and cnonce; m_algorithm is read under the key
-            // "alogrithm", so this branch only runs when the challenge uses that spelling.
+            // MD5-sess rehashes HA1 with nonce and cnonce.
             if (m_algorithm != null && m_algorithm == "MD5-sess")
             {
                 StringBuilder sb_ha1 = new StringBuilder();
@@ -107,16 +113,20 @@ namespace IxvoTor
 
         public void Init(string content, string username, string password, string url)
         {
-            // Counts calls to Init, and therefore challenges, and is used as the nc value.
-            m_i_nonce++;
+            // nc counts the requests answered with this nonce, so a new challenge starts it again.
+            m_i_nonce = 0;
             m_realm = GetParam(content, "realm", false);
             m_domain = GetParam(content, "domain", false);
             m_nonce = GetParam(content, "nonce", false);
             m_opaque = GetParam(content, "opaque", false);
             m_stale = GetParam(content, "stale", true);
-            m_algorithm = GetParam(content, "alogrithm", false);
+            m_algorithm = GetParam(content, "algorithm", true);
             m_qop = GetParam(content, "qop", false);
-            m_cnonce = GetParam(content, "cnonce", false);
+            // A list such as "auth,auth-int" offers either; auth is taken.
+            if (m_qop != null && Array.IndexOf(m_qop.Replace(" ", "").Split(','), "auth") >= 0)
+                m_qop = "auth";
+            // The client nonce is the client's own choice; a challenge never carries one.
+            m_cnonce = Guid.NewGuid().ToString("N");
 
             m_username = username;
             m_userpwd = password;

@@ -16,7 +16,6 @@ namespace IxvoTor
         /// <summary>
         /// datalen receives the byte length of the returned buffer.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.LPArray)]
         IntPtr DecodedImgData(ref Int32 datalen);
 
         int Width();

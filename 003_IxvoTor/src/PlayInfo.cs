@@ -31,6 +31,8 @@ namespace IxvoTor
                 String[] items = m_str.Split(';');
 
                 RTPINFO r = new RTPINFO();
+                // An entry whose URL names no track id is keyed by its place in the header.
+                r.m_trackID = m_rtpinfo.Count;
 
                 foreach (String item in items)
                 {
@@ -51,8 +53,8 @@ namespace IxvoTor
                             r.m_trackID = 1;
                         else if (pi[2] == "a")
                             r.m_trackID = 2;
-                        else
-                            r.m_trackID = Convert.ToInt32(pi[2]);
+                        else if (!Int32.TryParse(pi[2], out r.m_trackID))
+                            r.m_trackID = m_rtpinfo.Count;
                     }
 
                 }

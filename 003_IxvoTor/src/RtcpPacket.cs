@@ -68,9 +68,8 @@ namespace IxvoTor
                     streamOffset = streamOffset + 4;
 
                     Buffer.BlockCopy(netstream, streamOffset, rtcpsrPacket.NTPTimestampStream, 0, 8); //버퍼를 복사한다.
-                    // Unlike the other fields this is read in host byte order; NTPTimestampStream
-                    // keeps the wire bytes for the report echo.
-                    rtcpsrPacket.m_NTPTime = BitConverter.ToUInt64(netstream, streamOffset);
+                    // NTPTimestampStream keeps the wire bytes for the report echo.
+                    rtcpsrPacket.m_NTPTime = RtspEdianConvert.ConvertToUInt64(netstream, streamOffset);
                     streamOffset = streamOffset + 8;
 
                     rtcpsrPacket.m_RTPTime = RtspEdianConvert.ConvertToUInt32(netstream, streamOffset);
@@ -224,9 +223,9 @@ namespace IxvoTor
                 offset = offset + 1;
 
                 byte[] b = new byte[4];
-                // The 24-bit lost count is copied into the top three bytes of a 4-byte buffer, so
-                // the big-endian read returns it shifted left by 8 bits.
-                Array.Copy(netstream, offset, b, 0, 3);
+                // The 24-bit lost count goes into the low three bytes of a 4-byte buffer for the
+                // big-endian read.
+                Array.Copy(netstream, offset, b, 1, 3);
                 report.m_CNPL = RtspEdianConvert.ConvertToUInt32(b, 0);
                 offset = offset + 3;
 
@@ -420,18 +419,14 @@ namespace IxvoTor
                         bytearray.AddRange(itembuffer);
                         len += itembuffer.Length;
                     }
-                }
-                // Padding is added once after all chunks, not after each chunk, and no END item is
-                // written before it.
-                int remain = bytearray.Count % 4;
-                if (remain > 0)
-                {
+                    // Each chunk's item list ends with a null octet (END), and more null octets
+                    // pad the chunk to a 32-bit boundary.
+                    int remain = bytearray.Count % 4;
                     for(int i=(4-remain);i>0;--i)
                     {
                         bytearray.Add((byte)0); 
                         len += 1;
                     }
-
                 }
                 // The header length field is patched after the body is built because the final
                 // size is only known once padding is added.

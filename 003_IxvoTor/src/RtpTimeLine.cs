@@ -170,6 +170,10 @@ namespace IxvoTor
                     packet.m_LongSequence = m_SeqOffset + (ulong)packet.m_head.m_sequencenumber;
                     m_SeqCycleCount++;
                 }
+                // A late packet from before the last wrap, 10000 or more above the highest seen,
+                // belongs to the previous cycle, e.g. 65534 after 65536 + 3 is 65534.
+                else if (m_SeqOffset > 0 && packet.m_LongSequence > m_LastLongSeq && packet.m_LongSequence - m_LastLongSeq >= 10000)
+                    packet.m_LongSequence -= 0x10000;
                 // Only moves forward, so reordered packets never lower the highest sequence.
                 if (packet.m_LongSequence > m_LastLongSeq)
                 {
@@ -562,7 +566,7 @@ namespace IxvoTor
                     {
 
                         // Audio only: one track at this timeline's clock rate.
-                        m_mp4file.Create(m_savefilepath, 0, 0, 0, (uint)m_ClockRate, 0, 0, 0);
+                        m_mp4file.Create(m_savefilepath, 0, 0, 0, 0, 0, (uint)m_ClockRate, 0);
                     }
                 }
 
@@ -662,7 +666,7 @@ namespace IxvoTor
 
                 foreach (H264NalUnit h264nalunit in m_seqline.Values)
                 {
-                    fp.WriteVideoSample(h264nalunit.m_data, 0, h264nalunit.m_data.Length, false, (int)h264nalunit.m_time,sdp.m_video.m_rtpmatp.codec);
+                    fp.WriteVideoSample(h264nalunit.m_data, 0, h264nalunit.m_data.Length, false, (int)h264nalunit.m_duration,sdp.m_video.m_rtpmatp.codec);
 
                 }
 

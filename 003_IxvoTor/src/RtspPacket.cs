@@ -227,6 +227,8 @@ namespace IxvoTor
                                 }
                                 catch (System.Exception)
                                 {
+                                    // The NAL claims more bytes than the frame holds.
+                                    break;
                                 }
                             }
 
@@ -306,6 +308,10 @@ namespace IxvoTor
                     }
                 }
             }
+            // A header extension (X bit) is a 4-byte head, whose low half counts the 32-bit words
+            // that follow, before the payload.
+            if (head.m_extension == 1)
+                readnext += 4 + 4 * RtspEdianConvert.ConvertToUInt16(stream, readnext + 2);
 
             RtpPacket output_packet = null;
             if (sdp.m_video != null && sdp.m_video.m_TypeID == head.m_payloadtype)
@@ -354,7 +360,7 @@ namespace IxvoTor
 
             if (output_packet != null)
             {
-                output_packet.PayloadLength = streamlength - 12;
+                output_packet.PayloadLength = streamlength - readnext;
 
                 output_packet.m_head = head;
                 output_packet.m_packetstream = stream;

@@ -326,11 +326,17 @@ namespace IxvoTor
                         }
                         else if (string.Compare("WWW-Authenticate", head, true) == 0)
                         {
-                            value.m_WWWauthenticate = new HEAD_WWW_Authenticate();
-                            value.m_WWWauthenticate.Set(cont);
+                            // Of several challenges the Digest one is kept, as that is the one
+                            // answered.
+                            if (value.m_WWWauthenticate == null || string.Compare("Digest", value.m_WWWauthenticate.Title, true) != 0)
+                            {
+                                value.m_WWWauthenticate = new HEAD_WWW_Authenticate();
+                                value.m_WWWauthenticate.Set(cont);
+                            }
                         }
 
-                        value.m_PropertyTable.Add(head,cont);
+                        // A repeated header keeps its last value.
+                        value.m_PropertyTable[head] = cont;
 					}
 				}
 

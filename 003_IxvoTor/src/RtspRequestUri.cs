@@ -35,6 +35,8 @@ namespace IxvoTor
 
                 s = s + 3;
                 int urldv = u.IndexOf('/', s);
+                // A URL may end at the host and port, e.g. rtsp://a.b.c:554.
+                if (urldv < 0) urldv = u.Length;
 
                 String urlbody = u.Substring(s, urldv - s);
 
@@ -48,7 +50,7 @@ namespace IxvoTor
                     {
                         m_authID = authuser[0];
                         m_authPWD = authuser[1];
-                        urlbody = authuser[2];
+                        urlbody = urlbody.Substring(authpos + 1);
                     }
                 }
 
@@ -77,7 +79,8 @@ namespace IxvoTor
             }
             catch (Exception e)
             {
-
+                // An unreadable URL names no server, so callers do not go on to the last one.
+                m_ServerIP_Domain = "";
             }
         }
     }

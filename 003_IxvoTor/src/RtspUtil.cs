@@ -11,14 +11,14 @@ namespace IxvoTor
 
         /// <summary>
         /// Decodes len bytes of Base64 text into a string. Bytes not found in base64_table are
-        /// skipped, and the first '=' ends the input. The output holds len/4*3+1 bytes, so 8 input
-        /// bytes give room for 6 decoded bytes plus a terminator.
+        /// skipped, and the first '=' ends the input. The output holds (len+3)/4*3+1 bytes, so 8
+        /// input bytes give room for 6 decoded bytes plus a terminator.
         /// </summary>
         public static string decord_Base64(byte[] pcon, int len)
         {
             byte eql = (byte)'=';
             int srclen = len;
-            int destlen = srclen / 4 * 3 + 1;
+            int destlen = (srclen + 3) / 4 * 3 + 1;
             int tmp = 0;
             int cycle = 0;
             int destlen2 = 0;
@@ -70,7 +70,9 @@ namespace IxvoTor
 
             outlen = destlen2;
             //checkで回した文と同じ
-            if (tmp == eql)
+            // The loop stopped at '=' when the last byte read is '='. tmp can't tell, as after a
+            // digit it holds the digit's index, and '9' has index 61, the code of '='.
+            if (i > 0 && pcon[i - 1] == eql)
             {
                 // cycle%4 is the number of digits read in the last group. If '=' comes after 0 or
                 // 1 of them, the result is an empty string.
@@ -90,7 +92,6 @@ namespace IxvoTor
                         break;
                 }
             }
-            outlen = destlen2;
             destch[destlen2] = 0;
 
 

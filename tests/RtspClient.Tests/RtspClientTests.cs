@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using IxvoTor;
@@ -353,5 +354,166 @@ public class RtspClientTests : IDisposable
         IObderelRtspClient client = new RtspClient();
         Assert.False(client.Play(Url(m_port, "none.mp4"), FreePort(), "", 0, false, false));
         Assert.False(client.IsPlaying());
+    }
+    [Fact]
+    public void ConnectAnswersADigestChallengeWithQopAtThePortOfAUrlWithCredentials()
+    {
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        string second = null;
+        Thread t = new Thread(() =>
+        {
+            using (TcpClient c = server.AcceptTcpClient())
+            {
+                NetworkStream s = c.GetStream();
+                ReadRequest(s);
+                Send(s, "RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\n" +
+                    "WWW-Authenticate: Digest realm=\"wifian\", nonce=\"abc123\", qop=\"auth\", opaque=\"xyz\", algorithm=MD5-sess\r\n" +
+                    "WWW-Authenticate: Basic realm=\"wifian\"\r\n\r\n");
+                second = ReadRequest(s);
+                Send(s, "RTSP/1.0 404 Not Found\r\nCSeq: 2\r\n\r\n");
+            }
+        });
+        t.IsBackground = true;
+        t.Start();
+        try
+        {
+            Assert.False(new RtspClient().Connect("rtsp://user:secret@127.0.0.1:" + port + "/clip.mp4", null));
+            Assert.True(t.Join(15000));
+        }
+        finally
+        {
+            server.Stop();
+        }
+        Match m = Regex.Match(second, "Authorization: Digest (.*)\r\n");
+        Assert.True(m.Success, second);
+        string cnonce = Regex.Match(m.Groups[1].Value, "cnonce=\"([^\"]+)\"").Groups[1].Value;
+        Assert.NotEqual("", cnonce);
+        string url = Url(port, "clip.mp4");
+        string ha1 = Md5(Md5("user:wifian:secret") + ":abc123:" + cnonce), ha2 = Md5("OPTIONS:" + url);
+        Assert.Equal("username=\"user\", realm=\"wifian\", nonce=\"abc123\", uri=\"" + url + "\", response=\"" +
+            Md5(ha1 + ":abc123:00000001:" + cnonce + ":auth:" + ha2) + "\", qop=auth, nc=00000001, cnonce=\"" + cnonce + "\", opaque=\"xyz\"",
+            m.Groups[1].Value);
+    }
+
+    [Fact]
+    public void RequestUriReadsAUrlWithoutAPathAndForgetsTheServerOfAnUnreadableOne()
+    {
+        RtspRequestUri uri = new RtspRequestUri();
+        uri.Set("rtsp://127.0.0.1:8554");
+        Assert.Equal("127.0.0.1", uri.m_ServerIP_Domain);
+        Assert.Equal(8554, uri.m_ServerPort);
+        uri.Set("rtsp://127.0.0.2:port/clip.mp4");
+        Assert.Equal("", uri.m_ServerIP_Domain);
+    }
+
+    [Fact]
+    public void PlayInfoKeepsEveryRtpInfoEntry()
+    {
+        PlayInfo info = new PlayInfo();
+        info.SetFromRTPInfoString("url=rtsp://h/clip.mp4/track1;seq=10;rtptime=1,url=rtsp://h/clip.mp4/track2;seq=20;rtptime=2");
+        Assert.Equal(2, info.m_rtpinfo.Count);
+        info.SetFromRTPInfoString("url=rtsp://h/clip.mp4/trackID=video;seq=30;rtptime=3");
+        Assert.Equal(30UL, info.m_rtpinfo.Values[0].m_uStartLongSeq);
+    }
+
+    [Fact]
+    public void Base64DecodesPaddedAndUnpaddedText()
+    {
+        Assert.Equal("AB", RtspUtil.decord_Base64(Encoding.ASCII.GetBytes("QUI="), 4));
+        Assert.Equal("A", RtspUtil.decord_Base64(Encoding.ASCII.GetBytes("QQ"), 2));
+        Assert.Equal("ab}", RtspUtil.decord_Base64(Encoding.ASCII.GetBytes("YWJ9"), 4));
+    }
+
+    [Fact]
+    public void RtcpReportsReadInNetworkOrderAndSdesChunksReadBack()
+    {
+        byte[] sr = new byte[52];
+        byte[] head = { 0x81, 200, 0, 12, 0, 0, 0, 9, 1, 2, 3, 4, 5, 6, 7, 8 };
+        head.CopyTo(sr, 0);
+        sr[35] = 5; // lost count 00 00 05 of the report block
+        RtcpPacketSR p = (RtcpPacketSR)RtcpPacket.Extraction(sr)[0];
+        Assert.Equal(0x0102030405060708UL, p.m_NTPTime);
+        Assert.Equal(5U, p.m_reports[0].m_CNPL);
+
+        RtcpPacketSDES sdes = new RtcpPacketSDES();
+        sdes.InsertItem(1, RtcpSDESItemKind.CNAME, "ab");
+        sdes.InsertItem(2, RtcpSDESItemKind.CNAME, "cd");
+        RtcpPacketSDES back = (RtcpPacketSDES)RtcpPacket.Extraction(sdes.MakePacketStream())[0];
+        Assert.Equal(2, back.m_chunks.Count);
+        Assert.Equal(2U, back.m_chunks[1].m_csrc);
+        Assert.Equal("cd", back.m_chunks[1].m_items[0].content);
+    }
+
+    [Fact]
+    public void RtpPacketSkipsAHeaderExtensionAndFramesEndAtANalLongerThanTheFrame()
+    {
+        SDP sdp = new SDP();
+        Assert.True(sdp.Parse("v=0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\n"));
+        // Version 2 with the X bit, one word of extension, then an IDR NAL header and two bytes.
+        byte[] rtp = { 0x90, 96, 0, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0xBE, 0xDE, 0, 1, 0x10, 0x20, 0x30, 0x40, 0x65, 0xAA, 0xBB };
+        RtpPacekt_H264 packet = RtpPacket.Create(rtp, rtp.Length, sdp) as RtpPacekt_H264;
+        Assert.NotNull(packet);
+        Assert.Equal(H264NalType.H264_NAL_TYPE_IDR_SLICE, packet.m_Type_nal_unit_type);
+        Assert.Equal(3, packet.PayloadLength);
+
+        // A NAL length of 4096 over a 100-byte frame.
+        byte[] frame = new byte[104];
+        frame[2] = 0x10;
+        frame[4] = 0x65;
+        Thread t = new Thread(() => RtpPacket.CreateStream(frame, frame.Length, 1400, 96));
+        t.IsBackground = true;
+        t.Start();
+        Assert.True(t.Join(5000));
+    }
+
+    [Fact]
+    public void TimeLineKeepsALatePacketFromBeforeTheWrapInItsCycle()
+    {
+        RtpTimeLine timeline = new RtpTimeLine();
+        foreach (uint seq in new uint[] { 65530, 65535, 2, 65533, 3 })
+        {
+            RtpPacket packet = new RtpPacket();
+            packet.m_head = new RtpPacketHead();
+            packet.m_head.m_sequencenumber = seq;
+            packet.m_packetstream = new byte[12];
+            timeline.AddNalUnitFromPacket(packet);
+        }
+        Assert.Equal(1U, timeline.SeqCycleCount);
+        Assert.Equal(3U, timeline.LastSeqence);
+    }
+    [Fact]
+    public void TimeLineSavesPendingUnitsWithTheirDurations()
+    {
+        string h264 = Path.Combine(m_temp, "clip.h264"), mp4 = Path.Combine(m_temp, "saved.mp4");
+        Assert.Equal(0, Run("ffmpeg", "-v error -y -i \"" + Path.Combine(Movies, "clip.mp4") + "\" -an -frames:v 3 -c:v copy -bsf:v h264_mp4toannexb -f h264 \"" + h264 + "\"", 20000));
+        SDP sdp = new SDP();
+        Assert.True(sdp.Parse("v=0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=framesize:96 160-120\r\n"));
+        RtpTimeLine timeline = new RtpTimeLine();
+        timeline.InitTimeLine(sdp, Guid.Empty, false, CodecKind.H264);
+        // One RTP packet (marker set) a slice, 25 frames a second from time 90000.
+        ushort seq = 0;
+        foreach (string nal in Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(h264)).Split(new string[] { "\0\0\x01" }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            byte[] b = Encoding.GetEncoding(28591).GetBytes(nal.TrimEnd('\0'));
+            if (b.Length == 0) continue;
+            if ((b[0] & 31) == 7) sdp.m_video.m_fmtp.SPS = b;
+            else if ((b[0] & 31) == 8) sdp.m_video.m_fmtp.PPS = b;
+            else if ((b[0] & 31) == 1 || (b[0] & 31) == 5)
+            {
+                uint time = 90000 + 3600u * seq;
+                byte[] rtp = new byte[12 + b.Length];
+                new byte[] { 0x80, 0x80 | 96, 0, (byte)seq, (byte)(time >> 24), (byte)(time >> 16), (byte)(time >> 8), (byte)time }.CopyTo(rtp, 0);
+                b.CopyTo(rtp, 12);
+                timeline.AddNalUnitFromPacket(RtpPacket.Create(rtp, rtp.Length, sdp));
+                seq++;
+            }
+        }
+        Assert.Equal(3, seq);
+        timeline.SaveFile(mp4, sdp);
+        StringBuilder probe = new StringBuilder();
+        Assert.Equal(0, Run("ffprobe", "-v error -select_streams v -show_entries packet=duration_time -of csv=p=0 \"" + mp4 + "\"", 20000, probe));
+        Assert.StartsWith("0.040000", probe.ToString());
     }
 }
