@@ -147,15 +147,16 @@ namespace IxvoTor
                                     TS_PMT.TS_PMT_StreamInfo pinfo = (TS_PMT.TS_PMT_StreamInfo)pmt.m_hash_element[obj];
                                     if (pinfo.StreamType == 0xC0 || pinfo.StreamType == 0x0F) {
                                         pmt.m_hash_element.Remove(obj);
+                                        // Each PMT stream entry takes 5 bytes (type, PID, ES info
+                                        // length) and its descriptors, so removing one entry
+                                        // shortens the section by as much.
+                                        pmt.SectionLength -= 5 + pinfo.ES_info_length;
                                         break;
                                     }
                                 }
                                 int iaddr;
                                 int i;
                                 iaddr = 4;
-                                // Each PMT stream entry takes 5 bytes (type, PID, ES info length),
-                                // so removing one entry shortens the section by 5.
-                                pmt.SectionLength -= 5;
                                 // The payload after the 4-byte TS header is cleared before the
                                 // table is rewritten. Then everything past the shortened table is
                                 // set to 0xFF as section stuffing, so no bytes from the old table
@@ -170,7 +171,7 @@ namespace IxvoTor
                                 m_trgstream.Write(packet.m_data, 0, 188);
                             }
                             else {
-                                CodecKind codec =packet.m_pidInfo.GetCodec();
+                                CodecKind codec =info.GetCodec();
                                 // This break leaves the foreach over the packets parsed from this
                                 // 188-byte read, so the audio packet is never written.
                                 if (Codec.IsAudio(codec)) {
@@ -294,15 +295,15 @@ namespace IxvoTor
 			ulong cal_result = (ulong)((double)time*((double)90000/(double)ainfo.Timescale));
 			time = cal_result /90;
 
-			// A first packet holds 171 bytes of payload here: 188 minus the 4-byte header minus 13
+			// A first packet holds 170 bytes of payload here: 188 minus the 4-byte header minus 14
 			// bytes of PES header with PTS. A shorter sample is padded with an adaptation field so
 			// that the single packet still ends exactly at byte 188.
-			if(171>samplesize)
+			if(170>samplesize)
 			{
 				TsPacket.Set_Init(ref tsbuffer,true,audio_pid, true,true,iAudioCounter-1);			
-				// The two extra bytes subtracted are the adaptation-field length byte and its
-				// flags byte. The payload then starts at 5 + iapaddinglen.
-				int iapaddinglen = 171-samplesize-1-1;
+				// The extra byte subtracted is the adaptation-field length byte. The payload then
+				// starts at 5 + iapaddinglen.
+				int iapaddinglen = 170-samplesize-1;
 				TsPacket.Set_AdaptationField(ref tsbuffer, 4, iapaddinglen);				
 				iaddr = 5+iapaddinglen;
 			}

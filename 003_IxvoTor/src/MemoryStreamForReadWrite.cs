@@ -75,7 +75,7 @@ namespace IxvoTor
             lock (m_RecvStream)
             {
                 m_RecvStream.Seek(m_readpos, SeekOrigin.Begin);
-                readlen = m_RecvStream.Read(buffer, ioffset, length);
+                readlen = m_RecvStream.Read(buffer, ioffset, (int)Math.Min(length, m_writepos - m_readpos));
                 m_readpos += readlen;
             }
 

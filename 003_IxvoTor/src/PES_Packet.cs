@@ -18,6 +18,9 @@ namespace IxvoTor
                 datalength += 5;
             if (DecodeTime != 0)
                 datalength += 5;
+            // A length that does not fit in 16 bits is written as 0, unbounded, as video PES allow.
+            if (datalength > 0xffff)
+                datalength = 0;
 
             data[offset + 4] = (byte)(datalength >> 8);
             data[offset + 5] = (byte)(datalength & 0xff);
@@ -122,7 +125,7 @@ namespace IxvoTor
                 option_offset++;
                 if (Option_PTS)
                 {
-                    PTS = (ulong)(((ts.m_data[option_offset] & 0x0E) << 29) |
+                    PTS = (ulong)(((long)(ts.m_data[option_offset] & 0x0E) << 29) |
                                 (ts.m_data[option_offset + 1] << 22) |
                                 ((ts.m_data[option_offset + 2] & 254) << 14) |
                                 ((ts.m_data[option_offset + 3]) << 7) |
@@ -134,7 +137,7 @@ namespace IxvoTor
                 if (Option_DTS)
                 {
                     // なんで、これが必要になるの・・・・不思議だ。
-                    DTS = (ulong)(((ts.m_data[option_offset + 5] & 0x0E) << 29) |
+                    DTS = (ulong)(((long)(ts.m_data[option_offset + 5] & 0x0E) << 29) |
                                 (ts.m_data[option_offset + 6] << 22) |
                                 ((ts.m_data[option_offset + 7] & 254) << 14) |
                                 ((ts.m_data[option_offset + 8]) << 7) |

@@ -65,9 +65,14 @@ namespace IxvoTor
                     byte[] dataTSPack = new byte[188];
                     int cnt;
                     // Skips bytes until the 0x47 sync byte is found, then reads the other 187
-                    // bytes of the packet.
+                    // bytes of the packet. A packet not all received yet is left in the buffer.
                     while (true)
                     {
+                        if (m_recvStream.GetReadable() < 188)
+                        {
+                            dataTSPack = null;
+                            break;
+                        }
                         cnt = m_recvStream.ReadStream(dataTSPack, 0, 1);
                         if (cnt == 1 && dataTSPack[0] == 0x47)
                         {

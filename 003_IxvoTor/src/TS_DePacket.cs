@@ -99,13 +99,10 @@ namespace IxvoTor
                     if (pidinfo.m_cur_pespacket != null)
                     {
                         // 不正なPESは追加しない。
-                        if (pidinfo.m_cur_pespacket.EndAppend() == false)
+                        if (pidinfo.m_cur_pespacket.EndAppend())
                         {
-                            pidinfo.m_cur_pespacket = null;
-                            return null;
+                            m_PES_list.Add(pidinfo.m_cur_pespacket);
                         }
-
-                        m_PES_list.Add(pidinfo.m_cur_pespacket);
                         pidinfo.m_cur_pespacket = null;
                     }
 

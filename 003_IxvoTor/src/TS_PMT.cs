@@ -77,6 +77,11 @@ namespace IxvoTor
             stream[offset] |= (byte)(ProgramInfoLength >> 8);
             stream[offset + 1] = (byte)(ProgramInfoLength & 0xff);
             offset += 2;
+            if (ProgramInfoLength > 0)
+            {
+                Buffer.BlockCopy(ProgramInfoData, 0, stream, offset, ProgramInfoLength);
+                offset += ProgramInfoLength;
+            }
 
             foreach (int pid in this.m_hash_element.Keys)
             {
@@ -92,6 +97,11 @@ namespace IxvoTor
                 stream[offset] = (byte)((st.ES_info_length >> 8) | 0xF0);
                 stream[offset + 1] = (byte)(st.ES_info_length & 0xff);
                 offset += 2;
+                if (st.ES_info_length > 0)
+                {
+                    Buffer.BlockCopy(st.ESInfoData, 0, stream, offset, st.ES_info_length);
+                    offset += st.ES_info_length;
+                }
             }
 
             uint crc = CRC32.calc_crc32(stream, start_offset, offset);
@@ -158,7 +168,7 @@ namespace IxvoTor
             int formeroffset = 0;
 
             // 残りはエレメントリストとCRCとなる (4バイトがcrcだけど、これが抜けてるのかも)
-            for (int i = 0; (i < (SectionLength - 13)) && ((offset + i) < 183) && ((offset + i + 5) <= stream.Length); i += 5)
+            for (int i = 0; (i < (SectionLength - 13 - ProgramInfoLength)) && ((offset + i) < 183) && ((offset + i + 5) <= stream.Length); i += 5)
             {
                 TS_PMT_StreamInfo st = new TS_PMT_StreamInfo();
                 st.StreamType = stream[offset + i + 0];
