@@ -403,9 +403,15 @@ namespace IxvoTor
                 }
                 else
                 {
-                    // Otherwise the whole pdata array is split into units, ignoring offset and
-                    // len, and each unit is written as its own sample with the same duration.
-                    List<byte[]> mem = Decoder_H264.Change(ref pdata, pdata.Length);
+                    // Otherwise the len bytes at offset are split into units, and each unit is
+                    // written as its own sample with the same duration.
+                    if (offset != 0)
+                    {
+                        byte[] sample = new byte[len];
+                        Array.Copy(pdata, offset, sample, 0, len);
+                        pdata = sample;
+                    }
+                    List<byte[]> mem = Decoder_H264.Change(ref pdata, len);
                     if (mem.Count > 0)
                     {
                         for (int i = 0; i < mem.Count; i++)
@@ -439,7 +445,13 @@ namespace IxvoTor
                 lock (this)
                 {
                     // The audio codec passed to the native library is always 1, whatever the
-                    // source format.
+                    // source format. The native call reads from the start of the array it is given.
+                    if (offset != 0)
+                    {
+                        byte[] sample = new byte[len];
+                        Array.Copy(pdata, offset, sample, 0, len);
+                        pdata = sample;
+                    }
                     ret = MP4_AddAWithDur(m_hMP4Handle, pdata, (uint)len, 1,samdur);
                     if (ret == false)
                     {
@@ -464,6 +476,12 @@ namespace IxvoTor
                 {
                     // Codec values 0 and 1 go to the audio track; every other value goes to the
                     // video track.
+                    if (offset != 0)
+                    {
+                        byte[] sample = new byte[len];
+                        Array.Copy(pdata, offset, sample, 0, len);
+                        pdata = sample;
+                    }
                     if (codec == 1 || codec == 0)
                         MP4_AddAWithDur(m_hMP4Handle, pdata, (uint)len, codec, samdur);
                     else
@@ -485,7 +503,11 @@ namespace IxvoTor
             {
                 if (bWaitComplete)
                 {
-                    MP4_Close(m_hMP4Handle, null);
+                    lock (this)
+                    {
+                        MP4_Close(m_hMP4Handle, null);
+                        m_hMP4Handle = 0;
+                    }
                 }
                 else
                 {
@@ -493,12 +515,13 @@ namespace IxvoTor
                     lock (this)
                     {
                         // The thread starts under the same lock as the writers, so it cannot start
-                        // while a write is in progress.
+                        // while a write is in progress, and the handle is cleared before the lock
+                        // is let go, so no later write reaches the handle being closed.
                         t = new Thread(ThreadForFileClose);
                         t.Start(m_hMP4Handle);
+                        m_hMP4Handle = 0;
                     }
                 }
-                m_hMP4Handle = 0;
                 m_bClose = true;
             }
         }

@@ -173,6 +173,48 @@ public class Mp4JobTests : IDisposable
         Assert.Equal(Streams(movie), Streams(record));
     }
 
+    // A movie's samples read into a buffer behind 100 other bytes and written from there, once
+    // with the video and audio writes and once with the write of either kind: the copies hold the
+    // movie's pictures and sound.
+    [Fact]
+    public void SamplesWrittenFromAnOffsetInTheirBufferKeepTheirBytes()
+    {
+        string movie = MakeMovie("clip.mp4", 1);
+        Func<string, string> pictures = path => string.Join("\n", Run("ffmpeg", "-v error -i \"" + path + "\" -map 0:v -f framemd5 -")
+            .Split('\n').Where(l => l.Contains(',')).Select(l => l.Split(',').Last().Trim()));
+        Func<string, string> sound = path => string.Join("\n", Run("ffprobe", "-v error -select_streams a -show_entries packet=data_hash -show_data_hash MD5 -of csv=p=0 \"" + path + "\"")
+            .Split('\n').Where(l => l.Contains("MD5:")).Select(l => l.Trim(',', '\r')));
+        foreach (bool eitherKind in new[] { false, true })
+        {
+            File_MP4 source = new File_MP4(), copy = new File_MP4();
+            VideoInfo_H264 v = new VideoInfo_H264();
+            AudioInfo_AAC a = new AudioInfo_AAC();
+            Assert.True(source.Open(movie, ref v, ref a));
+            string copied = Path.Combine(m_dir, eitherKind + ".mp4");
+            Assert.True(copy.Create(copied, 320, 240, 25, (uint)v.VideoTimescale, 16, 44100, 2));
+            copy.WriteVideoSample(v.SeqParam, 0, v.SeqParam.Length, true, -1, CodecKind.H264);
+            copy.WriteVideoSample(v.PicParam, 0, v.PicParam.Length, true, -1, CodecKind.H264);
+            byte[] buffer = new byte[1 << 20];
+            ulong time = 0, dur = 0, offset = 0;
+            bool sync = false;
+            int n;
+            while ((n = source.GetNextVideoSample2(buffer, 100, ref time, ref dur, ref offset, ref sync)) > 0)
+            {
+                if (eitherKind) copy.WriteSample(buffer, 100, n, (int)dur, (int)CodecKind.H264);
+                else copy.WriteVideoSample(buffer, 100, n, false, (int)dur, CodecKind.H264);
+            }
+            while ((n = source.GetNextAudioSample2(buffer, 100, ref time)) > 0)
+            {
+                if (eitherKind) copy.WriteSample(buffer, 100, n, -1, (int)CodecKind.AAC);
+                else copy.WriteAudioSample(buffer, 100, n, -1);
+            }
+            source.Close(true);
+            copy.Close(true);
+            Assert.Equal(pictures(movie), pictures(copied));
+            Assert.Equal(sound(movie), sound(copied));
+        }
+    }
+
     [Fact]
     public void AFileThatIsNoMp4GetsAnEmptyDescription()
     {
