@@ -90,7 +90,8 @@ namespace IxvoTor
             {
                 m_samplecount++;
                 byte[] aw = new byte[size * 2];
-                int sz = faacEncEncode(this.m_Handle, data, (uint)size, aw, (uint)aw.Length);
+                // size is in bytes and samples are 16-bit, so the encoder is given size / 2 samples.
+                int sz = faacEncEncode(this.m_Handle, data, (uint)size / 2, aw, (uint)aw.Length);
 
 
                 if (sz > 0)
@@ -212,9 +213,9 @@ namespace IxvoTor
         {
             try
             {
-                // Every captured block is also written to this file, which is replaced on each
-                // call.
-                m_aacfs = new System.IO.FileStream("c:\\a.aac", System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                // Every captured block is also written to this file in the temporary folder, which
+                // is replaced on each call.
+                m_aacfs = new System.IO.FileStream(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "a.aac"), System.IO.FileMode.Create, System.IO.FileAccess.Write);
                 WaveFormat wf = new WaveFormat((int)m_samplerate, 16, (int)m_channel);
                 m_WaveRecorder = new WaveInRecorder();
                 if(wavefilepath != null && wavefilepath.Length > 0)

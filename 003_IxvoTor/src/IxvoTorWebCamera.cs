@@ -35,6 +35,7 @@ namespace IxvoTor
 
         public delegate void LPFN_VCAPTURE_CALLBACK_PROC2(uint pObject, int mode, IntPtr pdata, int m_time);
         LPFN_VCAPTURE_CALLBACK_PROC m_callback = null;
+        LPFN_VCAPTURE_CALLBACK_PROC2 m_captureCallback = null;   // kept while the device may call it
 
         int oldformat = 0;
 
@@ -500,11 +501,12 @@ namespace IxvoTor
         {
             m_BitsPixelForCapture = 56;
 
-            m_handle = OpenVidoCaptureDevice((short)deviceindex, 0, 0, 0, new LPFN_VCAPTURE_CALLBACK_PROC2(this.CameraCaptureCallback), 0, 0, this.m_BitsPixelForCapture);
+            m_captureCallback = new LPFN_VCAPTURE_CALLBACK_PROC2(this.CameraCaptureCallback);
+            m_handle = OpenVidoCaptureDevice((short)deviceindex, 0, 0, 0, m_captureCallback, 0, 0, this.m_BitsPixelForCapture);
             if (m_handle == 0) {
 
                 m_BitsPixelForCapture = 8;
-                m_handle = OpenVidoCaptureDevice((short)deviceindex, 0, 0, 0, new LPFN_VCAPTURE_CALLBACK_PROC2(this.CameraCaptureCallback), 0, 0, this.m_BitsPixelForCapture);
+                m_handle = OpenVidoCaptureDevice((short)deviceindex, 0, 0, 0, m_captureCallback, 0, 0, this.m_BitsPixelForCapture);
 
                 if (m_handle == 0)
                     return false;
@@ -522,6 +524,7 @@ namespace IxvoTor
             try
             {
                 m_bAudioEnable = bAudioEnable;
+                m_callback = callback;
 
                 // Any leftover TgCap processes are asked to close, then killed after 1 second. If
                 // one is still alive 2 seconds after that, Open fails so that two encoders never
@@ -852,9 +855,11 @@ namespace IxvoTor
                 }
 
                 // If no conversion ran, the callback receives the original pData, length and size
-                // unchanged.
+                // unchanged. A converted frame's buffer is freed once the callback returns.
                 if (m_callback != null)
                     m_callback(ptr_jpegtransform, jpegtrans_len, jpegtrans_w, jpegtrans_h);
+                if (ptr_jpegtransform != pData)
+                    Marshal.FreeHGlobal(ptr_jpegtransform);
             }
             catch (Exception ex) {
                 int a = 0;

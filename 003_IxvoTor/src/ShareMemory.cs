@@ -8,7 +8,7 @@ namespace IxvoTor {
     /// </summary>
     public class ShareMemory {
         [DllImport("Kernel32.dll", EntryPoint = "CreateFileMapping")]
-        internal static extern IntPtr CreateFileMapping(uint hFile, IntPtr lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
+        internal static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
         
         [DllImport("Kernel32.dll", EntryPoint = "OpenFileMapping",CharSet=CharSet.Auto)]
         internal static extern IntPtr OpenFileMapping(int dwDesiredAccess, bool bInheritHandle, string lpName);
@@ -44,9 +44,10 @@ namespace IxvoTor {
         public void Create(string name,int size)
         {
            
-            // Passing 0xffffffff as the file handle backs the mapping with the paging file instead
-            // of a disk file; the high size word is 0, so size must fit in 32 bits.
-            this.m_handle = ShareMemory.CreateFileMapping(0xffffffff, IntPtr.Zero,ShareMemory.PAGE_READWRITE, 0, (uint)size, name);
+            // Passing the invalid handle value (-1) as the file handle backs the mapping with the
+            // paging file instead of a disk file; the high size word is 0, so size must fit in 32
+            // bits.
+            this.m_handle = ShareMemory.CreateFileMapping(new IntPtr(-1), IntPtr.Zero,ShareMemory.PAGE_READWRITE, 0, (uint)size, name);
             
             if (this.m_handle != IntPtr.Zero)
             {
@@ -93,7 +94,7 @@ namespace IxvoTor {
                 m_handle = IntPtr.Zero;
             }
         }
-        [DllImport("MSVCRT.DLL", EntryPoint = "memcpy")]
+        [DllImport("MSVCRT.DLL", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr memcpy(IntPtr dest, IntPtr src, int count);
         
         /// <summary>

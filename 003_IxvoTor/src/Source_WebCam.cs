@@ -22,6 +22,7 @@ namespace IxvoTor
 
         RtspThreadMonitor m_ThreadMonitorForTS;
         Queue m_tsqueue;
+        bool m_bCounted = false;   // this instance is in m_UseCount
         CheckTimeSpane m_TSStreamDequeTime = new CheckTimeSpane();
         UInt64 m_TSStreamSequenceNumber = 1;
         public UInt64 TSSequenceNumber { get { return m_TSStreamSequenceNumber; } }
@@ -45,17 +46,19 @@ namespace IxvoTor
         }
 
         /// <summary>
-        /// The count is checked outside the lock, while the dequeue happens inside it. Every call,
-        /// with or without data, restarts the idle timer used by ThreadForTS.
+        /// The count is checked outside the lock, while the dequeue happens inside it. The queue
+        /// is there only while ThreadForTS runs, so there is no data before it starts or after it
+        /// ends. Every call, with or without data, restarts the idle timer used by ThreadForTS.
         /// </summary>
         public byte[] DequeTSStream()
         {
             byte[] ret = null;
-            if (m_tsqueue.Count > 0)
+            Queue tsqueue = m_tsqueue;
+            if (tsqueue != null && tsqueue.Count > 0)
             {
-                lock (m_tsqueue.SyncRoot)
+                lock (tsqueue.SyncRoot)
                 {
-                    ret = (byte[])m_tsqueue.Dequeue();
+                    ret = (byte[])tsqueue.Dequeue();
                     m_TSStreamSequenceNumber++;
                 }
             }
@@ -69,26 +72,32 @@ namespace IxvoTor
         /// </summary>
         public bool OpenForMPEG2TS()
         {
-            if (m_camera == null)
-            {
-                m_camera = new WebCam();
-                m_bAudioEnable = false;
-                // Audio is forced off before opening, so only a video stream is requested.
-                if (m_camera.Open(0, null, m_bAudioEnable) == false)
-                {
-                    m_camera = null;
-                    return false;
-                }
-            }
-
-            m_ThreadMonitorForTS = new RtspThreadMonitor();
-            m_ThreadMonitorForTS.Create(new Thread(ThreadForTS));
+            // The camera is opened and counted under the lock Close takes, so no Close can
+            // drop it in between.
             lock (m_ActiveWebCam.SyncRoot)
             {
-                m_UseCount++;
-                m_ActiveWebCam.Add(this.ObjectID, this);
+                if (m_camera == null)
+                {
+                    m_camera = new WebCam();
+                    m_bAudioEnable = false;
+                    // Audio is forced off before opening, so only a video stream is requested.
+                    if (m_camera.Open(0, null, m_bAudioEnable) == false)
+                    {
+                        m_camera = null;
+                        return false;
+                    }
+                }
+
+                m_ThreadMonitorForTS = new RtspThreadMonitor();
+                m_ThreadMonitorForTS.Create(new Thread(ThreadForTS));
+                lock (m_ActiveWebCam.SyncRoot)
+                {
+                    m_UseCount++;
+                    m_bCounted = true;
+                    m_ActiveWebCam.Add(this.ObjectID, this);
+                }
+                return true;
             }
-            return true;
         }
         /// <summary>
         /// Producer thread for MPEG-2 TS chunks. The queue keeps at most two chunks so consumers
@@ -157,71 +166,77 @@ namespace IxvoTor
             byte[] video1 = null;
             byte[] audio1 = null;
 
-            if (m_camera == null)
-            {
-                m_camera = new WebCam();
-                m_bAudioEnable = false;
-                if (m_camera.Open(0, null, m_bAudioEnable) == false)
-                {
-                    m_camera = null;
-                    return false;
-                }
-
-                DateTime curTime = DateTime.Now;
-                while (true)
-                {
-                    video1 = m_camera.GetNextVideoSample(ref m_NextVideoIndex);
-                    audio1 = m_camera.GetNextAudioSample(ref m_NextAudioIndex);
-                    if (video1 == null || audio1 == null)
-                    {
-                        TimeSpan ETime = DateTime.Now - curTime;
-                        if (ETime.TotalSeconds < 0 || ETime.TotalSeconds >= 10)
-                        {
-                            m_camera.Close();
-                            m_camera = null;
-                            return false;
-                        }
-                    }
-                    // This is a busy loop with no sleep. Because audio is forced off above, only
-                    // the video sample gates the exit.
-                    if (m_bVideoEnable && video1 == null)
-                        continue;
-                    if (m_bAudioEnable && audio1 == null)
-                        continue;
-                    break;
-                }
-                TimeSpan wait = DateTime.Now - curTime;
-
-
-                // Resets the read indexes so playback starts from the beginning and not after the
-                // probe samples.
-                m_NextVideoIndex = 0;
-                m_NextAudioIndex = 0;
-            }
-            if (m_camera.m_videinfo != null)
-            {
-                m_VideoTrack = new StreamTrack((uint)m_camera.m_videinfo.VideoTrackID, CodecKind.H264);
-                m_VideoTrack.ConfigCodecInfo(m_camera.m_videinfo, null);
-            }
-            if (m_camera.m_audioinfo != null)
-            {
-                m_AudioTrack = new StreamTrack((uint)m_camera.m_audioinfo.AudioTrackID, CodecKind.AAC);
-                m_AudioTrack.ConfigCodecInfo(null, m_camera.m_audioinfo);
-            }
-
-            UpdateSDPContent();
-            
-            m_playtime.Start();
+            // The camera is opened and counted under the lock Close takes, so no Close can
+            // drop it in between.
             lock (m_ActiveWebCam.SyncRoot)
             {
-                m_UseCount++;
+                if (m_camera == null)
+                {
+                    m_camera = new WebCam();
+                    m_bAudioEnable = false;
+                    if (m_camera.Open(0, null, m_bAudioEnable) == false)
+                    {
+                        m_camera = null;
+                        return false;
+                    }
+
+                    DateTime curTime = DateTime.Now;
+                    while (true)
+                    {
+                        video1 = m_camera.GetNextVideoSample(ref m_NextVideoIndex);
+                        audio1 = m_camera.GetNextAudioSample(ref m_NextAudioIndex);
+                        if (video1 == null || audio1 == null)
+                        {
+                            TimeSpan ETime = DateTime.Now - curTime;
+                            if (ETime.TotalSeconds < 0 || ETime.TotalSeconds >= 10)
+                            {
+                                m_camera.Close();
+                                m_camera = null;
+                                return false;
+                            }
+                        }
+                        // This is a busy loop with no sleep. Because audio is forced off above, only
+                        // the video sample gates the exit.
+                        if (m_bVideoEnable && video1 == null)
+                            continue;
+                        if (m_bAudioEnable && audio1 == null)
+                            continue;
+                        break;
+                    }
+                    TimeSpan wait = DateTime.Now - curTime;
+
+
+                    // Resets the read indexes so playback starts from the beginning and not after the
+                    // probe samples.
+                    m_NextVideoIndex = 0;
+                    m_NextAudioIndex = 0;
+                }
+                if (m_camera.m_videinfo != null)
+                {
+                    m_VideoTrack = new StreamTrack((uint)m_camera.m_videinfo.VideoTrackID, CodecKind.H264);
+                    m_VideoTrack.ConfigCodecInfo(m_camera.m_videinfo, null);
+                }
+                if (m_camera.m_audioinfo != null)
+                {
+                    m_AudioTrack = new StreamTrack((uint)m_camera.m_audioinfo.AudioTrackID, CodecKind.AAC);
+                    m_AudioTrack.ConfigCodecInfo(null, m_camera.m_audioinfo);
+                }
+
+                UpdateSDPContent();
+            
+                m_playtime.Start();
+                lock (m_ActiveWebCam.SyncRoot)
+                {
+                    m_UseCount++;
+                    m_bCounted = true;
+                }
+                return true;
             }
-            return true;
         }
 
         /// <summary>
-        /// Decrements the shared use count on every call. The camera closes when the count reaches
-        /// zero or below.
+        /// Takes an opened instance out of the shared use count, once however often it is called.
+        /// The camera closes when the count reaches zero or below.
         /// </summary>
         public override void Close()
         {
@@ -240,14 +255,18 @@ namespace IxvoTor
             }
             lock (m_ActiveWebCam.SyncRoot)
             {
-                m_UseCount--;
-            }
-            if (m_UseCount <= 0)
-            {
-                if (m_camera != null)
+                if (m_bCounted)
                 {
-                    m_camera.Close();
-                    m_camera = null;
+                    m_bCounted = false;
+                    m_UseCount--;
+                }
+                if (m_UseCount <= 0)
+                {
+                    if (m_camera != null)
+                    {
+                        m_camera.Close();
+                        m_camera = null;
+                    }
                 }
             }
 

@@ -70,8 +70,7 @@ namespace IxvoTor
                 m_VideoTimeLine.BeginSaveToFile(m_filepath, m_mp4ForRecord);
 
                 // The audio timeline exists only when the session description has an audio part;
-                // packets not coded as H264 or MP4V reach it, so an audio packet without it throws
-                // and ends the worker.
+                // packets not coded as H264 or MP4V reach it, and without it they are dropped.
                 if (sdp.m_audio != null)
                 {
                     m_AudioTimeLine = new RtpTimeLine();
@@ -133,7 +132,7 @@ namespace IxvoTor
                                 // file.
                                 m_VideoTimeLine.RemoveUnitByIndex(0);
                             } 
-                            else
+                            else if (null != m_AudioTimeLine)
                             {
                                 //2.rtpPacket로 합성, REMOVE 처리
                                 m_AudioTimeLine.AddNalUnitFromPacket(packet);
@@ -142,12 +141,15 @@ namespace IxvoTor
                         }
 
                         //SLEEP 처리하지 않으면 CPU 사용량 폭주.
-                        SolsaFen.UtilWINAPI.timeBeginPeriod(5);
-                        // The timer resolution is raised around the short sleep so that 5 ms is
-                        // actually close to 5 ms, keeping the drain rate at about 200 packets a
-                        // second.
-                        System.Threading.Thread.Sleep(5);
-                        SolsaFen.UtilWINAPI.timeEndPeriod(5);
+                        // The short sleep comes only once the queue is drained, so the drain rate
+                        // is not held to about 200 packets a second. The timer resolution is
+                        // raised around it so that 5 ms is actually close to 5 ms.
+                        if (m_dataQueue.Count == 0)
+                        {
+                            SolsaFen.UtilWINAPI.timeBeginPeriod(5);
+                            System.Threading.Thread.Sleep(5);
+                            SolsaFen.UtilWINAPI.timeEndPeriod(5);
+                        }
                     }
                     else
                     {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using IxvoTor;
@@ -101,5 +102,51 @@ public class CameraJobTests
         {
             server.Close();
         }
+    }
+
+    // The camera's sound: the captured system sound (silence from the stand-in, saved as a WAV
+    // file as well) is encoded sample for sample, so its AAC frames of 1024 stereo samples cover
+    // no more than the WAV holds.
+    [Fact]
+    public void TheCapturedSoundIsEncodedSampleForSample()
+    {
+        Encoder_AAC aac = new Encoder_AAC();
+        Assert.True(aac.Open(44100, 2, 128000));
+        string wav = Path.Combine(Host.TempDir(), "sound.wav");
+        Assert.True(aac.SystemSoundRecord(wav));
+        int frames = 0;
+        Stopwatch sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < 1500)
+        {
+            if (aac.DequeEnData() != null) frames++;
+            else Thread.Sleep(5);
+        }
+        aac.Close();
+        long pcm = new FileInfo(wav).Length - 44;
+        Assert.InRange(frames * 4096L, pcm / 2, pcm);
+    }
+
+    [Fact]
+    public void ACapturedFrameReachesTheCallbackGivenToOpen() { Host.Run("CameraJobTests.CallbackJob"); }
+
+    // A 176x144 RGB picture as the capture device hands it on, converted to I420 for the callback.
+    public static void CallbackJob()
+    {
+        WaitForNoCaptureProgram();
+        WebCam camera = new WebCam();
+        int frames = 0;
+        Assert.True(camera.Open(0, (data, len, width, height) => { if (width == 176 && height == 144 && len == 176 * 144 * 3 / 2) frames++; }, false));
+        IntPtr picture = Marshal.AllocHGlobal(176 * 144 * 3);
+        try
+        {
+            Marshal.Copy(new byte[176 * 144 * 3], 0, picture, 176 * 144 * 3);
+            camera.CameraCaptureCallback(0, 176 | (144 << 12) | (24 << 24), picture, 176 * 144 * 3);
+        }
+        finally
+        {
+            camera.Close();
+            Marshal.FreeHGlobal(picture);
+        }
+        Assert.Equal(1, frames);
     }
 }
