@@ -19,8 +19,8 @@ namespace IxvoTor
                     String[] tss = npts.Split('-');
                     if (tss.Length == 2)
                     {
-                        StartTime = Convert.ToDouble(tss[0]);
-                        EndTime = Convert.ToDouble(tss[1]);
+                        StartTime = Convert.ToDouble(tss[0], System.Globalization.CultureInfo.InvariantCulture);
+                        EndTime = Convert.ToDouble(tss[1], System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
             }
@@ -40,7 +40,7 @@ namespace IxvoTor
                 return "npt=now-";
             }
             else
-                return String.Format("npt={0}-{1}", StartTime, EndTime);
+                return String.Format(System.Globalization.CultureInfo.InvariantCulture, "npt={0}-{1}", StartTime, EndTime);
         }
     }
 }

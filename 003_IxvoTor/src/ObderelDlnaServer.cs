@@ -481,8 +481,9 @@ namespace IxvoTor
                 data = null;
 
 
-                // Only NOTIFY messages are handled; M-SEARCH responses and queries are ignored.
-                if (parser.Method.ToLower() == "notify")
+                // NOTIFY messages and the answers to this server's M-SEARCH are handled; queries are
+                // ignored.
+                if (parser.Method.ToLower() == "notify" || parser.Method.StartsWith("HTTP/"))
                 {
                     // A LOCATION is accepted only when its host is the sender's literal IP, so a
                     // device can't direct the description download to another host.
@@ -536,7 +537,8 @@ namespace IxvoTor
         {
             try
             {
-                UdpClient socket = new UdpClient();
+                // Sent from the listening socket: the devices answer to the search's source port.
+                UdpClient socket = m_UPDSocketForUpnp;
                 socket.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, SsdpInterface.GetAddressBytes());
 
                 StringBuilder response = new StringBuilder();
@@ -555,8 +557,6 @@ namespace IxvoTor
                 // The pause spaces out repeated searches, and it blocks the calling thread each
                 // time.
                 Thread.Sleep(500);
-
-                socket.Close();
 
                 data = null;
 
@@ -600,6 +600,7 @@ namespace IxvoTor
                         response.AppendFormat("CACHE-CONTROL: max-age=1800\r\n");
                         response.AppendFormat("NT: upnp:rootdevice\r\n");
                         response.AppendFormat("NTS: ssdp:alive\r\n");
+                        response.Append("\r\n");
 
                         byte[] data = Encoding.ASCII.GetBytes(response.ToString());
 
@@ -615,6 +616,7 @@ namespace IxvoTor
                         response.AppendFormat("CACHE-CONTROL: max-age=1800\r\n");
                         response.AppendFormat("NT: urn:schemas-upnp-org:device:MediaServer:1\r\n", m_ID);
                         response.AppendFormat("NTS: ssdp:alive\r\n");
+                        response.Append("\r\n");
 
                         data = Encoding.ASCII.GetBytes(response.ToString());
 
@@ -631,6 +633,7 @@ namespace IxvoTor
                         response.AppendFormat("CACHE-CONTROL: max-age=1800\r\n");
                         response.AppendFormat("NT: urn:schemas-upnp-org:service:ContentDirectory:1\r\n", m_ID);
                         response.AppendFormat("NTS: ssdp:alive\r\n");
+                        response.Append("\r\n");
 
                         data = Encoding.ASCII.GetBytes(response.ToString());
 
@@ -646,6 +649,7 @@ namespace IxvoTor
                         response.AppendFormat("CACHE-CONTROL: max-age=1800\r\n");
                         response.AppendFormat("NT: urn:schemas-upnp-org:service:ConnectionManager:1\r\n", m_ID);
                         response.AppendFormat("NTS: ssdp:alive\r\n");
+                        response.Append("\r\n");
 
                         data = Encoding.ASCII.GetBytes(response.ToString());
 

@@ -10,8 +10,8 @@ using SolsaFen;
 namespace IxvoTor
 {
     /// <summary>
-    /// One client session; the static table maps SessionID (creation ticks) to session for lookup
-    /// by the server.
+    /// One client session; the static table maps SessionID (counted up from ticks) to session for
+    /// lookup by the server.
     /// </summary>
     public class RtspSession : StreamObject //하나의 세션을 표현
     {
@@ -38,7 +38,7 @@ namespace IxvoTor
         private int m_PacketMaxSize = 1472;
 
         private bool m_bSessionExit = false;
-        private long m_SessionID = System.DateTime.Now.Ticks;
+        private long m_SessionID = Interlocked.Increment(ref stc_LastSessionID);
         private System.Guid m_SessionGuid = Guid.NewGuid();
 
         private deletage_Stream_Callback m_RTP_Callback = null;
@@ -54,6 +54,10 @@ namespace IxvoTor
         private static int stc_RTP_End_Port = 8000;
 
         public static System.Collections.Hashtable m_sessionTable = new System.Collections.Hashtable();
+        /// <summary>
+        /// Session ids count up from the time (in ticks) the class is first used, so no two are alike.
+        /// </summary>
+        private static long stc_LastSessionID = System.DateTime.Now.Ticks;
 
 
         public bool IsWebCamSession
@@ -98,7 +102,6 @@ namespace IxvoTor
         {
             lock (m_sessionTable.SyncRoot)
             {
-                // Hashtable.Add throws if two sessions share the same tick-based SessionID.
                 m_sessionTable.Add(session.SessionID, session);
             }
         }
@@ -266,9 +269,9 @@ namespace IxvoTor
                             {
                                 m_queueForMediaUnit.Enqueue(param1);
                             }
-                            // Wakes the send thread; would throw if a unit arrives after Pause has
-                            // cleared the monitor.
-                            m_sendthreadmonitor.SetEvent();
+                            // Wakes the send thread; a unit that arrives after Pause or Close has
+                            // cleared the monitor wakes none.
+                            m_sendthreadmonitor?.SetEvent();
                         }
                     }
                     break;

@@ -172,7 +172,13 @@ namespace IxvoTor
                  {
                      if (movierootpath != null)
                          rss.m_ContentSubPath = source.Replace(movierootpath, "");
-                     rss.Open(source);
+                     // A source that fails to open is not kept.
+                     if (!rss.Open(source))
+                     {
+                         stc_hashtable.Remove(source);
+                         rss.Close();
+                         rss = null;
+                     }
                  }
              }
 
@@ -234,11 +240,11 @@ namespace IxvoTor
         {
 
             // Rebuilds the whole session description from the current video and audio info; the
-            // video part needs SeqParam to be set.
+            // video part has no resolution or parameter sets while SeqParam is not set.
             m_SDP_content = "";
             m_SDP_content += string.Format("v=0\r\no=StreamingServer 3465274485 1256118833000 IN IP4 192.168.0.165\r\ns={0}\r\nc=IN IP4 0.0.0.0\r\nt=0 0\r\na=range:npt=now-{1}\r\n",
      m_ContentSubPath,
-    (Duration > 0 ? ""+Duration : ""+0));
+    (Duration > 0 ? Duration.ToString(System.Globalization.CultureInfo.InvariantCulture) : ""+0));
 
 
 
@@ -254,14 +260,17 @@ namespace IxvoTor
                 videoframe_W = 0; videoframe_H = 0;
                 // Puts the 00 00 00 01 start code before the SPS, which the resolution parser
                 // expects.
-                byte[] buffer_SeqParam = new byte[m_videinfo.SeqParam.Length + 4];
-                buffer_SeqParam[0] = 0;
-                buffer_SeqParam[1] = 0;
-                buffer_SeqParam[2] = 0;
-                buffer_SeqParam[3] = 1;
-                Buffer.BlockCopy(m_videinfo.SeqParam, 0, buffer_SeqParam, 4, m_videinfo.SeqParam.Length);
+                if (m_videinfo.SeqParam != null)
+                {
+                    byte[] buffer_SeqParam = new byte[m_videinfo.SeqParam.Length + 4];
+                    buffer_SeqParam[0] = 0;
+                    buffer_SeqParam[1] = 0;
+                    buffer_SeqParam[2] = 0;
+                    buffer_SeqParam[3] = 1;
+                    Buffer.BlockCopy(m_videinfo.SeqParam, 0, buffer_SeqParam, 4, m_videinfo.SeqParam.Length);
 
-                File_MP4.MP4_GetResolutionFromH264SeqParameter(buffer_SeqParam, buffer_SeqParam.Length, ref videoframe_W, ref videoframe_H);
+                    File_MP4.MP4_GetResolutionFromH264SeqParameter(buffer_SeqParam, buffer_SeqParam.Length, ref videoframe_W, ref videoframe_H);
+                }
 
                 // cliprect gets height then width, while framesize gets width-height.
                 m_SDP_content += string.Format(
@@ -287,7 +296,7 @@ namespace IxvoTor
         m_audioinfo.Timescale,
         m_audioinfo.ProfileLevelID,
         head_aac_config,
-        m_audioinfo.AudioTrackID
+        m_ServiceTrackIDOnAudio
         );
             }
 
@@ -656,8 +665,7 @@ namespace IxvoTor
             // file is ignored.
             try
             {
-                // Always returns true, even when opening or reading fails, so callers cannot
-                // detect a bad pack file here.
+                // Fails when opening or reading fails, or the file holds no description.
                 if (m_FileStream == null) m_FileStream = new System.IO.FileStream(fileapth, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 byte[] b4 = new byte[4];
                 if (m_FileStream == null) return false;
@@ -681,7 +689,7 @@ namespace IxvoTor
             }
 
 
-            return true;
+            return m_SDP_content.Length > 0;
         }
 
         /// <summary>
@@ -848,6 +856,7 @@ namespace IxvoTor
             catch (Exception ex)
             {
                 WriteLog(ex);
+                return false;
             }
 
 
@@ -923,6 +932,8 @@ namespace IxvoTor
             RtspSource_Camera()
         {
             Kind = RtspSourceKind.camera;
+            // The camera is opened without sound: its description has no audio part.
+            m_bAudioEnable = false;
         }
 
         protected override bool Open(string srcinfo)
@@ -940,7 +951,10 @@ namespace IxvoTor
                 { 
                     camera = new WebCam();
                     if (!camera.Open(vFromUser, null, false))
+                    {
+                        camera = null;
                         return false;
+                    }
 
                     //更新SDP
                     UpdateSDPContent();

@@ -133,7 +133,7 @@ namespace IxvoTor
         /// </summary>
         public void SetDescription(double duration)
         {
-            m_discription.SetAttributes("range", string.Format("npt=0-{0}", duration));
+            m_discription.SetAttributes("range", string.Format(System.Globalization.CultureInfo.InvariantCulture, "npt=0-{0}", duration));
         }
         public class PartMedia
         {

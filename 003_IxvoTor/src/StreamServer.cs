@@ -58,6 +58,25 @@ namespace IxvoTor
         {
             m_option.Domain = domain;
         }
+
+        /// <summary>
+        /// Whether a file a request names lies in the movie folder. An empty movie folder maps the
+        /// request paths from the disk's root, so it keeps every path.
+        /// </summary>
+        bool IsUnderMoviePath(String path)
+        {
+            if (m_option.MoviePath.Length == 0) return true;
+            try
+            {
+                String full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
+                String root = Path.GetFullPath(m_option.MoviePath.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar);
+                return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
         public bool Start(String MovieRootPath, String Domain, int RtspPort, deletage_Stream_Callback callback, bool bLogAutoCreate) 
         {
             try
@@ -120,6 +139,7 @@ namespace IxvoTor
             public RtpPortPair m_RelayPortForServer = new RtpPortPair();
             public RtpPortPair m_ClientPort = new RtpPortPair();
             public RtpPortPair m_ServerPort = new RtpPortPair();
+            public Thread m_thread = null;
         }
 
         private RelayInfo m_relay = new RelayInfo();
@@ -277,7 +297,8 @@ namespace IxvoTor
                 udpForward_RelayToClientRTCP.Open(m_relay.m_ClientIP, m_relay.m_ClientPort.RTCP_Port, null, m_relay.m_RelayPortForClient.RTCP_Port, null);
 
                 bool bdata;
-                while (true)
+                // Runs until the server closes; the relay ports stay bound by this one thread.
+                while (m_monitor_listen != null)
                 {
                     byte[] dump = null;
 
@@ -322,7 +343,9 @@ namespace IxvoTor
                         Thread.Sleep(30);
                     }
                 }
-
+                udpListen_ServerToRelay.Close();
+                udpListen_ServerToRelayRTCP.Close();
+                udpForward_RelayToClientRTCP.Close();
             }
             catch (Exception)
             {
@@ -453,6 +476,7 @@ namespace IxvoTor
                 String sessid = requestParser.GetHeadProperty(RtspHeaderProperty.Session);
                 RtspSession session = RtspSession.GetSession(Convert.ToInt64(sessid));
 
+                responseParser.SetFirstLine("RTSP/1.0", "200 OK");
                 if (session != null)
                 {
                     if (sessid != client.m_session)
@@ -464,7 +488,6 @@ namespace IxvoTor
                         RtspSession.RemoveSession(session);
                     }
                 }
-                responseParser.SetFirstLine("RTSP/1.0", "200 OK");
 
                 string strCSeq = requestParser.GetHeadProperty(RtspHeaderProperty.CSeq);
                 responseParser.SetHeadProperty(RtspHeaderProperty.CSeq, strCSeq);
@@ -568,7 +591,7 @@ namespace IxvoTor
                 {
                     sdp = announced.m_sdp.ToString();
                 }
-                else
+                else if (IsUnderMoviePath(fullpathfilename))
                 {
 
                     source = new StreamSource();
@@ -640,8 +663,12 @@ namespace IxvoTor
                     responseParser.GetHeadProperty("Cache-Control"),
                     responseParser.GetHeadProperty("Date"),
                     responseParser.GetHeadProperty("Expires"));
-                Thread t = new Thread(ThreadForRelay);
-                t.Start();
+                if (m_relay.m_thread == null || !m_relay.m_thread.IsAlive)
+                {
+                    m_relay.m_thread = new Thread(ThreadForRelay);
+                    m_relay.m_thread.IsBackground = true;
+                    m_relay.m_thread.Start();
+                }
 
                 WriteLog(strdump);
                 client.m_net.Write(strdump);
@@ -747,7 +774,7 @@ namespace IxvoTor
                         {
                             source.Open("", StreamKind.WEBCAMERA, false, 0, null, false, true);
                         }
-                        else
+                        else if (IsUnderMoviePath(folder))
                         {
                             // QT타입의 Live Streaming을 지원한다 : H.264 + AAC 
                             bool bPossibleQTLiveStreaming = File_MP4.PossibelPlayOnSmartPhone(folder, UseSMI);
@@ -798,6 +825,8 @@ namespace IxvoTor
                     responseParser.SetHeadProperty(RtspHeaderProperty.Session, sessid);
                 }
             }
+            else
+                responseParser.SetFirstLine("RTSP/1.0", "454 Session Not Found");
 
 
 
@@ -872,7 +901,7 @@ namespace IxvoTor
                         bool bsmartphonePlay = File_MP4.PossibelPlayOnSmartPhone(session.SourceFilePath, UseSMI);
                         source.Open(session.SourceFilePath, session.IsWebCamSession ? StreamKind.WEBCAMERA : bsmartphonePlay ? StreamKind.MP4FILE : StreamKind.VIDEOFILE, false, (int)requestSeek, null, false, true);
 
-                        responseParser.SetHeadProperty(RtspHeaderProperty.Range, String.Format("npt={0}-{1}", requestSeek / 1000.0, session.Duration == 0 ? "" : session.Duration.ToString()));
+                        responseParser.SetHeadProperty(RtspHeaderProperty.Range, String.Format(System.Globalization.CultureInfo.InvariantCulture, "npt={0}-{1}", requestSeek / 1000.0, session.Duration == 0 ? "" : session.Duration.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                         String RTP_Info = "";
                         if (session.IsVideoSetup)
                         {
@@ -908,8 +937,16 @@ namespace IxvoTor
                     client.m_net.Write(strMessage);
                     WriteLog(strMessage);
 
-                    Thread.Sleep(1000);
-                    session.Play();
+                    if (sessid == client.m_session)
+                    {
+                        Thread.Sleep(1000);
+                        session.Play();
+                    }
+                }
+                else
+                {
+                    responseParser.SetFirstLine("RTSP/1.0", "454 Session Not Found");
+                    client.m_net.Write(responseParser.ToString());
                 }
             }
         }
@@ -1004,7 +1041,7 @@ namespace IxvoTor
 
                     //■ CASE#1. smart phone
                     // SMI(QT) 컨버팅할 필요 없이 그대로 스트리밍이 가능한 경우
-                    bool bsmartphonePlay = File_MP4.PossibelPlayOnSmartPhone(path, UseSMI);
+                    bool bsmartphonePlay = IsUnderMoviePath(path) && File_MP4.PossibelPlayOnSmartPhone(path, UseSMI);
                     if (bsmartphonePlay)
                     {
                         if (File.Exists(path))
@@ -1045,7 +1082,7 @@ namespace IxvoTor
                                     {
                                         if (second >= 10)
                                         {
-                                            sbData.Append(String.Format("#EXTINF:{0},\r\n", second ));
+                                            sbData.Append(String.Format(System.Globalization.CultureInfo.InvariantCulture, "#EXTINF:{0},\r\n", second ));
                                             if (bSmartphone)
                                                 sbData.Append(String.Format("/{0}.ts?rtc=0&id={1}&eid={2}&path={3}\r\n", HttpUtility.UrlPathEncode(strReqName), start, sampleID - 1, HttpUtility.UrlPathEncode(path)));
                                             else
@@ -1066,7 +1103,7 @@ namespace IxvoTor
                                 }
                                 if (appendstamp > 0)
                                 {
-                                    sbData.Append(String.Format("#EXTINF:{0},\r\n", (double)appendstamp / video.VideoTimescale));
+                                    sbData.Append(String.Format(System.Globalization.CultureInfo.InvariantCulture, "#EXTINF:{0},\r\n", (double)appendstamp / video.VideoTimescale));
                                     if (bSmartphone)
                                         sbData.Append(String.Format("/{0}.ts?rtc=0&id={1}&eid={2}&path={3}\r\n", HttpUtility.UrlPathEncode(strReqName), start, sampleID - 1, HttpUtility.UrlPathEncode(path)));
                                     else
@@ -1107,7 +1144,7 @@ namespace IxvoTor
                     //    아이폰의 경우 해당 자원 파일명에 "file.ts"를 담지 않으면 재생하지 않음
                     else
                     {
-                        if (File.Exists(path))
+                        if (File.Exists(path) && IsUnderMoviePath(path))
                         {
                             StringBuilder sbData = new StringBuilder();
 
@@ -1204,7 +1241,7 @@ namespace IxvoTor
                                     long ltotaltime = (long)converter.SourceDuration * 1000;
                                     while (littstime < ltotaltime)
                                     {
-                                        sbData.Append(String.Format("#EXTINF:{0},\r\n", (float)(ltotaltime - littstime >= iIphoneBufferTimeOnSec * 1000 ? iIphoneBufferTimeOnSec * 1000 : ltotaltime - littstime) / 1000));
+                                        sbData.Append(String.Format(System.Globalization.CultureInfo.InvariantCulture, "#EXTINF:{0},\r\n", (float)(ltotaltime - littstime >= iIphoneBufferTimeOnSec * 1000 ? iIphoneBufferTimeOnSec * 1000 : ltotaltime - littstime) / 1000));
                                         sbData.Append(String.Format("/file.ts?rtc=1&id={0}&time={1}\r\n", HttpUtility.UrlPathEncode(converter.ObjectID.ToString()), littstime.ToString()));
                                         converter.EnqueSeekTimeForIphone(littstime);
 
@@ -1405,7 +1442,8 @@ namespace IxvoTor
                                 endid = Convert.ToInt32((String)requestParser.m_HttpQueryString["eid"]);
                             }
 
-                            TransferTSFile(client, path, startid, endid, null);
+                            if (IsUnderMoviePath(path))
+                                TransferTSFile(client, path, startid, endid, null);
                         }
                     }
 
@@ -1502,6 +1540,7 @@ namespace IxvoTor
                 {
                     m_monitor_check.Sleep(3000);
 
+                    lock (RtspSession.m_sessionTable.SyncRoot)
                     {
                         foreach (object o in RtspSession.m_sessionTable.Values)
                         {
@@ -1514,6 +1553,7 @@ namespace IxvoTor
                             }
                         }
                     }
+                    lock (m_TsStreamHash.SyncRoot)
                     {
                         foreach (object o in m_TsStreamHash.Values)
                         {
@@ -1531,6 +1571,7 @@ namespace IxvoTor
                         }
                     }
                 }
+                lock (RtspSession.m_sessionTable.SyncRoot)
                 foreach (object o in RtspSession.m_sessionTable.Values)
                 {
                     RtspSession session = (RtspSession)o;

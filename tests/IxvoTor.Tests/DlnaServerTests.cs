@@ -34,7 +34,7 @@ public class DlnaServerTests
                     && msg.Contains("USN: uuid:" + server.UUID + "::upnp:rootdevice\r\n"))
                     notify = msg;
             }
-            Assert.Contains("NTS: ssdp:alive\r\n", notify);
+            Assert.EndsWith("NTS: ssdp:alive\r\n\r\n", notify);
             string location = Regex.Match(notify, "LOCATION: (\\S+)\r\n").Groups[1].Value;
             Assert.StartsWith("http://127.0.0.1:", location);
 

@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using IxvoTor;
 using Xunit;
 
@@ -76,6 +78,45 @@ public class StreamServerTests : IDisposable
             Assert.StartsWith("RTSP/1.0 200 OK", teardown);
             Assert.Equal("4", Header(teardown, "CSeq"));
             Assert.Null(RtspSession.GetSession(Convert.ToInt64(session)));
+        }
+    }
+
+    [Fact]
+    public void AnswersPlayAndPauseOfAnUnknownSessionAndKeepsAnotherConnectionsSession()
+    {
+        string url = "rtsp://127.0.0.1:" + m_port + "/none.mp4";
+        using (TcpClient owner = Loopback.Connect(m_port))
+        using (TcpClient other = Loopback.Connect(m_port))
+        {
+            int clientport = Loopback.FreePort();
+            string session = Header(Request(owner.GetStream(), "SETUP " + url + "/trackid=1 RTSP/1.0\r\nCSeq: 1\r\nTransport: RTP/AVP;unicast;client_port=" +
+                clientport + "-" + (clientport + 1) + "\r\n\r\n"), "Session");
+            NetworkStream s = other.GetStream();
+            Assert.StartsWith("RTSP/1.0 454", Request(s, "PLAY " + url + " RTSP/1.0\r\nCSeq: 2\r\nSession: 1\r\n\r\n"));
+            Assert.StartsWith("RTSP/1.0 454", Request(s, "PAUSE " + url + " RTSP/1.0\r\nCSeq: 3\r\nSession: 1\r\n\r\n"));
+            Assert.StartsWith("RTSP/1.0 400", Request(s, "TEARDOWN " + url + " RTSP/1.0\r\nCSeq: 4\r\nSession: " + session + "\r\n\r\n"));
+            Assert.NotNull(RtspSession.GetSession(Convert.ToInt64(session)));
+            Request(owner.GetStream(), "TEARDOWN " + url + " RTSP/1.0\r\nCSeq: 5\r\nSession: " + session + "\r\n\r\n");
+        }
+    }
+
+    [Fact]
+    public void RangesHaveADecimalPointInEveryCulture()
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            NptTimeRange range = new NptTimeRange("npt=1.5-12.25");
+            Assert.Equal(1.5, range.StartTime);
+            Assert.Equal("npt=1.5-12.25", range.ToString());
+            SDP sdp = new SDP();
+            sdp.SetDescription(12.5);
+            Assert.Contains("a=range:npt=0-12.5", sdp.m_discription.ToString());
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
         }
     }
 }

@@ -100,6 +100,8 @@ public class WebServerTests : IDisposable
         Assert.StartsWith("HTTP/1.1 401 Unauthorized", Get("/filelist.html?path=" + Path.Combine(m_outside, "secret.jpg"), Android, out body));
         Assert.StartsWith("HTTP/1.1 401 Unauthorized", Get("/filelist.html?path=" + m_outside, Android, out body));
         Assert.StartsWith("HTTP/1.1 401 Unauthorized", Get("/../../../../../../etc/hostname", Android, out body));
+        // A file outside the roots is not published: it is refused like a file that is not there.
+        Assert.Equal("", Get("/publishing.html?path=" + Path.Combine(m_outside, "secret.jpg"), Android, out body));
         // A root's sibling whose name begins with the root's name is outside it too.
         Directory.CreateDirectory(m_root + "x");
         File.WriteAllText(Path.Combine(m_root + "x", "a.jpg"), "x");

@@ -66,6 +66,24 @@ public class CameraJobTests
     }
 
     [Fact]
+    public void CameraSourceOpensWithADescription() { Host.Run("CameraJobTests.SourceJob"); }
+
+    public static void SourceJob()
+    {
+        WaitForNoCaptureProgram();
+        RtspSource source = RtspSource.GetStreamSource("camera", null, true);
+        Assert.NotNull(source);
+        try
+        {
+            Assert.Contains("m=video 0 RTP/AVP 96\r\n", source.SDP_Content);
+        }
+        finally
+        {
+            source.Close();
+        }
+    }
+
+    [Fact]
     public void RtspOfTheCameraSendsH264UntilTheClientLeaves() { Host.Run("CameraJobTests.RtspJob"); }
 
     public static void RtspJob()

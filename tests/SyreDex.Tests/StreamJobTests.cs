@@ -97,4 +97,67 @@ public class StreamJobTests
             server.Close();
         }
     }
+
+    /// <summary>A short H.264/AAC MP4, which is played without conversion.</summary>
+    static string MakeMp4(string dir)
+    {
+        string path = Path.Combine(dir, "clip.mp4");
+        Host.Output("ffmpeg", "-v error -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine -t 2 -c:v libx264 -pix_fmt yuv420p -c:a aac \"" + path + "\"");
+        return path;
+    }
+
+    [Fact]
+    public void ServesNoFileOutsideTheMovieFolder() { Host.Run("StreamJobTests.OutsideJob"); }
+
+    public static void OutsideJob()
+    {
+        string inclip = MakeMp4(Host.TempDir());
+        string outclip = Path.Combine(Host.TempDir(), "clip.mp4");
+        File.Copy(inclip, outclip);
+        int port;
+        StreamServer server = StartServer(Path.GetDirectoryName(inclip), out port);
+        try
+        {
+            Func<string, string> describe = path =>
+            {
+                using (TcpClient c = Loopback.Connect(port))
+                {
+                    byte[] req = Encoding.ASCII.GetBytes("DESCRIBE rtsp://127.0.0.1:" + port + "/rtsp.html?path=" + path + " RTSP/1.0\r\nCSeq: 1\r\n\r\n");
+                    c.GetStream().Write(req, 0, req.Length);
+                    return Loopback.ReadHead(c.GetStream());
+                }
+            };
+            Assert.DoesNotContain("Content-Length: 0\r\n", describe(inclip));
+            Assert.Contains("Content-Length: 0\r\n", describe(outclip));
+
+            string session = Guid.NewGuid().ToString().ToUpper();
+            Assert.Contains("#EXTINF", Encoding.UTF8.GetString(Get(port, "/m3u8.slist?path=" + inclip, session)));
+            Assert.Throws<WebException>(() => Get(port, "/m3u8.slist?path=" + outclip, session));
+            Assert.Throws<WebException>(() => Get(port, "/clip.ts?rtc=0&id=0&eid=10&path=" + outclip, session));
+        }
+        finally
+        {
+            server.Close();
+        }
+    }
+
+    [Fact]
+    public void Mp4SourceNamesItsServiceTracksAndABrokenFileGivesNone() { Host.Run("StreamJobTests.Mp4SourceJob"); }
+
+    public static void Mp4SourceJob()
+    {
+        string clip = MakeMp4(Host.TempDir());
+        string broken = Path.Combine(Path.GetDirectoryName(clip), "broken.mp4");
+        File.WriteAllBytes(broken, new byte[1000]);
+        Assert.Null(RtspSource.GetStreamSource(broken, null, true));
+        RtspSource source = RtspSource.GetStreamSource(clip, null, true);
+        try
+        {
+            Assert.Contains("a=control:trackid=" + source.m_ServiceTrackIDOnAudio + "\r\n", source.SDP_Content);
+        }
+        finally
+        {
+            source.Close();
+        }
+    }
 }
