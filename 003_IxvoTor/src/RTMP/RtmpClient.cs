@@ -8,6 +8,7 @@ namespace IxvoTor.RTMP
         private Stream m_streamForRead = null;
         private Stream m_streamForWrite = null;
         byte[] buffer4 = new byte[4];
+        System.Collections.Generic.Dictionary<int, int> m_messagelength = new System.Collections.Generic.Dictionary<int, int>();  // chunk stream id -> 最近的消息长度(格式2,3沿用)
 
 
         public void Binding(Stream readstream, Stream writestream)
@@ -46,6 +47,7 @@ namespace IxvoTor.RTMP
                     RtmpChunkMessageHeaderType0 l_msgheader0 = new RtmpChunkMessageHeaderType0();
                     l_msgheader0.Read(stream);
                     l_msgheader = l_msgheader0;
+                    m_messagelength[l_baseheader.m_chunk_id] = l_msgheader0.m_messagelength;
 
                     if (l_msgheader0.m_timestamp == 0x00FFFFFF)
                     {
@@ -64,6 +66,10 @@ namespace IxvoTor.RTMP
                         l_body.Read(stream, 4);
                         l_chunk = RtmpChunk.Create(l_baseheader, l_msgheader, l_extendedtime, l_body);
                     }
+                    else
+                    {
+                        RtmpParent.ReadStream(stream, l_msgheader0.m_messagelength);
+                    }
 
 
                 }
@@ -71,12 +77,13 @@ namespace IxvoTor.RTMP
                 {
                     RtmpChunkMessageHeaderType1 l_msgheader1 = new RtmpChunkMessageHeaderType1();
                     l_msgheader1.Read(stream);
+                    m_messagelength[l_baseheader.m_chunk_id] = l_msgheader1.m_messagelength;
 
                     if (l_msgheader1.m_timestamp_delta == 0x00FFFFFF)
                     {
                         l_extendedtime = RtmpParent.ReadInteger4Byte(stream);
                     }
-
+                    RtmpParent.ReadStream(stream, l_msgheader1.m_messagelength);
 
                 }
                 else if (l_baseheader.m_fmt == 2)
@@ -88,7 +95,11 @@ namespace IxvoTor.RTMP
                     {
                         l_extendedtime = RtmpParent.ReadInteger4Byte(stream);
                     }
-
+                    RtmpParent.ReadStream(stream, m_messagelength[l_baseheader.m_chunk_id]);
+                }
+                else if (l_baseheader.m_fmt == 3)
+                {
+                    RtmpParent.ReadStream(stream, m_messagelength[l_baseheader.m_chunk_id]);
                 }
 
 
