@@ -229,7 +229,11 @@ namespace IxvoTor
 
             // The MPEG-TS source listens on ts_recvport. The send thread then waits for its SDP
             // before it announces.
-            m_source.m_mpeg2ts.Open("", StreamKind.MPEG2_TS, false, ts_recvport, m_VideoConvertOption, true, true);
+            if (!m_source.m_mpeg2ts.Open("", StreamKind.MPEG2_TS, false, ts_recvport, m_VideoConvertOption, true, true))
+            {
+                Close();
+                return false;
+            }
 
             m_SendThreadMonitor = new RtspThreadMonitor();
             m_SendThreadMonitor.Create(new System.Threading.Thread(this.ThreadForSendToStreamServer));
@@ -470,7 +474,11 @@ namespace IxvoTor
             m_status = StreamAnnounceStatus.Announcing;
             CheckConvert();
 
-            m_source.m_mpeg2ts.Open(filepath, StreamKind.MP4FILE, false, 0, m_VideoConvertOption, true, true);
+            if (!m_source.m_mpeg2ts.Open(filepath, StreamKind.MP4FILE, false, 0, m_VideoConvertOption, true, true))
+            {
+                Close();
+                return false;
+            }
 
             // source 
             m_SendThreadMonitor = new RtspThreadMonitor();
@@ -691,8 +699,8 @@ namespace IxvoTor
                     // announce를 성공했으므로, 기억해둔다 --> teardown 할 때에 사용함.
                     AnnounceHistoryNode node = new AnnounceHistoryNode();
 
-                    // m_AnnounceSession is copied here before any SETUP has run, so the saved node
-                    // holds the session value from an earlier announce, or "" on the first one.
+                    // m_AnnounceSession is copied here before any SETUP has run. Request_SETUP
+                    // puts the session the server gives into this node.
                     node.m_AnnounceSession = m_AnnounceSession;
                     node.m_AnnounceUri = m_AnnounceUri;
                     node.m_digest = m_DigestAuth;
@@ -890,6 +898,8 @@ namespace IxvoTor
                 if (resParser.GetResponseStatus() == RtspResponseStatus.OK)
                 {
                     m_AnnounceSession = resParser.GetHeadProperty(RtspHeaderProperty.Session);
+                    AnnounceHistoryNode node = m_AnnounceHistory[m_AnnounceUri.m_ContentUrl] as AnnounceHistoryNode;
+                    if (node != null) node.m_AnnounceSession = m_AnnounceSession;
                     
                     // The server_port value is split on '-' into an RTP and an RTCP port. A value
                     // with no '-' makes datas[1] throw, which the catch below turns into a false

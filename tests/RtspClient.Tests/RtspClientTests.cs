@@ -217,6 +217,77 @@ public class RtspClientTests : IDisposable
             Md5(ha1 + ":abc123:" + ha2) + "\"", second);
     }
 
+    [Fact]
+    public void AnnounceFromASourceThatCannotBeOpenedFails()
+    {
+        StreamAnnounce announce = new StreamAnnounce();
+        Assert.False(announce.StartAnnounceFromFile(Path.Combine(m_temp, "none.mp4"), Url(m_port, "none.sdp"), FreePort()));
+
+        int tsport = FreePort();
+        // Another program holds the port the transport stream is to arrive on.
+        using (UdpClient busy = new UdpClient())
+        {
+            busy.ExclusiveAddressUse = true;
+            busy.Client.Bind(new IPEndPoint(IPAddress.Any, tsport));
+            announce = new StreamAnnounce();
+            Assert.False(announce.StartAnnounceFromMPEG2TS(tsport, Url(m_port, "ts.sdp"), FreePort()));
+        }
+    }
+
+    [Fact]
+    public void AnnouncingAgainTearsDownTheEarlierSessionByItsId()
+    {
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int port = ((IPEndPoint)server.LocalEndpoint).Port, serverport = FreePort();
+        string teardown = null;
+        ManualResetEvent recording = new ManualResetEvent(false);
+        Thread t = new Thread(() =>
+        {
+            using (TcpClient first = server.AcceptTcpClient())
+            {
+                NetworkStream s = first.GetStream();
+                ReadRequest(s);
+                Send(s, "RTSP/1.0 200 OK\r\nCSeq: 1\r\n\r\n");
+                ReadRequest(s);
+                Send(s, "RTSP/1.0 200 OK\r\nCSeq: 2\r\nSession: 4711\r\nTransport: RTP/AVP;unicast;client_port=0-1;server_port=" +
+                    serverport + "-" + (serverport + 1) + "\r\n\r\n");
+                ReadRequest(s);
+                Send(s, "RTSP/1.0 200 OK\r\nCSeq: 3\r\nSession: 4711\r\n\r\n");
+                recording.Set();
+                // The second announce first tears the first one down on a connection of its own.
+                using (TcpClient second = server.AcceptTcpClient())
+                {
+                    teardown = ReadRequest(second.GetStream());
+                    Send(second.GetStream(), "RTSP/1.0 200 OK\r\nCSeq: 1\r\n\r\n");
+                }
+                using (TcpClient third = server.AcceptTcpClient())
+                {
+                    ReadRequest(third.GetStream());
+                    Send(third.GetStream(), "RTSP/1.0 404 Not Found\r\nCSeq: 1\r\n\r\n");
+                }
+            }
+        });
+        t.Start();
+
+        StreamAnnounce announce = new StreamAnnounce(), again = new StreamAnnounce();
+        try
+        {
+            Assert.True(announce.StartAnnounceFromFile(Path.Combine(Movies, "clip.mp4"), Url(port, "live.sdp"), FreePort()));
+            Assert.True(recording.WaitOne(15000));
+            Assert.True(again.StartAnnounceFromFile(Path.Combine(Movies, "clip.mp4"), Url(port, "live.sdp"), FreePort()));
+            Assert.True(t.Join(15000));
+        }
+        finally
+        {
+            again.Close();
+            announce.Close();
+            server.Stop();
+        }
+        Assert.StartsWith("TEARDOWN rtsp://127.0.0.1/live.sdp RTSP/1.0", teardown);
+        Assert.Contains("Session: 4711\r\n", teardown);
+    }
+
     static string Md5(string s)
     {
         StringBuilder sb = new StringBuilder();
