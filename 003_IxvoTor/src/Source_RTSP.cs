@@ -51,15 +51,15 @@ namespace IxvoTor
 
                         
                         // A unit whose codec is neither video nor audio, or one that arrives
-                        // before its track exists, leaves track null, and AddMediaUnit then
-                        // throws.
+                        // before its track exists, leaves track null and is dropped.
                         if (Codec.IsVideo(munit.m_codec) == true)
                             ms_munit.track = m_VideoTrack;
                         else if (Codec.IsAudio(munit.m_codec) == true)
                         {
                             ms_munit.track = m_AudioTrack;
                         }
-                        ms_munit.track.AddMediaUnit(ref ms_munit);
+                        if (ms_munit.track != null)
+                            ms_munit.track.AddMediaUnit(ref ms_munit);
                     }
                     break;
                 case RTSP_Callback_Status.recv_RTP:

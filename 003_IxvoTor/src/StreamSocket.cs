@@ -42,7 +42,7 @@ namespace IxvoTor
 
                 if (bTcp)
                 {
-                    IPAddress address = IPAddress.Parse("127.0.0.1");
+                    IPAddress address = IPAddress.Any;
                     IPEndPoint ep = new IPEndPoint(address,localport);
                     m_tcpclient = new TcpClient(ep);
                     m_tcpclient.Client.ReceiveBufferSize = 60 * 1000 * 1000;
@@ -135,7 +135,7 @@ namespace IxvoTor
                 if (m_RemoteIP.Length == 0)
                     return;
               
-                IPAddress address = System.Net.IPAddress.Parse(m_RemoteIP);  //client 클라이언트는 약속된 서버ip 까지 차단. .
+                IPAddress address = Array.Find(Dns.GetHostAddresses(m_RemoteIP), a => a.AddressFamily == AddressFamily.InterNetwork);  //client 클라이언트는 약속된 서버ip 까지 차단. .
                 IPEndPoint ep = new IPEndPoint(address, m_RemotePort);
 
                 CheckTimeSpane moder = new CheckTimeSpane();
@@ -229,7 +229,7 @@ namespace IxvoTor
                         recdata = new byte[188];  //실제 write 한것 만을 read 한다.
                         int readlen = m_tcpnetstream.Read(recdata, 0, recdata.Length);
                         if (readlen <= 0)
-                            recdata = null;
+                            break;
                         else if (readlen < recdata.Length)
                         {
                             byte[] minidata = new byte[readlen];
@@ -255,6 +255,8 @@ namespace IxvoTor
             }
             finally
             {
+                if (m_udpclient != null) m_udpclient.Close();
+                if (m_tcpclient != null) m_tcpclient.Close();
                 m_udpclient = null;  //socket thread 가 끈긴것이지 내가 문을 닫아 주는 usual udp 에서만.. 
                 m_ThreadMonitorForRecv.ThreadExit();
             }

@@ -36,7 +36,7 @@ namespace IxvoTor
                 if (m_source == null) return 0;
                 if (m_StreamKind == StreamKind.VIDEOFILE)
                 {
-                    return ((Source_File)m_source).PlayTotalTime / (double)1000;
+                    return m_source.PlayTotalTime / (double)1000;
                 }
                 if (m_source.m_VideoTrack == null) return 0;
                 return m_source.m_VideoTrack.m_h264info.Duration;
@@ -350,6 +350,7 @@ namespace IxvoTor
                     bool checkdata = m_source.CheckData();
                     if (m_source.IsPlayPossible() == false)
                     {
+                        System.Threading.Thread.Sleep(10);
                         continue;
                     }
 
@@ -407,7 +408,7 @@ namespace IxvoTor
                     {
                         UtilWINAPI.timeBeginPeriod(5);
                         System.Threading.Thread.Sleep(10);
-                        UtilWINAPI.timeBeginPeriod(5);
+                        UtilWINAPI.timeEndPeriod(5);
                     }
                 }
             }

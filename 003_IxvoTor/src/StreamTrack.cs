@@ -97,7 +97,7 @@ namespace IxvoTor
             mediaunit.RenderTime = (UInt64)(mediaunit.RenderTime - (UInt64)InitPlayTime);
             while (m_listMediaUnit.ContainsKey(mediaunit.DecodeTime))
             {
-                mediaunit.DecodeTime = mediaunit.DecodeTime + TimeScale / 30 / 5;
+                mediaunit.DecodeTime = mediaunit.DecodeTime + Math.Max(TimeScale / 30 / 5, 1);
             }
             m_listMediaUnit.Add(mediaunit.DecodeTime, mediaunit);
         }

@@ -216,6 +216,7 @@ namespace IxvoTor
                     m_ThreadMonitorForSend.Delete(true);
                 }
 
+                if (m_udpclientForRTP != null) m_udpclientForRTP.Close();
                 m_udpclientForRTP = null;
                 m_queueForSend.Clear();
                 m_queueForReceive.Clear();

@@ -1,7 +1,10 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using IxvoTor;
@@ -118,5 +121,62 @@ public class StreamServerTests : IDisposable
         {
             Thread.CurrentThread.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public void TrackKeepsUnitsOfOneDecodeTimeBeforeItsCodecIsKnown()
+    {
+        StreamTrack track = new StreamTrack(1, CodecKind.H264);
+        Thread t = new Thread(() =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                StreamMediaUnit unit = new StreamMediaUnit();
+                unit.DecodeTime = 3000;
+                track.AddMediaUnit(ref unit);
+            }
+        });
+        t.IsBackground = true;
+        t.Start();
+        Assert.True(t.Join(5000));
+        Assert.Equal(2, track.BufferedUnitCount);
+    }
+
+    [Fact]
+    public void UdpCloseFreesThePortOfAReceiveThreadThatEnded()
+    {
+        int port = Loopback.FreePort();
+        UDP udp = new UDP();
+        // Nobody listens on the relay's port, so relaying fails and ends the receive thread.
+        udp.SetRelay("127.0.0.1", Loopback.FreePort());
+        udp.Open(null, 0, "127.0.0.1", port, null);
+        using (UdpClient sender = new UdpClient())
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                sender.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, port));
+                Thread.Sleep(200);
+            }
+        }
+        udp.Close();
+        Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners(), e => e.Port == port);
+    }
+
+    [Fact]
+    public void StreamSocketStopsReadingWhenThePeerCloses()
+    {
+        TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+        peer.Start();
+        StreamSocket socket = new StreamSocket();
+        Assert.True(socket.Open("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port, 0, true));
+        peer.AcceptTcpClient().Close();
+        peer.Stop();
+        RtspThreadMonitor receive = (RtspThreadMonitor)typeof(StreamSocket)
+            .GetField("m_ThreadMonitorForRecv", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(socket);
+        for (int i = 0; i < 100 && receive.IsActive; i++)
+            Thread.Sleep(20);
+        bool ended = !receive.IsActive;
+        socket.Close();
+        Assert.True(ended);
     }
 }

@@ -160,4 +160,24 @@ public class StreamJobTests
             source.Close();
         }
     }
+
+    [Fact]
+    public void DurationOfAVideoFileOpenedWithAConvertOption() { Host.Run("StreamJobTests.DurationJob"); }
+
+    public static void DurationJob()
+    {
+        string video = Host.MakeVideo(7);
+        VideoConvertOption option = new VideoConvertOption();
+        option.Set(160, 120, 200000, 15);
+        StreamSource source = new StreamSource();
+        Assert.True(source.Open(video, StreamKind.VIDEOFILE, false, 0, option, true, false));
+        try
+        {
+            Assert.InRange(source.Duration, 6.5, 7.5);
+        }
+        finally
+        {
+            source.Close();
+        }
+    }
 }
