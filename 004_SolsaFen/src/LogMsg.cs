@@ -68,6 +68,8 @@ namespace SolsaFen
             m_eventForQueuemsg = new AutoResetEvent(true);
 
             m_threadWrite = new Thread(ThreadWrite);
+            // A background thread, so a logger nobody closes does not keep the process alive.
+            m_threadWrite.IsBackground = true;
             m_threadWrite.Start();
         }
 
@@ -118,11 +120,15 @@ namespace SolsaFen
                 logfile.LastWriteTime = DateTime.Now;
                 logfile.createPolicy = filepolicy;
 
-                m_hashForFile.Add(id, logfile);
+                lock (m_hashForFile.SyncRoot)
+                {
+                    m_hashForFile.Add(id, logfile);
+                }
                 m_lastAppendFile = logfile;
             }
 
-            if (blog)
+            // A bare file name has no folder to create.
+            if (blog && Path.GetDirectoryName(logfile.path).Length > 0)
                 Directory.CreateDirectory(Path.GetDirectoryName(logfile.path));
         }
         static LogMsg stclog = null;
@@ -151,13 +157,18 @@ namespace SolsaFen
 
                 if (logfile != null)
                 {
-                    logfile.writer.Flush();
+                    // The writer thread writes under the same lock, so it never writes while the
+                    // position is moved here.
+                    lock (m_hashForFile.SyncRoot)
+                    {
+                        logfile.writer.Flush();
 
-                    byte[] result = new byte[logfile.writer.Length];
-                    logfile.writer.Seek(2, SeekOrigin.Begin);
-                    logfile.writer.Read(result, 0, result.Length);
-                    logfile.writer.Seek(0, SeekOrigin.End);
-                    return result;
+                        byte[] result = new byte[logfile.writer.Length];
+                        logfile.writer.Seek(2, SeekOrigin.Begin);
+                        logfile.writer.Read(result, 0, result.Length);
+                        logfile.writer.Seek(0, SeekOrigin.End);
+                        return result;
+                    }
                 }
             }
             catch (Exception e)
@@ -189,7 +200,8 @@ namespace SolsaFen
         {
             m_eventForThreadExit = new AutoResetEvent(false);
             m_eventForQueuemsg.Set();
-            m_eventForThreadExit.WaitOne();
+            // Also ends when the writer thread has already ended with nobody to set the event.
+            while (!m_eventForThreadExit.WaitOne(100, false) && m_threadWrite.IsAlive) ;
         }
 
         public void DeleteLogFile(Guid id)   
@@ -230,8 +242,9 @@ namespace SolsaFen
 
             
             LogInfo msg = null;
-            // A non-null exit event is the stop request from Close.
-            while (m_eventForThreadExit == null)
+            // A non-null exit event is the stop request from Close; messages still queued are
+            // written first.
+            while (m_eventForThreadExit == null || m_queueForMsg.Count > 0)
             {
                 // A 5000 ms timeout with no messages triggers the idle cleanup below.
                 if (m_eventForQueuemsg.WaitOne(5000, false))
@@ -245,7 +258,10 @@ namespace SolsaFen
 
                         if (msg != null)
                         {
-                            this.writeToFile(msg);
+                            lock (m_hashForFile.SyncRoot)
+                            {
+                                this.writeToFile(msg);
+                            }
                         }
                     }
                 }
@@ -310,8 +326,10 @@ namespace SolsaFen
             { 
             }
 
-            // Runs even after an exception, so Close never waits forever.
-            m_eventForThreadExit.Set();
+            // Runs even after an exception, so Close never waits forever; the event is there only
+            // when Close asked for the stop.
+            if (m_eventForThreadExit != null)
+                m_eventForThreadExit.Set();
             
         }
 
@@ -383,7 +401,7 @@ namespace SolsaFen
                         {
                             log.LastWriteTime = DateTime.Now;
 
-                            log.path = Path.GetDirectoryName(log.path) + "\\" + log.LastWriteTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".txt";
+                            log.path = Path.Combine(Path.GetDirectoryName(log.path), log.LastWriteTime.ToString("yyyy_MM_dd_HH_mm_ss") + ".txt");
 
                             if (log.writer != null)
                             {
@@ -395,7 +413,7 @@ namespace SolsaFen
                     }
 
                     String dirpath = Path.GetDirectoryName(log.path);
-                    if (Directory.Exists(dirpath) == false)
+                    if (dirpath.Length > 0 && Directory.Exists(dirpath) == false)
                     {
                         Directory.CreateDirectory(dirpath);
                     }
@@ -452,6 +470,8 @@ namespace SolsaFen
                     }
 
                     log.writer.Flush();
+                    // The idle cleanup closes only files not written for 30 minutes.
+                    log.LastWriteTime = DateTime.Now;
                 }
             }
             catch (Exception)

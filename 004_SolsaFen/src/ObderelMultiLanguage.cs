@@ -65,10 +65,11 @@ namespace SolsaFen
 
         /// <summary>
         /// Fills the cache by looking up ids 0 to 151 in every listed language; it returns nothing
-        /// and swallows all errors.
+        /// and swallows all errors. The chosen language stays the current one.
         /// </summary>
         public void CheckLangFile()
         {
+            string lang = m_lang;
             try
             {
 
@@ -87,6 +88,7 @@ namespace SolsaFen
                 
             }
             catch (Exception e) { e = null; }
+            this.SetLangKind(lang);
         }
          
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace SolsaFen
 {
@@ -25,8 +26,9 @@ namespace SolsaFen
 
         /// <summary>
         /// Called by the worker as it exits: signals a waiting Delete, then drops the sleep event
-        /// and the thread reference.
+        /// and the thread reference. It holds the lock, so Delete never sets an event it closes.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ThreadExit()
         {
             if (m_exitevent != null)
@@ -50,8 +52,9 @@ namespace SolsaFen
         {
             get
             {
-                if (m_thread == null) return false;
-                return m_thread.IsAlive;
+                Thread th = m_thread;
+                if (th == null) return false;
+                return th.IsAlive;
             }
         }
 
@@ -65,20 +68,24 @@ namespace SolsaFen
 
         /// <summary>
         /// Clears IsContinue, wakes a sleeping worker and closes the given sockets so blocking
-        /// receive or accept calls return. Only when wait is true does it block until the worker
-        /// calls ThreadExit.
+        /// receive or accept calls return. When wait is true it blocks until the worker calls
+        /// ThreadExit or ends; otherwise it waits at most 1000 ms.
         /// </summary>
         public void Delete(bool wait, UdpClient udp, TcpListener listener)
         {
             m_bIsContinue = false;
+            Thread th = m_thread;
 
-            if (IsActive && wait)
+            if (IsActive)
             {
                 m_exitevent = new AutoResetEvent(false);
 
-                if (m_sleepevent != null)
+                lock (this)
                 {
-                    m_sleepevent.Set();
+                    if (m_sleepevent != null)
+                    {
+                        m_sleepevent.Set();
+                    }
                 }
 
                 try
@@ -98,13 +105,18 @@ namespace SolsaFen
 
                 }
 
+                // The wait also ends when the worker has ended: one that called ThreadExit just
+                // before the event was made has nobody left to set it.
                 if (wait)
-                    m_exitevent.WaitOne();
+                    while (!m_exitevent.WaitOne(100, false) && th.IsAlive) ;
                 else
                     m_exitevent.WaitOne(1000, false);
 
-                m_exitevent.Close();
-                m_exitevent = null;
+                lock (this)
+                {
+                    m_exitevent.Close();
+                    m_exitevent = null;
+                }
             }  
         }
 
@@ -127,9 +139,12 @@ namespace SolsaFen
                 {
                     m_exitevent = new AutoResetEvent(false);
 
-                    if (m_sleepevent != null)
+                    lock (this)
                     {
-                        m_sleepevent.Set();
+                        if (m_sleepevent != null)
+                        {
+                            m_sleepevent.Set();
+                        }
                     }
 
                     if (m_exitevent.WaitOne(waittime, false) == false)
@@ -137,8 +152,11 @@ namespace SolsaFen
                         m_thread.Abort();
                     }
 
-                    m_exitevent.Close();
-                    m_exitevent = null;
+                    lock (this)
+                    {
+                        m_exitevent.Close();
+                        m_exitevent = null;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -157,6 +175,7 @@ namespace SolsaFen
             m_sleepevent.WaitOne(milisec, false);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetEvent()
         {
             if (m_sleepevent != null)

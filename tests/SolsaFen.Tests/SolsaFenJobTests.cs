@@ -1,5 +1,10 @@
 using System;
+using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using SolsaFen;
@@ -29,6 +34,18 @@ public class SolsaFenJobTests
         lang.SetLangKind("Korea");
         Assert.Equal("연결", lang.GetString(1));
         Assert.Equal("", lang.GetString(99));
+    }
+
+    [Fact]
+    public void CheckingTheLangFileKeepsTheChosenLanguage()
+    {
+        string path = Path.Combine(TempDir(), "lang.dat");
+        File.WriteAllText(path, "[English]\r\n1=Connect\r\n[Korea]\r\n1=연결\r\n", Encoding.Unicode);
+        ObderelMultiLanguage lang = new ObderelMultiLanguage();
+        lang.SetLangFile(path);
+        lang.SetLangKind("English");
+        lang.CheckLangFile();
+        Assert.Equal("Connect", lang.GetString(1));
     }
 
     [Fact]
@@ -64,6 +81,145 @@ public class SolsaFenJobTests
             Thread.Sleep(50);
         log.Close();
         Assert.Contains("first line", File.ReadAllText(path, Encoding.Unicode));
+    }
+
+    [Fact]
+    public void LogMsgWritesALineQueuedJustBeforeClose()
+    {
+        string dir = TempDir();
+        for (int i = 0; i < 20; i++)
+        {
+            string path = Path.Combine(dir, i + ".log");
+            LogMsg log = new LogMsg(true, false);
+            log.AddLogFile(Guid.Empty, path);
+            log.Open();
+            log.write("last line");
+            log.Close();
+            Assert.True(File.Exists(path) && File.ReadAllText(path, Encoding.Unicode).Contains("last line"));
+        }
+    }
+
+    [Fact]
+    public void LogMsgWritesToABareFileName()
+    {
+        string name = "wifian" + Guid.NewGuid().ToString("N") + ".log";
+        LogMsg log = new LogMsg(true, false);
+        log.AddLogFile(Guid.Empty, name);
+        log.Open();
+        log.write("bare name");
+        log.Close();
+        string text = File.ReadAllText(name, Encoding.Unicode);
+        File.Delete(name);
+        Assert.Contains("bare name", text);
+    }
+
+    [Fact]
+    public void LogMsgKeepsAFileStillWrittenAfterHalfAnHour()
+    {
+        string path = Path.Combine(TempDir(), "a.log");
+        Guid id = Guid.NewGuid();
+        LogMsg log = new LogMsg(true, false);
+        log.AddLogFile(id, path);
+        // The file was added 31 minutes ago.
+        object info = ((Hashtable)typeof(LogMsg).GetField("m_hashForFile", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log))[id];
+        info.GetType().GetField("LastWriteTime").SetValue(info, DateTime.Now.AddMinutes(-31));
+        log.Open();
+        log.write(id, "first");
+        // Over 5 s without messages runs the idle cleanup.
+        Thread.Sleep(7000);
+        log.write(id, "second");
+        log.Close();
+        Assert.Contains("second", File.ReadAllText(path, Encoding.Unicode));
+    }
+
+    [Fact]
+    public void LogMsgKeepsWritingWhenFilesAreAddedDuringTheIdleCleanup()
+    {
+        string dir = TempDir();
+        LogMsg log = new LogMsg(true, false);
+        log.AddLogFile(Guid.Empty, Path.Combine(dir, "main.log"));
+        // Files added and marked for removal, many for the cleanup to go through.
+        Action addAndRemove = () => { Guid id = Guid.NewGuid(); log.AddLogFile(id, Path.Combine(dir, "other.log")); log.Remove(id); };
+        for (int i = 0; i < 50000; i++)
+            addAndRemove();
+        log.Open();
+        // The cleanup runs 5 s after the last message, while files are still being added.
+        for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 6000; Thread.Sleep(1))
+            addAndRemove();
+        log.write(Guid.Empty, "after");
+        log.Close();
+        Assert.Contains("after", File.ReadAllText(Path.Combine(dir, "main.log"), Encoding.Unicode));
+    }
+
+    [Fact]
+    public void LogMsgReadsTheFileWhileWritingWithoutMovingTheWrites()
+    {
+        string path = Path.Combine(TempDir(), "a.log");
+        Guid id = Guid.NewGuid();
+        LogMsg log = new LogMsg(true, false);
+        log.AddLogFile(id, path);
+        log.Open();
+        for (int i = 0; i < 8000; i++)
+        {
+            log.write(id, "line " + i);
+            log.ToByteArray(id);
+        }
+        log.Close();
+        string[] lines = File.ReadAllText(path, Encoding.Unicode).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(8000, lines.Length);
+        for (int i = 0; i < 8000; i++)
+            Assert.EndsWith("]  line " + i, lines[i]);
+    }
+
+    [Fact]
+    public void AProgramThatLogsThroughWriteLogExits()
+    {
+        string dir = TempDir();
+        File.Copy(typeof(LogMsg).Assembly.Location, Path.Combine(dir, "SolsaFen.dll"));
+        File.WriteAllText(Path.Combine(dir, "p.cs"), "class P { static void Main() { SolsaFen.LogMsg.LogInit(\"" +
+                          Path.Combine(dir, "p.log") + "\"); SolsaFen.LogMsg.WriteLog(\"line\"); } }");
+        ProcessStartInfo mcs = new ProcessStartInfo("mcs", "-r:SolsaFen.dll -out:p.exe p.cs");
+        mcs.WorkingDirectory = dir;
+        mcs.UseShellExecute = false;
+        Process.Start(mcs).WaitForExit();
+        using (Process p = Process.Start("mono", "\"" + Path.Combine(dir, "p.exe") + "\""))
+        {
+            bool ended = p.WaitForExit(20000);
+            if (!ended) p.Kill();
+            Assert.True(ended);
+        }
+    }
+
+    [Fact]
+    public void ThreadMonitorDeleteReturnsWhenTheWorkerEndsAtOnce()
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            // The worker calls ThreadExit the moment IsContinue clears, while Delete is still running.
+            ThreadMonitor monitor = new ThreadMonitor();
+            monitor.Create(new Thread(() => { monitor.Sleep(0); while (monitor.IsContinue) ; monitor.ThreadExit(); }));
+            Thread.Sleep(1);
+            Exception error = null;
+            Thread delete = new Thread(() => { try { monitor.Delete(); } catch (Exception e) { error = e; } });
+            delete.IsBackground = true;
+            delete.Start();
+            Assert.True(delete.Join(5000));
+            Assert.Null(error);
+        }
+    }
+
+    [Fact]
+    public void ThreadMonitorDeleteWithoutWaitClosesTheSocketTheWorkerWaitsOn()
+    {
+        UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        ThreadMonitor monitor = new ThreadMonitor();
+        Thread worker = new Thread(() => { try { IPEndPoint from = null; udp.Receive(ref from); } catch (Exception) { } monitor.ThreadExit(); });
+        monitor.Create(worker);
+        Thread.Sleep(200);
+        monitor.Delete(false, udp, null);
+        bool ended = worker.Join(5000);
+        udp.Close();
+        Assert.True(ended);
     }
 
     [Fact]
