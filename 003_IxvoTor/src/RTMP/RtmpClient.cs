@@ -8,7 +8,7 @@ namespace IxvoTor.RTMP
         private Stream m_streamForRead = null;
         private Stream m_streamForWrite = null;
         byte[] buffer4 = new byte[4];
-        System.Collections.Generic.Dictionary<int, int> m_messagelength = new System.Collections.Generic.Dictionary<int, int>();  // chunk stream id -> 最近的消息长度(格式2,3沿用)
+        System.Collections.Generic.Dictionary<int, int> m_messagelength = new System.Collections.Generic.Dictionary<int, int>();  // chunk stream id -> length of its last message, which type 2 and 3 headers reuse
 
 
         public void Binding(Stream readstream, Stream writestream)
