@@ -374,6 +374,18 @@ namespace IxvoTor
         }
 		
 		
+        /// <summary>
+        /// The len bytes at offset, as an array of their own when offset isn't 0: the native
+        /// calls and the unit split read from the start of the array they are given.
+        /// </summary>
+        static byte[] SampleAt(byte[] pdata, int offset, int len)
+        {
+            if (offset == 0) return pdata;
+            byte[] sample = new byte[len];
+            Array.Copy(pdata, offset, sample, 0, len);
+            return sample;
+        }
+
 		public void WriteVideoSample(byte[] pdata,int offset,int len,bool bAppendStartCode,int samdur,CodecKind codec)
         {
             // The byte count grows by len before the write and whether or not the native call
@@ -405,12 +417,7 @@ namespace IxvoTor
                 {
                     // Otherwise the len bytes at offset are split into units, and each unit is
                     // written as its own sample with the same duration.
-                    if (offset != 0)
-                    {
-                        byte[] sample = new byte[len];
-                        Array.Copy(pdata, offset, sample, 0, len);
-                        pdata = sample;
-                    }
+                    pdata = SampleAt(pdata, offset, len);
                     List<byte[]> mem = Decoder_H264.Change(ref pdata, len);
                     if (mem.Count > 0)
                     {
@@ -445,13 +452,8 @@ namespace IxvoTor
                 lock (this)
                 {
                     // The audio codec passed to the native library is always 1, whatever the
-                    // source format. The native call reads from the start of the array it is given.
-                    if (offset != 0)
-                    {
-                        byte[] sample = new byte[len];
-                        Array.Copy(pdata, offset, sample, 0, len);
-                        pdata = sample;
-                    }
+                    // source format.
+                    pdata = SampleAt(pdata, offset, len);
                     ret = MP4_AddAWithDur(m_hMP4Handle, pdata, (uint)len, 1,samdur);
                     if (ret == false)
                     {
@@ -476,12 +478,7 @@ namespace IxvoTor
                 {
                     // Codec values 0 and 1 go to the audio track; every other value goes to the
                     // video track.
-                    if (offset != 0)
-                    {
-                        byte[] sample = new byte[len];
-                        Array.Copy(pdata, offset, sample, 0, len);
-                        pdata = sample;
-                    }
+                    pdata = SampleAt(pdata, offset, len);
                     if (codec == 1 || codec == 0)
                         MP4_AddAWithDur(m_hMP4Handle, pdata, (uint)len, codec, samdur);
                     else

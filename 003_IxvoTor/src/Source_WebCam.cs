@@ -90,12 +90,9 @@ namespace IxvoTor
 
                 m_ThreadMonitorForTS = new RtspThreadMonitor();
                 m_ThreadMonitorForTS.Create(new Thread(ThreadForTS));
-                lock (m_ActiveWebCam.SyncRoot)
-                {
-                    m_UseCount++;
-                    m_bCounted = true;
-                    m_ActiveWebCam.Add(this.ObjectID, this);
-                }
+                m_UseCount++;
+                m_bCounted = true;
+                m_ActiveWebCam.Add(this.ObjectID, this);
                 return true;
             }
         }
@@ -225,11 +222,8 @@ namespace IxvoTor
                 UpdateSDPContent();
             
                 m_playtime.Start();
-                lock (m_ActiveWebCam.SyncRoot)
-                {
-                    m_UseCount++;
-                    m_bCounted = true;
-                }
+                m_UseCount++;
+                m_bCounted = true;
                 return true;
             }
         }

@@ -66,16 +66,7 @@ namespace IxvoTor
         bool IsUnderMoviePath(String path)
         {
             if (m_option.MoviePath.Length == 0) return true;
-            try
-            {
-                String full = Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar));
-                String root = Path.GetFullPath(m_option.MoviePath.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar);
-                return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return ObderelMiniWebServer.IsPathUnderFolder(path.Replace('\\', Path.DirectorySeparatorChar), m_option.MoviePath.Replace('\\', Path.DirectorySeparatorChar));
         }
         public bool Start(String MovieRootPath, String Domain, int RtspPort, deletage_Stream_Callback callback, bool bLogAutoCreate) 
         {

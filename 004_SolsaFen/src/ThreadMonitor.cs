@@ -80,13 +80,7 @@ namespace SolsaFen
             {
                 m_exitevent = new AutoResetEvent(false);
 
-                lock (this)
-                {
-                    if (m_sleepevent != null)
-                    {
-                        m_sleepevent.Set();
-                    }
-                }
+                SetEvent();
 
                 try
                 {
@@ -139,13 +133,7 @@ namespace SolsaFen
                 {
                     m_exitevent = new AutoResetEvent(false);
 
-                    lock (this)
-                    {
-                        if (m_sleepevent != null)
-                        {
-                            m_sleepevent.Set();
-                        }
-                    }
+                    SetEvent();
 
                     if (m_exitevent.WaitOne(waittime, false) == false)
                     {
