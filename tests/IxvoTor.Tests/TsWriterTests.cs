@@ -28,8 +28,8 @@ public class TsWriterTests
         return TableHeader(packet, addr, 0);
     }
 
-    // With audio the PMT lists an AAC stream on PID 0x45 beside the video.
-    static byte[] Pmt(bool audio = false)
+    // The PMT of program 1, its PCR on the video PID 0x44, without its streams.
+    static TS_PMT PmtTable(int sectionLength)
     {
         TS_PMT pmt = new TS_PMT();
         pmt.TableID = 0x02;
@@ -37,12 +37,19 @@ public class TsWriterTests
         pmt.reserved0 = 0x03;
         pmt.ProgramNumber = 1;
         pmt.VersionNumber = 8;
-        pmt.SectionLength = audio ? 23 : 23 - 5;
+        pmt.SectionLength = sectionLength;
         pmt.reserved1 = 0x03;
         pmt.CurrentNextIndicator = true;
         pmt.PCR_pid = 0x44;
         pmt.reserved2 = 0x07;
         pmt.reserved3 = 0x0F;
+        return pmt;
+    }
+
+    // With audio the PMT lists an AAC stream on PID 0x45 beside the video.
+    static byte[] Pmt(bool audio = false)
+    {
+        TS_PMT pmt = PmtTable(audio ? 23 : 23 - 5);
         TS_PMT.TS_PMT_StreamInfo video = new TS_PMT.TS_PMT_StreamInfo();
         video.StreamType = 0x1B;
         video.Element_PID = 0x44;
@@ -170,18 +177,7 @@ public class TsWriterTests
     {
         // A registration descriptor for the program and a language descriptor for its audio;
         // the section is followed by zeros, not stuffing.
-        TS_PMT pmt = new TS_PMT();
-        pmt.TableID = 0x02;
-        pmt.SectionSyntaxIndicator = true;
-        pmt.reserved0 = 0x03;
-        pmt.ProgramNumber = 1;
-        pmt.VersionNumber = 8;
-        pmt.SectionLength = 9 + 6 + 5 + 6 + 4;
-        pmt.reserved1 = 0x03;
-        pmt.CurrentNextIndicator = true;
-        pmt.PCR_pid = 0x44;
-        pmt.reserved2 = 0x07;
-        pmt.reserved3 = 0x0F;
+        TS_PMT pmt = PmtTable(9 + 6 + 5 + 6 + 4);
         pmt.ProgramInfoLength = 6;
         pmt.ProgramInfoData = new byte[] { 0x05, 0x04, (byte)'H', (byte)'D', (byte)'M', (byte)'V' };
         TS_PMT.TS_PMT_StreamInfo aac = new TS_PMT.TS_PMT_StreamInfo();

@@ -177,6 +177,26 @@ public class RtspClientTests : IDisposable
         Assert.Contains("codec_name=h264", probe.ToString());
     }
 
+    // A server thread that answers the first request with 401 and the challenge headers given,
+    // and hands the second request on before answering it with 404.
+    static Thread ChallengeOnce(TcpListener server, string challenge, Action<string> second)
+    {
+        Thread t = new Thread(() =>
+        {
+            using (TcpClient c = server.AcceptTcpClient())
+            {
+                NetworkStream s = c.GetStream();
+                ReadRequest(s);
+                Send(s, "RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\n" + challenge + "\r\n");
+                second(ReadRequest(s));
+                Send(s, "RTSP/1.0 404 Not Found\r\nCSeq: 2\r\n\r\n");
+            }
+        });
+        t.IsBackground = true;
+        t.Start();
+        return t;
+    }
+
     [Fact]
     public void AnnounceAnswersADigestChallengeWithTheCredentials()
     {
@@ -184,18 +204,7 @@ public class RtspClientTests : IDisposable
         server.Start();
         int port = ((IPEndPoint)server.LocalEndpoint).Port;
         string second = null;
-        Thread t = new Thread(() =>
-        {
-            using (TcpClient c = server.AcceptTcpClient())
-            {
-                NetworkStream s = c.GetStream();
-                ReadRequest(s);
-                Send(s, "RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\nWWW-Authenticate: Digest realm=\"wifian\", nonce=\"abc123\"\r\n\r\n");
-                second = ReadRequest(s);
-                Send(s, "RTSP/1.0 404 Not Found\r\nCSeq: 2\r\n\r\n");
-            }
-        });
-        t.Start();
+        Thread t = ChallengeOnce(server, "WWW-Authenticate: Digest realm=\"wifian\", nonce=\"abc123\"\r\n", request => second = request);
 
         StreamAnnounce announce = new StreamAnnounce();
         announce.SetAuthorInfo("user", "secret");
@@ -433,21 +442,9 @@ public class RtspClientTests : IDisposable
         server.Start();
         int port = ((IPEndPoint)server.LocalEndpoint).Port;
         string second = null;
-        Thread t = new Thread(() =>
-        {
-            using (TcpClient c = server.AcceptTcpClient())
-            {
-                NetworkStream s = c.GetStream();
-                ReadRequest(s);
-                Send(s, "RTSP/1.0 401 Unauthorized\r\nCSeq: 1\r\n" +
-                    "WWW-Authenticate: Digest realm=\"wifian\", nonce=\"abc123\", qop=\"auth\", opaque=\"xyz\", algorithm=MD5-sess\r\n" +
-                    "WWW-Authenticate: Basic realm=\"wifian\"\r\n\r\n");
-                second = ReadRequest(s);
-                Send(s, "RTSP/1.0 404 Not Found\r\nCSeq: 2\r\n\r\n");
-            }
-        });
-        t.IsBackground = true;
-        t.Start();
+        Thread t = ChallengeOnce(server,
+            "WWW-Authenticate: Digest realm=\"wifian\", nonce=\"abc123\", qop=\"auth\", opaque=\"xyz\", algorithm=MD5-sess\r\n" +
+            "WWW-Authenticate: Basic realm=\"wifian\"\r\n", request => second = request);
         try
         {
             Assert.False(new RtspClient().Connect("rtsp://user:secret@127.0.0.1:" + port + "/clip.mp4", null));

@@ -31,21 +31,12 @@ public class SolsaFenJobTests
         lang.SetLangKind("English");
         Assert.Equal("Connect", lang.GetString(1));
         Assert.Equal("Two\nlines", lang.GetString(12));
+        // Checking the file keeps the chosen language.
+        lang.CheckLangFile();
+        Assert.Equal("Connect", lang.GetString(1));
         lang.SetLangKind("Korea");
         Assert.Equal("연결", lang.GetString(1));
         Assert.Equal("", lang.GetString(99));
-    }
-
-    [Fact]
-    public void CheckingTheLangFileKeepsTheChosenLanguage()
-    {
-        string path = Path.Combine(TempDir(), "lang.dat");
-        File.WriteAllText(path, "[English]\r\n1=Connect\r\n[Korea]\r\n1=연결\r\n", Encoding.Unicode);
-        ObderelMultiLanguage lang = new ObderelMultiLanguage();
-        lang.SetLangFile(path);
-        lang.SetLangKind("English");
-        lang.CheckLangFile();
-        Assert.Equal("Connect", lang.GetString(1));
     }
 
     [Fact]
