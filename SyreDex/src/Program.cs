@@ -108,7 +108,7 @@ namespace SyreDex
                 // the low 16 bits, so rates above 65535 overlap the bits field. Stereo 16-bit
                 // 44100 packs as 0x0210AC44.
                 uint aFormat = (uint)(m_aChannel << 24 | m_aBits << 16 | m_aSamplerate);
-                int realvalue = 0;
+                int openErrorCode = 0;
                 int mode = 1;
                 m_tempfs = new FileIO();
                 m_tempfs.Create(m_tempfile);
@@ -121,12 +121,12 @@ namespace SyreDex
                 }
                 
 
-                m_HandleForDecoder = Movie_Open(m_srcfile, vFormat, aFormat, mode, ref realvalue);
+                m_HandleForDecoder = Movie_Open(m_srcfile, vFormat, aFormat, mode, ref openErrorCode);
                 WriteLog("Movie_Open : " + m_HandleForDecoder.ToString());
                 if (m_HandleForDecoder == 0)
                 {
                     mode = -1;
-                    m_HandleForDecoder = Movie_Open(m_srcfile, vFormat, aFormat, mode, ref realvalue);
+                    m_HandleForDecoder = Movie_Open(m_srcfile, vFormat, aFormat, mode, ref openErrorCode);
                 }
                 if (m_HandleForDecoder != 0)
                 {
@@ -256,8 +256,8 @@ namespace SyreDex
             CheckTimeSpane lastReadTime = new CheckTimeSpane();
             lastReadTime.FakeTime(m_decodeOffsetTime);
             lastReadTime.Start();
-            ulong autime2 = 0;
-            ulong videotime2 = 0;
+            ulong audioTime = 0;
+            ulong videoTime = 0;
             if (m_bDebug)
                 mp4 = new File_MP4();
             if (mp4 != null)
@@ -269,14 +269,14 @@ namespace SyreDex
             long written_size = 0;
             // The output starts with the play length in ms as a UInt64, before any record. On open
             // failure, Main writes only the status byte and no header.
-            byte[] sizeV = BitConverter.GetBytes((UInt64)m_PlayLength);
-            m_tempfs.Write(sizeV, sizeV.Length);
+            byte[] lengthBytes = BitConverter.GetBytes((UInt64)m_PlayLength);
+            m_tempfs.Write(lengthBytes, lengthBytes.Length);
 
             int au_need_asize = (int)(aac.InputSize * 2);
-            long m_au_asize = m_aChannel * (m_aBits / 8);
+            long bytesPerSampleFrame = m_aChannel * (m_aBits / 8);
             if (m_decodeOffsetTime > 0)
             {
-                totalPlayedAudioFrameSample = (tm2 * (m_aSamplerate * m_au_asize) / 1000);
+                totalPlayedAudioFrameSample = (tm2 * (m_aSamplerate * bytesPerSampleFrame) / 1000);
                 // Uses the same block rounding as the per-frame target, so after a seek the audio
                 // counter starts on a block boundary. At 1000 ms, 44100 Hz and 4 bytes per frame
                 // this is 176400, which 4096-byte blocks round to 180224.
@@ -299,8 +299,8 @@ namespace SyreDex
                     if (mp4 != null && (old_loadedTime >= 600))
                         break;
                     byte stopOn = 0;
-                    byte[] sizeB = null;
-                    byte[] tsBB = null;
+                    byte[] timeBytes = null;
+                    byte[] sizeBytes = null;
                     // A source reporting neither a video bitrate nor an fps gets no video
                     // decoding. Its frames are paced by time until m_PlayLength instead.
                     if (desVideoBitrate > 0 || desFps > 0)
@@ -362,14 +362,14 @@ namespace SyreDex
                         // ms1000/100 is 300, so allTime 1000 ms gives 300000/10 = 30000 ticks. The
                         // stamp is taken before allTime advances, so frame n carries n*1000/fps
                         // ms.
-                        videotime2 = (UInt64)(allTime * (ms1000 / 100) / 10);
-                        sizeB = BitConverter.GetBytes(videotime2);
-                        tsBB = BitConverter.GetBytes((UInt64)sz);
+                        videoTime = (UInt64)(allTime * (ms1000 / 100) / 10);
+                        timeBytes = BitConverter.GetBytes(videoTime);
+                        sizeBytes = BitConverter.GetBytes((UInt64)sz);
                         // Record layout is a type byte (1 video, 2 audio), a UInt64 timestamp, a
                         // UInt64 payload size, then the payload. Each record is flushed at once.
                         m_tempfs.Write((byte)1);
-                        m_tempfs.Write(sizeB, sizeB.Length);
-                        m_tempfs.Write(tsBB, tsBB.Length);
+                        m_tempfs.Write(timeBytes, timeBytes.Length);
+                        m_tempfs.Write(sizeBytes, sizeBytes.Length);
                         m_tempfs.Write(imgptr, sz);
                         m_tempfs.Flush();
                         // 17 bytes of overhead per record: 1 type byte, an 8-byte timestamp and an
@@ -390,8 +390,8 @@ namespace SyreDex
                             encdata = null;
                         }
                     }
-                    sizeB = null;
-                    tsBB = null;
+                    timeBytes = null;
+                    sizeBytes = null;
                     cnt++;
                     int oldAllTime = allTime;
                     // Computed from the frame count rather than by adding a step, so rounding does
@@ -401,13 +401,13 @@ namespace SyreDex
                     // au_need_asize blocks. At 30 fps with 44100 Hz stereo 16-bit audio, allTime
                     // 33 gives 5821 bytes, and 4096-byte blocks would make that 8192. The bitmask
                     // rounding holds only when au_need_asize is a power of two.
-                    long auNeedSample = (allTime * (m_aSamplerate * m_au_asize) / 1000);
+                    long auNeedSample = (allTime * (m_aSamplerate * bytesPerSampleFrame) / 1000);
                     auNeedSample = (auNeedSample + au_need_asize - 1) & ~(au_need_asize - 1);
                     long loopcnt = auNeedSample - totalPlayedAudioFrameSample;
-                    // Rounds up to whole sample frames, again by bitmask, so m_au_asize must be a
+                    // Rounds up to whole sample frames, again by bitmask, so bytesPerSampleFrame must be a
                     // power of two. When block rounding has already read past the target, the
                     // count is zero or negative and this frame reads no audio.
-                    int userloopcnt = (int)(loopcnt + m_au_asize - 1) & ~((int)m_au_asize - 1);
+                    int userloopcnt = (int)(loopcnt + bytesPerSampleFrame - 1) & ~((int)bytesPerSampleFrame - 1);
                     int loopedcnt = 0;
                     int loaded_time = 0;
                     #region "Read Audio"
@@ -431,16 +431,16 @@ namespace SyreDex
                             // Audio timestamps are in sample units: nextAudioTime in ms times
                             // samplerate/1000, so 1000 ms at 44100 Hz gives 44100. The stamp is
                             // the time reached before this chunk's bytes were counted.
-                            autime2 = (UInt64)(nextAudioTime * (m_aSamplerate / 10.0) / 100.0);
+                            audioTime = (UInt64)(nextAudioTime * (m_aSamplerate / 10.0) / 100.0);
                             // Converts the bytes consumed back to ms, including any bytes credited
                             // for the seek offset. For example, 176400 bytes at 44100 Hz with
                             // 4-byte frames is 1000 ms.
-                            nextAudioTime = (totalPlayedAudioFrameSample * 1000) / (m_aSamplerate * m_au_asize);
-                            sizeB = BitConverter.GetBytes(autime2);
-                            tsBB = BitConverter.GetBytes((UInt64)aac_encsize);
+                            nextAudioTime = (totalPlayedAudioFrameSample * 1000) / (m_aSamplerate * bytesPerSampleFrame);
+                            timeBytes = BitConverter.GetBytes(audioTime);
+                            sizeBytes = BitConverter.GetBytes((UInt64)aac_encsize);
                             m_tempfs.Write((byte)2);
-                            m_tempfs.Write(sizeB, sizeB.Length);
-                            m_tempfs.Write(tsBB, tsBB.Length);
+                            m_tempfs.Write(timeBytes, timeBytes.Length);
+                            m_tempfs.Write(sizeBytes, sizeBytes.Length);
                             m_tempfs.Write(aacresult, aac_encsize);
                             m_tempfs.Flush();
                             if (mp4 != null)
@@ -451,8 +451,8 @@ namespace SyreDex
                                 encdata = null;
                             }
                             written_size += (17 + aac_encsize);
-                            sizeB = null;
-                            tsBB = null;
+                            timeBytes = null;
+                            sizeBytes = null;
                         }
                         #endregion
                     }
@@ -537,13 +537,13 @@ namespace SyreDex
 
                     // Each argument is key=value with a case-insensitive key. Arguments without
                     // '=', including the program path, are ignored, as are unknown keys.
-                    string[] int_pro = input[i].Split(new char[] { '=' });
-                    if (int_pro.Length >= 2)
+                    string[] keyValue = input[i].Split(new char[] { '=' });
+                    if (keyValue.Length >= 2)
                     {
-                        key = int_pro[0].ToLower();
-                        for (int j = 1; j < int_pro.Length; j++)
+                        key = keyValue[0].ToLower();
+                        for (int j = 1; j < keyValue.Length; j++)
                         {
-                            value += int_pro[j];
+                            value += keyValue[j];
                         }
                     }
                     if (key == "width")
