@@ -242,7 +242,6 @@ namespace SyreDex
             File_MP4 mp4 = null;
             int nextAllTime = 0;
             int allTime = m_decodeOffsetTime;
-            int tm2 = m_decodeOffsetTime;
             int nextFrameMediaCnt = (int)((m_decodeOffsetTime * m_fps) / 1000.0);
             int cnt = nextFrameMediaCnt;
             long nextAudioTime = m_decodeOffsetTime;
@@ -276,7 +275,7 @@ namespace SyreDex
             long bytesPerSampleFrame = m_aChannel * (m_aBits / 8);
             if (m_decodeOffsetTime > 0)
             {
-                totalPlayedAudioFrameSample = (tm2 * (m_aSamplerate * bytesPerSampleFrame) / 1000);
+                totalPlayedAudioFrameSample = (m_decodeOffsetTime * (m_aSamplerate * bytesPerSampleFrame) / 1000);
                 // Uses the same block rounding as the per-frame target, so after a seek the audio
                 // counter starts on a block boundary. At 1000 ms, 44100 Hz and 4 bytes per frame
                 // this is 176400, which 4096-byte blocks round to 180224.
@@ -337,7 +336,7 @@ namespace SyreDex
                                 // frame always fetches.
                                 if (allTime >= lastSmiTime || lastSmiTime < 0)
                                 {
-                                    lastSmiTime = SMIIMG_GetImage32(m_handleForSmi, allTime, (int)(m_desWidth), (int)(m_desHeight), m_SmiBitmapDataPointer, ref lastKeyColor);
+                                    lastSmiTime = SMIIMG_GetImage32(m_handleForSmi, allTime, m_desWidth, m_desHeight, m_SmiBitmapDataPointer, ref lastKeyColor);
                                 }
 
                                 // The frame goes to 32-bit RGB, gets the subtitle blitted over it
@@ -571,9 +570,9 @@ namespace SyreDex
                     else if (key == "startpos")
                         m_startpos = Convert.ToInt32(value);
                     else if (key == "usesmi")
-                        m_usesmi = (value == "1" ? true : false);
+                        m_usesmi = value == "1";
                     else if (key == "log")
-                        m_blog = (value == "1" ? true : false);
+                        m_blog = value == "1";
                 }
 
             }
