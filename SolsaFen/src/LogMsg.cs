@@ -310,9 +310,9 @@ namespace SolsaFen
                 {
                     LogFileInfo logfile = null;
 
-                    foreach (LogFileInfo logfile2 in m_hashForFile.Values)
+                    foreach (LogFileInfo remainingFile in m_hashForFile.Values)
                     {
-                        logfile = logfile2;
+                        logfile = remainingFile;
                         break;
                     }
 

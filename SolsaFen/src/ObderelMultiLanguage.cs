@@ -73,9 +73,9 @@ namespace SolsaFen
             try
             {
 
-                foreach (string land in LanuageList)
+                foreach (string langName in LanuageList)
                 {
-                    this.SetLangKind(land);
+                    this.SetLangKind(langName);
                     for (int i = 0; i < 152; i++)
                     {
                         string result = this.GetString(i);
@@ -159,24 +159,24 @@ namespace SolsaFen
                                 continue;
                             }
 
-                            char[] strid = (id.ToString() + "=").ToCharArray();
-                            bool btrue = true;
+                            char[] idPrefix = (id.ToString() + "=").ToCharArray();
+                            bool isMatch = true;
 
                             // The prefix includes '=' so id 1 does not match "12=...". A line
                             // shorter than the prefix throws, and the outer catch then returns ""
                             // without caching it.
-                            for (int i = 0; i < strid.Length; i++)
+                            for (int i = 0; i < idPrefix.Length; i++)
                             {
-                                if (strid[i] != str[i])
+                                if (idPrefix[i] != str[i])
                                 {
-                                    btrue = false;
+                                    isMatch = false;
                                     break;
                                 }
                             }
 
-                            if (btrue)
+                            if (isMatch)
                             {
-                                builder.Append(str.Substring( (int)strid.Length));
+                                builder.Append(str.Substring( (int)idPrefix.Length));
                                 break;
                             }
                         }

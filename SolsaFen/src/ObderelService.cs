@@ -48,12 +48,12 @@ namespace SolsaFen
 
                 // Output is read to the end before WaitForExit so a full redirected pipe cannot
                 // block the child while this thread waits on it.
-                string tmpString = newprocess.StandardOutput.ReadToEnd();
+                string installOutput = newprocess.StandardOutput.ReadToEnd();
 
                 newprocess.WaitForExit();
                 newprocess.Close();
 
-                Console.WriteLine(tmpString);
+                Console.WriteLine(installOutput);
 
                 // Only a fresh install starts the service; an uninstall leaves it alone.
                 if (breg)
