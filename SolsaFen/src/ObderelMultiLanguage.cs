@@ -128,7 +128,7 @@ namespace SolsaFen
                 StringBuilder builder = new StringBuilder(1000);
                 StreamReader reader = new StreamReader(m_langfilepath, UnicodeEncoding.Unicode);
 
-                string cur = "[" + m_lang.ToString() + "]";
+                string cur = "[" + m_lang + "]";
 
                 while (true)
                 {
@@ -176,7 +176,7 @@ namespace SolsaFen
 
                             if (isMatch)
                             {
-                                builder.Append(str.Substring( (int)idPrefix.Length));
+                                builder.Append(str.Substring( idPrefix.Length));
                                 break;
                             }
                         }
