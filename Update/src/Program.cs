@@ -26,22 +26,22 @@ namespace Update
             	
 			    Process p = Process.Start(Path.Combine(apppath, "WIFIAN.exe"), "/kill");
 			    p.WaitForExit(30000);
-			    Process[] a = Process.GetProcessesByName("WIFIAN");
-			    foreach (Process p2 in a){
+			    Process[] procs = Process.GetProcessesByName("WIFIAN");
+			    foreach (Process runproc in procs){
 			    	try{
-			    		p2.Kill();
+			    		runproc.Kill();
 			    	}catch(Exception err1){
 			    	}
 			    }
-			    a = null;
-			    a = Process.GetProcessesByName("SyreDex");
-			    foreach (Process p2 in a){
+			    procs = null;
+			    procs = Process.GetProcessesByName("SyreDex");
+			    foreach (Process runproc in procs){
 			    	try{
-			    		p2.Kill();
+			    		runproc.Kill();
 			    	}catch(Exception err1){
 			    	}
 			    }
-			    a = null;
+			    procs = null;
 			    
             	// Gives the killed processes time to release file locks before overwriting.
             	Thread.Sleep(2000);
@@ -50,18 +50,18 @@ namespace Update
 			    foreach (string f in updatefilelist){
 			    	// Replace swaps every occurrence of the update path, mapping each file to the
 			    	// same relative location under the installation.
-			    	string u_file = f.Replace(updatepath,apppath);
-			    	if (File.Exists(u_file)){
-			    		FileAttributes attr = File.GetAttributes(u_file);
+			    	string destfile = f.Replace(updatepath,apppath);
+			    	if (File.Exists(destfile)){
+			    		FileAttributes attr = File.GetAttributes(destfile);
 			    		// A read-only target would make Delete throw, so the attribute is cleared
 			    		// first.
 			    		if ((attr & FileAttributes.ReadOnly) != 0){
-			    			File.SetAttributes(u_file, FileAttributes.Normal);
+			    			File.SetAttributes(destfile, FileAttributes.Normal);
 			    		}
-			    		File.Delete(u_file);
+			    		File.Delete(destfile);
 			    	}
-			    	Directory.CreateDirectory(Path.GetDirectoryName(u_file));
-			    	File.Copy(f, u_file, true);
+			    	Directory.CreateDirectory(Path.GetDirectoryName(destfile));
+			    	File.Copy(f, destfile, true);
 			    }
 			    File.Copy(updateinfopath, apppath + @"\UpdateInfo.txt", true);
 			
@@ -80,23 +80,23 @@ namespace Update
         /// <returns>リストを返す</returns>
         private static List<string> CreateUpdateFileList(string updatepath)
         {
-            List<string> l = new List<string>();
+            List<string> fileList = new List<string>();
             try
             {
                 // Failures are swallowed here, so an unreadable or missing folder yields a partial
                 // or empty list and the update still reports success.
-                l.AddRange(Directory.GetFiles(updatepath));
+                fileList.AddRange(Directory.GetFiles(updatepath));
                 string[] dirs = Directory.GetDirectories(updatepath);
                 foreach (string d in dirs)
                 {
-                    l.AddRange(CreateUpdateFileList(d));
+                    fileList.AddRange(CreateUpdateFileList(d));
                 }
             }
             catch (Exception err)
             {
                 err = null;
             }
-            return l;
+            return fileList;
         }
     }
 }
