@@ -27,8 +27,8 @@ namespace LanveNia
 
         public ObderelDHCPServer()
         {
-            m_ClientMacAddress[0] = null;
-            m_ClientMacAddress[1] = null;
+            m_DhcpClients[0] = null;
+            m_DhcpClients[1] = null;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace LanveNia
                 for (int i = 0; i < lines.Length; ++i)
                 {
                     // Converts "001a2b3c4d5e" into "00-1a-2b-3c-4d-5e", which matches the first 17
-                    // characters of a lowercased chaddr. The check in ThreadFor is a prefix match.
+                    // characters of a lowercased chaddr. The check in ThreadForDhcp is a prefix match.
                     string mac = string.Format("{0}{1}-{2}{3}-{4}{5}-{6}{7}-{8}{9}-{10}{11}",
                         lines[i][0],
                         lines[i][1],
@@ -83,12 +83,12 @@ namespace LanveNia
             {
                 // Starts at slot 1, and every non-null slot is written, including empty MACs. An
                 // empty MAC clears any earlier entry for that key.
-                for (int i = 1; i < m_ClientMacAddress.Length; ++i)
+                for (int i = 1; i < m_DhcpClients.Length; ++i)
                 {
-                    if( m_ClientMacAddress[i]!=null)
+                    if( m_DhcpClients[i]!=null)
                         UtilWINAPI.WritePrivateProfileString("address",
                             i.ToString(),
-                            m_ClientMacAddress[i].m_macaddress,
+                            m_DhcpClients[i].m_macaddress,
                             m_tablefilepath);
                 }
             }
@@ -107,16 +107,16 @@ namespace LanveNia
 
             try
             {
-                for (int i = 1; i < m_ClientMacAddress.Length; ++i)
+                for (int i = 1; i < m_DhcpClients.Length; ++i)
                 {
                     StringBuilder sb = new StringBuilder(256);
                     UtilWINAPI.GetPrivateProfileString("address", i.ToString(), "", sb, sb.Capacity, m_tablefilepath);
 
                     // A saved MAC is restored with status NoAlloc. FindByMacAddress can still
                     // match it, so a returning client gets its old address back.
-                    m_ClientMacAddress[i].BeginEdit();
-                    m_ClientMacAddress[i].m_macaddress = sb.ToString();
-                    m_ClientMacAddress[i].EndEdit();
+                    m_DhcpClients[i].BeginEdit();
+                    m_DhcpClients[i].m_macaddress = sb.ToString();
+                    m_DhcpClients[i].EndEdit();
 
                     sb = null;
                 }
@@ -145,10 +145,10 @@ namespace LanveNia
             m_ServerStatus = DhcpServerStatus.Open;
 
 
-            for (int i = 0; i < m_ClientMacAddress.Length; ++i)
+            for (int i = 0; i < m_DhcpClients.Length; ++i)
             {
-                m_ClientMacAddress[i] = new DhcpClient();
-                m_ClientMacAddress[i].m_LastIpPart = i;
+                m_DhcpClients[i] = new DhcpClient();
+                m_DhcpClients[i].m_LastIpPart = i;
             }
 
             if (newconfig)
@@ -157,14 +157,14 @@ namespace LanveNia
                 LoadTable();
 
             // 게이트웨이는 사용못함.
-            for (int i = 0; i < m_ClientMacAddress.Length; ++i)
+            for (int i = 0; i < m_DhcpClients.Length; ++i)
             {
 
                 // Marks the server's own address as the gateway, so it is never offered and never
                 // expired.
-                if (m_ClientMacAddress[i].m_LastIpPart == m_ServerIP[3])
+                if (m_DhcpClients[i].m_LastIpPart == m_ServerIP[3])
                 {
-                    m_ClientMacAddress[i].m_allocstatus = IPAllocStatus.UseGateway;
+                    m_DhcpClients[i].m_allocstatus = IPAllocStatus.UseGateway;
                 }
             }
 
@@ -174,7 +174,7 @@ namespace LanveNia
         void StartThread()
         {
             // 관리 모니터 : 핸들까지 닫으려면 쓰레드를 대기상태에서 깨어나게 하는 것이 필요함
-            Thread mythread = new Thread(new ThreadStart(ThreadFor));
+            Thread mythread = new Thread(new ThreadStart(ThreadForDhcp));
             m_monitorDhcp = new ThreadMonitor();
             m_monitorDhcp.Create(mythread);
 
@@ -232,42 +232,42 @@ namespace LanveNia
                 {
                     m_monitorMngClient.Sleep(5000);
 
-                    for (int i = 0; i < m_ClientMacAddress.Length; ++i)
+                    for (int i = 0; i < m_DhcpClients.Length; ++i)
                     {
-                        if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.UseGateway)
+                        if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.UseGateway)
                             continue;
 
-                        m_ClientMacAddress[i].BeginEdit();
+                        m_DhcpClients[i].BeginEdit();
 
                         // Environment.TickCount wraps after about 24.9 days. When it has wrapped
                         // below the stored tick, the tick is reset to now so that the interval
                         // never goes negative. The timeout then restarts from the moment the wrap
                         // is seen.
-                        if (m_ClientMacAddress[i].m_allocTick > Environment.TickCount)
-                            m_ClientMacAddress[i].m_allocTick = Environment.TickCount;
+                        if (m_DhcpClients[i].m_allocTick > Environment.TickCount)
+                            m_DhcpClients[i].m_allocTick = Environment.TickCount;
 
-                        int interval = Environment.TickCount - (int)m_ClientMacAddress[i].m_allocTick;
+                        int interval = Environment.TickCount - (int)m_DhcpClients[i].m_allocTick;
 
-                        if (m_ClientMacAddress[i].m_macaddress.Length > 0)
+                        if (m_DhcpClients[i].m_macaddress.Length > 0)
                         {
-                            if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.Confirm)
+                            if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.Confirm)
                             {                                
                                 if (interval > m_leaseTime.TotalMilliseconds)
                                 {
-                                    m_ClientMacAddress[i].m_allocstatus = IPAllocStatus.NoAlloc;
+                                    m_DhcpClients[i].m_allocstatus = IPAllocStatus.NoAlloc;
                                 }
                             }
-                            else if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.Offer)
+                            else if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.Offer)
                             {                                
                                 if (interval > 10000)
                                 {
-                                    m_ClientMacAddress[i].m_allocstatus = IPAllocStatus.NoAlloc;
-                                    m_ClientMacAddress[i].m_macaddress = "";
+                                    m_DhcpClients[i].m_allocstatus = IPAllocStatus.NoAlloc;
+                                    m_DhcpClients[i].m_macaddress = "";
                                 }
                             }                            
                         }
 
-                        m_ClientMacAddress[i].EndEdit();
+                        m_DhcpClients[i].EndEdit();
                     }
 
                 }
@@ -292,7 +292,7 @@ namespace LanveNia
         /// FindForOffer starts at 2. The slot that matches the server's own last octet is marked
         /// UseGateway in Open.
         /// </summary>
-        DhcpClient[] m_ClientMacAddress = new DhcpClient[256];
+        DhcpClient[] m_DhcpClients = new DhcpClient[256];
         TimeSpan m_leaseTime = new TimeSpan(24, 0, 0);
         bool m_bNeedNack = false;
         // Address the replies are broadcast to, since the clients have no address yet.
@@ -403,11 +403,11 @@ namespace LanveNia
 
             try
             {
-                for (int i = 0; i < m_ClientMacAddress.Length; ++i)
+                for (int i = 0; i < m_DhcpClients.Length; ++i)
                 {
-                    if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.Confirm)
+                    if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.Confirm)
                     {
-                        liststr.Add(m_ClientMacAddress[i].m_macaddress);
+                        liststr.Add(m_DhcpClients[i].m_macaddress);
                     }
                 }
             }
@@ -479,22 +479,22 @@ namespace LanveNia
             {
                 int i;
 
-                for (i = 2; i < m_ClientMacAddress.Length; ++i )
+                for (i = 2; i < m_DhcpClients.Length; ++i )
                 {
-                    if (m_ClientMacAddress[i].m_allocstatus == 0 &&
-                        m_ClientMacAddress[i].m_macaddress.Length == 0)
+                    if (m_DhcpClients[i].m_allocstatus == 0 &&
+                        m_DhcpClients[i].m_macaddress.Length == 0)
                     {
-                        retclientinfo = m_ClientMacAddress[i];
+                        retclientinfo = m_DhcpClients[i];
                         break;
                     }
                 }
                 if (retclientinfo == null)
                 {
-                    for (i = 2; i < m_ClientMacAddress.Length; ++i)
+                    for (i = 2; i < m_DhcpClients.Length; ++i)
                     {
-                        if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.NoAlloc)
+                        if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.NoAlloc)
                         {
-                            retclientinfo = m_ClientMacAddress[i];
+                            retclientinfo = m_DhcpClients[i];
                             break;
                         }
                     }
@@ -522,13 +522,13 @@ namespace LanveNia
         /// </summary>
         private DhcpClient FindByMacAddress(string mac)
         {
-            for (int i = 2; i < m_ClientMacAddress.Length; ++i )
+            for (int i = 2; i < m_DhcpClients.Length; ++i )
             {
-                if (m_ClientMacAddress[i].m_allocstatus == IPAllocStatus.UseGateway)
+                if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.UseGateway)
                     continue;
 
-                if (m_ClientMacAddress[i].m_macaddress == mac)
-                    return m_ClientMacAddress[i];
+                if (m_DhcpClients[i].m_macaddress == mac)
+                    return m_DhcpClients[i];
             }
             return null;
         }
@@ -998,14 +998,14 @@ namespace LanveNia
                 // 16 bytes, so a shorter address still leaves the header at its full fixed size.
                 set
                 {
-                    string[] ip4 = value.Split('-');
+                    string[] macParts = value.Split('-');
 
 
                     int i = 0;
                     m_writestream.Position = 28;
-                    for (; i < ip4.Length; ++i)
+                    for (; i < macParts.Length; ++i)
                     {
-                        m_writestream.WriteByte(Convert.ToByte(ip4[i], 16));
+                        m_writestream.WriteByte(Convert.ToByte(macParts[i], 16));
                     }
 
                     while (i < 16)
@@ -1218,7 +1218,7 @@ namespace LanveNia
         /// <summary>
         /// DHCP 엔진 쓰레드 : 접속제어
         /// </summary>
-        void ThreadFor()
+        void ThreadForDhcp()
         {
 
             try
@@ -1454,11 +1454,11 @@ namespace LanveNia
 
                             if (sendpacket != null)
                             {
-                                Byte[] btmp = sendpacket.GetBytes();
+                                Byte[] replyBytes = sendpacket.GetBytes();
                                 // The reply is broadcast to the client's source port, because the
                                 // client has no usable address yet.
-                                m_udp.Send(btmp, btmp.Length, ReplyIP, RemoteIpEndPoint.Port);
-                                btmp = null;
+                                m_udp.Send(replyBytes, replyBytes.Length, ReplyIP, RemoteIpEndPoint.Port);
+                                replyBytes = null;
                             }
 
                             parser = null;
@@ -1524,10 +1524,10 @@ namespace LanveNia
                 WriteLog("[DHCP] Nack " + parser.ciaddr);
                 // send
 
-                Byte[] btmp = sendpacket.GetBytes();
+                Byte[] replyBytes = sendpacket.GetBytes();
 
-                m_udp.Send(btmp, btmp.Length, ReplyIP, RemoteIpEndPoint.Port);
-                btmp = null;
+                m_udp.Send(replyBytes, replyBytes.Length, ReplyIP, RemoteIpEndPoint.Port);
+                replyBytes = null;
             }
             catch (Exception e)
             {
