@@ -481,7 +481,7 @@ namespace LanveNia
 
                 for (i = 2; i < m_DhcpClients.Length; ++i )
                 {
-                    if (m_DhcpClients[i].m_allocstatus == 0 &&
+                    if (m_DhcpClients[i].m_allocstatus == IPAllocStatus.NoAlloc &&
                         m_DhcpClients[i].m_macaddress.Length == 0)
                     {
                         retclientinfo = m_DhcpClients[i];
@@ -1267,8 +1267,6 @@ namespace LanveNia
                             // Blocks until a message returns on this socket from a remote host.
 
                             Byte[] receiveBytes = m_udp.Receive(ref RemoteIpEndPoint);
-
-                            string lastipendpoint = m_udp.Client.LocalEndPoint.ToString();
 
 
                             ParserForDHCPPacket parser = new ParserForDHCPPacket();
