@@ -93,36 +93,36 @@ namespace LanveNia {
                 // empty key.
                 string[] lines = msg.Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None)[0].Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);//切片Http请求头
                 for (int i = 0; i < lines.Length; i++) {
-                    string onelline = lines[i];
+                    string line = lines[i];
                     int index = 0;
                     if (i == 0) {
-                        string[] tstr = onelline.Split(' ');
-                        parser.Method = tstr[0];
+                        string[] tokens = line.Split(' ');
+                        parser.Method = tokens[0];
                         // A first line with fewer than three space-separated parts throws here,
                         // and the outer catch makes the whole parse return null.
-                        parser.MethodTail = tstr[1] + " " + tstr[2];
-                        parser.RequestUri.Set(tstr[1]);
+                        parser.MethodTail = tokens[1] + " " + tokens[2];
+                        parser.RequestUri.Set(tokens[1]);
                         //解析URI.
                         try {
                             // With no '/' in the third token, Substring(0, -1) throws; the inner
                             // catch leaves the protocol as RTSP and the query table empty.
-                            int endindex = tstr[2].IndexOf('/');
-                            string protocal = tstr[2].Substring(0, endindex).ToLower();
+                            int endindex = tokens[2].IndexOf('/');
+                            string protocal = tokens[2].Substring(0, endindex).ToLower();
                             if (protocal == "http") {
                                 parser.m_protocal = enumProtocal.HTTP;
-                                parser.MethodMid = System.Web.HttpUtility.UrlDecode(tstr[1]);
+                                parser.MethodMid = System.Web.HttpUtility.UrlDecode(tokens[1]);
 
                                 //get属性转为hash
-                                int i_href = tstr[1].IndexOf('?');
-                                if (i_href > 0) {
+                                int queryIndex = tokens[1].IndexOf('?');
+                                if (queryIndex > 0) {
                                     // The query is split before it is decoded, so an encoded '&'
                                     // or '=' stays inside its value. For "/a?x=1&y=2", MethodMid
                                     // becomes "/a" and the table gets x="1", y="2".
-                                    string[] st = tstr[1].Split(new char[2] { '?', '&' });
-                                    for (int j = 0; j < st.Length; j++) {
-                                        if (j == 0) parser.MethodMid = System.Web.HttpUtility.UrlDecode(st[j]);
+                                    string[] queryParts = tokens[1].Split(new char[2] { '?', '&' });
+                                    for (int j = 0; j < queryParts.Length; j++) {
+                                        if (j == 0) parser.MethodMid = System.Web.HttpUtility.UrlDecode(queryParts[j]);
                                         else {
-                                            string[] kv = st[j].Split(new char[1] { '=' });
+                                            string[] kv = queryParts[j].Split(new char[1] { '=' });
                                             //强制做转义字符解析
                                             kv[1] = System.Web.HttpUtility.UrlDecode(kv[1]);
                                             // Hashtable.Add throws on a repeated parameter name,
@@ -142,7 +142,7 @@ namespace LanveNia {
                             // This reads the second token as a number, which only succeeds for a
                             // response line such as "RTSP/1.0 401 Unauthorized"; for a request it
                             // throws and the code stays 0.
-                            parser.ResponseStatusCode = Convert.ToInt32(tstr[1]);
+                            parser.ResponseStatusCode = Convert.ToInt32(tokens[1]);
                         }
                         catch (Exception er) {
                         }
@@ -150,9 +150,9 @@ namespace LanveNia {
                     else {
                         // A header line with no ':' gives index -1 and Substring throws, so the
                         // whole message parses as null.
-                        index = onelline.IndexOf(':');
-                        string key = onelline.Substring(0, index);
-                        string value = onelline.Substring(index + 1);
+                        index = line.IndexOf(':');
+                        string key = line.Substring(0, index);
+                        string value = line.Substring(index + 1);
                         while (value.Length > 0) {
                             if (value[0] == ' ' || value[0] == '\t')
                                 value = value.Remove(0, 1);
@@ -210,13 +210,13 @@ namespace LanveNia {
                 }
                 value = value.Substring(index);//去掉value头的空格
                 string name = "";
-                string Value = "";
-                bool isint = true;
+                string pairValue = "";
+                bool readingName = true;
                 bool quoted = false;
                 for (int i = 0; i < value.Length; i++) {
-                    if (isint) {
+                    if (readingName) {
                         if (value[i] == '=') {
-                            isint = false;
+                            readingName = false;
                         }
                         else {
                             if (value[i] == ' ')
@@ -229,18 +229,18 @@ namespace LanveNia {
                         if (value[i] == '\x22')
                             quoted = !quoted;
                         if (value[i] == ',' && !quoted) {
-                            isint = true;
-                            AddValue(name, Value);
+                            readingName = true;
+                            AddValue(name, pairValue);
                             name = "";
-                            Value = "";
+                            pairValue = "";
                         }
                         else
-                            Value += value[i];
+                            pairValue += value[i];
                     }
 
                 }
                 // The last pair has no closing comma, so it is added after the loop.
-                AddValue(name, Value);
+                AddValue(name, pairValue);
             }
         }
     }
