@@ -40,8 +40,8 @@ namespace LanveNia
 
         public string GetClientIP()
         {            
-            IPEndPoint localEndPoint = (IPEndPoint)m_tcpclient.Client.RemoteEndPoint;
-            return localEndPoint.Address.ToString();            
+            IPEndPoint remoteEndPoint = (IPEndPoint)m_tcpclient.Client.RemoteEndPoint;
+            return remoteEndPoint.Address.ToString();            
         }
 
         public bool Connect(String address, int port)
@@ -141,16 +141,16 @@ namespace LanveNia
                             if (StreamLen == -1 && read_total >= exitcode.Length)
                             {
                                 int pos = read_total - exitcode.Length;
-                                bool b = false;
+                                bool mismatch = false;
                                 for (int i = 0; i < exitcode.Length; i++)
                                 {
                                     if (m_readbuffer[pos + i] != exitcode[i])
                                     {
-                                        b = true;
+                                        mismatch = true;
                                         break;
                                     }
                                 }
-                                if (b == false)
+                                if (mismatch == false)
                                 {
                                     ireadlen = read_total;
                                     return null;
