@@ -401,8 +401,8 @@ namespace LanveNia
                             }
                             {
                                 WriteLog("[DNS] Binding IP : " + m_wifianip);
-                                IPAddress lip = new IPAddress(ip);
-                                IPEndPoint local = new IPEndPoint(lip, 53);
+                                IPAddress localIp = new IPAddress(ip);
+                                IPEndPoint local = new IPEndPoint(localIp, 53);
                                 while (m_monitor_mainthread.IsContinue == true)
                                 {
                                     try
@@ -454,17 +454,17 @@ namespace LanveNia
 
                             if (requestArrayPacket != null && m_udp_ClientSide != null)
                             {
-                                byte[] pip = requestPoint.Address.GetAddressBytes();
+                                byte[] clientIp = requestPoint.Address.GetAddressBytes();
                                 try
                                 {
 
                                     int i = 0;
                                     for (i = 0; i < 3; i++)
                                     {
-                                        if (pip[i] != ip[i])
+                                        if (clientIp[i] != ip[i])
                                             break;
                                     }
-                                    pip = null;
+                                    clientIp = null;
                                     if (i != 3)//no request
                                         continue;
                                 }
@@ -478,14 +478,14 @@ namespace LanveNia
 
                                 if (packet.DataList.Count > 0)
                                 {
-                                    ObderelDnsPacket.ObderelDnsPacketData tid = packet.DataList[0];
-                                    WriteLog("[Domain Request] " + tid.querydomain);
+                                    ObderelDnsPacket.ObderelDnsPacketData question = packet.DataList[0];
+                                    WriteLog("[Domain Request] " + question.querydomain);
                                     if (m_domainlist.Count > 0)
                                     {
                                         bool bhasdomain = false;
                                         foreach (string s in m_domainlist)
                                         {
-                                            if(tid.querydomain.ToLower() == s.ToLower())
+                                            if(question.querydomain.ToLower() == s.ToLower())
                                             {
                                                 bhasdomain = true;
                                             }
@@ -493,7 +493,7 @@ namespace LanveNia
                                         if (bhasdomain)
                                         {
                                             string ip1 = m_wifianip;
-                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, tid.querydomain, ip1, 60);
+                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, ip1, 60);
                                             m_udp_ClientSide.Send(message, message.Length, requestPoint);
 
                                             continue;
@@ -506,32 +506,32 @@ namespace LanveNia
                                         {
                                             WriteLog("[DNS ] AD : Not Included : " + ipstring + "  " + m_wifianip);
                                             string ip1 = m_wifianip;
-                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, tid.querydomain, ip1, 1);
+                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, ip1, 1);
                                             m_udp_ClientSide.Send(message, message.Length, requestPoint);
                                             continue;
                                         }
                                     }
                                     UInt16 id = BitConverter.ToUInt16(requestArrayPacket, 0);
 
-                                    bool badd = false;
+                                    bool sentFromCache = false;
                                     lock (m_hashForDomainData.SyncRoot)
                                     {
-                                        if (m_hashForDomainData.ContainsKey(tid.querydomain))
+                                        if (m_hashForDomainData.ContainsKey(question.querydomain))
                                         {
                                             {
-                                                byte[] cash = (byte[])m_hashForDomainData[tid.querydomain];
-                                                cash[0] = requestArrayPacket[0];
-                                                cash[1] = requestArrayPacket[1];
-                                                WriteLog( "[Domain Response From Cashe] " + tid.querydomain);
-                                                m_udp_ClientSide.Send(cash, cash.Length, requestPoint);
-                                                badd = true;
+                                                byte[] cachedResponse = (byte[])m_hashForDomainData[question.querydomain];
+                                                cachedResponse[0] = requestArrayPacket[0];
+                                                cachedResponse[1] = requestArrayPacket[1];
+                                                WriteLog( "[Domain Response From Cashe] " + question.querydomain);
+                                                m_udp_ClientSide.Send(cachedResponse, cachedResponse.Length, requestPoint);
+                                                sentFromCache = true;
 
                                             }
 
                                         }
 
                                     }
-                                    if (badd == false)
+                                    if (sentFromCache == false)
                                     {
 
                                         if (m_hashForClientQuery.ContainsKey(id))
@@ -549,14 +549,14 @@ namespace LanveNia
                                     }
                                    if (m_udp_DnsSide != null)
                                     {
-                                        WriteLog("[Domain Request To Real DNS ] " + tid.querydomain + "  " + id.ToString());
+                                        WriteLog("[Domain Request To Real DNS ] " + question.querydomain + "  " + id.ToString());
                                          {
                                              try
                                              {
                                                  lock (m_hashForIDDomain.SyncRoot)
                                                  {
                                                      if (m_hashForIDDomain.ContainsKey(id) == false)
-                                                         m_hashForIDDomain.Add(id, tid.querydomain);
+                                                         m_hashForIDDomain.Add(id, question.querydomain);
                                                  }
                                                  m_udp_DnsSide.Send(requestArrayPacket, requestArrayPacket.Length);
                                              }
