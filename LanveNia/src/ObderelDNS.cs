@@ -73,9 +73,7 @@ namespace LanveNia
             byte[] ret = null;
             try
             {
-                string strip = ip;
-
-                string[] strips = strip.Split('.');
+                string[] strips = ip.Split('.');
                 string[] doms = AnswerDomain.Split('.');
                 int len = 12 + AnswerDomain.Length + 2 + 4 + 2 + 2 + 2 + 4 + 2 + strips.Length;
                 ret = new byte[len];
@@ -492,8 +490,7 @@ namespace LanveNia
                                         }
                                         if (bhasdomain)
                                         {
-                                            string ip1 = m_wifianip;
-                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, ip1, 60);
+                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, m_wifianip, 60);
                                             m_udp_ClientSide.Send(message, message.Length, requestPoint);
 
                                             continue;
@@ -505,8 +502,7 @@ namespace LanveNia
                                         if (m_AdvertisementCustomList.ContainsKey(ipstring) == false)
                                         {
                                             WriteLog("[DNS ] AD : Not Included : " + ipstring + "  " + m_wifianip);
-                                            string ip1 = m_wifianip;
-                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, ip1, 1);
+                                            byte[] message = ObderelDnsPacket.CreateAnswer(packet.ID, question.querydomain, m_wifianip, 1);
                                             m_udp_ClientSide.Send(message, message.Length, requestPoint);
                                             continue;
                                         }
