@@ -94,7 +94,7 @@ namespace LanveNia
         public string DNS2 = "";
         public byte[] MacAddress = null;
         public uint NetConfigIndex = 0xffffffff;
-        public tagNETCON_STATUS ConnectStatus = (tagNETCON_STATUS)0;
+        public tagNETCON_STATUS ConnectStatus = tagNETCON_STATUS.NCS_DISCONNECTED;
 
         public static ObnoTroan.OnOS OnOs = ObnoTroan.OnOS.unknown;
 
