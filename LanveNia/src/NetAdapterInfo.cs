@@ -233,13 +233,13 @@ namespace LanveNia
             {
                 // Scans every adapter and matches on PNPDeviceID; the first exact, case-sensitive
                 // match decides the result.
-                string s = string.Format("SELECT * FROM Win32_NetworkAdapter");
-                ManagementObjectSearcher m = new System.Management.ManagementObjectSearcher(s);
-                ManagementObjectCollection collection = m.Get();
-                foreach (ManagementObject o2 in collection)
+                string query = "SELECT * FROM Win32_NetworkAdapter";
+                ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(query);
+                ManagementObjectCollection collection = searcher.Get();
+                foreach (ManagementObject adapter in collection)
                 {
                     object o =null;
-                    o = o2["PNPDeviceID"];
+                    o = adapter["PNPDeviceID"];
                     if (o == null)
                         continue;
                     string id = (string)o;
@@ -248,18 +248,18 @@ namespace LanveNia
                     if (this.PnpInstanceID == id)
                     {
 
-                        o = o2["ConfigManagerErrorCode"];
+                        o = adapter["ConfigManagerErrorCode"];
                         // With no error code the search stops and the device is reported as
                         // working.
                         if (o == null) break;
 
                         // WMI reports ConfigManagerErrorCode as uint, so it is unboxed as uint
                         // before the int cast.
-                        DeviceStatus e = (DeviceStatus)((int)(uint)o);
-                        if (e != DeviceStatus.working)
+                        DeviceStatus status = (DeviceStatus)((int)(uint)o);
+                        if (status != DeviceStatus.working)
                         {
-                            WriteLog(string.Format("[ConfigManagerErrorCode ] {0} : {1} ", id, (int)e));
-                            ret = e;
+                            WriteLog(string.Format("[ConfigManagerErrorCode ] {0} : {1} ", id, (int)status));
+                            ret = status;
                         }
                         o = null;
 
@@ -271,8 +271,8 @@ namespace LanveNia
                 // Disposal is skipped if an exception is thrown above.
                 collection.Dispose();
                 collection = null;
-                m.Dispose();
-                m = null;
+                searcher.Dispose();
+                searcher = null;
 
 
             }
