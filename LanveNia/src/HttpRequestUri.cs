@@ -15,13 +15,12 @@ namespace LanveNia
         {
             try
             {
-                string _HTTP = url;
-                string x_path = "";
-                int pos = _HTTP.IndexOf("://");
-                string head = _HTTP.Substring(0, pos);
+                string path = "";
+                int pos = url.IndexOf("://");
+                string head = url.Substring(0, pos);
                 pos = pos + 3;
-                int next = _HTTP.IndexOf('/', pos);
-                string server_and_port = _HTTP.Substring(pos, next - pos);
+                int next = url.IndexOf('/', pos);
+                string server_and_port = url.Substring(pos, next - pos);
                 string server = "";
                 int port = 80;
                 pos = next + 1;
@@ -34,13 +33,13 @@ namespace LanveNia
                 }
                 else server = server_and_port;
 
-                x_path = _HTTP.Substring(pos - 1);
+                path = url.Substring(pos - 1);
 
                 m_ContentUrl = url;
                 m_ContentID = Guid.NewGuid().ToString();
                 m_ServerIP_Domain = server;
                 m_ServerPort = port;
-                m_ContentSubUrl = x_path;
+                m_ContentSubUrl = path;
             }
             catch (Exception)
             {
