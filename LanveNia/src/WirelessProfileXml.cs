@@ -13,16 +13,16 @@ namespace LanveNia
 
         internal static string getvalue(string fieldname, string xml)
         {
-            int a = xml.IndexOf(string.Format("<{0}>", fieldname));
-            if (a < 0) return "";
-            // Searching from a + fieldname.Length is enough to skip the opening tag; returns ""
+            int start = xml.IndexOf(string.Format("<{0}>", fieldname));
+            if (start < 0) return "";
+            // Searching from start + fieldname.Length is enough to skip the opening tag; returns ""
             // when either tag is missing, so callers never see null.
-            int a2 = xml.IndexOf(string.Format("</{0}>", fieldname), a + fieldname.Length);
-            if (a2 < 0) return "";
+            int end = xml.IndexOf(string.Format("</{0}>", fieldname), start + fieldname.Length);
+            if (end < 0) return "";
             // Skip the name plus '<' and '>'; e.g. "connectionType" (14 chars) at 0 gives content
             // start 16.
-            a = a + fieldname.Length + 2;
-            return xml.Substring(a, a2 - a);
+            start = start + fieldname.Length + 2;
+            return xml.Substring(start, end - start);
         }
     }
 }
