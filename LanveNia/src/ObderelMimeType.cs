@@ -22,15 +22,15 @@ namespace LanveNia
 
             for (i = 0; i < item_list.Length; i++)
             {
-                int comma = item_list[i].IndexOf('=');
+                int equalSign = item_list[i].IndexOf('=');
 
                 string ext = "";
                 string type = "";
 
-                if (comma >= 0)
+                if (equalSign >= 0)
                 {
-                    ext = item_list[i].Substring(0, comma);
-                    type = item_list[i].Substring(comma + 1);
+                    ext = item_list[i].Substring(0, equalSign);
+                    type = item_list[i].Substring(equalSign + 1);
                 }
 
                 AddType(ext, type);
