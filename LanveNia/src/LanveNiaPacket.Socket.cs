@@ -28,20 +28,20 @@ namespace LanveNia
             try
             {
                 int offset = 0;
-                byte[] ibytes = new byte[4];
+                byte[] sizeBytes = new byte[4];
                 int ioffset = 0;
                 int ilen = 0;
                 while (ioffset < 4)
                 {
-                    ilen = ns.Read(ibytes, ioffset, ibytes.Length - ioffset);
+                    ilen = ns.Read(sizeBytes, ioffset, sizeBytes.Length - ioffset);
                     if (ilen <= 0) break;
                     ioffset += ilen;
                 }
                 if (ioffset == 4)
                 {
-                    int idatasize = BitConverter.ToInt32(ibytes, 0);
+                    int idatasize = BitConverter.ToInt32(sizeBytes, 0);
                     byte[] databuffer = new byte[idatasize];
-                    System.Buffer.BlockCopy(ibytes, 0, databuffer, 0, 4);
+                    System.Buffer.BlockCopy(sizeBytes, 0, databuffer, 0, 4);
                     offset = 4;
                     while (offset < databuffer.Length)
                     {
@@ -64,60 +64,60 @@ namespace LanveNia
             }
             return retData;
         }
-        public static byte[] socket_request(String ip, int port, byte[] packet, out Exception eex)
+        public static byte[] socket_request(String ip, int port, byte[] packet, out Exception error)
         {
             byte[] retData = null;
             try
             {
-                eex = new Exception();
-                TcpClient so = new TcpClient(AddressFamily.InterNetwork);
-                so.ExclusiveAddressUse = false;
-                so.Connect(ip == null ? "localhost" : ip, port);
-                NetworkStream ns = so.GetStream();
+                error = new Exception();
+                TcpClient client = new TcpClient(AddressFamily.InterNetwork);
+                client.ExclusiveAddressUse = false;
+                client.Connect(ip == null ? "localhost" : ip, port);
+                NetworkStream ns = client.GetStream();
                 ns.Write(packet, 0, packet.Length);
                 retData = _SocketRead(ns);
 
                 ns.Close();
-                so.Close();
-                eex = null;
+                client.Close();
+                error = null;
             }
             catch (Exception ex)
             {
-                eex = ex;
+                error = ex;
                 return null;
             }
             return retData;
         }
-        public static bool socket_response(TcpClient so, handle_socketmsg handle )
+        public static bool socket_response(TcpClient client, handle_socketmsg handle )
         {
             try
             {
-                packet_parent o = null;
-                packet_parent op = null;
-                NetworkStream ns = so.GetStream();
+                packet_parent request = null;
+                packet_parent reply = null;
+                NetworkStream ns = client.GetStream();
                 byte[] retData = _SocketRead(ns);
-                o = packet_parent.CreateFromBytes(retData);
+                request = packet_parent.CreateFromBytes(retData);
                 byte[] sendData;
-                if (o.m_need_response == false)
+                if (request.m_need_response == false)
                 {
-                    op = new packet_response();
-                    ((packet_response)op).response = "OK";
-                    sendData = op.GetBytesForNetstream();
+                    reply = new packet_response();
+                    ((packet_response)reply).response = "OK";
+                    sendData = reply.GetBytesForNetstream();
                     ns.Write(sendData, 0, sendData.Length);
                     ns.Close();
                 }
                
                 if (handle != null)
-                    op = handle(o);
+                    reply = handle(request);
 
-                if (o.m_need_response == true)
+                if (request.m_need_response == true)
                 {
-                    if (op == null)
+                    if (reply == null)
                     {
-                        op = new packet_response();
-                        ((packet_response)op).response = "ERR";
+                        reply = new packet_response();
+                        ((packet_response)reply).response = "ERR";
                     }
-                    sendData = op.GetBytesForNetstream();
+                    sendData = reply.GetBytesForNetstream();
                     ns.Write(sendData, 0, sendData.Length);
                     System.Threading.Thread.Sleep(2000);
                 }
