@@ -122,9 +122,8 @@ namespace LanveNia
                     System.Threading.Thread.Sleep(2000);
                 }
             }
-            catch(Exception ex)
+            catch (Exception)
             {
-                String exceptionmsg = ex.Message;
                 return false;
             }
             return true;
