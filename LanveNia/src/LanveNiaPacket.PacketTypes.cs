@@ -101,16 +101,16 @@ namespace LanveNia
                             offset += 4;
                             if (type == typeof(Byte[]))
                             {
-                                Byte[] bb = new Byte[ilen];
-                                System.Buffer.BlockCopy(bytes, offset, bb, 0, ilen);
-                                fld.SetValue(obj, bb);
+                                Byte[] bytearrayvalue = new Byte[ilen];
+                                System.Buffer.BlockCopy(bytes, offset, bytearrayvalue, 0, ilen);
+                                fld.SetValue(obj, bytearrayvalue);
                                 offset += ilen;
                             }
                             else if (type == typeof(Int64[]))
                             {
-                                Int64[] ii = new Int64[ilen / 8];
-                                System.Buffer.BlockCopy(bytes, offset, ii, 0, ilen);
-                                fld.SetValue(obj, ii);
+                                Int64[] int64arrayvalue = new Int64[ilen / 8];
+                                System.Buffer.BlockCopy(bytes, offset, int64arrayvalue, 0, ilen);
+                                fld.SetValue(obj, int64arrayvalue);
                                 offset += ilen;
                             }
                             else
@@ -122,8 +122,8 @@ namespace LanveNia
                         {
                             ilen = BitConverter.ToInt32(bytes, offset);
                             offset += 4;
-                            String ss = System.Text.Encoding.UTF8.GetString(bytes, offset, ilen);
-                            fld.SetValue(obj, ss);
+                            String stringvalue = System.Text.Encoding.UTF8.GetString(bytes, offset, ilen);
+                            fld.SetValue(obj, stringvalue);
                             offset += ilen;
                         }
                         else if (type == typeof(Int32))
@@ -154,10 +154,10 @@ namespace LanveNia
                         {
                             try
                             {
-                                byte[] iibytes = new byte[Guid.Empty.ToByteArray().Length];
-                                System.Buffer.BlockCopy(bytes, offset, iibytes, 0, iibytes.Length);
-                                offset += iibytes.Length;
-                                System.Guid guid = new Guid(iibytes);
+                                byte[] guidbytes = new byte[Guid.Empty.ToByteArray().Length];
+                                System.Buffer.BlockCopy(bytes, offset, guidbytes, 0, guidbytes.Length);
+                                offset += guidbytes.Length;
+                                System.Guid guid = new Guid(guidbytes);
                                 fld.SetValue(obj, guid);
                             }
                             catch (Exception exx)
@@ -181,20 +181,20 @@ namespace LanveNia
                         {
                             ilen = BitConverter.ToInt32(bytes, offset);
                             offset += 4;
-                            String str = System.Text.Encoding.UTF8.GetString(bytes, offset, ilen);
+                            String tabletypename = System.Text.Encoding.UTF8.GetString(bytes, offset, ilen);
                             offset += ilen;
                             ilen = BitConverter.ToInt32(bytes, offset);
                             offset += 4;
                             byte[] dataXmlbyte = new byte[ilen];
                             System.Buffer.BlockCopy(bytes, offset, dataXmlbyte, 0, dataXmlbyte.Length);
                             offset += dataXmlbyte.Length;
-                            Type needType = Type.GetType(str);
+                            Type needType = Type.GetType(tabletypename);
                             if (needType == null)
                             {
                                 // ReflectionOnly
-                                if (stcRegType.ContainsKey(str) )
+                                if (stcRegType.ContainsKey(tabletypename) )
                                 {
-                                    needType = (Type)stcRegType[str];
+                                    needType = (Type)stcRegType[tabletypename];
                                 }
                             }
                             if (needType != null && !typeof(DataTable).IsAssignableFrom(needType))
@@ -240,14 +240,14 @@ namespace LanveNia
                     bufferarray = btmp;
                 }
             }
-            private void GetByteFromObject(Object va, ref byte[] tmpbuffer, ref int ioffset)
+            private void GetByteFromObject(Object value, ref byte[] tmpbuffer, ref int ioffset)
             {
                 byte[] temparraybytes;
                 byte[] temparraybytes2;
-                var t = va.GetType();
+                var t = value.GetType();
                 if(t == typeof(string))
                 {
-					string svalue = va == null ? "" : (string)va;
+					string svalue = value == null ? "" : (string)value;
 					temparraybytes2 = System.Text.Encoding.UTF8.GetBytes(svalue);
 					temparraybytes = BitConverter.GetBytes(temparraybytes2.Length);
 					ReSizeEnough(ref tmpbuffer, ioffset, (temparraybytes.Length + temparraybytes2.Length));
@@ -258,7 +258,7 @@ namespace LanveNia
 				}
                 else if (t == typeof(Int32))
                 {
-                    int nvalue = (va == null ? 0 : (Int32)va);
+                    int nvalue = (value == null ? 0 : (Int32)value);
                     temparraybytes2 = BitConverter.GetBytes(nvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes2.Length);
                     System.Buffer.BlockCopy(temparraybytes2, 0, tmpbuffer, ioffset, temparraybytes2.Length);
@@ -266,7 +266,7 @@ namespace LanveNia
                 } 
                 else if (t == typeof(UInt32))
                 {
-                    UInt32 unvalue = (va == null ? 0 : (UInt32)va);
+                    UInt32 unvalue = (value == null ? 0 : (UInt32)value);
                     temparraybytes2 = BitConverter.GetBytes(unvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes2.Length);
                     System.Buffer.BlockCopy(temparraybytes2, 0, tmpbuffer, ioffset, temparraybytes2.Length);
@@ -274,14 +274,14 @@ namespace LanveNia
                 }
                 else if (t == typeof(Guid))
                 {
-                    temparraybytes2 = (va == null ? Guid.Empty : (Guid)va).ToByteArray();
+                    temparraybytes2 = (value == null ? Guid.Empty : (Guid)value).ToByteArray();
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes2.Length);
                     System.Buffer.BlockCopy(temparraybytes2, 0, tmpbuffer, ioffset, temparraybytes2.Length);
                     ioffset += temparraybytes2.Length;
                 }
                 else if (t == typeof(Int64))
                 {
-                    Int64 nvalue = (Int64)(va == null ? 0 : (Int64)va);
+                    Int64 nvalue = (Int64)(value == null ? 0 : (Int64)value);
                     temparraybytes = BitConverter.GetBytes(nvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
@@ -289,7 +289,7 @@ namespace LanveNia
                 }
                 else if (t == typeof(UInt64))
                 {
-                    UInt64 nvalue = (UInt64)(va == null ? 0 : (UInt64)va);
+                    UInt64 nvalue = (UInt64)(value == null ? 0 : (UInt64)value);
                     temparraybytes = BitConverter.GetBytes(nvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
@@ -297,7 +297,7 @@ namespace LanveNia
                 }
                 else if (t == typeof(Boolean))
                 {
-                    bool boolvalue = (va == null ? false : (Boolean)va);
+                    bool boolvalue = (value == null ? false : (Boolean)value);
                     temparraybytes = BitConverter.GetBytes(boolvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
@@ -305,7 +305,7 @@ namespace LanveNia
                 }
                 else if (t == typeof(double))
                 {
-                    double dvalue = (va == null ? 0.0 : (double)va);
+                    double dvalue = (value == null ? 0.0 : (double)value);
                     temparraybytes = BitConverter.GetBytes(dvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
@@ -313,7 +313,7 @@ namespace LanveNia
                 }
                 else if (t.IsSubclassOf(typeof(System.Data.DataRow)) || t == typeof(System.Data.DataRow))
                 {
-                    System.Data.DataRow row = (System.Data.DataRow)va;
+                    System.Data.DataRow row = (System.Data.DataRow)value;
                     System.Type rt = row.Table.GetType();
                     byte[] rowtypebytes = System.Text.Encoding.UTF8.GetBytes(rt.FullName);
                     System.Data.DataTable dt = row.Table.Clone();
