@@ -281,7 +281,7 @@ namespace LanveNia
                 }
                 else if (t == typeof(Int64))
                 {
-                    Int64 nvalue = (Int64)(value == null ? 0 : (Int64)value);
+                    Int64 nvalue = (value == null ? 0 : (Int64)value);
                     temparraybytes = BitConverter.GetBytes(nvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
@@ -289,7 +289,7 @@ namespace LanveNia
                 }
                 else if (t == typeof(UInt64))
                 {
-                    UInt64 nvalue = (UInt64)(value == null ? 0 : (UInt64)value);
+                    UInt64 nvalue = (value == null ? 0 : (UInt64)value);
                     temparraybytes = BitConverter.GetBytes(nvalue);
                     ReSizeEnough(ref tmpbuffer, ioffset, temparraybytes.Length);
                     System.Buffer.BlockCopy(temparraybytes, 0, tmpbuffer, ioffset, temparraybytes.Length);
