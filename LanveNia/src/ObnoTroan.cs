@@ -772,12 +772,12 @@ namespace LanveNia
             bss.ConnectionStatus = BssInfo.BssConnectionStatus.Connecting;
             wi.SetProfile(sb.ToString());
             if (wi.CurrentProfileName.Length > 0) wi.Disconnect();
-            bool b = wi.Connect(bss.SSID);
-            bss.bConnection = b;
-            bss.ConnectionStatus = b ? BssInfo.BssConnectionStatus.Connected : BssInfo.BssConnectionStatus.FailConnection;
+            bool connected = wi.Connect(bss.SSID);
+            bss.bConnection = connected;
+            bss.ConnectionStatus = connected ? BssInfo.BssConnectionStatus.Connected : BssInfo.BssConnectionStatus.FailConnection;
             ThreadMonitor monitor = m_monitor;
             if (monitor != null) monitor.SetEvent();
-            return b;
+            return connected;
         }
         #endregion
 
