@@ -10,7 +10,7 @@ namespace ObnoTro
 	public partial class FormUpdate : Form
 	{
 		List<string> m_filelist = null;
-		BackgroundWorker woker = null;
+		BackgroundWorker m_worker = null;
 		string m_mainurl = "";
 		bool m_bsuccesss = true;
 
@@ -28,16 +28,16 @@ namespace ObnoTro
 
 			Program.MakeIrregularForm( this );
 
-			woker = new BackgroundWorker();
-			this.woker.DoWork += new DoWorkEventHandler(woker_DoWork);
-			this.woker.ProgressChanged += new ProgressChangedEventHandler(woker_ProgressChanged);
-			this.woker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(woker_RunWorkerCompleted);
-			this.woker.WorkerReportsProgress = true;
+			m_worker = new BackgroundWorker();
+			this.m_worker.DoWork += new DoWorkEventHandler(m_worker_DoWork);
+			this.m_worker.ProgressChanged += new ProgressChangedEventHandler(m_worker_ProgressChanged);
+			this.m_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(m_worker_RunWorkerCompleted);
+			this.m_worker.WorkerReportsProgress = true;
 
-			this.woker.RunWorkerAsync();
+			this.m_worker.RunWorkerAsync();
 		}
 
-		private void woker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+		private void m_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			this.iButtonExit.Title =  Program.m_lang.GetString(78);
 			iButtonExit.Visible = true;
@@ -46,7 +46,7 @@ namespace ObnoTro
 			this.labelFileName.Text = "";
 		}
 
-		private void woker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+		private void m_worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
 			try
 			{
@@ -78,12 +78,11 @@ namespace ObnoTro
 			}
 		}
 
-		private void woker_DoWork(object sender, DoWorkEventArgs e)
+		private void m_worker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			try
 			{
-				long nTotalSize = 0;
-				woker.ReportProgress(-1, m_filelist.Count);
+				m_worker.ReportProgress(-1, m_filelist.Count);
 
 				string localpath = Application.StartupPath + "\\Update";
 				if (System.IO.Directory.Exists(localpath))
@@ -99,7 +98,7 @@ namespace ObnoTro
 					{
 						throw new System.IO.IOException("Update file path is outside the update folder: " + m_filelist[i]);
 					}
-					this.woker.ReportProgress(-6, (object)m_filelist[i]);
+					this.m_worker.ReportProgress(-6, m_filelist[i]);
 
 					System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(savepath));
 
@@ -110,7 +109,7 @@ namespace ObnoTro
 					req.AllowWriteStreamBuffering = false;
 					System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
 
-					this.woker.ReportProgress( -2, (object)(int)resp.ContentLength );
+					this.m_worker.ReportProgress( -2, (int)resp.ContentLength );
 
 					System.IO.Stream respStream;
 					respStream =resp.GetResponseStream();
@@ -127,7 +126,7 @@ namespace ObnoTro
 							sw.Write(bytes,0,n);
 							nRead+=n;
 
-							this.woker.ReportProgress(-3, (object)nRead);
+							this.m_worker.ReportProgress(-3, nRead);
 						}
 						else {
 							break;
@@ -140,7 +139,7 @@ namespace ObnoTro
 					resp.Close();
 
 					bytes = null;
-					this.woker.ReportProgress(-5, (object)(i+1));
+					this.m_worker.ReportProgress(-5, i+1);
 
 				}
 
