@@ -100,32 +100,32 @@ namespace ObnoTro
 					}
 				}
 
-				Graphics gg = Graphics.FromImage(m_backimg);
-				Rectangle dec = new Rectangle(0,0,10,Height);
-				gg.DrawImage(img, dec, 0, 0, 10, img.Height, GraphicsUnit.Pixel);
+				Graphics gBack = Graphics.FromImage(m_backimg);
+				Rectangle dest = new Rectangle(0,0,10,Height);
+				gBack.DrawImage(img, dest, 0, 0, 10, img.Height, GraphicsUnit.Pixel);
 
-				dec = new Rectangle(Width - 10, 0, 10, Height);
+				dest = new Rectangle(Width - 10, 0, 10, Height);
 
-				gg.DrawImage(img, dec, img.Width - 10, 0, 10, img.Height, GraphicsUnit.Pixel);
+				gBack.DrawImage(img, dest, img.Width - 10, 0, 10, img.Height, GraphicsUnit.Pixel);
 
 				int i = 10;
 
 
-				dec = new Rectangle(10, 0, Width - 20, Height);
+				dest = new Rectangle(10, 0, Width - 20, Height);
 				for (i = 10; i < Width - 10; i++)
 				{
-					dec = new Rectangle(i, 0, 1, Height);
-					gg.DrawImage(img, dec, img.Width/2 , 0, 1, img.Height, GraphicsUnit.Pixel);
+					dest = new Rectangle(i, 0, 1, Height);
+					gBack.DrawImage(img, dest, img.Width/2 , 0, 1, img.Height, GraphicsUnit.Pixel);
 				}
 
 				//Text
-				System.Drawing.Brush bruh = new SolidBrush(this.ForeColor);
+				System.Drawing.Brush brush = new SolidBrush(this.ForeColor);
 				System.Drawing.StringFormat format = new StringFormat();
 				format.Alignment = StringAlignment.Center;
 				format.LineAlignment = StringAlignment.Center;
-				gg.DrawString( m_text, this.Font, (System.Drawing.Brush)bruh, Width/2, Height/2, format);
+				gBack.DrawString( m_text, this.Font, brush, Width/2, Height/2, format);
 
-				gg.Dispose();
+				gBack.Dispose();
 				g.DrawImage(m_backimg, 0, 0);
 			}
 			catch ( Exception )
