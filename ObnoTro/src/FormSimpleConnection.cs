@@ -84,8 +84,8 @@ namespace ObnoTro
             }
             ChangeLang();
 
-            int uu = 0;
-            Program.CheckNeedUpdate(true, ref uu);
+            int retCode = 0;
+            Program.CheckNeedUpdate(true, ref retCode);
 
             Program.MakeIrregularForm(this);
 
@@ -1044,13 +1044,12 @@ namespace ObnoTro
 
             linkLabelForUpdate.Text = Program.m_lang.GetString(102);
             // The link area is the text between the first '(' and the first ')'. For "abc(xyz)"
-            // start is 4 and len is 6, so the area is (4, 3), covering "xyz". If the localized
+            // start is 4 and end is 6, so the area is (4, 3), covering "xyz". If the localized
             // string has no parentheses, start becomes 0 and the length is negative, which
             // LinkArea rejects.
             int start = linkLabelForUpdate.Text.IndexOf('(') + 1;
-            int len = linkLabelForUpdate.Text.IndexOf(')')-1;
-            LinkArea la = new LinkArea(start,len-start+1);
-            linkLabelForUpdate.LinkArea = la;
+            int end = linkLabelForUpdate.Text.IndexOf(')')-1;
+            linkLabelForUpdate.LinkArea = new LinkArea(start,end-start+1);
 
             djToolStripMenuItem.Text = Program.m_lang.GetString(144);
            
