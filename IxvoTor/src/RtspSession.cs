@@ -452,10 +452,8 @@ namespace IxvoTor
             pair.RTP_Port = stc_RTP_Current_Port;
             pair.RTCP_Port = stc_RTP_Current_Port + 1;
 
-            rtpsocket = new UDP();
             rtpsocket.Open(m_ClientIP, clientport, localip, pair.RTP_Port, null);//rtp port
 
-            rtcpsocket = new UDP();
             rtcpsocket.Open(m_ClientIP, clientrtcpport, localip, pair.RTCP_Port, null);
             // A shared (camera) session hands over to its newest client: the sockets to the
             // client before it are closed, so their threads end.

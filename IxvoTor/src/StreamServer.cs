@@ -304,8 +304,7 @@ namespace IxvoTor
                            
                             foreach (RtcpPacket rtcp in rtcplist)
                             {
-                                RtcpPacket _rtcp = rtcp;
-                                m_rtp_callback(RTSP_Callback_Status.relay_RTCP, _rtcp, null);
+                                m_rtp_callback(RTSP_Callback_Status.relay_RTCP, rtcp, null);
                             }
                         }
                         bdata = true;
@@ -318,8 +317,7 @@ namespace IxvoTor
                             List<RtcpPacket> rtcplist = RtcpPacket.Extraction(dump);
                             foreach (RtcpPacket rtcp in rtcplist)
                             {
-                                RtcpPacket _rtcp = rtcp;
-                                m_rtp_callback(RTSP_Callback_Status.relay_RTCP, _rtcp, null);
+                                m_rtp_callback(RTSP_Callback_Status.relay_RTCP, rtcp, null);
                             }
                         }
                         bdata = true;
@@ -759,7 +757,6 @@ namespace IxvoTor
                     if (session.m_source == null)
                     {
                         StreamSource source = new StreamSource();
-                        source = new StreamSource();
                         source.BindingLog(m_log);
                         if (bCamera)
                         {
@@ -886,7 +883,6 @@ namespace IxvoTor
 
                         // Seek를 위해 스트림을 다시 연다                    
                         StreamSource source = new StreamSource();
-                        source = new StreamSource();
                         source.BindingLog(m_log);
 
                         bool bsmartphonePlay = File_MP4.PossibelPlayOnSmartPhone(session.SourceFilePath, UseSMI);

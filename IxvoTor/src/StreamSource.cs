@@ -415,8 +415,6 @@ namespace IxvoTor
             catch (Exception e1)
             {
                 WriteLog(e1);
-                int aa = 0;
-                aa += 2;
             }
             m_ThreadMonitor.ThreadExit();
             WriteLog("[ThreadForReceiver] End ");
