@@ -454,7 +454,7 @@ namespace IxvoTor
                                 var item = listF1[idx];
                                 // Sequence numbers are per track and wrap at 65535 as ushort,
                                 // which RTP expects.
-                                RtpPacket.SetHead_Seq(ref item.buffer, (ushort)VideoPacketIndex_SEQ);
+                                RtpPacket.SetHead_Seq(ref item.buffer, VideoPacketIndex_SEQ);
                                 VideoPacketIndex_SEQ++;
 
                                 RtpPacket.SetHead_Timestamp(ref item.buffer, (uint)(videoplaytime));
@@ -561,7 +561,7 @@ namespace IxvoTor
                                         for (int i = 0; i < listF2.Count; i++)
                                         {
                                             var item = listF2[i];
-                                            RtpPacket.SetHead_Seq(ref item.buffer, (ushort)AudioPacketIndex_SEQ);
+                                            RtpPacket.SetHead_Seq(ref item.buffer, AudioPacketIndex_SEQ);
                                             AudioPacketIndex_SEQ++;
                                             // Audio RTP timestamp uses raw play time in audio
                                             // timescale units, without the millisecond conversion.

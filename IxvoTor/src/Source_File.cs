@@ -99,14 +99,14 @@ namespace IxvoTor
             //make_track
             if (m_cvter.m_videoinfo != null)
             {
-                m_VideoTrack = new StreamTrack((uint)m_cvter.m_videoinfo.VideoTrackID, CodecKind.H264);
+                m_VideoTrack = new StreamTrack(m_cvter.m_videoinfo.VideoTrackID, CodecKind.H264);
                 m_VideoTrack.ConfigCodecInfo(m_cvter.m_videoinfo, null);
             }
             else
                 return false;
             if (m_cvter.m_audioinfo != null)
             {
-                m_AudioTrack = new StreamTrack((uint)m_cvter.m_audioinfo.AudioTrackID, CodecKind.AAC);
+                m_AudioTrack = new StreamTrack(m_cvter.m_audioinfo.AudioTrackID, CodecKind.AAC);
                 m_AudioTrack.ConfigCodecInfo(null, m_cvter.m_audioinfo);
             }
 

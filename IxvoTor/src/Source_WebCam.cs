@@ -210,12 +210,12 @@ namespace IxvoTor
                 }
                 if (m_camera.m_videinfo != null)
                 {
-                    m_VideoTrack = new StreamTrack((uint)m_camera.m_videinfo.VideoTrackID, CodecKind.H264);
+                    m_VideoTrack = new StreamTrack(m_camera.m_videinfo.VideoTrackID, CodecKind.H264);
                     m_VideoTrack.ConfigCodecInfo(m_camera.m_videinfo, null);
                 }
                 if (m_camera.m_audioinfo != null)
                 {
-                    m_AudioTrack = new StreamTrack((uint)m_camera.m_audioinfo.AudioTrackID, CodecKind.AAC);
+                    m_AudioTrack = new StreamTrack(m_camera.m_audioinfo.AudioTrackID, CodecKind.AAC);
                     m_AudioTrack.ConfigCodecInfo(null, m_camera.m_audioinfo);
                 }
 

@@ -1025,7 +1025,7 @@ namespace IxvoTor
                         {
                             for (int i = 0; i < packetList.Count; i++)
                             {
-                                DataBuffer rtpPacket = (DataBuffer) packetList[i];
+                                DataBuffer rtpPacket = packetList[i];
                                 RtspTrackKind kind = RtspTrackKind.video;
 
                                 if (mediaUnit.track.Codec == CodecKind.H264)

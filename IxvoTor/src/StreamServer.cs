@@ -1651,13 +1651,13 @@ namespace IxvoTor
             {
                 if (m_monitor_listen != null)
                 {
-                    m_monitor_listen.Delete(true, (UdpClient)null, m_listen);
+                    m_monitor_listen.Delete(true, null, m_listen);
                     m_monitor_listen = null;
                     m_listen = null;
                 }
                 if (m_monitor_check != null)
                 {
-                    m_monitor_check.Delete(true, (UdpClient)null, (TcpListener)null);
+                    m_monitor_check.Delete(true, null, null);
                     m_monitor_check = null;
                 }
             }

@@ -93,8 +93,8 @@ namespace IxvoTor
                 return;
             }
 
-            mediaunit.DecodeTime = (UInt64)(mediaunit.DecodeTime - (UInt64)InitPlayTime);
-            mediaunit.RenderTime = (UInt64)(mediaunit.RenderTime - (UInt64)InitPlayTime);
+            mediaunit.DecodeTime = mediaunit.DecodeTime - (UInt64)InitPlayTime;
+            mediaunit.RenderTime = mediaunit.RenderTime - (UInt64)InitPlayTime;
             while (m_listMediaUnit.ContainsKey(mediaunit.DecodeTime))
             {
                 mediaunit.DecodeTime = mediaunit.DecodeTime + Math.Max(TimeScale / 30 / 5, 1);
