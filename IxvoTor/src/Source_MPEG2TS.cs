@@ -74,7 +74,7 @@ namespace IxvoTor
                             break;
                         }
                         cnt = m_recvStream.ReadStream(dataTSPack, 0, 1);
-                        if (cnt == 1 && dataTSPack[0] == 0x47)
+                        if (cnt == 1 && dataTSPack[0] == SmStreamDefine.TS_SYNCBYTE)
                         {
                             cnt = m_recvStream.ReadStream(dataTSPack, 1, 188 - 1);
                             break;
