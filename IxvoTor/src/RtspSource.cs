@@ -431,11 +431,11 @@ namespace IxvoTor
                         ct.Start();
 
                         /**以下按NALUįRTP******/
-                        List<DataBuffer> listF1 =null;
+                        List<DataBuffer> videoPackets =null;
                         // Pre-packed files are not split into RTP here; their frames only go to
                         // the video queue and are throttled with a fixed 10 ms sleep.
                         if(data.buffer!=null && Kind!=RtspSourceKind.packetfile)
-                            listF1 = RtpPacket.CreateStream(data.buffer.buffer, data.buffer.Valid_Length, RTP_MAX_PAYLOAD_SIZE, 96);
+                            videoPackets = RtpPacket.CreateStream(data.buffer.buffer, data.buffer.Valid_Length, RTP_MAX_PAYLOAD_SIZE, 96);
                         if (Kind==RtspSourceKind.packetfile)
                         {
                             UtilWINAPI.timeBeginPeriod(5);
@@ -443,15 +443,15 @@ namespace IxvoTor
                             UtilWINAPI.timeEndPeriod(5);
                         }
 
-                        if (listF1 != null)
+                        if (videoPackets != null)
                         {
                             // Video RTP timestamp is play time plus composition offset in
                             // timescale units, truncated to 32 bits when written.
                             ulong videoplaytime = data.PlayTime + data.OffsetTime;
                             
-                            for (int idx = 0; idx < listF1.Count; idx++)
+                            for (int idx = 0; idx < videoPackets.Count; idx++)
                             {
-                                var item = listF1[idx];
+                                var item = videoPackets[idx];
                                 // Sequence numbers are per track and wrap at 65535 as ushort,
                                 // which RTP expects.
                                 RtpPacket.SetHead_Seq(ref item.buffer, VideoPacketIndex_SEQ);
@@ -462,7 +462,7 @@ namespace IxvoTor
 
                                 // The marker bit is set only on the last packet of a frame so the
                                 // receiver knows where the access unit ends.
-                                if (idx + 1 == listF1.Count)
+                                if (idx + 1 == videoPackets.Count)
                                 {
                                     RtpPacket.SetHead_Marker(ref item.buffer, true);
                                 }
@@ -498,14 +498,14 @@ namespace IxvoTor
                                 CheckTimeSpane ctsleep = new CheckTimeSpane();
                                 ctsleep.Start();
                                 System.Threading.Thread.Sleep((int)needSleepval);
-                                var aaa = ctsleep.End();
+                                var sleptTime = ctsleep.End();
                                 UtilWINAPI.timeEndPeriod(5);
                             }
 
                             //发布视频
-                            for (int idx = 0; idx < listF1.Count; idx++)
+                            for (int idx = 0; idx < videoPackets.Count; idx++)
                             {
-                                var item = listF1[idx];
+                                var item = videoPackets[idx];
 
                                 if (m_callback != null)
                                 {
@@ -513,8 +513,8 @@ namespace IxvoTor
                                 }
                             }
                            
-                            listF1.Clear();
-                            listF1 = null;
+                            videoPackets.Clear();
+                            videoPackets = null;
                         }
 
                         if (videoq != null)
@@ -550,17 +550,17 @@ namespace IxvoTor
                                
                                 
 
-                                List<DataBuffer> listF2 = null;
+                                List<DataBuffer> audioPackets = null;
                                 if (data_a.buffer != null)
                                 {
-                                    listF2 = RtpPacket.CreateStreamOnAAC(data_a.buffer.buffer, data_a.buffer.Valid_Length, RTP_MAX_PAYLOAD_SIZE, 97);
+                                    audioPackets = RtpPacket.CreateStreamOnAAC(data_a.buffer.buffer, data_a.buffer.Valid_Length, RTP_MAX_PAYLOAD_SIZE, 97);
 
-                                    if (listF2 != null)
+                                    if (audioPackets != null)
                                     {
 
-                                        for (int i = 0; i < listF2.Count; i++)
+                                        for (int i = 0; i < audioPackets.Count; i++)
                                         {
-                                            var item = listF2[i];
+                                            var item = audioPackets[i];
                                             RtpPacket.SetHead_Seq(ref item.buffer, AudioPacketIndex_SEQ);
                                             AudioPacketIndex_SEQ++;
                                             // Audio RTP timestamp uses raw play time in audio
@@ -568,7 +568,7 @@ namespace IxvoTor
                                             RtpPacket.SetHead_Timestamp(ref item.buffer, (uint)(data_a.PlayTime));
                                             RtpPacket.SetHead_SSRC(ref item.buffer, SSRC_AUDIO);
 
-                                            if (i + 1 == listF2.Count)
+                                            if (i + 1 == audioPackets.Count)
                                             {
                                                 RtpPacket.SetHead_Marker(ref item.buffer, true);
                                             }
@@ -658,7 +658,7 @@ namespace IxvoTor
             m_bufflenForPacketStream = new byte[4];
         }
 
-        protected override bool Open(string fileapth)
+        protected override bool Open(string filepath)
         {
             // Pack file layout: a 4-byte length, then that many ASCII SDP bytes, then records of a
             // 4-byte length and data. A length that is negative or longer than the rest of the
@@ -666,17 +666,17 @@ namespace IxvoTor
             try
             {
                 // Fails when opening or reading fails, or the file holds no description.
-                if (m_FileStream == null) m_FileStream = new System.IO.FileStream(fileapth, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                if (m_FileStream == null) m_FileStream = new System.IO.FileStream(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 byte[] b4 = new byte[4];
                 if (m_FileStream == null) return false;
                 if (m_FileStream.Read(b4, 0, b4.Length) > 0)
                 {
-                    int v = BitConverter.ToInt32(b4, 0);
+                    int sdpLength = BitConverter.ToInt32(b4, 0);
                     b4 = null;
-                    if (v >= 0 && v <= m_FileStream.Length - m_FileStream.Position)
+                    if (sdpLength >= 0 && sdpLength <= m_FileStream.Length - m_FileStream.Position)
                     {
-                        b4 = new byte[v];
-                        if (m_FileStream.Read(b4, 0, v) > 0)
+                        b4 = new byte[sdpLength];
+                        if (m_FileStream.Read(b4, 0, sdpLength) > 0)
                         {
                             m_SDP_content = System.Text.Encoding.ASCII.GetString(b4);
                         }
@@ -709,18 +709,18 @@ namespace IxvoTor
             //读取一个包的内容(4字节表示长度，随后是数据)
             if (m_FileStream.Read(m_bufflenForPacketStream, 0, m_bufflenForPacketStream.Length) > 0)
             {
-                int vL = BitConverter.ToInt32(m_bufflenForPacketStream, 0);
+                int frameLength = BitConverter.ToInt32(m_bufflenForPacketStream, 0);
                 // A corrupt or truncated length ends the stream by returning null instead of
                 // over-reading.
-                if (vL < 0 || vL > m_FileStream.Length - m_FileStream.Position)
+                if (frameLength < 0 || frameLength > m_FileStream.Length - m_FileStream.Position)
                     return null;
 
                 MediaFrameData frame = new MediaFrameData();
 
-                frame.buffer = m_bufferCircle.GetBuffer(vL);
-                if (m_FileStream.Read(frame.buffer.buffer, 0, vL) > 0)
+                frame.buffer = m_bufferCircle.GetBuffer(frameLength);
+                if (m_FileStream.Read(frame.buffer.buffer, 0, frameLength) > 0)
                 {
-                    frame.buffer.Valid_Length = vL;
+                    frame.buffer.Valid_Length = frameLength;
                     return frame;
                 }
             }
@@ -812,13 +812,13 @@ namespace IxvoTor
             if (m_queue.Count == 0) return null;
             else
             {
-                MediaFrameData i_m_videosample = null;
+                MediaFrameData frame = null;
                 lock (m_queue.SyncRoot)
                 {
-                    i_m_videosample = (MediaFrameData)m_queue.Dequeue();
+                    frame = (MediaFrameData)m_queue.Dequeue();
                 }
 
-                return i_m_videosample;
+                return frame;
             }
         }
 
@@ -833,7 +833,7 @@ namespace IxvoTor
             Kind = RtspSourceKind.mp4file;
         }
 
-        protected override bool Open(string fileapth)
+        protected override bool Open(string filepath)
         {
             try
             {
@@ -842,7 +842,7 @@ namespace IxvoTor
                 if (m_mp4file == null)
                 {
                     m_mp4file = new File_MP4();
-                    if (!m_mp4file.Open(fileapth, ref m_videinfo, ref m_audioinfo))
+                    if (!m_mp4file.Open(filepath, ref m_videinfo, ref m_audioinfo))
                     {
                         m_mp4file = null;
                         return false;
@@ -943,14 +943,14 @@ namespace IxvoTor
             {
                 // srcinfo must be a device index number; a non-numeric value is caught and
                 // reported as failure.
-                int vFromUser = System.Convert.ToInt32(srcinfo);
+                int deviceIndex = System.Convert.ToInt32(srcinfo);
 
                 if (m_cameraeventOfFirstVideoData == null)
                     m_cameraeventOfFirstVideoData = new System.Threading.AutoResetEvent(false);
                 if (camera == null)
                 { 
                     camera = new WebCam();
-                    if (!camera.Open(vFromUser, null, false))
+                    if (!camera.Open(deviceIndex, null, false))
                     {
                         camera = null;
                         return false;
@@ -992,12 +992,12 @@ namespace IxvoTor
              MediaFrameData frame = new MediaFrameData();
              // m_NextIndex is advanced by the camera to track which sample comes next; null means
              // no new frame yet.
-             byte[] aa =   camera.GetNextVideoSample(ref m_NextIndex);
-             if (aa != null)
+             byte[] sample =   camera.GetNextVideoSample(ref m_NextIndex);
+             if (sample != null)
              {
                  frame.buffer = new DataBuffer(1);
-                 frame.buffer.buffer = aa;
-                 frame.buffer.Valid_Length = aa.Length;
+                 frame.buffer.buffer = sample;
+                 frame.buffer.Valid_Length = sample.Length;
              }
              else
                  return null;
