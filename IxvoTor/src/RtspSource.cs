@@ -430,7 +430,7 @@ namespace IxvoTor
 
                         ct.Start();
 
-                        /**以下按NALUįRTP******/
+                        // Below, the NAL units are packed into RTP packets.
                         List<DataBuffer> videoPackets =null;
                         // Pre-packed files are not split into RTP here; their frames only go to
                         // the video queue and are throttled with a fixed 10 ms sleep.
