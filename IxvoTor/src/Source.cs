@@ -84,8 +84,8 @@ namespace IxvoTor
             StreamMediaUnit munit = null;
             IntPtr handle = IntPtr.Zero;
             RtspTrackPlayStatus status = RtspTrackPlayStatus.fail;
-            bool bFoward = false;
-            Int64 skipCount = 0;
+            bool bKeyFrame = false;
+            Int64 decodeTimeSpan = 0;
 
             UInt64 DecodeTime = 0;
             //video.
@@ -94,7 +94,7 @@ namespace IxvoTor
                 // Uses floating-point math before the cast to avoid integer division. With
                 // timescale 90000 the factor is 90.0 ticks per millisecond.
                 DecodeTime = (UInt64)((m_VideoTrack.TimeScale / 1000.0) * DecodeTimeInMiliSec);
-                status = m_VideoTrack.Playing(RTSP_Callback_ImageDataKind.NO, DecodeTime, ref munit, ref handle, ref bFoward, ref skipCount, out nextmunit);
+                status = m_VideoTrack.Playing(RTSP_Callback_ImageDataKind.NO, DecodeTime, ref munit, ref handle, ref bKeyFrame, ref decodeTimeSpan, out nextmunit);
                 if (status == RtspTrackPlayStatus.success) return munit;
             }
 
@@ -102,7 +102,7 @@ namespace IxvoTor
             if (m_AudioTrack != null)
             {
                 DecodeTime = (UInt64)((m_AudioTrack.TimeScale / 1000.0) * DecodeTimeInMiliSec);
-                status = m_AudioTrack.Playing(RTSP_Callback_ImageDataKind.NO, DecodeTime, ref munit, ref handle, ref bFoward, ref skipCount,out nextmunit);
+                status = m_AudioTrack.Playing(RTSP_Callback_ImageDataKind.NO, DecodeTime, ref munit, ref handle, ref bKeyFrame, ref decodeTimeSpan,out nextmunit);
                 if (status == RtspTrackPlayStatus.success) return munit;
             }
 

@@ -93,9 +93,9 @@ namespace IxvoTor
                         
                         bret = true;
 
-                        List<TsPacket> pid = TsPacket.CreateFromData(dataTSPack, 0, dataTSPack.Length);
+                        List<TsPacket> tsPackets = TsPacket.CreateFromData(dataTSPack, 0, dataTSPack.Length);
 
-                        foreach (TsPacket pac in pid)
+                        foreach (TsPacket pac in tsPackets)
                         {
                             track = null;
                             munit = null;

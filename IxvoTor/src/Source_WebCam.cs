@@ -160,8 +160,8 @@ namespace IxvoTor
         /// </summary>
         public override bool Open(string pathOrUrl, int port, bool bTCP, object extra0)
         {
-            byte[] video1 = null;
-            byte[] audio1 = null;
+            byte[] videoSample = null;
+            byte[] audioSample = null;
 
             // The camera is opened and counted under the lock Close takes, so no Close can
             // drop it in between.
@@ -180,9 +180,9 @@ namespace IxvoTor
                     DateTime curTime = DateTime.Now;
                     while (true)
                     {
-                        video1 = m_camera.GetNextVideoSample(ref m_NextVideoIndex);
-                        audio1 = m_camera.GetNextAudioSample(ref m_NextAudioIndex);
-                        if (video1 == null || audio1 == null)
+                        videoSample = m_camera.GetNextVideoSample(ref m_NextVideoIndex);
+                        audioSample = m_camera.GetNextAudioSample(ref m_NextAudioIndex);
+                        if (videoSample == null || audioSample == null)
                         {
                             TimeSpan ETime = DateTime.Now - curTime;
                             if (ETime.TotalSeconds < 0 || ETime.TotalSeconds >= 10)
@@ -194,9 +194,9 @@ namespace IxvoTor
                         }
                         // This is a busy loop with no sleep. Because audio is forced off above, only
                         // the video sample gates the exit.
-                        if (m_bVideoEnable && video1 == null)
+                        if (m_bVideoEnable && videoSample == null)
                             continue;
-                        if (m_bAudioEnable && audio1 == null)
+                        if (m_bAudioEnable && audioSample == null)
                             continue;
                         break;
                     }

@@ -138,8 +138,8 @@ namespace IxvoTor
                 IPAddress address = Array.Find(Dns.GetHostAddresses(m_RemoteIP), a => a.AddressFamily == AddressFamily.InterNetwork);  //client 클라이언트는 약속된 서버ip 까지 차단. .
                 IPEndPoint ep = new IPEndPoint(address, m_RemotePort);
 
-                CheckTimeSpane moder = new CheckTimeSpane();
-                moder.Start();
+                CheckTimeSpane sinceLastSend = new CheckTimeSpane();
+                sinceLastSend.Start();
 
                 while (true)
                 {
@@ -163,7 +163,7 @@ namespace IxvoTor
                         Type rttiValue = sendtarget.GetType(); // 오브젝트 넣었다.. dataBuffer 또는 byte[]
                         if (m_udpclient != null)
                         {
-                            long delay_check_mself = moder.End();  // back up. 
+                            long sendGap = sinceLastSend.End();  // back up. 
                         }
 
                         if (rttiValue == typeof(DataBuffer))
@@ -184,7 +184,7 @@ namespace IxvoTor
                             else if (m_tcpnetstream != null)
                                 m_tcpnetstream.Write(sendtarget_data, 0, sendtarget_data.Length);
                         }
-                        moder.Start();
+                        sinceLastSend.Start();
                     }
                     else
                     {
