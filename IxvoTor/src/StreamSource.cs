@@ -336,8 +336,8 @@ namespace IxvoTor
             
 
                 WriteLog("[ThreadForReceiver] Start");
-                long ZeroTime = 0;
-                long ZeroTimePacket = 0;
+                long videoUnitCount = 0;
+                long audioUnitCount = 0;
                 byte[] debugarray = new byte[4];
                 while (m_ThreadMonitor.IsContinue)
                 {
@@ -376,11 +376,11 @@ namespace IxvoTor
                             Record(group.track.Codec, group.MediaData);
                             if (group.track.Codec == CodecKind.H264)
                             {
-                                ZeroTime++;
+                                videoUnitCount++;
                             }
                             else
                             {
-                                ZeroTimePacket++;
+                                audioUnitCount++;
                             }
                             if (m_callback != null)
                             {

@@ -115,12 +115,12 @@ namespace IxvoTor
                     mediaData[1] = 0;
                     mediaData[2] = 0;
                     mediaData[3] = 1;
-                    int m_Width = 0;
-                    int m_Height = 0;
+                    int width = 0;
+                    int height = 0;
                     Buffer.BlockCopy(m_h264info.SeqParam, 0, mediaData, 4, m_h264info.SeqParam.Length);
-                    File_MP4.MP4_GetResolutionFromH264SeqParameter(mediaData, m_h264info.SeqParam.Length, ref m_Width, ref m_Height);
-                    m_h264info.Width = m_Width;
-                    m_h264info.Height = m_Height;
+                    File_MP4.MP4_GetResolutionFromH264SeqParameter(mediaData, m_h264info.SeqParam.Length, ref width, ref height);
+                    m_h264info.Width = width;
+                    m_h264info.Height = height;
                     mediaData = null;
                 }
             }
@@ -145,12 +145,12 @@ namespace IxvoTor
                     mediaData[1] = 0;
                     mediaData[2] = 0;
                     mediaData[3] = 1;
-                    int m_Width = 0;
-                    int m_Height = 0;
+                    int width = 0;
+                    int height = 0;
                     Buffer.BlockCopy(m_h264info.SeqParam, 0, mediaData, 4, m_h264info.SeqParam.Length);
-                    File_MP4.MP4_GetResolutionFromH264SeqParameter(mediaData, m_h264info.SeqParam.Length, ref m_Width, ref m_Height);
-                    m_h264info.Width = m_Width;
-                    m_h264info.Height = m_Height;
+                    File_MP4.MP4_GetResolutionFromH264SeqParameter(mediaData, m_h264info.SeqParam.Length, ref width, ref height);
+                    m_h264info.Width = width;
+                    m_h264info.Height = height;
                     m_h264info.VideoTimescale = sdp.m_video.m_rtpmatp.clockrate;
                 }
             }
@@ -175,11 +175,11 @@ namespace IxvoTor
                 if (m_h264info == null)
                 {
 
-                    int m_Width = 0;
-                    int m_Height = 0;
+                    int width = 0;
+                    int height = 0;
                     m_h264info = new VideoInfo_H264();
-                    m_h264info.Width = m_Width;
-                    m_h264info.Height = m_Height;
+                    m_h264info.Width = width;
+                    m_h264info.Height = height;
                     if (nTimeScale != 0)
                         m_h264info.VideoTimescale = nTimeScale;
 
@@ -205,15 +205,15 @@ namespace IxvoTor
                         seq[3] = 1;
 
                         Buffer.BlockCopy(m_h264info.SeqParam, 0, seq, 4, seqlen);
-                        File_MP4.MP4_GetResolutionFromH264SeqParameter(seq, seqlen + 1, ref m_Width, ref m_Height);
-                        m_h264info.Width = m_Width;
-                        m_h264info.Height = m_Height;
+                        File_MP4.MP4_GetResolutionFromH264SeqParameter(seq, seqlen + 1, ref width, ref height);
+                        m_h264info.Width = width;
+                        m_h264info.Height = height;
                     }
 
                     seq = null;
                     pic = null;
 
-                    if (m_Width == 0 || m_Height == 0)
+                    if (width == 0 || height == 0)
                         m_h264info = null;
                 }
             }
