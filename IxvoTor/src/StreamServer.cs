@@ -424,13 +424,13 @@ namespace IxvoTor
                 string strBody = ConvertQuickTimeRequest(body);
                 WriteLog(strBody);
 
-                string _s = "DESCRIBE rtsp://192.168.0.165:554/h_test.mp4 RTSP/1.0\r\nCSeq: 1\r\nAccept: application/sdp\r\nBandwidth: 384000\r\nAccept-Language: de-DE\r\nUser-Agent: QuickTime/7.2 (qtver=7.2;os=Windows NT 5.1Service Pack 2)\r\n\r\n";
+                string describe = "DESCRIBE rtsp://192.168.0.165:554/h_test.mp4 RTSP/1.0\r\nCSeq: 1\r\nAccept: application/sdp\r\nBandwidth: 384000\r\nAccept-Language: de-DE\r\nUser-Agent: QuickTime/7.2 (qtver=7.2;os=Windows NT 5.1Service Pack 2)\r\n\r\n";
 
-                byte[] bodyNew = ConvertQuickTimeRequest(_s);
+                byte[] bodyNew = ConvertQuickTimeRequest(describe);
 
-                _s = ConvertQuickTimeRequest(bodyNew);
+                describe = ConvertQuickTimeRequest(bodyNew);
                 WriteLog(requestParser.Original);
-                WriteLog(_s);
+                WriteLog(describe);
 
                 m_relay.m_net.Write(requestParser.Original);
                 m_relay.m_net.Write(bodyNew, 0, bodyNew.Length);
@@ -1011,7 +1011,7 @@ namespace IxvoTor
                 String ext = Path.GetExtension(path).ToLower();
 
                 bool bSmartphone = false;
-                bool bSseq = false;
+                bool bCameraLive = false;
                 if (requestParser.MethodMid == "/m3u8.slist")
                 {
                     if (requestParser.m_HttpQueryString.ContainsKey("path"))
@@ -1347,7 +1347,7 @@ namespace IxvoTor
                     {
                         path = (String)requestParser.m_HttpQueryString["camid"];
                         bSmartphone = true;
-                        bSseq = true;
+                        bCameraLive = true;
                     }
                     else
                         path = Path.GetDirectoryName(path) + "\\" + Path.GetFileNameWithoutExtension(path) + ".mp4";
@@ -1362,7 +1362,7 @@ namespace IxvoTor
                     }
 
                     // 웹캠 라이브 - 순차적으로 실행되면 문제가 되지만, 번호가 뒤엉켜 들어오면 live로 한번 이용해보자
-                    if (bSseq)
+                    if (bCameraLive)
                     {
                         Guid clientid = new Guid(path);
                         Source_WebCam converter = Source_WebCam.GetActiveWebCamSource(clientid);
@@ -1544,14 +1544,14 @@ namespace IxvoTor
                     {
                         foreach (object o in m_TsStreamHash.Values)
                         {
-                            FileConverter session = (FileConverter)o;
-                            if (session.LastGetTSStreamInterval > 20000)  // 20초간 get 이 발생하지 않으면
+                            FileConverter converter = (FileConverter)o;
+                            if (converter.LastGetTSStreamInterval > 20000)  // 20초간 get 이 발생하지 않으면
                             {
-                                WriteLog("[ThreadForCheckSession] Too Long Deque : " + session.LastGetTSStreamInterval);
-                                session.Close();
+                                WriteLog("[ThreadForCheckSession] Too Long Deque : " + converter.LastGetTSStreamInterval);
+                                converter.Close();
                                 lock (m_TsStreamHash.SyncRoot)
                                 {
-                                    m_TsStreamHash.Remove(session.ObjectID);
+                                    m_TsStreamHash.Remove(converter.ObjectID);
                                 }
                                 break;
                             }
