@@ -61,7 +61,7 @@ namespace IxvoTor
             public RtspClient m_rtspclient = null;
             public RtspSource m_file = null;
             public RtspSource m_live = null;
-            public StreamSource m_mpeg2ts = null;
+            public StreamSource m_streamsource = null;
         }
         #endregion
         #region private
@@ -216,10 +216,10 @@ namespace IxvoTor
             // url parsing
             m_source = new StreamAnnounce.IN_SOURCE();
 
-            m_source.m_mpeg2ts = new StreamSource();
-            m_source.m_mpeg2ts.SetEnable(m_bVideoEnable, m_bAudioEnable);
-            m_source.m_mpeg2ts.BindingLog(m_log);
-            m_source.m_mpeg2ts.SetCallback(new deletage_Stream_Callback(Callback_RTP));
+            m_source.m_streamsource = new StreamSource();
+            m_source.m_streamsource.SetEnable(m_bVideoEnable, m_bAudioEnable);
+            m_source.m_streamsource.BindingLog(m_log);
+            m_source.m_streamsource.SetCallback(new deletage_Stream_Callback(Callback_RTP));
 
             m_AnnounceRtpPort = announceRtpPort;
 
@@ -229,7 +229,7 @@ namespace IxvoTor
 
             // The MPEG-TS source listens on ts_recvport. The send thread then waits for its SDP
             // before it announces.
-            if (!m_source.m_mpeg2ts.Open("", StreamKind.MPEG2_TS, false, ts_recvport, m_VideoConvertOption, true, true))
+            if (!m_source.m_streamsource.Open("", StreamKind.MPEG2_TS, false, ts_recvport, m_VideoConvertOption, true, true))
             {
                 Close();
                 return false;
@@ -382,10 +382,10 @@ namespace IxvoTor
             // url parsing
             m_source = new StreamAnnounce.IN_SOURCE();
 
-            m_source.m_mpeg2ts = new StreamSource();
-            m_source.m_mpeg2ts.SetEnable(m_bVideoEnable, m_bAudioEnable);
-            m_source.m_mpeg2ts.BindingLog(m_log);
-            m_source.m_mpeg2ts.SetCallback(new deletage_Stream_Callback(Callback_RTP));
+            m_source.m_streamsource = new StreamSource();
+            m_source.m_streamsource.SetEnable(m_bVideoEnable, m_bAudioEnable);
+            m_source.m_streamsource.BindingLog(m_log);
+            m_source.m_streamsource.SetCallback(new deletage_Stream_Callback(Callback_RTP));
 
             m_AnnounceRtpPort = OutPort;            // 나의 포트를 지정한다. ( 0 ~ 65535 )
 
@@ -393,7 +393,7 @@ namespace IxvoTor
             m_status = StreamAnnounceStatus.Announcing;
             CheckConvert();
 
-            if (!m_source.m_mpeg2ts.Open(InRtspUrl, StreamKind.RTSP, OnTCP, InPort, m_VideoConvertOption, true, true))
+            if (!m_source.m_streamsource.Open(InRtspUrl, StreamKind.RTSP, OnTCP, InPort, m_VideoConvertOption, true, true))
             {
                 return false;       // setup만 해서 스트리밍 한다. play를 하지 않는다.
             }
@@ -431,10 +431,10 @@ namespace IxvoTor
             // url parsing
             m_source = new StreamAnnounce.IN_SOURCE();
 
-            m_source.m_mpeg2ts = new StreamSource();
-            m_source.m_mpeg2ts.SetEnable(m_bVideoEnable, m_bAudioEnable);
-            m_source.m_mpeg2ts.BindingLog(m_log);
-            m_source.m_mpeg2ts.SetCallback(new deletage_Stream_Callback(Callback_RTP));
+            m_source.m_streamsource = new StreamSource();
+            m_source.m_streamsource.SetEnable(m_bVideoEnable, m_bAudioEnable);
+            m_source.m_streamsource.BindingLog(m_log);
+            m_source.m_streamsource.SetCallback(new deletage_Stream_Callback(Callback_RTP));
 
             m_AnnounceRtpPort = OutPort;            // 나의 포트를 지정한다. ( 0 ~ 65535 )
 
@@ -442,7 +442,7 @@ namespace IxvoTor
             m_status = StreamAnnounceStatus.Announcing;
             CheckConvert();
 
-            if (!m_source.m_mpeg2ts.Open("", StreamKind.WEBCAMERA, false, 0, m_VideoConvertOption, true, true))
+            if (!m_source.m_streamsource.Open("", StreamKind.WEBCAMERA, false, 0, m_VideoConvertOption, true, true))
             {
                 Close();
                 return false;       // setup만 해서 스트리밍 한다. play를 하지 않는다.
@@ -463,10 +463,10 @@ namespace IxvoTor
             // url parsing
             m_source = new StreamAnnounce.IN_SOURCE();
 
-            m_source.m_mpeg2ts = new StreamSource();
-            m_source.m_mpeg2ts.SetEnable(m_bVideoEnable, m_bAudioEnable);
-            m_source.m_mpeg2ts.BindingLog(m_log);
-            m_source.m_mpeg2ts.SetCallback(new deletage_Stream_Callback(Callback_RTP));
+            m_source.m_streamsource = new StreamSource();
+            m_source.m_streamsource.SetEnable(m_bVideoEnable, m_bAudioEnable);
+            m_source.m_streamsource.BindingLog(m_log);
+            m_source.m_streamsource.SetCallback(new deletage_Stream_Callback(Callback_RTP));
 
             m_AnnounceRtpPort = OutPort;            // 나의 포트를 지정한다. ( 0 ~ 65535 )
 
@@ -474,7 +474,7 @@ namespace IxvoTor
             m_status = StreamAnnounceStatus.Announcing;
             CheckConvert();
 
-            if (!m_source.m_mpeg2ts.Open(filepath, StreamKind.MP4FILE, false, 0, m_VideoConvertOption, true, true))
+            if (!m_source.m_streamsource.Open(filepath, StreamKind.MP4FILE, false, 0, m_VideoConvertOption, true, true))
             {
                 Close();
                 return false;
@@ -544,9 +544,9 @@ namespace IxvoTor
                         m_source.m_live.Close();
                     }
 
-                    if (m_source.m_mpeg2ts != null)
+                    if (m_source.m_streamsource != null)
                     {
-                        m_source.m_mpeg2ts.Close();
+                        m_source.m_streamsource.Close();
                     }
                     m_source = null;
                 }
@@ -978,7 +978,7 @@ namespace IxvoTor
                     // SETUP and RECORD sequence runs once, from the RTSP_DESCRIPTION callback.
                     if (sdpstr.Length == 0)
                     {
-                        sdpstr = m_source.m_mpeg2ts.SDP_string;
+                        sdpstr = m_source.m_streamsource.SDP_string;
                         if (sdpstr.Length > 0)
                             Callback_RTP(RTSP_Callback_Status.RTSP_DESCRIPTION, sdpstr, null);
                         else
