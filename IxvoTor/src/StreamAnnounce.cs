@@ -510,7 +510,7 @@ namespace IxvoTor
 
                 // The status is set to Closing before the threads stop, so packets still arriving
                 // in Callback_RTP are no longer sent.
-                m_status = StreamAnnounceStatus.Closing; ;
+                m_status = StreamAnnounceStatus.Closing;
                 // thread 종료
                 if (m_SendThreadMonitor != null)
                 {
@@ -779,7 +779,7 @@ namespace IxvoTor
             {
                 // send data
                 parser.Method = "RECORD";
-                parser.MethodTail = string.Format("{0} RTSP/1.0", m_AnnounceUri.m_RequestUrlWithoutPort); ;
+                parser.MethodTail = string.Format("{0} RTSP/1.0", m_AnnounceUri.m_RequestUrlWithoutPort);
 
                 // other
                 parser.SetHeadProperty(RtspHeaderProperty.CSeq, m_CSeq.ToString());

@@ -1272,7 +1272,7 @@ namespace IxvoTor
                     // 카메라 oem 일 경우 live로 변환?
                     if (Path.GetFileName(path) == "camera.mp4")
                     {
-                        StringBuilder sbData = new StringBuilder(); ;
+                        StringBuilder sbData = new StringBuilder();
                         String strSessionID = requestParser.GetHeadProperty("X-Playback-Session-Id");
                         Guid newGuid;
                         if (strSessionID == "")
