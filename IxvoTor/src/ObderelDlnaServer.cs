@@ -71,9 +71,7 @@ namespace IxvoTor
                     str = str.Substring(5);
                 }
 
-                Guid id = new Guid(str);
-
-                return id;
+                return new Guid(str);
             }
         }
         private ObderelHttpParser m_parser = null;
