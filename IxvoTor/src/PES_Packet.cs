@@ -26,7 +26,7 @@ namespace IxvoTor
             data[offset + 5] = (byte)(datalength & 0xff);
 
             // フレームサイズ・・・・？片側可変、こうしていたけど、問題があるのかも。
-            data[offset + 6] = (byte)(0x80);
+            data[offset + 6] = 0x80;
 
 
             data[offset + 7] = (byte)((PlayTime > 0 ? 0x80 : 0) | (DecodeTime > 0 ? 0x40 : 0));		 // PTS・DTS Flag

@@ -26,7 +26,7 @@ namespace IxvoTor
         // === 配列を元にストリーム要素を書き込み ===
         public void WriteStream(byte[] stream, ref int offset)
         {
-            stream[offset] = (byte)0;
+            stream[offset] = 0;
             offset++;
             int start_offset = offset;	// CRCを計算する
             stream[offset] = TableID;
@@ -114,7 +114,7 @@ namespace IxvoTor
             {
                 for (int i = 0; (i < (SectionLength - 12)) && ((offset + i + 4) <= stream.Length); i += 4)
                 {
-                    int id = (int)(stream[offset + i] << 8 | stream[offset + i + 1]);
+                    int id = stream[offset + i] << 8 | stream[offset + i + 1];
                     if (id == 0)
                     {
                         // NITのPID 16。ここではカット。

@@ -39,7 +39,7 @@ namespace IxvoTor
         // === ストリームにデータを書き込みます===
         public void WriteToStream(byte[] stream, ref int offset)
         {
-            stream[offset] = (byte)0;
+            stream[offset] = 0;
             offset++;
             int start_offset = offset;	// CRCを計算する開始オフセット
             // ------------------------------------------
