@@ -53,12 +53,12 @@ namespace IxvoTor
             stream[offset] = LastSectionNumber;
             offset++;
 
-            foreach (int pid in this.m_hash.Keys)
+            foreach (int id in this.m_hash.Keys)
             {
-                int pmt_pid = (int)this.m_hash[pid];
+                int pmt_pid = (int)this.m_hash[id];
 
-                stream[offset] = (byte)(pid >> 8);
-                stream[offset + 1] = (byte)(pid & 0xff);
+                stream[offset] = (byte)(id >> 8);
+                stream[offset + 1] = (byte)(id & 0xff);
                 stream[offset + 2] = (byte)((pmt_pid >> 8) | 0xE0);
                 stream[offset + 3] = (byte)(pmt_pid & 0xff);
                 offset += 4;
