@@ -309,7 +309,7 @@ namespace IxvoTor
 			}
 			// The PTS is shifted by 3000 ticks (33 ms at 90 kHz), the same offset as the video PTS
 			// and DTS, so audio and video stay aligned.
-			PES_Packet.SetPESHeader(ref tsbuffer,ref iaddr,(byte) audio_streamid,samplesize, (ulong)(cal_result+3000), (ulong)0);
+			PES_Packet.SetPESHeader(ref tsbuffer,ref iaddr,audio_streamid,samplesize, cal_result+3000, 0);
 			
 			int rest = 188-iaddr;
 			try{
@@ -449,7 +449,7 @@ namespace IxvoTor
 
                 time = vtime / 90;
 
-                PES_Packet.SetPESHeader(ref tsbuffer, ref iaddr, (byte)video_streamid,len , (ulong)(vctime + 3000), (ulong)(vtime + 3000));
+                PES_Packet.SetPESHeader(ref tsbuffer, ref iaddr, video_streamid,len , vctime + 3000, vtime + 3000);
             //-------------------------------------------
             int writecount = tsbuffer.Length - iaddr;
             // Small frames can end inside the first packet. The rest of that packet is then left
@@ -544,7 +544,7 @@ namespace IxvoTor
 
                 pat.TableID = 0x00;
                 pat.SectionSyntaxIndicator = true;
-                pat.TS_id = (ushort)0x16DD;
+                pat.TS_id = 0x16DD;
                 pat.CurrentNextIndicator = true;
                 pat.reserved0 = 0x03;
                 pat.reserved1 = 0x03;
@@ -583,7 +583,7 @@ namespace IxvoTor
                 // 23 bytes assumes both video and audio entries are present. Each stream that is
                 // missing takes off 5 bytes, and this must match the entries added to
                 // m_hash_element.
-                pmt.SectionLength = (ushort)(23);
+                pmt.SectionLength = 23;
                 pmt.reserved1 = 0x03;
                 pmt.CurrentNextIndicator = true;
                 pmt.SectionNumber = 0x00;
@@ -636,7 +636,7 @@ namespace IxvoTor
 
                 TsPacket.Set_SyncByte(ref m_PMT);
                 TsPacket.Set_PayloadStartIndicator(ref m_PMT,true);
-                TsPacket.Set_PID(ref m_PMT,(int) pmt_pid);
+                TsPacket.Set_PID(ref m_PMT,pmt_pid);
                 TsPacket.Set_AdaptationField(ref m_PMT,false,true);
                 TsPacket.Set_ContinuityCounter(ref m_PMT,0);
                 //-------------------------------------------------------
