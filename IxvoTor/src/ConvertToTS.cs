@@ -646,23 +646,23 @@ namespace IxvoTor
                 }
                 //-------------------------------------------------------
 
-                ulong tempAudioSampleTime = 0;
+                ulong videoSampleTime = 0;
                 // In sync mode the thread monitor was never started, so the loop keeps going until
                 // the video runs out.
                 while(m_threadMonitor.IsContinue || m_OnSyncMode)
                 {
-                    tempAudioSampleTime = 0;
+                    videoSampleTime = 0;
 
-			        if(!ReadVideoData(ref tempAudioSampleTime))
+			        if(!ReadVideoData(ref videoSampleTime))
 			        {
 				        break;
 			        }
 			        while(m_bAudioEnable && ainfo.Timescale != 0)
 			        {
-                        ulong tempAudioSampleTime2 = ReadAudioData();
+                        ulong audioSampleTime = ReadAudioData();
 				        // Audio is pulled until its time reaches the current video time. Both
 				        // times are in milliseconds here.
-				        if(tempAudioSampleTime <= tempAudioSampleTime2)
+				        if(videoSampleTime <= audioSampleTime)
 				        {
 					        break;
 				        }
