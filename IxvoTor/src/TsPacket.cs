@@ -214,12 +214,11 @@ namespace IxvoTor
             while (offset < datalen)
             {
                 // ts stream의 시작인지 체크
-                TsPacket tspake = null;
                 if (data[offset] == SmStreamDefine.TS_SYNCBYTE)
                 {
-                    List<TsPacket> tml = TsPacket.CreateFromData(data, offset, Math.Min(offset + count, datalen));
+                    List<TsPacket> packets = TsPacket.CreateFromData(data, offset, Math.Min(offset + count, datalen));
                     offset += count;
-                    foreach (TsPacket pk in tml)
+                    foreach (TsPacket pk in packets)
                     {
                         list.Add(pk);
                     }
