@@ -128,8 +128,8 @@ namespace IxvoTor
                 m_RecordTimeChecker.Start();
                 File_MP4 mp4 = new File_MP4();
                 mp4.Create("c:\\camera.mp4", 0, 0, m_fps, (UInt32)m_videinfo.VideoTimescale, 16, (UInt32)m_AudioTimeScale, 2);
-                CheckTimeSpane timechore_video = new CheckTimeSpane();
-                timechore_video.Start();
+                CheckTimeSpane timecheck_video = new CheckTimeSpane();
+                timecheck_video.Start();
                 bool bFirst = false;
                 while (m_ReadThreadMonitor.IsContinue)
                 {
@@ -173,12 +173,12 @@ namespace IxvoTor
                                 }
 
                                 FileStream fs = new FileStream(path1, FileMode.Open, FileAccess.Read);
-                                CamBuffer camarray = new CamBuffer();
-                                camarray.index = m_iVideoReadSampleCount;
-                                camarray.CheckTime = m_RecordTimeChecker.End();
-                                camarray.data = new byte[fs.Length];
+                                CamBuffer cambuffer = new CamBuffer();
+                                cambuffer.index = m_iVideoReadSampleCount;
+                                cambuffer.CheckTime = m_RecordTimeChecker.End();
+                                cambuffer.data = new byte[fs.Length];
 
-                                fs.Read(camarray.data, 0, camarray.data.Length);
+                                fs.Read(cambuffer.data, 0, cambuffer.data.Length);
                                 fs.Close();
                                 fs.Dispose();
 
@@ -186,8 +186,8 @@ namespace IxvoTor
                                 // equals m_fps because the timescale is m_fps * 1000. At 15 fps
                                 // the factor is 15, so an elapsed value of 200 gives a delay of
                                 // 3000.
-                                int delay = (int)(timechore_video.End() * (m_videinfo.VideoTimescale / 1000));
-                                mp4.WriteVideoSample(camarray.data, 0, camarray.data.Length, false, delay, CodecKind.H264);
+                                int delay = (int)(timecheck_video.End() * (m_videinfo.VideoTimescale / 1000));
+                                mp4.WriteVideoSample(cambuffer.data, 0, cambuffer.data.Length, false, delay, CodecKind.H264);
                                 m_iVideoReadSampleCount++;
 
                                 bFirst = true;
@@ -195,7 +195,7 @@ namespace IxvoTor
                                 // Parses the NAL units to learn whether this frame is a key frame.
                                 // A segment may only be cut on a key frame, so that every segment
                                 // can be decoded from its start.
-                                Encoder_H264.CheckNalUnitInfo(camarray.data, m_videinfo, ref bKeyFrame, false);
+                                Encoder_H264.CheckNalUnitInfo(cambuffer.data, m_videinfo, ref bKeyFrame, false);
 
                                 // A segment is closed only when all three hold: one is open, this
                                 // frame is a key frame, and at least 3000 units of
@@ -245,11 +245,11 @@ namespace IxvoTor
 
                                 if (m_mp4ForTS != null)
                                 {
-                                    int delay2 = (int)(timechore_video.End() * (m_videinfo.VideoTimescale / 1000));
-                                    m_mp4ForTS.WriteVideoSample(camarray.data, 0, camarray.data.Length, false, delay2, CodecKind.H264);
+                                    int delay2 = (int)(timecheck_video.End() * (m_videinfo.VideoTimescale / 1000));
+                                    m_mp4ForTS.WriteVideoSample(cambuffer.data, 0, cambuffer.data.Length, false, delay2, CodecKind.H264);
                                     // The timer is restarted only after both MP4 writes, so the
                                     // next frame's delay covers the whole gap since this frame.
-                                    timechore_video.Start();
+                                    timecheck_video.Start();
                                 }
 
                                 // The encoder's file is deleted only after its data has been
@@ -263,7 +263,7 @@ namespace IxvoTor
 
                                 lock (m_bufferlistForVideo)
                                 {
-                                    m_bufferlistForVideo.Add(camarray);
+                                    m_bufferlistForVideo.Add(cambuffer);
 
                                     // The video buffer holds the newest 60 frames. Clients that
                                     // fall further behind skip ahead to the oldest frame still
@@ -295,15 +295,15 @@ namespace IxvoTor
                             Byte[] ret = m_aac.DequeEnData();
                             if (ret != null)
                             {
-                                CamBuffer camarray = new CamBuffer();
+                                CamBuffer cambuffer = new CamBuffer();
                                 // Audio samples are stamped with the same checker as the video, so
                                 // the two can be matched by time.
-                                camarray.CheckTime = m_RecordTimeChecker.End();  //時間指定のほうが良いとのことで
-                                camarray.index = m_iAudioReadSampleCount;
-                                camarray.data = ret;
+                                cambuffer.CheckTime = m_RecordTimeChecker.End();  //時間指定のほうが良いとのことで
+                                cambuffer.index = m_iAudioReadSampleCount;
+                                cambuffer.data = ret;
                                 if (m_mp4ForTS != null)
                                 {
-                                    m_mp4ForTS.WriteAudioSample(camarray.data, 0, camarray.data.Length, -1);
+                                    m_mp4ForTS.WriteAudioSample(cambuffer.data, 0, cambuffer.data.Length, -1);
                                 }
 
                                 m_iAudioReadSampleCount++;
@@ -328,7 +328,7 @@ namespace IxvoTor
 
                                 lock (m_bufferlistForAudio)
                                 {
-                                    m_bufferlistForAudio.Add(camarray);
+                                    m_bufferlistForAudio.Add(cambuffer);
 
                                     // The audio buffer holds the newest 30 samples.
                                     if (m_bufferlistForAudio.Count > 30)
@@ -381,29 +381,29 @@ namespace IxvoTor
         /// </summary>
         public byte[] GetNextVideoSample(ref UInt64 wantindex)
         {
-            CamBuffer camre = null;
+            CamBuffer cambuffer = null;
 
             lock (m_bufferlistForVideo)
             {
                 if (m_bufferlistForVideo.Count == 0)
                     return null;
 
-                camre = m_bufferlistForVideo[0];
-                if (camre.index <= wantindex)
+                cambuffer = m_bufferlistForVideo[0];
+                if (cambuffer.index <= wantindex)
                 {
                     // The offset into the list is valid because buffered indices are consecutive.
                     // For example, oldest 100 and wantindex 105 give position 5.
-                    int index = (int)(wantindex - camre.index);
+                    int index = (int)(wantindex - cambuffer.index);
                     if (index < m_bufferlistForVideo.Count)
-                        camre = m_bufferlistForVideo[index];
+                        cambuffer = m_bufferlistForVideo[index];
                     else
-                        camre = null;
+                        cambuffer = null;
                 }
 
-                if (camre != null)
+                if (cambuffer != null)
                 {
-                    wantindex = camre.index + 1;
-                    return camre.data;
+                    wantindex = cambuffer.index + 1;
+                    return cambuffer.data;
                 }
             }
 
@@ -417,40 +417,40 @@ namespace IxvoTor
         /// </summary>
         public byte[] GetNextMPEG2TS(ref UInt64 wantindex)
         {
-            CamBuffer camre = null;
+            CamBuffer cambuffer = null;
 
             lock (m_bufferlistForMPEG2TS)
             {
                 if (m_bufferlistForMPEG2TS.Count == 0)
                     return null;
 
-                camre = m_bufferlistForMPEG2TS[0];
-                if (camre.index <= wantindex)
+                cambuffer = m_bufferlistForMPEG2TS[0];
+                if (cambuffer.index <= wantindex)
                 {
-                    int index = (int)(wantindex - camre.index);
+                    int index = (int)(wantindex - cambuffer.index);
                     if (index < m_bufferlistForMPEG2TS.Count)
-                        camre = m_bufferlistForMPEG2TS[index];
+                        cambuffer = m_bufferlistForMPEG2TS[index];
                     else
-                        camre = null;
+                        cambuffer = null;
                 }
 
-                if (camre != null)
+                if (cambuffer != null)
                 {
-                    if (!camre.m_cvtts.IsConverting())
+                    if (!cambuffer.m_cvtts.IsConverting())
                     {
-                        wantindex = camre.index + 1;
+                        wantindex = cambuffer.index + 1;
                         // The TS file is read into memory only once. Later requests for the same
                         // segment return the cached bytes.
-                        if (camre.data == null)
+                        if (cambuffer.data == null)
                         {
-                            camre.m_cvtts.Close();
-                            FileStream fs = new FileStream(camre.m_cvtts.TSFilePath, FileMode.Open, FileAccess.Read);
-                            camre.data = new byte[fs.Length];
-                            fs.Read(camre.data, 0, (int)fs.Length);
+                            cambuffer.m_cvtts.Close();
+                            FileStream fs = new FileStream(cambuffer.m_cvtts.TSFilePath, FileMode.Open, FileAccess.Read);
+                            cambuffer.data = new byte[fs.Length];
+                            fs.Read(cambuffer.data, 0, (int)fs.Length);
                             fs.Close();
                         }
                     }
-                    return camre.data;
+                    return cambuffer.data;
                 }
             }
 
@@ -459,27 +459,27 @@ namespace IxvoTor
 
         public byte[] GetNextAudioSample(ref UInt64 wantindex)
         {
-            CamBuffer camre = null;
+            CamBuffer cambuffer = null;
 
             lock (m_bufferlistForAudio)
             {
                 if (m_bufferlistForAudio.Count == 0)
                     return null;
 
-                camre = m_bufferlistForAudio[0];
-                if (camre.index <= wantindex)
+                cambuffer = m_bufferlistForAudio[0];
+                if (cambuffer.index <= wantindex)
                 {
-                    int index = (int)(wantindex - camre.index);
+                    int index = (int)(wantindex - cambuffer.index);
                     if (index < m_bufferlistForAudio.Count)
-                        camre = m_bufferlistForAudio[index];
+                        cambuffer = m_bufferlistForAudio[index];
                     else
-                        camre = null;
+                        cambuffer = null;
                 }
 
-                if (camre != null)
+                if (cambuffer != null)
                 {
-                    wantindex = camre.index + 1;
-                    return camre.data;
+                    wantindex = cambuffer.index + 1;
+                    return cambuffer.data;
                 }
             }
 
@@ -598,9 +598,9 @@ namespace IxvoTor
             //古いキャッシュをクリアする
             lock (m_bufferlistForVideo)
             {
-                foreach (CamBuffer camre in m_bufferlistForVideo)
+                foreach (CamBuffer cambuffer in m_bufferlistForVideo)
                 {
-                    camre.data = null;
+                    cambuffer.data = null;
                 }
 
                 m_bufferlistForVideo.Clear();
@@ -608,9 +608,9 @@ namespace IxvoTor
 
             lock (m_bufferlistForAudio)
             {
-                foreach (CamBuffer camre in m_bufferlistForAudio)
+                foreach (CamBuffer cambuffer in m_bufferlistForAudio)
                 {
-                    camre.data = null;
+                    cambuffer.data = null;
                 }
 
                 m_bufferlistForAudio.Clear();
@@ -620,9 +620,9 @@ namespace IxvoTor
             // ClearAndTempFileDelete rather than by dropping the data.
             lock (m_bufferlistForMPEG2TS)
             {
-                foreach (CamBuffer camre in m_bufferlistForMPEG2TS)
+                foreach (CamBuffer cambuffer in m_bufferlistForMPEG2TS)
                 {
-                    camre.ClearAndTempFileDelete();
+                    cambuffer.ClearAndTempFileDelete();
                 }
 
                 m_bufferlistForMPEG2TS.Clear();
