@@ -767,13 +767,13 @@ namespace IxvoTor
                             jpegsource_buffsize = ((((iFormatWidth * iFormatBit / 8) + 3) & (~3)) * iFormatHeight);
 
                         int source_w = (jpegtrans_w + 1) & (~1);
-                        int source_h = (jpegtrans_h * source_w);
+                        int source_ysize = (jpegtrans_h * source_w);
 
                         // The I420 size is one full Y plane plus two quarter-size chroma planes,
                         // with the width and height rounded up to even numbers. For example,
                         // 640x480 gives 307200 + 2 * 76800 = 460800 bytes.
                         int jpegstrans_pictsize2 = ((source_w >> 1) * ((jpegtrans_h + 1) >> 1));
-                        jpegtrans_buffsize = ((source_h) + (jpegstrans_pictsize2 * 2));
+                        jpegtrans_buffsize = ((source_ysize) + (jpegstrans_pictsize2 * 2));
                     }
 
                     if (jpegtrans_b == 56 || jpegtrans_b == 16 || jpegtrans_b == 8) {
@@ -784,30 +784,30 @@ namespace IxvoTor
                     }
                     else if (jpegtrans_buffsize == 0 && iFormatBit != 40 && iFormatBit != 48) {
                         int source_w = (jpegtrans_w + 1) & (~1);            //I420ならばこのコードを実行させる
-                        int source_h = (jpegtrans_h * source_w);
+                        int source_ysize = (jpegtrans_h * source_w);
 
                         int jpegWidthHeigtSize = (source_w >> 1) * ((jpegtrans_h + 1) >> 1);
-                        output_buffsize = ((source_h) + (jpegWidthHeigtSize * 2));
+                        output_buffsize = ((source_ysize) + (jpegWidthHeigtSize * 2));
                     }
 
                     if (output_buffsize + jpegtrans_buffsize + jpegsource_buffsize > 0)
                         ptr_jpegtransform = Marshal.AllocHGlobal(jpegtrans_len = output_buffsize + jpegtrans_buffsize + jpegsource_buffsize);
 
-                    int latformat = iFormatBit;
+                    int srcformat = iFormatBit;
 
                     //元データをI420へ変換する
                     if (jpegsource_buffsize != 0) {
                         byte* ptr_byte = (byte*)ptr_jpegtransform.ToPointer();
                         IntPtr ptr_dest_jpegtrans = new IntPtr(ptr_byte + (output_buffsize + jpegtrans_buffsize));
 
-                        if (latformat == 56 || latformat == 16 || latformat == 8)
-                            YUY2toI420(ptr_source, iFormatWidth, iFormatHeight, (byte)(latformat == 56 ? 0 : (latformat == 16 ? 1 : 2)), ptr_dest_jpegtrans, false);
-                        else if (latformat == 24 || latformat == 32)
-                            RGBtoI420(ptr_source, iFormatWidth, iFormatHeight, latformat, ptr_dest_jpegtrans, false);
+                        if (srcformat == 56 || srcformat == 16 || srcformat == 8)
+                            YUY2toI420(ptr_source, iFormatWidth, iFormatHeight, (byte)(srcformat == 56 ? 0 : (srcformat == 16 ? 1 : 2)), ptr_dest_jpegtrans, false);
+                        else if (srcformat == 24 || srcformat == 32)
+                            RGBtoI420(ptr_source, iFormatWidth, iFormatHeight, srcformat, ptr_dest_jpegtrans, false);
 
                         ptr_source = ptr_dest_jpegtrans;
                         // After conversion to I420, later steps treat the source as format 40.
-                        latformat = 40;
+                        srcformat = 40;
                     }
 
                     //ここから第２段階　リサイズ
@@ -826,29 +826,29 @@ namespace IxvoTor
 
                     //最終出力フォーマットへ変換する
                     if (output_buffsize != 0) {
-                        bool latformat_yuy2 = (latformat == 56 || latformat == 16 || latformat == 8);
+                        bool srcformat_yuy2 = (srcformat == 56 || srcformat == 16 || srcformat == 8);
                         // The U and V planes are swapped for every output format except 40.
                         bool uv_flip = (jpegtrans_b != 40);
 
                         if (jpegtrans_b == 56 || jpegtrans_b == 16 || jpegtrans_b == 8) {
                             byte yuy2_type = (byte)(jpegtrans_b == 56 ? 2 : (jpegtrans_b == 16 ? 1 : 0));
-                            if (latformat == 24 || latformat == 32)
-                                RGBtoYUY2(ptr_source, jpegtrans_w, jpegtrans_h, latformat, ptr_jpegtransform, yuy2_type);
-                            else if (!latformat_yuy2)
+                            if (srcformat == 24 || srcformat == 32)
+                                RGBtoYUY2(ptr_source, jpegtrans_w, jpegtrans_h, srcformat, ptr_jpegtransform, yuy2_type);
+                            else if (!srcformat_yuy2)
                                 I420toYUY2(ptr_source, uv_flip, ptr_jpegtransform, jpegtrans_w, jpegtrans_h, yuy2_type);
                         }
                         else if (jpegtrans_b == 24 || jpegtrans_b == 32) {
-                            if (latformat_yuy2)
-                                YUY2toRGB(ptr_source, (byte)(latformat == 56 ? 0 : (latformat == 16 ? 1 : 2)), ptr_jpegtransform, jpegtrans_w, jpegtrans_h, jpegtrans_b, 0);
-                            else if (latformat == 40 || latformat == 48)
-                                I420toRGB(ptr_source, latformat != 40, ptr_jpegtransform, jpegtrans_w, jpegtrans_h, jpegtrans_b, 0);
+                            if (srcformat_yuy2)
+                                YUY2toRGB(ptr_source, (byte)(srcformat == 56 ? 0 : (srcformat == 16 ? 1 : 2)), ptr_jpegtransform, jpegtrans_w, jpegtrans_h, jpegtrans_b, 0);
+                            else if (srcformat == 40 || srcformat == 48)
+                                I420toRGB(ptr_source, srcformat != 40, ptr_jpegtransform, jpegtrans_w, jpegtrans_h, jpegtrans_b, 0);
                         }
                         else if (jpegtrans_b == 40 || jpegtrans_b == 48) {
-                            if (latformat_yuy2)
-                                YUY2toI420(ptr_source, jpegtrans_w, jpegtrans_h, (byte)(latformat == 56 ? 0 : (latformat == 16 ? 1 : 2)), ptr_jpegtransform, uv_flip);
-                            else if (latformat == 24 || latformat == 32)
-                                RGBtoI420(ptr_source, jpegtrans_w, jpegtrans_h, latformat, ptr_jpegtransform, uv_flip);
-                            else if (latformat != jpegtrans_b)
+                            if (srcformat_yuy2)
+                                YUY2toI420(ptr_source, jpegtrans_w, jpegtrans_h, (byte)(srcformat == 56 ? 0 : (srcformat == 16 ? 1 : 2)), ptr_jpegtransform, uv_flip);
+                            else if (srcformat == 24 || srcformat == 32)
+                                RGBtoI420(ptr_source, jpegtrans_w, jpegtrans_h, srcformat, ptr_jpegtransform, uv_flip);
+                            else if (srcformat != jpegtrans_b)
                                 I420_UV_Flip(ptr_source, jpegtrans_w, jpegtrans_h, ptr_jpegtransform);   //I420ならばUV反転だけすればよい
                         }
                     }
