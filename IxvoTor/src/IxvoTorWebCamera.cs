@@ -240,7 +240,7 @@ namespace IxvoTor
                                     m_RecordTimeChecker.Start();
                                     String tmpmp4 = Path.GetTempFileName();
                                     m_mp4ForTS = new File_MP4();
-                                    m_mp4ForTS.Create(tmpmp4, 0, 0, m_fps, (UInt32)m_videinfo.VideoTimescale, (UInt32)16, (UInt32)m_AudioTimeScale, (UInt32)2);
+                                    m_mp4ForTS.Create(tmpmp4, 0, 0, m_fps, (UInt32)m_videinfo.VideoTimescale, 16, (UInt32)m_AudioTimeScale, 2);
                                 }
 
                                 if (m_mp4ForTS != null)
