@@ -183,10 +183,10 @@ namespace IxvoTor
                     );
                 WriteLog("[streamconvert] open " + param);
 
-                string bitdir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+                string basedir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = System.IO.Path.Combine(bitdir, "syredex.exe");
+                psi.FileName = System.IO.Path.Combine(basedir, "syredex.exe");
                 psi.Arguments = param;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
 
@@ -565,7 +565,7 @@ namespace IxvoTor
             FileStream fsConverted = null;
             long convertedtime = 0;
             byte[] buffer8 = new byte[8];
-            byte[] bufferTime = new byte[8];
+            byte[] bufferLength = new byte[8];
 
             StreamMediaUnit vlaststreammedia = null;
             StreamMediaUnit alaststreammedia = null;
@@ -621,10 +621,10 @@ namespace IxvoTor
                         else if (curstate == FileConvertMsg.videodata || curstate == FileConvertMsg.audiodata)
                         {
                             if (ReadFromTempFile(fsConverted, buffer8) == false) break;
-                            if (ReadFromTempFile(fsConverted, bufferTime) == false) break;
+                            if (ReadFromTempFile(fsConverted, bufferLength) == false) break;
 
-                            long _renderTime = BitConverter.ToInt64(buffer8, 0);
-                            long datalen = BitConverter.ToInt64(bufferTime, 0);
+                            long renderTime = BitConverter.ToInt64(buffer8, 0);
+                            long datalen = BitConverter.ToInt64(bufferLength, 0);
                             byte[] databuffer = new byte[datalen];
                             if (ReadFromTempFile(fsConverted, databuffer) == false) break;
 
@@ -653,7 +653,7 @@ namespace IxvoTor
                                 videounit.MediaData = databuffer;
                                 videounit.IsKeyFrame = bKeyFrame;
                                 videounit.track = null;
-                                videounit.DecodeTime = (ulong)_renderTime;
+                                videounit.DecodeTime = (ulong)renderTime;
                                 videounit.RenderTime = videounit.DecodeTime;
 
                                 // Each sample is held back until the next one arrives, because its
@@ -682,7 +682,7 @@ namespace IxvoTor
                                 StreamMediaUnit audiounit = new StreamMediaUnit();
                                 audiounit.MediaData = databuffer;
                                 audiounit.track = null;
-                                audiounit.DecodeTime = (ulong)_renderTime;
+                                audiounit.DecodeTime = (ulong)renderTime;
                                 audiounit.RenderTime = audiounit.DecodeTime;
 
                                 if (alaststreammedia != null)
@@ -721,7 +721,7 @@ namespace IxvoTor
             try
             {
                 buffer8 = null;
-                bufferTime = null;
+                bufferLength = null;
                 if (fsConverted != null) fsConverted.Close();
                 System.IO.File.Delete(m_outfilepath);
             }
