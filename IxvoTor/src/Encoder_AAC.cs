@@ -89,26 +89,26 @@ namespace IxvoTor
             if (data != IntPtr.Zero && size > 0)
             {
                 m_samplecount++;
-                byte[] aw = new byte[size * 2];
+                byte[] encbuffer = new byte[size * 2];
                 // size is in bytes and samples are 16-bit, so the encoder is given size / 2 samples.
-                int sz = faacEncEncode(this.m_Handle, data, (uint)size / 2, aw, (uint)aw.Length);
+                int sz = faacEncEncode(this.m_Handle, data, (uint)size / 2, encbuffer, (uint)encbuffer.Length);
 
 
                 if (sz > 0)
                 {
                     // Only the sz bytes actually produced are copied out of the oversized scratch
                     // array.
-                    byte[] aw2 = new byte[sz];
-                    Buffer.BlockCopy(aw, 0, aw2, 0, sz);
+                    byte[] block = new byte[sz];
+                    Buffer.BlockCopy(encbuffer, 0, block, 0, sz);
                     // The queue entry and the file write share one lock, so the file holds blocks
                     // in queue order.
                     lock (m_queue.SyncRoot)
                     {
-                        m_queue.Enqueue(aw2);
-                        m_aacfs.Write(aw2, 0, aw2.Length);
+                        m_queue.Enqueue(block);
+                        m_aacfs.Write(block, 0, block.Length);
                     }
                 }
-                aw = null;
+                encbuffer = null;
 
             }
 
@@ -138,9 +138,9 @@ namespace IxvoTor
                 // A negative result makes the array allocation throw, which the catch turns into
                 // null. Zero yields an empty array.
                 datasize = datalen;
-                byte[] aw2 = new byte[datasize];
-                Buffer.BlockCopy(m_tempbuffer, 0, aw2,0, datasize);
-                return aw2;
+                byte[] block = new byte[datasize];
+                Buffer.BlockCopy(m_tempbuffer, 0, block,0, datasize);
+                return block;
             }
             catch (Exception exp)
             {
