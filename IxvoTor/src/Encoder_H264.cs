@@ -214,10 +214,10 @@ namespace IxvoTor
                                         buffer[lasti + 2] = BigEdiannalsize[2];
                                         buffer[lasti + 3] = BigEdiannalsize[3];
                                     }
-                                    int nal_unit_type = (buffer[lasti + 4] & 0x1f);
+                                    H264NalType nal_unit_type = (H264NalType)(buffer[lasti + 4] & 0x1f);
                                     if (h264info != null)
                                     {
-                                        if (h264info.SeqParam == null && nal_unit_type == 7)
+                                        if (h264info.SeqParam == null && nal_unit_type == H264NalType.H264_NAL_TYPE_SEQ_PARAM)
                                         {
                                             h264info.SeqParam = new byte[nNalSize];
                                             Buffer.BlockCopy(buffer, lasti + 4, h264info.SeqParam, 0, h264info.SeqParam.Length);
@@ -229,13 +229,13 @@ namespace IxvoTor
                                             h264info.VideoProfileID[2] = h264info.SeqParam[3];
                                             IxvoTor.File_MP4.MP4_GetResolutionFromH264SeqParameter(h264info.SeqParam, h264info.SeqParam.Length, ref h264info.Width, ref h264info.Height);
                                         }
-                                        if (h264info.PicParam == null && nal_unit_type == 8)
+                                        if (h264info.PicParam == null && nal_unit_type == H264NalType.H264_NAL_TYPE_PIC_PARAM)
                                         {
                                             h264info.PicParam = new byte[nNalSize];
                                             Buffer.BlockCopy(buffer, lasti + 4, h264info.PicParam, 0, h264info.PicParam.Length);
                                         }
                                     }
-                                    if (nal_unit_type == 5)
+                                    if (nal_unit_type == H264NalType.H264_NAL_TYPE_IDR_SLICE)
                                     {
                                         isexistkeyframe = true;
                                     }
@@ -266,8 +266,8 @@ namespace IxvoTor
                     buffer[lasti + 3] = LastBigEdiannalsize[3];
                 }
                 {
-                    int nCheckType = (buffer[lasti + 4] & 0x1f);
-                    if (nCheckType == 5)
+                    H264NalType nCheckType = (H264NalType)(buffer[lasti + 4] & 0x1f);
+                    if (nCheckType == H264NalType.H264_NAL_TYPE_IDR_SLICE)
                     {
 
                         isexistkeyframe = true;
