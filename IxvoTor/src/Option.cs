@@ -115,9 +115,7 @@ namespace IxvoTor
                         m_table.Rows[0]["rtspport"] = "554";
                     }
                     // Throws FormatException if the stored text is not an integer.
-                    Int32 port = Convert.ToInt32(m_table.Rows[0]["rtspport"]);
-
-                    return port;
+                    return Convert.ToInt32(m_table.Rows[0]["rtspport"]);
                 }
                 set
                 {
@@ -141,9 +139,7 @@ namespace IxvoTor
                     }
                     // The cast throws if the cell is DBNull, which happens when the column exists
                     // but this row has no value.
-                    string temp = (string)m_table.Rows[0]["logfile"];
-
-                    return temp;
+                    return (string)m_table.Rows[0]["logfile"];
                 }
                 set
                 {
@@ -164,9 +160,7 @@ namespace IxvoTor
                         m_table.Columns.Add("MoviePath", typeof(System.String));
                         m_table.Rows[0]["MoviePath"] = "";
                     }
-                    string temp = (string)m_table.Rows[0]["MoviePath"];
-
-                    return temp;
+                    return (string)m_table.Rows[0]["MoviePath"];
                 }
                 set
                 {
@@ -188,9 +182,7 @@ namespace IxvoTor
                         m_table.Columns.Add("Domain", typeof(System.String));
                         m_table.Rows[0]["Domain"] = "";
                     }
-                    string temp = (string)m_table.Rows[0]["Domain"];
-
-                    return temp;
+                    return (string)m_table.Rows[0]["Domain"];
                 }
                 set
                 {
@@ -226,9 +218,7 @@ namespace IxvoTor
                         m_table.Columns.Add("RtpPort", typeof(System.String));
                         m_table.Rows[0]["RtpPort"] = "8100";
                     }
-                    Int32 port = Convert.ToInt32(m_table.Rows[0]["RtpPort"]);
-
-                    return port;
+                    return Convert.ToInt32(m_table.Rows[0]["RtpPort"]);
                 }
                 set
                 {
