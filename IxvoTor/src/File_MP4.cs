@@ -300,12 +300,10 @@ namespace IxvoTor
         // 다음 비디오 샘플 1개의 크기를 구함
         public int GetNextVideoSamplesize()
         {
-            int count = 0;
             ulong t = 0;
             ulong dur = 0;
             ulong offsettime = 0;
-            count = MP4_GetNextVideoSample(m_hMP4Handle, null, 0, ref t, ref dur, ref offsettime);
-            return count;
+            return MP4_GetNextVideoSample(m_hMP4Handle, null, 0, ref t, ref dur, ref offsettime);
         }
         public int GetNextAudioSample(byte[] buffer, ref ulong timestamp)
         {
