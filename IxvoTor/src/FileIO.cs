@@ -12,9 +12,9 @@ namespace IxvoTor
         private IntPtr m_handle = IntPtr.Zero;
         
         /// <summary>
-        /// ffileẗʂ̕ۑ
+        /// Creates the file to save to.
         /// </summary>
-        /// <param name="filepath">PC̃hCuσtH_tpX</param>
+        /// <param name="filepath">Full path of the file on the PC.</param>
         /// <returns></returns>
         public bool Create(string filepath)
         {
@@ -24,9 +24,9 @@ namespace IxvoTor
             return (m_handle != IntPtr.Zero);
         }
         /// <summary>
-        /// ffileẗʂ̓
+        /// Opens the file for reading.
         /// </summary>
-        /// <param name="filepath">PC̃hCuσtH_tpX</param>
+        /// <param name="filepath">Full path of the file on the PC.</param>
         /// <returns></returns>
         public bool Open(string filepath)
         {
@@ -34,10 +34,10 @@ namespace IxvoTor
             return (m_handle != IntPtr.Zero);
         }
         /// <summary>
-        /// ffileẗʂ̏݁i_.Create()ŃIvɂĂKvj
+        /// Writes to the file (Create must have opened it first).
         /// </summary>
-        /// <param name="buffer">̃IuWFNgobt@</param>
-        /// <param name="len">̃o</param>
+        /// <param name="buffer">Buffer holding the data to write.</param>
+        /// <param name="len">Number of bytes to write.</param>
         public void Write(IntPtr buffer, int len)
         {
             // Writes one item of len bytes. The fwrite result is not passed back, and Create must
@@ -45,18 +45,18 @@ namespace IxvoTor
             fwrite(buffer, len, 1, m_handle);
         }
         /// <summary>
-        /// ffileẗʂ̏݁i_.Create()ŃIvɂĂKvj
+        /// Writes to the file (Create must have opened it first).
         /// </summary>
-        /// <param name="buffer">̃IuWFNgobt@</param>
-        /// <param name="len">̃o</param>
+        /// <param name="buffer">Buffer holding the data to write.</param>
+        /// <param name="len">Number of bytes to write.</param>
 		public void Write(byte[] buffer, int len)
         {
             fwrite(buffer, len, 1, m_handle);
         }
         /// <summary>
-        /// ffileẗʂ̏݁i_.Create()ŃIvɂĂKvj
+        /// Writes to the file (Create must have opened it first).
         /// </summary>
-        /// <param name="data">̃f[^[1oCgA8bt̃fBbNȒlj</param>
+        /// <param name="data">The one byte to write.</param>
         public unsafe void Write(byte data)
         {
             // data is a by-value parameter, so its address stays put for the duration of the
@@ -67,14 +67,14 @@ namespace IxvoTor
         }
 
         /// <summary>
-        /// ffileẗʂ̏݁ifflushŃt@ɕۑĂfLbVj
+        /// Writes the cached data out to the file with fflush.
         /// </summary>
         public void Flush()
         {
             fflush(m_handle);
         }
         /// <summary>
-        /// t@Nȏł
+        /// Closes the file.
         /// </summary>
         public void Close()
         {
