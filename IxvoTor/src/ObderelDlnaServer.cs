@@ -583,9 +583,9 @@ namespace IxvoTor
                 {
                     try
                     {
-                        string strip = LocalIPs[i].ToString();
+                        string strIP = LocalIPs[i].ToString();
 
-                        string strLocation = String.Format("http://{0}:{1}/dlnadevicedesc.xml", strip, m_httpport);
+                        string strLocation = String.Format("http://{0}:{1}/dlnadevicedesc.xml", strIP, m_httpport);
 
                         StringBuilder response = new StringBuilder();
                         response.AppendFormat("NOTIFY * HTTP/1.1\r\n");
