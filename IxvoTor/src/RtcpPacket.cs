@@ -30,10 +30,10 @@ namespace IxvoTor
                 RtcpPacketHead head = new RtcpPacketHead();
 
                 //read byte
-                byte mychar = netstream[streamOffset];
-                head.m_ver = (byte)((mychar >> 6) & 0x3);
-                head.m_padding = (byte)((mychar >> 5) & 0x1);
-                head.m_ReceptionReportCount = (byte)(mychar & 0x1f);
+                byte headbyte = netstream[streamOffset];
+                head.m_ver = (byte)((headbyte >> 6) & 0x3);
+                head.m_padding = (byte)((headbyte >> 5) & 0x1);
+                head.m_ReceptionReportCount = (byte)(headbyte & 0x1f);
                 streamOffset = streamOffset + 1;
 
                 head.m_packetType = (RtcpPacketKind)netstream[streamOffset];
@@ -81,7 +81,7 @@ namespace IxvoTor
                     rtcpsrPacket.m_OctetCount = RtspEdianConvert.ConvertToUInt32(netstream, streamOffset);
                     streamOffset = streamOffset + 4;
                     rtcpsrPacket.m_reports = GetReportListFromStream(netstream, ref streamOffset, head.m_ReceptionReportCount);
-                    output.Add((RtcpPacket)rtcpsrPacket);
+                    output.Add(rtcpsrPacket);
                 }
                 else if (head.m_packetType == RtcpPacketKind.RR)
                 {
@@ -97,7 +97,7 @@ namespace IxvoTor
                     rtcprrPacket.m_SSRCOfSender = RtspEdianConvert.ConvertToUInt32(netstream, streamOffset);
                     streamOffset = streamOffset + 4;
                     rtcprrPacket.m_reports = GetReportListFromStream(netstream, ref streamOffset, head.m_ReceptionReportCount);
-                    output.Add((RtcpPacket)rtcprrPacket);
+                    output.Add(rtcprrPacket);
                 }
                 else if (head.m_packetType == RtcpPacketKind.Application)
                 {
@@ -116,7 +116,7 @@ namespace IxvoTor
 
                     // Length minus the two words for SSRC and name gives the data size, e.g.
                     // length 4 leaves 8 bytes of application data.
-                    int applen = ((int)head.m_Length - 2) * 4;
+                    int applen = (head.m_Length - 2) * 4;
                     if (applen > 0)
                     {
                         appPacket.appdata = new byte[applen];
@@ -124,7 +124,7 @@ namespace IxvoTor
                         streamOffset = streamOffset + applen;
                     }
 
-                    output.Add((RtcpPacket)appPacket);
+                    output.Add(appPacket);
                 }
                 else if (head.m_packetType == RtcpPacketKind.SDES)
                 {
@@ -176,7 +176,7 @@ namespace IxvoTor
                             streamOffset += (4 - remain);
                     }
 
-                    output.Add((RtcpPacket)SDESPacket);
+                    output.Add(SDESPacket);
                 }
                 else if (head.m_packetType == RtcpPacketKind.BYE)
                 {
@@ -199,7 +199,7 @@ namespace IxvoTor
                         }
                     }
 
-                    output.Add((RtcpPacket)byepacket);
+                    output.Add(byepacket);
                 }
                 // Realigns to the declared packet end whatever the branch consumed, so the next
                 // packet starts at the correct offset.
@@ -413,7 +413,7 @@ namespace IxvoTor
 
                     foreach (RtcpSDESItem item in chunk.m_items)
                     {
-                        bytearray.Add((byte)((int)item.kind));len += 1;
+                        bytearray.Add((byte)item.kind);len += 1;
                         bytearray.Add(item.length);len += 1;
                         byte[] itembuffer = System.Text.Encoding.UTF8.GetBytes(item.content);
                         bytearray.AddRange(itembuffer);

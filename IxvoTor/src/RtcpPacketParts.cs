@@ -21,43 +21,43 @@ namespace IxvoTor
 
         public byte[] ToArray()
         {
-            byte[] wk = new byte[24];
+            byte[] reportbytes = new byte[24];
 
-            wk[0] = (byte)((m_SSRCOfSource >> 24) & 0xff);
-            wk[1] = (byte)((m_SSRCOfSource >> 16) & 0xff);
-            wk[2] = (byte)((m_SSRCOfSource >> 8) & 0xff);
-            wk[3] = (byte)(m_SSRCOfSource & 0xff);
+            reportbytes[0] = (byte)((m_SSRCOfSource >> 24) & 0xff);
+            reportbytes[1] = (byte)((m_SSRCOfSource >> 16) & 0xff);
+            reportbytes[2] = (byte)((m_SSRCOfSource >> 8) & 0xff);
+            reportbytes[3] = (byte)(m_SSRCOfSource & 0xff);
 
-            wk[4] = (byte)m_FactionLost;
+            reportbytes[4] = m_FactionLost;
 
             // Only the low 24 bits of m_CNPL are written; higher bits are dropped, so a count
             // above 0xFFFFFF wraps silently.
-            wk[5] = (byte)((m_CNPL >> 16) & 0xff);
-            wk[6] = (byte)((m_CNPL >> 8) & 0xff);
-            wk[7] = (byte)(m_CNPL & 0xff);
+            reportbytes[5] = (byte)((m_CNPL >> 16) & 0xff);
+            reportbytes[6] = (byte)((m_CNPL >> 8) & 0xff);
+            reportbytes[7] = (byte)(m_CNPL & 0xff);
 
-            wk[8] = (byte)((m_SeqCycleCount >> 8) & 0xff);
-            wk[9] = (byte)(m_SeqCycleCount & 0xff);
+            reportbytes[8] = (byte)((m_SeqCycleCount >> 8) & 0xff);
+            reportbytes[9] = (byte)(m_SeqCycleCount & 0xff);
 
-            wk[10] = (byte)((m_LastSeq >> 8) & 0xff);
-            wk[11] = (byte)(m_LastSeq & 0xff);
+            reportbytes[10] = (byte)((m_LastSeq >> 8) & 0xff);
+            reportbytes[11] = (byte)(m_LastSeq & 0xff);
 
-            wk[12] = (byte)((m_Jitter >> 24) & 0xff);
-            wk[13] = (byte)((m_Jitter >> 16) & 0xff);
-            wk[14] = (byte)((m_Jitter >> 8) & 0xff);
-            wk[15] = (byte)(m_Jitter & 0xff);
+            reportbytes[12] = (byte)((m_Jitter >> 24) & 0xff);
+            reportbytes[13] = (byte)((m_Jitter >> 16) & 0xff);
+            reportbytes[14] = (byte)((m_Jitter >> 8) & 0xff);
+            reportbytes[15] = (byte)(m_Jitter & 0xff);
 
-            wk[16] = m_LastSRTimestamp[0];
-            wk[17] = m_LastSRTimestamp[1];
-            wk[18] = m_LastSRTimestamp[2];
-            wk[19] = m_LastSRTimestamp[3];
+            reportbytes[16] = m_LastSRTimestamp[0];
+            reportbytes[17] = m_LastSRTimestamp[1];
+            reportbytes[18] = m_LastSRTimestamp[2];
+            reportbytes[19] = m_LastSRTimestamp[3];
 
-            wk[20] = (byte)((m_DelaySinceLastSR >> 24) & 0xff);
-            wk[21] = (byte)((m_DelaySinceLastSR >> 16) & 0xff);
-            wk[22] = (byte)((m_DelaySinceLastSR >> 8) & 0xff);
-            wk[23] = (byte)(m_DelaySinceLastSR & 0xff);
+            reportbytes[20] = (byte)((m_DelaySinceLastSR >> 24) & 0xff);
+            reportbytes[21] = (byte)((m_DelaySinceLastSR >> 16) & 0xff);
+            reportbytes[22] = (byte)((m_DelaySinceLastSR >> 8) & 0xff);
+            reportbytes[23] = (byte)(m_DelaySinceLastSR & 0xff);
 
-            return wk;
+            return reportbytes;
         }
     }
     /// <summary>
