@@ -153,7 +153,7 @@ namespace IxvoTor
                                 {
                                     break; //END
                                 }
-                                throw new Exception("dkddkkd");
+                                throw new Exception("unknown SDES item kind");
                             }
                             if (streamOffset >= packetEnd)
                                 break;
