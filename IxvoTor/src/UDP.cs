@@ -166,12 +166,12 @@ namespace IxvoTor
                     // IPAddress rejects a byte count other than 4 or 16.
                     string[] iptable = localip.Split(new char[] { '.' });
                     byte[] addrbyte = new byte[iptable.Length];
-                    for (int iiports = 0; iiports < iptable.Length; iiports++)
+                    for (int i = 0; i < iptable.Length; i++)
                     {
-                        addrbyte[iiports] = Convert.ToByte(iptable[iiports]);
+                        addrbyte[i] = Convert.ToByte(iptable[i]);
                     }
-                    IPAddress locaddraA = new IPAddress(addrbyte);
-                    IPEndPoint localEPoint = new IPEndPoint(locaddraA, localport);
+                    IPAddress localaddr = new IPAddress(addrbyte);
+                    IPEndPoint localEPoint = new IPEndPoint(localaddr, localport);
 
                     addrbyte = null;
                     iptable = null;
@@ -326,8 +326,8 @@ namespace IxvoTor
                             }
                             else
                             {
-                                byte[] bytd = (byte[])senddata;
-                                int r = m_udpclientForRTP.Send(bytd, bytd.Length, m_remotepointForSend);
+                                byte[] sendbytes = (byte[])senddata;
+                                int r = m_udpclientForRTP.Send(sendbytes, sendbytes.Length, m_remotepointForSend);
                             }
                             watch.Start();
                         }
@@ -408,9 +408,9 @@ namespace IxvoTor
 
 
             }
-            catch (Exception expedgj)
+            catch (Exception exp)
             {
-                WriteLog(expedgj);
+                WriteLog(exp);
             }
 
 
