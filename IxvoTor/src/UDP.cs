@@ -397,10 +397,7 @@ namespace IxvoTor
                     }
 
 
-                    //XB`bNpƂ̃Xbh͎󂯎ɉmۂALX^Cȉz[󂵂AēǂݍݗvB
-                    //遶WpP[gň󂯎パPCPClient͓ʂ̃XbhނւȂB
-
-                    //fƃfR[h\Pbgł̌q͑złȂ邽߃fR[hƂ͓ʂ̃Xbh
+                    // Decoding runs on another thread; this one only receives and queues the packet.
                     EnQueue_RecvData(ref buffer);
 
                 }
