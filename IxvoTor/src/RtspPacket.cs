@@ -95,9 +95,9 @@ namespace IxvoTor
 
 
             int memcpyoffset = 0;  // 읽기도 쓰기도 포함 
-            int framedeader = 0;
+            int adtsheaderlen = 0;
 
-            int datalenbuff_embeted_originlen = datalen; // contain aac 7 byte header.
+            int adtsframelen = datalen; // contain aac 7 byte header.
 
             while (memcpyoffset < datalen)
             {
@@ -109,45 +109,45 @@ namespace IxvoTor
                     ((unitframedata[memcpyoffset + 1] & 0xF6) == 0xF0)   // AAC OFFFFF | 0 00 0 AA 0 (여기서 A는 '0' 가르킴) -- > 11111 0 0 A A 0  == 0xF8
                     )
                     {
-                        framedeader = IxvoTor.Decoder_AAC.MP4AV_AdtsGetHeaderByteSize(unitframedata, memcpyoffset);
+                        adtsheaderlen = IxvoTor.Decoder_AAC.MP4AV_AdtsGetHeaderByteSize(unitframedata, memcpyoffset);
 
-                        datalenbuff_embeted_originlen = IxvoTor.Decoder_AAC.AdtsGetFrameSize(unitframedata, memcpyoffset);
+                        adtsframelen = IxvoTor.Decoder_AAC.AdtsGetFrameSize(unitframedata, memcpyoffset);
                     }
                 }
                 else
-                    framedeader = 0;
+                    adtsheaderlen = 0;
 
 
                               
 
                 {
                     //increase size
-                    DataBuffer dataawallbuffer = new DataBuffer(maxPacketLen);  // 보내는 양에 고려
+                    DataBuffer packetbuffer = new DataBuffer(maxPacketLen);  // 보내는 양에 고려
 
-                    IxvoTor.RtpPacket.SetHead_Ver(ref dataawallbuffer.buffer, 2);
-                    IxvoTor.RtpPacket.SetHead_Padding(ref dataawallbuffer.buffer, false);
-                    IxvoTor.RtpPacket.SetHead_Extension(ref dataawallbuffer.buffer, false);
-                    IxvoTor.RtpPacket.SetHead_Marker(ref dataawallbuffer.buffer, false);
+                    IxvoTor.RtpPacket.SetHead_Ver(ref packetbuffer.buffer, 2);
+                    IxvoTor.RtpPacket.SetHead_Padding(ref packetbuffer.buffer, false);
+                    IxvoTor.RtpPacket.SetHead_Extension(ref packetbuffer.buffer, false);
+                    IxvoTor.RtpPacket.SetHead_Marker(ref packetbuffer.buffer, false);
 
-                    IxvoTor.RtpPacket.SetHead_PayloadType(ref dataawallbuffer.buffer, payloadtype);
+                    IxvoTor.RtpPacket.SetHead_PayloadType(ref packetbuffer.buffer, payloadtype);
 
 
                     UInt16 headerlen = (2 * 8);
-                    dataawallbuffer.buffer[(12 + 0)] = (byte)(headerlen >> 8 & 255);
-                    dataawallbuffer.buffer[(12 + 1)] = (byte)(headerlen & 255);
+                    packetbuffer.buffer[(12 + 0)] = (byte)(headerlen >> 8 & 255);
+                    packetbuffer.buffer[(12 + 1)] = (byte)(headerlen & 255);
 
-                    MediaUnit.WriteIntegerInBitStream(dataawallbuffer.buffer, (12 + 2) * 8, 13, datalenbuff_embeted_originlen - framedeader);
+                    MediaUnit.WriteIntegerInBitStream(packetbuffer.buffer, (12 + 2) * 8, 13, adtsframelen - adtsheaderlen);
 
                     
 
-                    Buffer.BlockCopy(unitframedata, memcpyoffset + framedeader, dataawallbuffer.buffer, 12 + 2 + 2, datalenbuff_embeted_originlen - framedeader);
-                    dataawallbuffer.Valid_Length = 12 + 2 + 2 + datalenbuff_embeted_originlen - framedeader;
+                    Buffer.BlockCopy(unitframedata, memcpyoffset + adtsheaderlen, packetbuffer.buffer, 12 + 2 + 2, adtsframelen - adtsheaderlen);
+                    packetbuffer.Valid_Length = 12 + 2 + 2 + adtsframelen - adtsheaderlen;
 
-                    packetstreamlist.Add(dataawallbuffer);
+                    packetstreamlist.Add(packetbuffer);
 
                 }
 
-                memcpyoffset += datalenbuff_embeted_originlen;
+                memcpyoffset += adtsframelen;
 
             }
 
@@ -187,7 +187,7 @@ namespace IxvoTor
                         appendlen -= 1;
 
                         int appendpostion = 0;
-                        int iMTU_maybe_dataMax = maxPacketLen - (12 + 2);
+                        int iFragmentDataMax = maxPacketLen - (12 + 2);
                         while (appendpostion < appendlen)
                         {
                             int remainForNewPacket = appendlen - appendpostion;
@@ -205,7 +205,7 @@ namespace IxvoTor
                             IxvoTor.RtpPacket.SetHead_FU_indicator_And_FU_Type(
                                     ref sendbuffer.buffer, F_forbidden_bit, NRI, (appendpostion == 0), (maxPacketLen - 14 >= remainForNewPacket), NAL_Type);
 
-                            if (iMTU_maybe_dataMax > remainForNewPacket)
+                            if (iFragmentDataMax > remainForNewPacket)
                             {
                                 Buffer.BlockCopy(
                                     unitframedata, memcopystart,
@@ -220,10 +220,10 @@ namespace IxvoTor
                                 {
                                     Buffer.BlockCopy(
                                         unitframedata, memcopystart,
-                                        sendbuffer.buffer, 12 + 2, iMTU_maybe_dataMax);
+                                        sendbuffer.buffer, 12 + 2, iFragmentDataMax);
 
-                                    sendbuffer.Valid_Length = 12 + 2 + iMTU_maybe_dataMax;
-                                    appendpostion += iMTU_maybe_dataMax;
+                                    sendbuffer.Valid_Length = 12 + 2 + iFragmentDataMax;
+                                    appendpostion += iFragmentDataMax;
                                 }
                                 catch (System.Exception)
                                 {
@@ -507,24 +507,24 @@ namespace IxvoTor
 
         public System.Collections.Generic.List<byte[]> GetNalUnites()
         {
-            int testOffset = m_iStartPosOfMediaData + 1;
+            int nalOffset = m_iStartPosOfMediaData + 1;
 
             System.Collections.Generic.List<byte[]> reval = new List<byte[]>();
 
-            while (testOffset + 1 < m_packetstream.Length)
+            while (nalOffset + 1 < m_packetstream.Length)
             {
-                int length = (int)((m_packetstream[testOffset] << 8) + (m_packetstream[testOffset + 1]));
-                if (testOffset + 2 + length > m_packetstream.Length)
+                int length = (int)((m_packetstream[nalOffset] << 8) + (m_packetstream[nalOffset + 1]));
+                if (nalOffset + 2 + length > m_packetstream.Length)
                     break;
 
                 byte[] stream = new byte[length + 2];
 
-                stream[0] = m_packetstream[testOffset];
-                stream[1] = m_packetstream[testOffset+1];
+                stream[0] = m_packetstream[nalOffset];
+                stream[1] = m_packetstream[nalOffset+1];
 
-                Buffer.BlockCopy(m_packetstream, testOffset+2,   stream, 2, length);
+                Buffer.BlockCopy(m_packetstream, nalOffset+2,   stream, 2, length);
                 
-                testOffset = testOffset + 2 + length;
+                nalOffset = nalOffset + 2 + length;
 
                 reval.Add(stream);
             }
