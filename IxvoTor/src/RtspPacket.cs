@@ -470,7 +470,7 @@ namespace IxvoTor
                 return -1;
 
             int reval = NextNalUnitOffset + 2;
-            nalunitlen = (int)((m_packetstream[NextNalUnitOffset]<<8) + (m_packetstream[NextNalUnitOffset+1]));
+            nalunitlen = (m_packetstream[NextNalUnitOffset]<<8) + (m_packetstream[NextNalUnitOffset+1]);
 
             if (reval + nalunitlen > m_packetstream.Length)
                 return -1;
@@ -513,7 +513,7 @@ namespace IxvoTor
 
             while (nalOffset + 1 < m_packetstream.Length)
             {
-                int length = (int)((m_packetstream[nalOffset] << 8) + (m_packetstream[nalOffset + 1]));
+                int length = (m_packetstream[nalOffset] << 8) + (m_packetstream[nalOffset + 1]);
                 if (nalOffset + 2 + length > m_packetstream.Length)
                     break;
 
