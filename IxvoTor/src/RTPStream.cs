@@ -256,7 +256,7 @@ namespace IxvoTor
             if (base.EndAddData(sdp))
             {
                 // Checks the NAL type in the byte after a 4-byte prefix. Type 5 is an IDR slice.
-                if (m_data.Length > 4 && (m_data[4] & 0x1F) == 5)
+                if (m_data.Length > 4 && (H264NalType)(m_data[4] & 0x1F) == H264NalType.H264_NAL_TYPE_IDR_SLICE)
                 {
                     IsKeyFrame = true;
                 }

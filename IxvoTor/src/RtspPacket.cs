@@ -85,7 +85,7 @@ namespace IxvoTor
             bool F ,byte NRI,bool S,bool E , byte NalType    // FU_Header
             )
         {
-            buffer[12] = (byte)( (   F ? (1 << 7): 0) | (NRI << 5) | 28);
+            buffer[12] = (byte)( (   F ? (1 << 7): 0) | (NRI << 5) | (int)H264NalType.FU_A);
             buffer[13] = (byte)( (S ? (1<<7) : 0 ) | (E ? (1<<6):0) | NalType);
         }
 
