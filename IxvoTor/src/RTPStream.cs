@@ -157,7 +157,7 @@ namespace IxvoTor
             byte[] data;
             foreach (byte[] dlist in m_DataList.Values)
             {
-                data = (byte[])dlist;
+                data = dlist;
                 Array.Copy(data, 0, m_data, curLen, data.Length);
                 curLen += data.Length;
             }
@@ -222,7 +222,7 @@ namespace IxvoTor
                 curLen = 0;
                 foreach (byte[] dlist in newdata)
                 {
-                    data = (byte[])dlist;
+                    data = dlist;
                     Array.Copy(data, 0, m_data, curLen, data.Length);
                     curLen += data.Length;
                 }
