@@ -458,17 +458,17 @@ namespace IxvoTor
         /// </summary>
         void FirstTmpBufferToCompleteBuffer()
         {
-            MediaUnit ga = (MediaUnit)m_seqline.GetByIndex(0);
+            MediaUnit movedunit = (MediaUnit)m_seqline.GetByIndex(0);
 
-            if (!ga.IsComplete())
-                ga.EndAddData(m_sdp);
+            if (!movedunit.IsComplete())
+                movedunit.EndAddData(m_sdp);
 
 
             // Milliseconds from the start, e.g. time 180000, start 90000, clock 90000 gives 1000
             // ms.
-            ga.m_playtime = ((double)ga.m_time - (double)m_StartTime) / m_ClockRate * 1000.0;
+            movedunit.m_playtime = ((double)movedunit.m_time - (double)m_StartTime) / m_ClockRate * 1000.0;
 
-            if (ga.IsComplete())
+            if (movedunit.IsComplete())
             {
                 lock (m_CompleteNalUnitList.SyncRoot)
                 {
@@ -480,12 +480,12 @@ namespace IxvoTor
                     for (int i = m_CompleteNalUnitList.Count - 1; i >= 0L; i--)
                     {
                         MediaUnit targetNalUnit = (MediaUnit)m_CompleteNalUnitList[i];
-                        if (targetNalUnit.m_playtime >= ga.m_playtime)
+                        if (targetNalUnit.m_playtime >= movedunit.m_playtime)
                         {
 
                             double tmptime = targetNalUnit.m_playtime;
-                            targetNalUnit.m_playtime = ga.m_playtime;
-                            ga.m_playtime = tmptime;
+                            targetNalUnit.m_playtime = movedunit.m_playtime;
+                            movedunit.m_playtime = tmptime;
                         }
                         else
                             break;
@@ -493,26 +493,26 @@ namespace IxvoTor
 
                     }
 
-                    m_CompleteNalUnitList.Add(ga);
+                    m_CompleteNalUnitList.Add(movedunit);
 
 
                     m_CompletNalUnitCount++;
-                    m_completepayloadlength += ga.m_data.Length;
+                    m_completepayloadlength += movedunit.m_data.Length;
                 }
             }
 
             // Incomplete units are not queued, yet their duration still counts, so FPS reflects
             // time in which frames were lost.
-            m_PlayDurationOnClockRate += ga.m_duration;
-            m_LastPlayBufferTimeStamp = ga.m_time;
+            m_PlayDurationOnClockRate += movedunit.m_duration;
+            m_LastPlayBufferTimeStamp = movedunit.m_time;
 
             // Removes the same unit from both lists.
-            m_timelineForSorted.Remove(ga.m_time);
+            m_timelineForSorted.Remove(movedunit.m_time);
             m_seqline.RemoveAt(0);
 
 
             //MP4생성
-            if (m_savefilepath.Length > 0 && ga.IsComplete())
+            if (m_savefilepath.Length > 0 && movedunit.IsComplete())
             {
                 //width height는 video일때만 받는다.
 
@@ -572,11 +572,11 @@ namespace IxvoTor
 
                 if (m_mp4file != null && m_mp4file.IsOpen && !m_mp4file.IsClose)
                 {
-                    if (ga.m_codec == CodecKind.H264 || ga.m_codec == CodecKind.MP4V)
-                        m_mp4file.WriteVideoSample(ga.m_data, 0, ga.m_data.Length, false, (int)ga.m_duration, ga.m_codec);
-                    else if (ga.m_codec == CodecKind.AAC)
+                    if (movedunit.m_codec == CodecKind.H264 || movedunit.m_codec == CodecKind.MP4V)
+                        m_mp4file.WriteVideoSample(movedunit.m_data, 0, movedunit.m_data.Length, false, (int)movedunit.m_duration, movedunit.m_codec);
+                    else if (movedunit.m_codec == CodecKind.AAC)
                     {
-                        m_mp4file.WriteAudioSample(ga.m_data, 0, ga.m_data.Length, -1);
+                        m_mp4file.WriteAudioSample(movedunit.m_data, 0, movedunit.m_data.Length, -1);
                     }
                 }
             }
@@ -584,13 +584,13 @@ namespace IxvoTor
             // Runs for every unit moved out, complete or not.
             if (m_bPlayByTGCAP)
             {
-                if (ga.m_codec == CodecKind.H264 || ga.m_codec == CodecKind.MP4V)
-                    PlayByTGCAP(ga.m_data, ga.m_data.Length, false);
-                else if (ga.m_codec == CodecKind.AAC)
-                    PlayByTGCAP(ga.m_data, ga.m_data.Length, false);
+                if (movedunit.m_codec == CodecKind.H264 || movedunit.m_codec == CodecKind.MP4V)
+                    PlayByTGCAP(movedunit.m_data, movedunit.m_data.Length, false);
+                else if (movedunit.m_codec == CodecKind.AAC)
+                    PlayByTGCAP(movedunit.m_data, movedunit.m_data.Length, false);
             }
 
-            ga = null;
+            movedunit = null;
         }
 
         private void PlayByTGCAP(byte[] data, int len, bool bappendstartcode)
@@ -635,7 +635,7 @@ namespace IxvoTor
                     FirstTmpBufferToCompleteBuffer();
                 }
             }
-            catch (Exception eeee)
+            catch (Exception)
             {
             }
 
