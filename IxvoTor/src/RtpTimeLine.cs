@@ -307,7 +307,7 @@ namespace IxvoTor
                             // A truncated inner NAL ends parsing. Earlier ones are kept.
                             if (stappos + 2 + nalUnitSize > stapend)
                                 break;
-                            byte nalUnitType_ff = (byte)((uint)data[stappos + 2] & 0x1f);
+                            byte nalUnitType_ff = (byte)(data[stappos + 2] & 0x1f);
 
                             // SEI and parameter sets are dropped here. When an MP4 is written, SPS
                             // and PPS come from the SDP instead.
