@@ -62,10 +62,10 @@ namespace IxvoTor
             m_DecodedImgDataLength = 0;
             m_iDecodeCount = 0;
 
-            int aFormat = bmp ? 0 : 0xC000000;
+            int vFormat = bmp ? 0 : 0xC000000;
             string p = System.Environment.CurrentDirectory;
 
-            m_hCodecHandle = LibAVCodec_Open(tempmp4file, -1, aFormat);	// 解碼器准備...
+            m_hCodecHandle = LibAVCodec_Open(tempmp4file, -1, vFormat);	// 解碼器准備...
             if (m_hCodecHandle == 0) return false;
             int vfmt = LibAVCodec_GetVideoFormat(m_hCodecHandle);				// 查詢影像尺寸
             if (vfmt != 0)
@@ -187,12 +187,12 @@ namespace IxvoTor
             int _pos = 0;
             int maxlen = datalen - 4;
 
-            List<byte[]> lenValue = new List<byte[]>();
+            List<byte[]> nalunits = new List<byte[]>();
             int start_pos = 0;
             int Len = 0;
 
             if (datalen > data.Length) datalen = data.Length;
-            if (datalen < 4) return lenValue;
+            if (datalen < 4) return nalunits;
 
             if (data[0] == 0 && data[1] == 0 && data[2] == 0 && data[3] == 1)
             {
@@ -206,7 +206,7 @@ namespace IxvoTor
                         {
                             byte[] c = new byte[Len];
                             Array.Copy(data, start_pos, c, 0, Len);
-                            lenValue.Add(c);
+                            nalunits.Add(c);
                         }
                         start_pos = _pos;
                         Len = 1;
@@ -222,7 +222,7 @@ namespace IxvoTor
                 {
                     byte[] c = new byte[Len];
                     Array.Copy(data, start_pos, c, 0, Len);
-                    lenValue.Add(c);
+                    nalunits.Add(c);
                 }
             }
             else
@@ -242,11 +242,11 @@ namespace IxvoTor
                     c[3] = 1;
                     Array.Copy(data, _pos + 4, c, 4, sz);
 
-                    lenValue.Add(c);
+                    nalunits.Add(c);
                     _pos += sz + 4;
                 }
             }
-            return lenValue;
+            return nalunits;
         }
 
         /// <summary>
@@ -289,14 +289,14 @@ namespace IxvoTor
 
                 if (data != null)
                 {
-                    List<byte[]> lenValue = Change(ref data, datalen);
+                    List<byte[]> nalunits = Change(ref data, datalen);
 
-                    for (int i = 0; i < lenValue.Count; i++)
+                    for (int i = 0; i < nalunits.Count; i++)
                     {
-                        int datasize = lenValue[i].Length;
+                        int datasize = nalunits[i].Length;
                         // A unit with no payload is only 4 bytes long, so reading index 4 throws,
                         // and the catch below returns IntPtr.Zero for the whole buffer.
-                        H264NalType type = (H264NalType)(lenValue[i][4] & 0x1f);
+                        H264NalType type = (H264NalType)(nalunits[i][4] & 0x1f);
 
                         // 이전 데이터 건너뛰기. h.264코덱에서 Duration값을 지원하지 않아서 
                         // 3번째 데이터만 가지고 화면을 만들어내야한다. 그래서 SPS와 PPS는 건너뛴다.
@@ -306,16 +306,16 @@ namespace IxvoTor
                         {
                             // The fourth argument is 0 on the first decode and -1 afterwards. sz
                             // is passed by ref and is reused unchanged by the next unit.
-                            int r = LibAVCodec_GetVideoDataEx(m_hCodecHandle, m_DecodedImgDataPointer, ref sz, m_iDecodeCount == 0 ? 0 : -1, lenValue[i], ref datasize);
+                            int r = LibAVCodec_GetVideoDataEx(m_hCodecHandle, m_DecodedImgDataPointer, ref sz, m_iDecodeCount == 0 ? 0 : -1, nalunits[i], ref datasize);
 
                             // A failed unit abandons the remaining units, and the decode count is
                             // not increased.
                             if (r == 0) return IntPtr.Zero;
                         }
 
-                        lenValue[i] = null;
+                        nalunits[i] = null;
                     }
-                    lenValue.Clear();
+                    nalunits.Clear();
                 }
                 else
                 {
