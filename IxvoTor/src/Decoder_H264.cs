@@ -63,7 +63,6 @@ namespace IxvoTor
             m_iDecodeCount = 0;
 
             int vFormat = bmp ? 0 : 0xC000000;
-            string p = System.Environment.CurrentDirectory;
 
             m_hCodecHandle = LibAVCodec_Open(tempmp4file, -1, vFormat);	// 解碼器准備...
             if (m_hCodecHandle == 0) return false;
@@ -145,7 +144,6 @@ namespace IxvoTor
         static public void Change00000001ToSize(ref byte[] data, int datalen)
         {
             int _pos = 0;
-            int maxlen = datalen - 4;
             int _p = -1;
             int _end = datalen - 4;
 
@@ -185,7 +183,6 @@ namespace IxvoTor
         static public List<byte[]> Change(ref byte[] data, int datalen)
         {
             int _pos = 0;
-            int maxlen = datalen - 4;
 
             List<byte[]> nalunits = new List<byte[]>();
             int start_pos = 0;
@@ -327,7 +324,6 @@ namespace IxvoTor
             }
             catch (Exception ex)
             {
-                int val = 23;
                 return IntPtr.Zero;
             }
             return m_DecodedImgDataPointer;
