@@ -93,7 +93,7 @@ namespace IxvoTor
                 }
                 m_DecodedImgDataLength = (int)outsz;
                 // This unmanaged buffer belongs to this object and is released only in Close.
-                m_DecodedImgDataPointer = Marshal.AllocHGlobal((int)m_DecodedImgDataLength);
+                m_DecodedImgDataPointer = Marshal.AllocHGlobal(m_DecodedImgDataLength);
                 return true;
             }
             return false;
@@ -226,7 +226,7 @@ namespace IxvoTor
             {
                 while (_pos <= datalen - 4)
                 {
-                    int sz = (int)(data[_pos] << 24 | data[_pos + 1] << 16 | data[_pos + 2] << 8 | data[_pos + 3]);
+                    int sz = data[_pos] << 24 | data[_pos + 1] << 16 | data[_pos + 2] << 8 | data[_pos + 3];
                     // Parsing stops at the first bad length, and any units already collected are
                     // still returned.
                     if (sz < 0 || sz > datalen - _pos - 4) break;
