@@ -52,31 +52,31 @@ namespace IxvoTor.RTMP
                 ObderelTcpNet netstream = new ObderelTcpNet();
                 netstream.Accept(client);
 
-                int reqc0 = netstream.ReadByte();
+                int clientC0 = netstream.ReadByte();
 
                 //S0SI
-                RtmpC1S1 reqc1 = new RtmpC1S1();
-                reqc1.Create();
+                RtmpC1S1 serverS1 = new RtmpC1S1();
+                serverS1.Create();
 
                 netstream.WriteByte(3);
-                netstream.Write(reqc1.Stream, 0, reqc1.Stream.Length);
+                netstream.Write(serverS1.Stream, 0, serverS1.Stream.Length);
 
                 int readlen = 0;
                 byte[] bufc1 = netstream.Read(1536, ref readlen, null, false);
-                RtmpC1S1 reqc2 = new RtmpC1S1();
-                reqc2.Binding(bufc1);
+                RtmpC1S1 clientC1 = new RtmpC1S1();
+                clientC1.Binding(bufc1);
 
-                //创建s1
-                RtmpC1S1 sdc1 = new RtmpC1S1();
-                sdc1.Create();
-                sdc1.Time = reqc2.Time;
-                sdc1.ZeroOrTime2 = reqc1.Time;
-                netstream.Write(sdc1.Stream, 0, sdc1.Stream.Length);
+                //创建s2
+                RtmpC1S1 serverS2 = new RtmpC1S1();
+                serverS2.Create();
+                serverS2.Time = clientC1.Time;
+                serverS2.ZeroOrTime2 = serverS1.Time;
+                netstream.Write(serverS2.Stream, 0, serverS2.Stream.Length);
 
 
                 byte[] bufc2 = netstream.Read(1536, ref readlen, null, false);
-                RtmpC1S1 reqs2 = new RtmpC1S1();
-                reqs2.Binding(bufc2);
+                RtmpC1S1 clientC2 = new RtmpC1S1();
+                clientC2.Binding(bufc2);
 
 
 
@@ -85,7 +85,7 @@ namespace IxvoTor.RTMP
                 rtmp.Read(netstream.m_NetStream);
 
 
-                reqc0 = 0;
+                clientC0 = 0;
                 netstream.Close();
 
 
@@ -94,9 +94,9 @@ namespace IxvoTor.RTMP
 
 
             }
-            catch (System.Exception efff)
+            catch (System.Exception e)
             {
-                WriteLog(efff);
+                WriteLog(e);
             }
 
         }
