@@ -123,9 +123,9 @@ namespace IxvoTor.RTMP
             else if (320 <= m_chunk_id && m_chunk_id <= 65599)
             {
                 b2 = 1;
-                int l_duan = (m_chunk_id - 64);
-                b3 = (byte)(l_duan % 256);
-                b4 = (byte)((l_duan - b3) / 256);
+                int l_idoffset = (m_chunk_id - 64);
+                b3 = (byte)(l_idoffset % 256);
+                b4 = (byte)((l_idoffset - b3) / 256);
                 l_writesize = l_writesize + 3;
             }
 
@@ -404,12 +404,12 @@ namespace IxvoTor.RTMP
                         AMFObject obj = new AMFObject();
                         while (i < buff.Length)
                         {
-                            Int16 lenousu = (Int16)((buff[i + 1] | (buff[i] << 8)));
+                            Int16 keylen = (Int16)((buff[i + 1] | (buff[i] << 8)));
                             i = i + 2;
-                            if (lenousu > 0)
+                            if (keylen > 0)
                             {
-                                string key = System.Text.Encoding.UTF8.GetString(buff, i, lenousu);
-                                i = i + lenousu;
+                                string key = System.Text.Encoding.UTF8.GetString(buff, i, keylen);
+                                i = i + keylen;
 
                                 System.Collections.ArrayList value = Parse(buff, ref i, true);
                                 if (value.Count > 0) obj.Add(key, value[0]);
