@@ -85,7 +85,7 @@ namespace IxvoTor.RTMP
             index++;
             if (m_chunk_id == 0)
             {
-                m_chunk_id = 64 + (int)stream.ReadByte();
+                m_chunk_id = 64 + stream.ReadByte();
                 index++;
             }
             else if (m_chunk_id == 1)
@@ -116,7 +116,7 @@ namespace IxvoTor.RTMP
             }
             else if (64 <= m_chunk_id && m_chunk_id <= 319)
             {
-                b2 = (byte)0;
+                b2 = 0;
                 b3 = (byte)(m_chunk_id - 64);
                 l_writesize = l_writesize + 2;
             }
