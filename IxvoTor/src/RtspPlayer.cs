@@ -160,7 +160,7 @@ namespace IxvoTor
         {
             try
             {
-                int imgflag = 0;
+                int imglen = 0;
                 while (true)
                 {
                     if (!m_ThreadMonitor.IsContinue)
@@ -181,7 +181,7 @@ namespace IxvoTor
 
                         if (m_client != null)
                         {
-                            bitmapdata = m_client.DecodedImgData(ref imgflag);
+                            bitmapdata = m_client.DecodedImgData(ref imglen);
                             stride = Decoder_H264.GetBMPStride(m_client.m_sdp.m_video.m_framesize.width, 24);
                             width = m_client.m_sdp.m_video.m_framesize.width;
                             height = m_client.m_sdp.m_video.m_framesize.height;
@@ -237,18 +237,18 @@ namespace IxvoTor
         {
             try
             {
-                Graphics grpSample;
+                Graphics viewgraphics;
                 // Drawing goes straight to the window's device context and is not kept. A repaint
                 // of the control erases it until the next frame.
-                grpSample = System.Drawing.Graphics.FromHwnd(m_ViewerHandle);
-                grpSample.DrawImage(
+                viewgraphics = System.Drawing.Graphics.FromHwnd(m_ViewerHandle);
+                viewgraphics.DrawImage(
                     DecodedBitmap,
                     m_viewarea.Left,
                     m_viewarea.Top,
                     m_viewarea.Width,
                     m_viewarea.Height
                     );
-                grpSample.Dispose();
+                viewgraphics.Dispose();
                 // Playing is set on every drawn frame and turns into End as soon as the client
                 // reports it is not playing.
                 m_PlayStatus = RtspPlayerStatus.Playing;
