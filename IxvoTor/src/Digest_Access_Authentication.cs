@@ -207,10 +207,10 @@ namespace IxvoTor
             MD5 md5 = System.Security.Cryptography.MD5.Create();
             byte[] data = md5.ComputeHash(Encoding.ASCII.GetBytes(ToHash));
 
-            StringBuilder var_sb = new StringBuilder();
+            StringBuilder hexbuilder = new StringBuilder();
             foreach (byte x in data)
-                var_sb.Append(x.ToString("x2"));
-            string hex = var_sb.ToString();
+                hexbuilder.Append(x.ToString("x2"));
+            string hex = hexbuilder.ToString();
             return hex;
         }
     }
