@@ -37,13 +37,9 @@ namespace IxvoTor
         // ------------------------------------------------
         public static int AdtsGetFrameSize(byte[] data, int offset)
         {
-            int aac_frame_length=0;
-
             // The ADTS frame length is 13 bits spread over bytes 3 to 5 after offset, and it
             // includes the header. The caller must supply at least 6 bytes from offset.
-            aac_frame_length = ((data[offset + 3] & 3) << 11) | (data[offset + 4] << 3) | (data[offset + 5] >> 5);
-
-            return aac_frame_length;
+            return ((data[offset + 3] & 3) << 11) | (data[offset + 4] << 3) | (data[offset + 5] >> 5);
         }
 
         public static int AdtsGetHeaderBitSize(byte[] pHdr, int offset)

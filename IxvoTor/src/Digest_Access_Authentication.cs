@@ -179,7 +179,6 @@ namespace IxvoTor
         /// </summary>
         public static string GetResponse(string UserName, string Password, string ServiceName, string Token)
         {
-            string Response;
             string _ha1 = "";
             string _ha2 = "";
             string temp;
@@ -190,10 +189,7 @@ namespace IxvoTor
             _ha2 = Hash(temp);
 
             temp = string.Format("{0}:{1}:{2}", _ha1, Token, _ha2);
-            Response = Hash(temp);
-
-
-            return Response;
+            return Hash(temp);
         }
 
         /// <summary>
@@ -210,8 +206,7 @@ namespace IxvoTor
             StringBuilder hexbuilder = new StringBuilder();
             foreach (byte x in data)
                 hexbuilder.Append(x.ToString("x2"));
-            string hex = hexbuilder.ToString();
-            return hex;
+            return hexbuilder.ToString();
         }
     }
 }

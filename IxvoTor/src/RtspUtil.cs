@@ -97,8 +97,7 @@ namespace IxvoTor
 
             // ASCII decoding turns bytes above 0x7F into '?', so binary payloads do not come back
             // intact.
-            string desc = System.Text.Encoding.ASCII.GetString(destch, 0, outlen);
-            return desc;
+            return System.Text.Encoding.ASCII.GetString(destch, 0, outlen);
         }
         /// <summary>
         /// A byte's index in this table is its 6-bit value.
