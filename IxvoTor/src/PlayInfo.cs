@@ -27,8 +27,8 @@ namespace IxvoTor
             {
                 if (rtpi.Trim() == "")
                     continue;
-                String m_str = "url=" + rtpi;
-                String[] items = m_str.Split(';');
+                String rtpientry = "url=" + rtpi;
+                String[] items = rtpientry.Split(';');
 
                 RTPINFO r = new RTPINFO();
                 // An entry whose URL names no track id is keyed by its place in the header.

@@ -507,15 +507,15 @@ namespace IxvoTor
                     {
                         if (ch == 'o')
                         {
-                            string[] info2 = info.Split(new char[] { ' ' });
+                            string[] originfields = info.Split(new char[] { ' ' });
                             // An origin line without exactly six fields fails the whole parse.
-                            if (info2.Length != 6) return false;
-                            m_discription.m_Origin.m_username = info2[0];
-                            m_discription.m_Origin.m_sessionid = info2[1];
-                            m_discription.m_Origin.m_version = info2[2];
-                            m_discription.m_Origin.m_NetworkType = info2[3];
-                            m_discription.m_Origin.m_AddressType = info2[4];
-                            m_discription.m_Origin.m_address = info2[5];
+                            if (originfields.Length != 6) return false;
+                            m_discription.m_Origin.m_username = originfields[0];
+                            m_discription.m_Origin.m_sessionid = originfields[1];
+                            m_discription.m_Origin.m_version = originfields[2];
+                            m_discription.m_Origin.m_NetworkType = originfields[3];
+                            m_discription.m_Origin.m_AddressType = originfields[4];
+                            m_discription.m_Origin.m_address = originfields[5];
 
                         }
                         else if (ch == 'b')
