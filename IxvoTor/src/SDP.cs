@@ -112,7 +112,7 @@ namespace IxvoTor
                     if (key.Length > 0)
                     {
                         sb.Append("\r\n");
-                        sb.Append(string.Format("a={0}:{1}", key, (string)m_Attributes[key]));
+                        sb.Append(string.Format("a={0}:{1}", key, m_Attributes[key]));
                     }
                 }
                 if (m_TimeRange != null)
@@ -419,7 +419,7 @@ namespace IxvoTor
                 foreach (string key in m_AttributeKey)
                 {
                     sb.Append("\r\n");
-                    sb.Append(string.Format("a={0}:{1}", key, (string)m_Attributes[key]));
+                    sb.Append(string.Format("a={0}:{1}", key, m_Attributes[key]));
 
                 }
 
