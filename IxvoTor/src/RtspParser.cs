@@ -216,8 +216,8 @@ namespace IxvoTor
 			try
 			{
 
-                RtspParser value = new RtspParser();
-                value.Original = msg;
+                RtspParser parser = new RtspParser();
+                parser.Original = msg;
 
 				string[] strs=msg.Split(new string[]{"\r\n"},StringSplitOptions.RemoveEmptyEntries);
 				for(int i=0;i<strs.Length;i++)
@@ -228,10 +228,10 @@ namespace IxvoTor
 					if(i==0)
 					{
 						string[] items=line.Split(' ');
-						value.Method=items[0];
-                        value.MethodTail = items[1] + " " + items[2];
+						parser.Method=items[0];
+                        parser.MethodTail = items[1] + " " + items[2];
 
-                        value.RequestUri.Set(items[1]);
+                        parser.RequestUri.Set(items[1]);
 
 
 
@@ -242,36 +242,36 @@ namespace IxvoTor
                             string l_protocal = items[2].Substring(0, l_posi).ToLower();
                             if (l_protocal == "http")
                             {
-                                value.m_protocal = RtspParser.enumProtocal.HTTP;
+                                parser.m_protocal = RtspParser.enumProtocal.HTTP;
                             }
                             else if (l_protocal == "rtsp")
                             {
-                                value.m_protocal = RtspParser.enumProtocal.RTSP;
+                                parser.m_protocal = RtspParser.enumProtocal.RTSP;
                             }
 
 
 
-                            value.MethodMid = items[1];
-                            value.MethodMid = HttpUtility.UrlDecode(value.MethodMid);
+                            parser.MethodMid = items[1];
+                            parser.MethodMid = HttpUtility.UrlDecode(parser.MethodMid);
 
                             //处理queryString
-                            int l_posi2 = value.MethodMid.IndexOf('?');
+                            int l_posi2 = parser.MethodMid.IndexOf('?');
                             if (l_posi2 > 0)
                             {
-                                string[] l_queryitems = value.MethodMid.Split(new char[] { '?', '&' });
+                                string[] l_queryitems = parser.MethodMid.Split(new char[] { '?', '&' });
                                 for (int k = 0; k < l_queryitems.Length; k++)
                                 {
-                                    if (k == 0) value.MethodMid = l_queryitems[k];
+                                    if (k == 0) parser.MethodMid = l_queryitems[k];
                                     else
                                     {
                                         //再分解
                                         int n = l_queryitems[k].IndexOf('=');
                                         if (n >= 0)
                                         {
-                                            string l = l_queryitems[k].Substring(0, n);
-                                            string m = l_queryitems[k].Substring(n+1);
-                                            m = HttpUtility.UrlDecode(m);
-                                            value.m_HttpQueryString.Add(l, m);
+                                            string l_querykey = l_queryitems[k].Substring(0, n);
+                                            string l_queryvalue = l_queryitems[k].Substring(n+1);
+                                            l_queryvalue = HttpUtility.UrlDecode(l_queryvalue);
+                                            parser.m_HttpQueryString.Add(l_querykey, l_queryvalue);
                                         }
                                         
                                     }
@@ -286,7 +286,7 @@ namespace IxvoTor
 
 						try
 						{
-							value.ResponseStatusCode=Convert.ToInt32(items[1]);
+							parser.ResponseStatusCode=Convert.ToInt32(items[1]);
 						}
 						catch(Exception)
 						{
@@ -307,7 +307,7 @@ namespace IxvoTor
 
                         if (string.Compare("Transport", head, true) == 0)
                         {
-                            value.Transport.Set(cont);
+                            parser.Transport.Set(cont);
                         }
                         else if (string.Compare("RTP-Info", head, true) == 0)
                         {
@@ -316,7 +316,7 @@ namespace IxvoTor
                             {
                                 RtpInfoHead l_head = new RtpInfoHead();
                                 l_head.Set("url=" + item);
-                                value.RTP_InfoList.Add(l_head);
+                                parser.RTP_InfoList.Add(l_head);
                             }
                         }
                         else if (string.Compare("Session", head, true) == 0)
@@ -328,19 +328,19 @@ namespace IxvoTor
                         {
                             // Of several challenges the Digest one is kept, as that is the one
                             // answered.
-                            if (value.m_WWWauthenticate == null || string.Compare("Digest", value.m_WWWauthenticate.Title, true) != 0)
+                            if (parser.m_WWWauthenticate == null || string.Compare("Digest", parser.m_WWWauthenticate.Title, true) != 0)
                             {
-                                value.m_WWWauthenticate = new HEAD_WWW_Authenticate();
-                                value.m_WWWauthenticate.Set(cont);
+                                parser.m_WWWauthenticate = new HEAD_WWW_Authenticate();
+                                parser.m_WWWauthenticate.Set(cont);
                             }
                         }
 
                         // A repeated header keeps its last value.
-                        value.m_PropertyTable[head] = cont;
+                        parser.m_PropertyTable[head] = cont;
 					}
 				}
 
-                return value;
+                return parser;
 			}
 			catch(Exception)
 			{
