@@ -188,8 +188,6 @@ namespace IxvoTor
                 m_srcstream = null;
             }
             catch (Exception) {
-                int aaa = 0;
-                aaa++;
             }
                 m_threadMonitor.ThreadExit();
         }
@@ -463,8 +461,6 @@ namespace IxvoTor
             }
             catch (Exception)
             {
-                int aaa = 0;
-                aaa++;
             }
             if (m_PacketQueue != null)
             {
@@ -672,8 +668,6 @@ namespace IxvoTor
             }
             catch (Exception)
             {
-                int w = 0;
-                w++;
             }
             m_threadMonitor.ThreadExit();
 		}

@@ -274,8 +274,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int k = 34;
-                k++;
             }
             return count;
         }
@@ -292,8 +290,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int k = 34;
-                k++;
             }
             return count;
         }
@@ -316,8 +312,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int k = 34;
-                k++;
             }
             return count;
         }
@@ -332,8 +326,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int k = 34;
-                k++;
             }
             return count;
         }
@@ -350,8 +342,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int k = 0;
-                k++;
             }
             return count;
         }
@@ -486,8 +476,6 @@ namespace IxvoTor
             }
             catch (Exception )
             {
-                int debug = 0;
-                debug += 2;
             }
         }
 

@@ -111,8 +111,6 @@ namespace IxvoTor
                 }
                 catch (Exception)
                 {
-                    int e = 0;
-                    e++;
                 }
             }
         }
@@ -281,8 +279,6 @@ namespace IxvoTor
                             }
                             catch (Exception e)
                             {
-                                int a = 0;
-                                a++;
                                 //タイミングの影響により、ファイルが消えたり、開けなかったりする時がある。
                             }
                         }
@@ -356,8 +352,6 @@ namespace IxvoTor
                     }
                     catch (Exception ex)
                     {
-                        int a = 0;
-                        a++;
                     }
                 }
 
@@ -365,8 +359,6 @@ namespace IxvoTor
             }
             catch (Exception ex)
             {
-                int a = 0;
-                a++;
             }
 
             m_ReadThreadMonitor.ThreadExit();
@@ -559,8 +551,6 @@ namespace IxvoTor
                 return true;
             }catch(Exception ex)
             {
-                int a = 0;
-                a++;
             }
 
             return false;
@@ -646,8 +636,6 @@ namespace IxvoTor
                     }
                     catch (Exception ex)
                     {
-                        int c = 0;
-                        c++;
                     }
                     m_tgcapprocess = null;
                 }
@@ -678,8 +666,6 @@ namespace IxvoTor
                 Directory.Delete(m_guidpath);
             }catch(Exception ex)
             {
-                int a = 0;
-                a++;
             }
 
         }
@@ -862,8 +848,6 @@ namespace IxvoTor
                     Marshal.FreeHGlobal(ptr_jpegtransform);
             }
             catch (Exception ex) {
-                int a = 0;
-                a++;
             }
         }
 
